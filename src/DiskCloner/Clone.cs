@@ -1,0 +1,6 @@
+namespace DiskCloner
+{
+    public static partial class Program
+    {
+    }
+}

@@ -1,0 +1,625 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Input;
+using System.Windows.Interop;
+
+namespace DiskCloner
+{
+    public static partial class Program
+    {
+        private static Window MakeToolWindow(string title, double width, double height, out StackPanel body, out StackPanel footer)
+        {
+            Window dlg = new Window();
+            dlg.Owner = _window;
+            dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            dlg.WindowStyle = WindowStyle.None;
+            dlg.ResizeMode = ResizeMode.NoResize;
+            dlg.Width = width;
+            dlg.Height = Math.Min(height, Math.Max(420, SystemParameters.WorkArea.Height - 40));
+            dlg.Background = Brushes.White;
+            dlg.Icon = IconData.GetBitmap();
+            dlg.Title = title + " — Disk Cloner E-S";
+            dlg.Tag = "noscroll";
+
+            Grid root = new Grid();
+            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50) });
+            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+
+            Grid hdr = new Grid();
+            hdr.Background = (Brush)_window.FindResource("RibbonGradient");
+            hdr.Children.Add(new TextBlock { Text = title, Foreground = Brushes.White, FontSize = 15, FontWeight = FontWeights.SemiBold,
+                VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(22, 0, 0, 0) });
+            hdr.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e)
+            {
+                if (e.ClickCount == 1) dlg.DragMove();
+            };
+            Grid.SetRow(hdr, 0);
+            root.Children.Add(hdr);
+
+            body = new StackPanel { Margin = new Thickness(26, 20, 26, 12) };
+            ScrollViewer sv = new ScrollViewer
+            {
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+                Content = body
+            };
+            Grid.SetRow(sv, 1);
+            root.Children.Add(sv);
+
+            footer = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            Border footBar = new Border
+            {
+                Padding = new Thickness(26, 12, 26, 16),
+                Background = Brushes.White,
+                BorderBrush = BrH("#ECEEF2"),
+                BorderThickness = new Thickness(0, 1, 0, 0),
+                Child = footer
+            };
+            Grid.SetRow(footBar, 2);
+            root.Children.Add(footBar);
+
+            dlg.Content = root;
+            dlg.SourceInitialized += delegate { NativeMethods.TryRoundCorners(new WindowInteropHelper(dlg).Handle); };
+            return dlg;
+        }
+
+        private static List<int> PickFromList(string title, string intro, List<string> labels, List<string> subs, bool multi, string okText)
+        {
+            StackPanel body, footer;
+            Window dlg = MakeToolWindow(title, 640, 560, out body, out footer);
+            body.Children.Add(Tb(intro, 12.5, FontWeights.Normal, (Brush)_window.FindResource("TextSecondary"), new Thickness(0, 0, 0, 12)));
+            List<ToggleButton_> boxes = new List<ToggleButton_>();
+            for (int i = 0; i < labels.Count; i++)
+            {
+                Border card = new Border
+                {
+                    BorderBrush = BrH("#E1E7F0"),
+                    BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(10),
+                    Padding = new Thickness(12, 9, 12, 9),
+                    Margin = new Thickness(0, 0, 0, 8)
+                };
+                StackPanel inner = new StackPanel();
+                ToggleButton_ box;
+                if (multi)
+                {
+                    CheckBox c = new CheckBox { Style = (Style)_window.FindResource("LightCheck") };
+                    box = new ToggleButton_(c);
+                }
+                else
+                {
+                    RadioButton r = new RadioButton { GroupName = "pick" };
+                    box = new ToggleButton_(r);
+                }
+                StackPanel line = new StackPanel { Orientation = Orientation.Horizontal };
+                line.Children.Add(box.Control);
+                line.Children.Add(new TextBlock { Text = labels[i], FontSize = 13, FontWeight = FontWeights.SemiBold, Margin = new Thickness(10, 0, 0, 0),
+                    VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxWidth = 500 });
+                inner.Children.Add(line);
+                if (subs != null && i < subs.Count && subs[i].Length > 0)
+                    inner.Children.Add(Tb(subs[i], 11.5, FontWeights.Normal, (Brush)_window.FindResource("TextSecondary"), new Thickness(30, 3, 0, 0)));
+                card.Child = inner;
+                body.Children.Add(card);
+                boxes.Add(box);
+            }
+            List<int> result = null;
+            Button cancel = MakeFlatButton("Annuler", Color.FromRgb(238, 240, 243), Color.FromRgb(36, 39, 45));
+            cancel.Margin = new Thickness(0, 0, 10, 0);
+            cancel.Click += delegate { dlg.Close(); };
+            Button ok = MakeFlatButton(okText, AccentColor, Colors.White);
+            ok.Click += delegate
+            {
+                List<int> chosen = new List<int>();
+                for (int i = 0; i < boxes.Count; i++) if (boxes[i].Checked) chosen.Add(i);
+                if (chosen.Count == 0) return;
+                result = chosen;
+                dlg.Close();
+            };
+            footer.Children.Add(cancel);
+            footer.Children.Add(ok);
+            dlg.ShowDialog();
+            return result;
+        }
+
+        private static void ShowConvertDialog(DiskInfo preselect)
+        {
+            if (!EnsureLicensed()) return;
+            if (_isBusy) return;
+            if (_allDisks.Count == 0)
+            {
+                ShowResultDialog("warning", "Aucun disque disponible", "Aucun disque n'est détecté.");
+                return;
+            }
+            Brush textPrimary = (Brush)_window.FindResource("TextPrimary");
+            Brush textSecondary = (Brush)_window.FindResource("TextSecondary");
+
+            StackPanel body, footer;
+            Window dlg = MakeToolWindow("Convertir un disque MBR ⇄ GPT", 700, 720, out body, out footer);
+
+            body.Children.Add(Tb("Change le style de partition d'un disque (MBR ↔ GPT) sans effacer vos données ni recopier les partitions : seules les tables de partitions sont réécrites, après une sauvegarde, avec annulation automatique en cas d'erreur.",
+                12.5, FontWeights.Normal, textSecondary, new Thickness(0, 0, 0, 14)));
+
+            ComboBox combo = null;
+            StackPanel restoreHost = new StackPanel();
+            body.Children.Add(restoreHost);
+
+            Action refreshRestore = null;
+            Action reanalyze = null;
+            refreshRestore = delegate
+            {
+                restoreHost.Children.Clear();
+                List<PartitionBackup.RestoreCandidate> cands = PartitionBackup.ListRestorable();
+                if (cands.Count == 0) return;
+                Border card = new Border
+                {
+                    Background = BrH("#FFF4E5"),
+                    BorderBrush = BrH("#F3D9A8"),
+                    BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(12),
+                    Padding = new Thickness(14, 11, 14, 11),
+                    Margin = new Thickness(0, 0, 0, 10)
+                };
+                StackPanel inner = new StackPanel();
+                inner.Children.Add(Tb("Restauration disponible", 13, FontWeights.SemiBold, BrH("#B26A00"), new Thickness(0, 0, 0, 4)));
+                inner.Children.Add(Tb(cands.Count + " sauvegarde(s) de table de partitions en attente. Si votre disque n'est plus vu correctement (reparti en RAW ou comme neuf), restaurez sa disposition avant toute manipulation supplémentaire.",
+                    12, FontWeights.Normal, textPrimary, new Thickness(0)));
+                Button btn = MakeFlatButton("Restaurer une sauvegarde…", Color.FromRgb(36, 39, 45), Colors.White);
+                btn.HorizontalAlignment = HorizontalAlignment.Left;
+                btn.Margin = new Thickness(0, 8, 0, 0);
+                btn.Click += delegate
+                {
+                    List<string> labels = new List<string>();
+                    List<string> subs = new List<string>();
+                    foreach (PartitionBackup.RestoreCandidate cand in cands)
+                    {
+                        labels.Add("Disque " + cand.DiskNumber + " · " + cand.Model);
+                        subs.Add("Sauvegarde du " + cand.TakenAt.ToString("dd/MM/yyyy HH:mm") + " · objectif " + cand.TargetStyle);
+                    }
+                    List<int> pick = PickFromList("Restauration", "Choisissez la sauvegarde à restaurer :",
+                        labels, subs, false, "Restaurer");
+                    if (pick == null) return;
+                    PartitionBackup.RestoreCandidate c = cands[pick[0]];
+                    MessageBoxResult confirm = DarkMessageBox.Show(dlg,
+                        "Restaurer la table de partitions du disque " + c.DiskNumber + " ?\n\n" +
+                        c.Model + "\nSauvegarde du " + c.TakenAt.ToString("dd/MM/yyyy HH:mm") + ".\n\n" +
+                        "Cette opération réinitialise la disposition des partitions du disque pour correspondre à la sauvegarde. Les données des partitions (fichiers) ne sont pas effacées si les mêmes partitions sont recréées au même endroit.",
+                        "Confirmer la restauration", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
+                    if (confirm != MessageBoxResult.OK) return;
+                    btn.IsEnabled = false;
+                    var rt = Task.Factory.StartNew(delegate { return PartitionBackup.Restore(c.File); });
+                    rt.ContinueWith(delegate
+                    {
+                        bool ok = rt.Result.Success;
+                        LogLine("Restauration depuis " + c.File + " : " + rt.Result.Message);
+                        ShowResultDialog(ok ? "success" : "error", ok ? "Restauration effectuée" : "Restauration impossible", rt.Result.Message);
+                        btn.IsEnabled = true;
+                        if (ok)
+                        {
+                            refreshRestore();
+                            if (reanalyze != null) reanalyze();
+                        }
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
+                    return;
+                };
+                inner.Children.Add(btn);
+                card.Child = inner;
+                restoreHost.Children.Add(card);
+            };
+
+            body.Children.Add(Tb("DISQUE À CONVERTIR", 11, FontWeights.Bold, (Brush)_window.FindResource("TextMuted"), new Thickness(0, 0, 0, 6)));
+            combo = new ComboBox
+            {
+                Style = (Style)_window.FindResource("LightCombo"),
+                Height = 38,
+                Margin = new Thickness(0, 0, 0, 14)
+            };
+            foreach (DiskInfo d in _allDisks) combo.Items.Add(d);
+            combo.DisplayMemberPath = "HeaderLabel";
+            body.Children.Add(combo);
+
+            TextBlock diskLine = Tb("", 12, FontWeights.Normal, textSecondary, new Thickness(0, 0, 0, 10));
+            body.Children.Add(diskLine);
+
+            TextBlock heroTitle;
+            TextBlock heroDetail;
+            TextBlock setHero;
+            TextBlock setHeroBusy;
+            body.Children.Add(BuildConvertHero(out heroTitle, out heroDetail, out setHero, out setHeroBusy));
+
+            StackPanel resultHost = new StackPanel();
+            body.Children.Add(resultHost);
+
+            Border info = new Border
+            {
+                Background = BrH("#E9F7EF"),
+                BorderBrush = BrH("#BFE3CB"),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(16, 12, 16, 12),
+                Margin = new Thickness(0, 6, 0, 8)
+            };
+            StackPanel infoInner = new StackPanel();
+            infoInner.Children.Add(Tb("Ce qui est garanti", 13, FontWeights.SemiBold, BrH("#1E8E3E"), new Thickness(0, 0, 0, 4)));
+            infoInner.Children.Add(Tb("✓  Aucune partition n'est effacée, déplacée ni recopiée : vos fichiers ne sont pas touchés.\n" +
+                "✓  Les tables actuelles sont sauvegardées dans Documents\\DiskClonerES avant toute écriture.\n" +
+                "✓  Le résultat est relu et vérifié ; en cas de problème, la table d'origine est restaurée automatiquement.\n" +
+                "✓  Sur un disque Windows, le démarrage est reconstruit pour le nouveau mode.",
+                12, FontWeights.Normal, textPrimary, new Thickness(0)));
+            info.Child = infoInner;
+            body.Children.Add(info);
+
+            Button closeBtn = MakeFlatButton("Fermer", Color.FromRgb(238, 240, 243), Color.FromRgb(36, 39, 45));
+            closeBtn.Margin = new Thickness(0, 0, 10, 0);
+            closeBtn.Click += delegate { dlg.Close(); };
+            Button convertBtn = MakeFlatButton("Convertir", AccentColor, Colors.White);
+            convertBtn.IsEnabled = false;
+            footer.Children.Add(closeBtn);
+            footer.Children.Add(convertBtn);
+
+            DiskInfo selected = null;
+            DiskPartitioning plan = null;
+            bool viaMbr2Gpt = false;
+            int counter = 0;
+
+            Action<DiskInfo> analyze = null;
+            analyze = delegate(DiskInfo chosen)
+            {
+                if (chosen == null) return;
+                selected = chosen;
+                plan = null;
+                resultHost.Children.Clear();
+                convertBtn.IsEnabled = false;
+                if (chosen.IsBusy || chosen.IsProtected)
+                {
+                    diskLine.Text = "Ce disque ne peut pas être converti.";
+                    diskLine.Foreground = BrH("#C62828");
+                    return;
+                }
+                diskLine.Text = "Analyse du disque en cours…";
+                diskLine.Foreground = textSecondary;
+                counter++;
+                Task<DiskPartitioning> read = Task.Factory.StartNew(
+                    delegate { return PartitionConversion.Analyze(chosen.Number); });
+                read.ContinueWith(delegate
+                {
+                    if (selected != chosen) return;
+                    DiskPartitioning p = read.Result;
+                    plan = p;
+                    viaMbr2Gpt = false;
+                    if (!p.Success && PartitionConversion.Mbr2GptTool() != null &&
+                        PartitionConversion.IsProbablyWindowsBootDisk(chosen) &&
+                        p.Message.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        viaMbr2Gpt = true;
+                        p.Success = true;
+                        p.CanConvert = true;
+                        p.Message = "Le disque contient Windows : conversion via l'outil officiel de Microsoft (il gère seul le démarrage du système).";
+                    }
+                    if (!p.Success)
+                    {
+                        diskLine.Text = p.Message;
+                        diskLine.Foreground = BrH("#C62828");
+                        convertBtn.IsEnabled = false;
+                        AddConvertCard(resultHost, "error", "Conversion indisponible", p.Message);
+                        return;
+                    }
+                    diskLine.Text = (p.OriginalStyle == "MBR" ? "MBR → GPT" : "GPT → MBR") +
+                        (p.ContainsWindows ? "  ·  Windows détecté (démarrage reconstruit automatiquement)" : "");
+                    diskLine.Foreground = textSecondary;
+                    AddConvertCard(resultHost, "info", "Opération prévue",
+                        p.Summary + "\n" + p.Sure1.Replace("\r\n", "\n"));
+                    convertBtn.IsEnabled = p.CanConvert;
+                }, TaskScheduler.FromCurrentSynchronizationContext());
+            };
+
+            combo.SelectionChanged += delegate
+            {
+                analyze(combo.SelectedItem as DiskInfo);
+            };
+
+            reanalyze = delegate
+            {
+                if (combo.SelectedItem != null) analyze((DiskInfo)combo.SelectedItem);
+            };
+            refreshRestore();
+
+            convertBtn.Click += delegate
+            {
+                if (plan == null || !plan.Success) return;
+                string targetName = plan.OriginalStyle == "MBR" ? "GPT" : "MBR";
+                bool onlyFree = plan.PartitionsOnly;
+                StackPanel warn = new StackPanel { Margin = new Thickness(22, 18, 22, 14) };
+                warn.Children.Add(Tb("Conversion du disque " + selected.Number + " (" + plan.OriginalStyle + " → " + targetName + ")",
+                    14, FontWeights.Bold, textPrimary, new Thickness(0, 0, 0, 8)));
+                warn.Children.Add(Tb((onlyFree
+                        ? "Aucune partition ne sera modifiée : seul le style des TABLES de partitions est changé."
+                        : "Cette opération réécrit les tables de partitions du disque pour passer de " + plan.OriginalStyle + " à " + targetName + ".") +
+                    "\n\nVos fichiers ne sont pas effacés, mais par sécurité, faites d'abord une sauvegarde de vos données importantes. Ne coupez pas l'alimentation pendant l'opération.",
+                    12.5, FontWeights.Normal, textPrimary, new Thickness(0, 0, 0, 10)));
+                Border chk = new Border
+                {
+                    Background = BrH("#E9F7EF"),
+                    BorderBrush = BrH("#BFE3CB"),
+                    BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(10),
+                    Padding = new Thickness(12, 9, 12, 9),
+                    Margin = new Thickness(0, 0, 0, 12)
+                };
+                CheckBox iUnderstand = new CheckBox
+                {
+                    Content = new TextBlock { Text = "J'ai fait une sauvegarde et je souhaite continuer", TextWrapping = TextWrapping.Wrap, MaxWidth = 360 },
+                    Style = (Style)_window.FindResource("LightCheck")
+                };
+                chk.Child = iUnderstand;
+                warn.Children.Add(chk);
+                Window ask = new Window();
+                ask.Owner = dlg;
+                ask.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                ask.WindowStyle = WindowStyle.None;
+                ask.ResizeMode = ResizeMode.NoResize;
+                ask.SizeToContent = SizeToContent.Height;
+                ask.Width = 560;
+                ask.Background = Brushes.White;
+                ask.Icon = IconData.GetBitmap();
+                ask.Title = "Confirmation — " + AppUpdate.DisplayName;
+                Grid askRoot = new Grid();
+                askRoot.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50) });
+                askRoot.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+                askRoot.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                Grid askHdr = new Grid();
+                askHdr.Background = (Brush)_window.FindResource("RibbonGradient");
+                askHdr.Children.Add(new TextBlock { Text = "Confirmation nécessaire", Foreground = Brushes.White, FontSize = 15, FontWeight = FontWeights.SemiBold,
+                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(22, 0, 0, 0) });
+                askHdr.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) { if (e.ClickCount == 1) ask.DragMove(); };
+                Grid.SetRow(askHdr, 0);
+                askRoot.Children.Add(askHdr);
+                Grid.SetRow(warn, 1);
+                askRoot.Children.Add(warn);
+                StackPanel askFoot = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+                Button askY = MakeFlatButton("Oui, convertir", AccentColor, Colors.White);
+                askY.IsEnabled = false;
+                iUnderstand.Checked += delegate { askY.IsEnabled = true; };
+                iUnderstand.Unchecked += delegate { askY.IsEnabled = false; };
+                Button askN = MakeFlatButton("Annuler", Color.FromRgb(238, 240, 243), Color.FromRgb(36, 39, 45));
+                askN.Margin = new Thickness(0, 0, 10, 0);
+                askN.Click += delegate { ask.Close(); };
+                bool confirmed = false;
+                askY.Click += delegate { confirmed = true; ask.Close(); };
+                Border askFootBar = new Border
+                {
+                    Padding = new Thickness(22, 12, 22, 16),
+                    Background = Brushes.White,
+                    BorderBrush = BrH("#ECEEF2"),
+                    BorderThickness = new Thickness(0, 1, 0, 0),
+                    Child = askFoot
+                };
+                Grid.SetRow(askFootBar, 2);
+                askRoot.Children.Add(askFootBar);
+                ask.Content = askRoot;
+                askFoot.Children.Add(askN);
+                askFoot.Children.Add(askY);
+                ask.SourceInitialized += delegate { NativeMethods.TryRoundCorners(new WindowInteropHelper(ask).Handle); };
+                ask.ShowDialog();
+                if (!confirmed) return;
+
+                _isBusy = true;
+                convertBtn.IsEnabled = false;
+                closeBtn.IsEnabled = false;
+                combo.IsEnabled = false;
+                resultHost.Children.Clear();
+                setHero.Text = "Conversion du disque " + selected.Number + "  (" + plan.OriginalStyle + " → " + targetName + ")";
+                setHeroBusy.Text = "Étape 1/3 · Sauvegarde des tables actuelles";
+
+                uint diskNum = selected.Number;
+                bool useTool = viaMbr2Gpt;
+                Task<bool> conv = Task.Factory.StartNew(delegate
+                {
+                    try
+                    {
+                        if (useTool) return PartitionConversion.ConvertWithMbr2Gpt(diskNum);
+                        return PartitionConversion.ConvertNative(diskNum, delegate(string s) { LogLine(s); });
+                    }
+                    catch (Exception ex)
+                    {
+                        LogLine("Échec de conversion : " + ex.Message);
+                        return false;
+                    }
+                });
+                conv.ContinueWith(delegate
+                {
+                    _isBusy = false;
+                    closeBtn.IsEnabled = true;
+                    combo.IsEnabled = true;
+                    bool ok = conv.Result;
+                    if (ok)
+                    {
+                        setHero.Text = "Conversion terminée";
+                        setHeroBusy.Text = "";
+                        AddConvertCard(resultHost, "success", "Le disque a été converti",
+                            (plan.OriginalStyle == "MBR" ? "Le disque est désormais en GPT (UEFI/Windows 11). " : "Le disque est désormais en MBR (BIOS/legacy). ") +
+                            "Aucune partition n'a été effacée ni recopiée. " +
+                            (plan.ContainsWindows ? "Le démarrage Windows a été reconstruit." : "Tous vos volumes sont toujours accessibles.") +
+                            "\n\nUne copie des anciennes tables est conservée dans Documents\\DiskClonerES.");
+                        ShowResultDialog("success", "Conversion réussie",
+                            "Le disque " + selected.Number + " est maintenant en " + targetName + ". Toutes les partitions et vos données ont été conservées.");
+                        reanalyze();
+                    }
+                    else
+                    {
+                        setHero.Text = "Conversion impossible";
+                        setHeroBusy.Text = "";
+                        AddConvertCard(resultHost, "error", "La conversion a été annulée",
+                            "Aucune modification n'a été apportée au disque. Les tables d'origine ont été restaurées à l'identique à partir de la sauvegarde.\n\nVos partitions et fichiers n'ont pas été effacés.\n\nSi votre disque n'est plus vu correctement, employez le bouton « Restaurer une sauvegarde… » en haut de cette fenêtre pour réappliquer la disposition de partitions d'origine.");
+                        ShowResultDialog("error", "Conversion échouée", "La conversion n'a pas pu aboutir. Le disque n'a pas été modifié.");
+                        reanalyze();
+                    }
+                }, TaskScheduler.FromCurrentSynchronizationContext());
+            };
+
+            DiskInfo start = preselect != null ? _allDisks.FirstOrDefault(x => x.Number == preselect.Number) : null;
+            if (start == null)
+            {
+                start = _allDisks.Where(x => !x.IsProtected).OrderByDescending(x => x.Number).FirstOrDefault() ?? _allDisks[0];
+            }
+            combo.SelectedItem = combo.Items.Cast<DiskInfo>().FirstOrDefault(i => i.Number == start.Number);
+
+            dlg.ShowDialog();
+        }
+
+        private static void AddConvertCard(StackPanel host, string kind, string title, string text)
+        {
+            string color = kind == "success" ? "#1E8E3E" : kind == "error" ? "#D9364A" : kind == "warning" ? "#C77700" : AccentHex;
+            string bg = kind == "success" ? "#E9F7EF" : kind == "error" ? "#FBEAEC" : kind == "warning" ? "#FFF4E5" : "#E8F1FD";
+            string mark = kind == "success" ? "✓" : kind == "error" ? "✕" : kind == "warning" ? "⚠" : "ⓘ";
+            Border card = new Border
+            {
+                Background = BrH(bg),
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(16, 11, 16, 11),
+                Margin = new Thickness(0, 0, 0, 8)
+            };
+            Grid row = new Grid();
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(30) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.Children.Add(new TextBlock
+            {
+                Text = mark,
+                FontSize = 18,
+                FontWeight = FontWeights.Bold,
+                Foreground = BrH(color),
+                VerticalAlignment = VerticalAlignment.Top
+            });
+            StackPanel sp = new StackPanel();
+            sp.Children.Add(Tb(title, 13.5, FontWeights.SemiBold, BrH(color), new Thickness(0)));
+            sp.Children.Add(Tb(text, 12.5, FontWeights.Normal, BrH("#1B2333"), new Thickness(0, 3, 0, 0)));
+            Grid.SetColumn(sp, 1);
+            row.Children.Add(sp);
+            card.Child = row;
+            host.Children.Add(card);
+        }
+
+        private static Border BuildBsodCard(BsodInfo b, DumpInfo dump)
+        {
+            Brush textPrimary = BrH("#1B2333");
+            Brush muted = BrH("#5B6478");
+            Border card = new Border
+            {
+                Background = BrH("#F7F9FC"),
+                BorderBrush = BrH("#E1E7F0"),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(18, 14, 18, 14),
+                Margin = new Thickness(0, 0, 0, 10)
+            };
+            Grid g = new Grid();
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            int row = 0;
+            Action<string, UIElement> put = delegate(string key, UIElement child)
+            {
+                RowDefinition rd = new RowDefinition { Height = GridLength.Auto };
+                g.RowDefinitions.Add(rd);
+                Label lk = new Label
+                {
+                    Padding = new Thickness(0, 6, 8, 6),
+                    VerticalAlignment = VerticalAlignment.Top,
+                    Foreground = muted,
+                    FontWeight = FontWeights.SemiBold,
+                    FontSize = 12,
+                    Content = key
+                };
+                Grid.SetRow(lk, row);
+                Grid.SetColumn(lk, 0);
+                g.Children.Add(lk);
+                Grid.SetRow(child, row);
+                Grid.SetColumn(child, 1);
+                g.Children.Add(child);
+                row++;
+            };
+
+            StackPanel codeRow = new StackPanel { Orientation = Orientation.Horizontal };
+            codeRow.Children.Add(new TextBlock
+            {
+                Text = b.CodeText,
+                FontSize = 15,
+                FontWeight = FontWeights.Bold,
+                Foreground = BrH(AccentHex),
+                FontFamily = new FontFamily("Consolas")
+            });
+            if (dump != null) codeRow.Children.Add(Pill("vu le " + dump.When.ToString("dd/MM/yyyy HH:mm"), "#5B6478", "#E9EDF4"));
+            put("Code", codeRow);
+
+            StackPanel descRow = new StackPanel();
+            descRow.Children.Add(new TextBlock { Text = b.Name, FontSize = 13.5, FontWeight = FontWeights.Bold, Foreground = textPrimary, TextWrapping = TextWrapping.Wrap });
+            descRow.Children.Add(Tb(b.Meaning, 12.5, FontWeights.Normal, textPrimary, new Thickness(0, 3, 0, 0)));
+            put("Description", descRow);
+            put("Cause", Tb("• " + string.Join("\n• ", b.Causes.ToArray()), 12.5, FontWeights.Normal, textPrimary, new Thickness(0)));
+            put("Solution", Tb("• " + string.Join("\n• ", b.Steps.ToArray()), 12.5, FontWeights.Normal, textPrimary, new Thickness(0)));
+            if (dump != null && dump.Drivers.Count > 0)
+                put("Indice", Tb("Pilotes tiers présents en mémoire au moment de la panne : " + string.Join(", ", dump.Drivers.ToArray()) + ". (Simple indice : le pilote en cause est souvent l'un d'eux.)",
+                    12, FontWeights.Normal, muted, new Thickness(0)));
+
+            g.Margin = new Thickness(18, 14, 18, 4);
+            card.Padding = new Thickness(0);
+            card.ClipToBounds = true;
+
+            BsodCategory cat = b.Cat;
+            Color c0 = (Color)ColorConverter.ConvertFromString(cat.Color);
+            StackPanel outer = new StackPanel();
+
+            Border catHead = new Border { Padding = new Thickness(16, 12, 16, 12), CornerRadius = new CornerRadius(11, 11, 0, 0) };
+            catHead.Background = new LinearGradientBrush(c0,
+                Color.FromArgb(255, (byte)Math.Min(255, c0.R + 60), (byte)Math.Min(255, c0.G + 60), (byte)Math.Min(255, c0.B + 60)), 0);
+            Grid head = new Grid();
+            head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            Border iconBg = new Border
+            {
+                Width = 50,
+                Height = 50,
+                CornerRadius = new CornerRadius(25),
+                Background = new SolidColorBrush(Color.FromArgb(70, 255, 255, 255)),
+                Margin = new Thickness(0, 0, 14, 0)
+            };
+            iconBg.Child = new TextBlock { Text = cat.Icon, FontFamily = new FontFamily("Segoe UI Symbol"), FontSize = 26, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Foreground = Brushes.White };
+            PopIn(iconBg, 0.05);
+            iconBg.MouseEnter += delegate { BlipAnim(iconBg); };
+            head.Children.Add(iconBg);
+            StackPanel htxt = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            htxt.Children.Add(new TextBlock { Text = cat.Name, FontSize = 16, FontWeight = FontWeights.Bold, Foreground = Brushes.White });
+            htxt.Children.Add(new TextBlock { Text = b.CodeText + "  ·  " + b.Name, FontSize = 11.5, Foreground = new SolidColorBrush(Color.FromArgb(230, 255, 255, 255)), FontFamily = new FontFamily("Consolas"), TextTrimming = TextTrimming.CharacterEllipsis });
+            Grid.SetColumn(htxt, 1);
+            head.Children.Add(htxt);
+            catHead.Child = head;
+            outer.Children.Add(catHead);
+
+            string hwBg = b.Hw >= 2 ? "#FDECEA" : b.Hw == 1 ? "#FFF6E0" : "#E9F7EF";
+            string hwColor = b.Hw >= 2 ? "#C62828" : b.Hw == 1 ? "#B26A00" : "#1E8E3E";
+            string hwMark = b.Hw >= 1 ? "⚠" : "✔";
+            string hwDetail = b.Hw >= 2 ? "Ce type d'écran bleu vient très souvent du matériel (mémoire, disque, processeur, alimentation). Testez le matériel avant de réinstaller Windows : sans pièce saine, aucune réparation logicielle ne sera définitive." :
+                (b.Hw == 1 ? "Le matériel peut être en cause si l'écran bleu revient après la mise à jour des pilotes et la réparation du système." : "Cause plutôt logicielle : la réparation automatique peut généralement la corriger.");
+            Border hw = new Border { Background = BrH(hwBg), Padding = new Thickness(16, 8, 16, 8) };
+            StackPanel hwRow = new StackPanel { Orientation = Orientation.Horizontal };
+            TextBlock mark = new TextBlock { Text = hwMark, FontFamily = new FontFamily("Segoe UI Symbol"), Foreground = BrH(hwColor), FontSize = 18, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+            hwRow.Children.Add(mark);
+            StackPanel hwTxt = new StackPanel { Width = 610 };
+            hwTxt.Children.Add(new TextBlock { Text = b.HwText, FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = BrH(hwColor) });
+            hwTxt.Children.Add(new TextBlock { Text = hwDetail, FontSize = 12, Foreground = BrH("#1B2333"), TextWrapping = TextWrapping.Wrap });
+            hwRow.Children.Add(hwTxt);
+            hw.Child = hwRow;
+            if (b.Hw >= 2) PulseAnim(mark, 1.25, 0.8, 0);
+            outer.Children.Add(hw);
+
+            outer.Children.Add(g);
+            card.Child = outer;
+            EntranceAnim(card, 0);
+            return card;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace DiskCloner.Tri
+{
+    public enum TriState { Ok, Bad, Wait }
+}
