@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DiskCloner.Backends;
-using DiskCloner.Native;
 using DiskCloner.Rescue;
 
 namespace DiskCloner
@@ -10,7 +8,7 @@ namespace DiskCloner
     /// Состояние координации между движком и окном.
     /// Включает ожидание переподключения диска.
     /// </summary>
-    public sealed class CloneProgressState
+    public sealed partial class CloneProgressState
     {
         public long BytesCopied;
         public long PlannedBytes;

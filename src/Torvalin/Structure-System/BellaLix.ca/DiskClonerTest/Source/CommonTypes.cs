@@ -4,8 +4,6 @@ namespace DiskCloner
 {
     public enum ActState { Queued, Running, Done, Failed, Cancelled }
 
-    public delegate int DiskReadFunc(long offset, byte[] buffer, int bufferOffset, int count);
-
     public enum FindingSeverity { Info, Minor, Major, Critical }
 
     public static class Fix
