@@ -656,11 +656,17 @@ namespace DiskCloner
 
         public static Task<CloneResult> QuickWipeAsync(uint diskNumber, long diskSize, CancellationToken token)
         {
+            return QuickWipeAsync(delegate { return NativeMethods.OpenPhysicalDrive(diskNumber, true, 8 * 1024 * 1024); }, diskSize, token);
+        }
+
+        /// <summary>Effacement rapide sur le flux ouvert par open (exposée pour les tests).</summary>
+        internal static Task<CloneResult> QuickWipeAsync(Func<FileStream> open, long diskSize, CancellationToken token)
+        {
             return Task.Run(delegate()
             {
                 try
                 {
-                    using (FileStream fs = NativeMethods.OpenPhysicalDrive(diskNumber, true, 8 * 1024 * 1024))
+                    using (FileStream fs = open())
                     {
                         long len = Math.Min(HeadTailSize, diskSize);
                         byte[] zeros = new byte[len];

@@ -60,6 +60,11 @@ namespace DiskCloner.Tests
                     Assert.Equal(260095, after.Partitions[2].EndLba);
                     Assert.Empty(GptFixer.ValidateGpt(fs, fs.Length, S));
 
+                    TableBackup info = DiskConvertService.ReadBackupInfo(backup);
+                    Assert.Equal("MBR", info.Style);
+                    Assert.Equal(3, info.PartitionCount);
+                    Assert.Equal(Total, info.TotalSectors);
+
                     // Une table d'entrées abîmée est refusée par la validation.
                     fs.Seek(2 * S + 40, SeekOrigin.Begin);
                     fs.WriteByte(0x5A);
@@ -70,6 +75,25 @@ namespace DiskCloner.Tests
                 Assert.True(System.Linq.Enumerable.SequenceEqual(original, File.ReadAllBytes(img)), "la table d'origine n'est pas revenue à l'identique");
             }
             finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void QuickWipeZeroesHeadAndTailAndNothingBetween()
+        {
+            string img = Path.GetTempFileName();
+            try
+            {
+                const long mb = 1024 * 1024, size = 24 * mb;
+                byte[] data = new byte[size];
+                for (int i = 0; i < data.Length; i++) data[i] = (byte)(1 + i % 251);
+                File.WriteAllBytes(img, data);
+                CloneResult r = DiskEraseEngine.QuickWipeAsync(() => new FileStream(img, FileMode.Open, FileAccess.ReadWrite), size, System.Threading.CancellationToken.None).Result;
+                Assert.True(r.Success, r.ErrorMessage);
+                byte[] after = File.ReadAllBytes(img);
+                for (long i = 0; i < size; i++)
+                    if ((after[i] == 0) != (i < 8 * mb || i >= 16 * mb)) Assert.Fail("octet " + i + " : " + after[i]);
+            }
+            finally { File.Delete(img); }
         }
 
         [Fact]
