@@ -58,7 +58,7 @@ namespace DiskCloner
             // agrandissement vers la GAUCHE : déplacer la partition Windows au début
             // du disque libère l'espace non alloué qui la précède,
             // et Windows s'agrandit d'autant.
-            var leftPlan = GptFixer.PlanLeftMove(layout, (long)layout.SectorSize, win.StartBytes);
+            var leftPlan = GptFixer.PlanLeftMove(layout, layout.SectorSize, win.StartBytes);
             if (leftPlan.Feasible)
             {
                 plan.LeftGapBytes = leftPlan.GapBytes;
@@ -73,7 +73,7 @@ namespace DiskCloner
             if (plan.ToRemove.Count > 0 && mergeRecovery) { plan.CanMove = false; plan.MoveReason = "fusion demandée : la récupération sera supprimée"; }
             else if (plan.ToRemove.Count > 0)
             {
-                var tp = GptFixer.PlanTailMove(layout, (long)layout.SectorSize, layout.DiskBytes, win.EndBytes, MaxMoveBytes);
+                var tp = GptFixer.PlanTailMove(layout, layout.SectorSize, layout.DiskBytes, win.EndBytes, MaxMoveBytes);
                 plan.CanMove = tp.Feasible; plan.MoveReason = tp.Reason;
             }
             return plan;
