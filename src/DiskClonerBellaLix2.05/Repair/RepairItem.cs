@@ -86,7 +86,7 @@ namespace DiskCloner.Repair
             bw.Write((byte)0xA5);
             bw.Write(offset);
             bw.Write(original.Length);
-            bw.Write(RepairCrc.Crc32(original, 0, original.Length));
+            bw.Write(GptFixer.Crc32(original, 0, original.Length));
             bw.Write(original);
             bw.Flush();
             byte[] b = ms.ToArray();
@@ -115,7 +115,7 @@ namespace DiskCloner.Repair
                         uint crc = br.ReadUInt32();
                         if (len < 0 || len > 64 << 20 || fs.Position + len > fs.Length) break;
                         byte[] data = br.ReadBytes(len);
-                        if (data.Length != len || RepairCrc.Crc32(data, 0, data.Length) != crc) break;
+                        if (data.Length != len || GptFixer.Crc32(data, 0, data.Length) != crc) break;
                         list.Add(new Entry { Offset = offset, Data = data });
                     }
                     catch (EndOfStreamException) { break; }
