@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using Microsoft.Win32.SafeHandles;
 
 namespace DiskCloner
 {
@@ -24,8 +23,7 @@ namespace DiskCloner
             long readBytes = 0;
             try
             {
-                using (SafeFileHandle h = NativeMethods.OpenRaw(@"\\.\PhysicalDrive" + number, false, false))
-                using (var fs = new FileStream(h, FileAccess.Read, 1))
+                using (DiskIo io = DiskIo.Open(@"\\.\PhysicalDrive" + number, true, false))
                 {
                     var buf = new byte[RegionBytes];
                     long span = (size - RegionBytes) / Align;
@@ -36,14 +34,8 @@ namespace DiskCloner
                         Stopwatch one = Stopwatch.StartNew();
                         try
                         {
-                            fs.Seek(off, SeekOrigin.Begin);
-                            int got = 0;
-                            while (got < RegionBytes)
-                            {
-                                int n = fs.Read(buf, got, RegionBytes - got);
-                                if (n <= 0) throw new IOException("fin de disque inattendue");
-                                got += n;
-                            }
+                            if (io.Read(off, buf, 0, RegionBytes) != RegionBytes)
+                                throw new IOException("fin de disque inattendue");
                             double ms = one.Elapsed.TotalMilliseconds;
                             totalMs += ms;
                             readBytes += RegionBytes;
