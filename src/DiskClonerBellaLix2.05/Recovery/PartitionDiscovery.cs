@@ -387,7 +387,7 @@ namespace DiskCloner.Recovery
             // proven by the primary boot record or its backup. Everything else is
             // 'consistent'.
             c.Confidence = oks && (bootFound || backupOk) && !c.ExceedsSource
-                ? PartitionConfidence.Confirmed : PartitionConfidence.Consistent;
+                ? PartitionConfidence.Confirmed : PartitionConfidence.Probable;
             return c;
         }
 
