@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DiskCloner.Recovery;
+using DiskCloner.Repair;
+using Xunit;
+
+namespace DiskCloner.Tests
+{
+    public class RepairTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "dc-repair-" + Guid.NewGuid().ToString("N"));
+
+        public RepairTests() { Directory.CreateDirectory(_dir); }
+
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch (IOException) { } }
+
+        // La copie vue comme un fichier image.
+        private sealed class FileDisk : IRepairDisk
+        {
+            private readonly FileStream _fs;
+            public FileDisk(string path) { _fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite); }
+            public long Length { get { return _fs.Length; } }
+            public int SectorSize { get { return 512; } }
+            public bool TryRead(long offset, byte[] buffer, int count)
+            {
+                _fs.Seek(offset, SeekOrigin.Begin);
+                return _fs.Read(buffer, 0, count) == count;
+            }
+            public void Write(long offset, byte[] buffer, int count) { _fs.Seek(offset, SeekOrigin.Begin); _fs.Write(buffer, 0, count); }
+            public void Flush() { _fs.Flush(true); }
+            public void Dispose() { _fs.Dispose(); }
+        }
+
+        private static RepairReport Analyze(string path)
+        {
+            using (var src = new ImageFileSource(path, 512))
+                return RepairPlanner.Analyze(src, 0, null);
+        }
+
+        // Image de 8 Mo : table GPT (une partition à 1 Mo), puis en-tête principal abîmé.
+        private string BrokenPrimaryImage(out byte[] broken)
+        {
+            var img = new byte[8 << 20];
+            var parts = new List<RepairPartition> { new RepairPartition { Offset = 1 << 20, Length = 4 << 20, FileSystem = "NTFS", Label = "DATA" } };
+            foreach (RepairWrite w in GptTool.BuildNew(parts, img.Length, 512, null))
+                Array.Copy(w.Data, 0, img, w.Offset, w.Data.Length);
+            img[512 + 40] ^= 0xFF;
+            img[1024] ^= 0xFF;
+            broken = img;
+            string path = Path.Combine(_dir, "copie.img");
+            File.WriteAllBytes(path, img);
+            return path;
+        }
+
+        [Fact]
+        public void BrokenPrimaryGptIsRebuiltFromTheBackupThenUndone()
+        {
+            byte[] broken;
+            string path = BrokenPrimaryImage(out broken);
+            RepairReport rep = Analyze(path);
+            RepairAction act = Assert.Single(rep.Actions, a => a.Id == "table-gpt-backup");
+            Assert.Contains(rep.Findings, f => f.State == "bad" && f.ActionId == act.Id);
+            Assert.Equal(1L << 20, Assert.Single(rep.Partitions).Offset);
+            Assert.Equal(new long[] { 512, 1024 }, act.Writes.Select(w => w.Offset));
+
+            string undo = Path.Combine(_dir, "annulation.bin");
+            List<RepairItemResult> res;
+            using (var disk = new FileDisk(path))
+            using (var journal = new UndoJournal(undo, "DISQUE|copie"))
+                res = RepairExecutor.Apply(rep.Actions.Where(a => !a.NeedsWindows).ToList(), disk, journal, null, CancellationToken.None);
+            Assert.True(Assert.Single(res).Ok);
+            RepairReport after = Analyze(path);
+            Assert.True(after.TableHealthy);
+            Assert.Equal("DATA", Assert.Single(after.Partitions).Label);
+
+            int sectors;
+            string why;
+            using (var disk = new FileDisk(path))
+            {
+                Assert.False(RepairExecutor.Undo(undo, "DISQUE|autre", disk, out sectors, out why));
+                Assert.True(RepairExecutor.Undo(undo, "DISQUE|copie", disk, out sectors, out why), why);
+            }
+            Assert.Equal(res[0].Sectors, sectors);
+            Assert.Equal(broken, File.ReadAllBytes(path));
+        }
+
+        [Fact]
+        public void FailedWriteStopsTheFollowingActions()
+        {
+            var acts = new List<RepairAction>
+            {
+                new RepairAction { Id = "a", Writes = { new RepairWrite { Offset = 8 << 20, Data = new byte[512] } } },
+                new RepairAction { Id = "b", Writes = { new RepairWrite { Offset = 0, Data = new byte[512] } } }
+            };
+            string path = Path.Combine(_dir, "petit.img");
+            File.WriteAllBytes(path, new byte[1 << 20]);
+            using (var disk = new FileDisk(path))
+            using (var journal = new UndoJournal(Path.Combine(_dir, "u.bin"), "k"))
+            {
+                List<RepairItemResult> res = RepairExecutor.Apply(acts, disk, journal, null, CancellationToken.None);
+                Assert.False(Assert.Single(res).Ok);
+            }
+        }
+    }
+}
