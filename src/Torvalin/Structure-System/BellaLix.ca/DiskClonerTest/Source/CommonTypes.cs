@@ -6,8 +6,6 @@ namespace DiskCloner
 
     public delegate int DiskReadFunc(long offset, byte[] buffer, int bufferOffset, int count);
 
-    public enum FindingSeverity { Info, Minor, Major, Critical }
-
     public static class Fix
     {
         public const string Chkdsk = "chkdsk";
