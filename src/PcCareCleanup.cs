@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 namespace DiskCloner
 {
-    public static class PcCareCleanup
+    public static partial class PcCareCleanup
     {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         private struct SHQUERYRBINFO
@@ -52,7 +52,7 @@ namespace DiskCloner
             {
                 Id = id, Title = title,
                 Detail = n + " fichier(s)" + (detailSuffix.Length > 0 ? " — " + detailSuffix : ""),
-                Bytes = size, SafeByDefault = safeByDefault,
+                Bytes = size, SafeByDefault = safeByDefault, Files = n,
                 Paths = new List<string> { dir }
             });
         }
@@ -83,7 +83,7 @@ namespace DiskCloner
                         {
                             Id = "recycle-bin", Title = "Corbeille",
                             Detail = info.i64NumItems + " élément(s)",
-                            Bytes = info.i64Size, SafeByDefault = false, IsRecycleBin = true
+                            Bytes = info.i64Size, SafeByDefault = false, IsRecycleBin = true, Files = (int)info.i64NumItems
                         });
                     }
                 }

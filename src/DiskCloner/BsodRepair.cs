@@ -12,7 +12,7 @@ namespace DiskCloner
 {
     // Écrans bleus (BSOD) : relevé du code d'erreur dans les fichiers de vidage, diagnostic et
     // remèdes (images Windows « hors ligne » ou Windows actif).
-    public static class BsodRepair
+    public static partial class BsodRepair
     {
         // ---------- Lecture des fichiers de vidage ----------
         public static DumpInfo ReadDump(string path)
@@ -129,7 +129,7 @@ namespace DiskCloner
         // ---------- Analyse ----------
         public static BsodAnalysis Analyze(BsodTarget t, Action<string> log)
         {
-            BsodAnalysis a = new BsodAnalysis();
+            BsodAnalysis a = new BsodAnalysis { Target = t };
             try
             {
                 if (!Directory.Exists(t.WinDir))

@@ -6,7 +6,7 @@ namespace DiskCloner
     // R.5c : nettoyage du disque — postes mesurés par le scan et bilan du
     // nettoyage.
 
-    public sealed class CareItem
+    public sealed partial class CareItem
     {
         public string Id = "";              // identifiant stable
         public string Title = "";
@@ -17,7 +17,7 @@ namespace DiskCloner
         public bool IsRecycleBin;           // corbeille
         public string SizeText { get { return PartitionInfo.FormatBytes((ulong)Math.Max(0, Bytes)); } }
     }
-    public sealed class CareScanResult
+    public sealed partial class CareScanResult
     {
         public List<CareItem> Items = new List<CareItem>();
         public string Error = "";

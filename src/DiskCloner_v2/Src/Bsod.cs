@@ -42,7 +42,7 @@ namespace DiskCloner
         public string Drive { get { return Root.Substring(0, 2); } }
     }
 
-    public sealed class BsodAnalysis
+    public sealed partial class BsodAnalysis
     {
         public List<DumpInfo> Dumps = new List<DumpInfo>();
         public List<BsodInfo> Codes = new List<BsodInfo>();
