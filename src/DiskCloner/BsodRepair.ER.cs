@@ -55,8 +55,8 @@ namespace DiskCloner
         {
             List<BsodFixResult> res = new List<BsodFixResult>();
             Action<string> log = status ?? NoLog;
-            List<FixItem> todo = an.Fixes.FindAll(f => f.Automatic && ids.Contains(f.Id));
-            todo.Sort((x, y) => (x.Id == "boot").CompareTo(y.Id == "boot"));
+            List<FixItem> todo = an.Fixes.FindAll(f => f.Automatic && ids.Contains(f.Id) && f.Id != "boot");
+            todo.AddRange(an.Fixes.FindAll(f => f.Automatic && ids.Contains(f.Id) && f.Id == "boot"));
             foreach (FixItem f in todo)
             {
                 log(f.Title + "…");
