@@ -298,7 +298,7 @@ namespace DiskCloner
                 new[] { "Retirer les pilotes récents", "Tester la mémoire" },
                 "drivers", "memory"));
 
-            add(E(0x0000012B, "FASTFAT_FILE_SYSTEM",
+            add(E(0x00000023, "FAT_FILE_SYSTEM",
                 "Le système de fichiers FAT a rencontré une erreur (partition EFI ou clé USB).",
                 new[] { "Partition système EFI ou support FAT endommagé" },
                 new[] { "Reconstruire le démarrage (EFI)", "Vérifier le disque" },

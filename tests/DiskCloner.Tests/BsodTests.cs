@@ -39,6 +39,8 @@ namespace DiskCloner.Tests
             Assert.Equal(2, BsodCatalog.Get(0x9C).Hw);                 // catégorie Matériel sans suffixe
             Assert.Equal(0, BsodCatalog.Get(0x7B).Hw);                 // catégorie Démarrage
             Assert.Equal("Suspect matériel probable", BsodCatalog.Get(0x124).HwText);
+            Assert.Equal("FAULTY_HARDWARE_CORRUPTED_PAGE", BsodCatalog.Get(0x12B).Name);  // mémoire, pas le FAT (0x23)
+            Assert.Equal("DSK", BsodCatalog.Get(0x23).Category);
         }
 
         // Un Windows fabriqué : dossier <racine>/Windows, vide.
