@@ -25,5 +25,24 @@ namespace DiskCloner.Tests
             Assert.Equal(Path.Combine(pf, "OldGame"), orphans[0].Path);
             Assert.Equal(1000, orphans[0].SizeBytes);
         }
+
+        [Fact]
+        public void CleanEmptiesTheSelectedFoldersButKeepsThemAndCountsWhatItFreed()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "care-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "sub", "deeper"));
+            File.WriteAllBytes(Path.Combine(dir, "a.tmp"), new byte[100]);
+            File.WriteAllBytes(Path.Combine(dir, "sub", "deeper", "b.tmp"), new byte[200]);
+            var logs = new List<string>();
+
+            CareCleanResult r = PcCareCleanup.Clean(new List<CareItem> { new CareItem { Id = "temp-user", Title = "Temp", Bytes = 300, Paths = { dir } } }, logs.Add);
+
+            Assert.Equal(2, r.FilesRemoved);
+            Assert.Equal(300, r.FreedBytes);
+            Assert.Equal(0, r.FilesSkipped);
+            Assert.True(Directory.Exists(dir));
+            Assert.Empty(Directory.EnumerateFileSystemEntries(dir));
+            Assert.Equal(new[] { "Nettoyage : Temp…" }, logs.ToArray());
+        }
     }
 }
