@@ -63,5 +63,35 @@ namespace DiskCloner.Tests
             Assert.False(plan.Applicable);
             Assert.StartsWith("La partition Windows occupe déjà", plan.Reason);
         }
+
+        static PartitionInfo P(uint n, long offMiB, long sizeMiB, string gpt, string letter = "")
+        {
+            return new PartitionInfo { PartitionNumber = n, Offset = (ulong)(offMiB * MiB), Size = (ulong)(sizeMiB * MiB), GptType = gpt, DriveLetter = letter };
+        }
+
+        [Fact]
+        public void SystemExtendPlansPastWinReAndItsDryRunWalksTheDialogSteps()
+        {
+            var parts = new System.Collections.Generic.List<PartitionInfo> {
+                P(1, 1, 100, "c12a7328-f81f-11d2-ba4b-00a0c93ec93b"), P(3, 117, 40 * 1024, DiskLayout.BasicDataGuid, "C"),
+                P(4, 117 + 40 * 1024, 2048, DiskLayout.RecoveryGuid),
+                new PartitionInfo { IsUnallocated = true, Size = (ulong)((64 * 1024 - 100 - 42 * 1024) * MiB) } };  // GetPartitions : taille du disque moins les partitions
+            SysExtendPlan plan = SystemExtend.Plan(parts, "C:", true);
+            Assert.True(plan.Applicable, plan.Reason);
+            Assert.Equal(4u, plan.Recovery.PartitionNumber);
+            Assert.Equal((ulong)((64 * 1024 - 117 - 42 * 1024) * MiB), plan.FreeAfter);
+            Assert.Equal(SystemExtend.RecoveryMb, plan.DropSizeMb);
+
+            var lines = new System.Collections.Generic.List<string>();
+            SysExtendResult r = SystemExtend.Run(new DiskInfo { Number = 7 }, plan, true, lines.Add);
+            Assert.True(r.Success && r.OsExtended && !r.Changed, r.Message);
+            string all = string.Join("\n", lines.ToArray());
+            foreach (string key in new[] { "copie de sécurité de Winre.wim présente", "diskpart (suppression)", "Resize partition", "taille après agrandissement", "diskpart (recréation" })
+                Assert.Contains(key, all);
+
+            Assert.False(SystemExtend.Plan(parts, "D:", true).Applicable);
+            parts[2] = P(4, 117 + 40 * 1024, 2048, DiskLayout.BasicDataGuid, "E");
+            Assert.False(SystemExtend.Plan(parts, "C:", true).Applicable);
+        }
     }
 }

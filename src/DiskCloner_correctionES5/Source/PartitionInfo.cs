@@ -63,7 +63,7 @@ namespace DiskCloner
         public bool Ok { get { return Error.Length == 0; } }
     }
 
-    public static class PartitionResizer
+    public static partial class PartitionResizer
     {
         // Lecture/écriture via le WMI du stockage moderne (disponible des
         // Windows 8/Server 2012) : MSFT_Partition.Resize accepte directement
