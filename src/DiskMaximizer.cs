@@ -331,7 +331,7 @@ namespace DiskCloner
         // ----------------------------------------------------------------- recherches
 
         /// <summary>Offset de la partition montée qui contient Windows\System32, -1 sinon.</summary>
-        private static long FindWindowsStart(List<PartitionInfo> parts)
+        internal static long FindWindowsStart(List<PartitionInfo> parts)
         {
             foreach (var p in parts)
             {

@@ -17,7 +17,7 @@ namespace DiskCloner {
         const ulong MinGain = 64UL * 1024 * 1024;
 
         static bool IsRecovery(PartitionInfo p) {
-            return !p.IsUnallocated && (string.Equals(p.GptType, RecoveryGuid, StringComparison.OrdinalIgnoreCase) || p.MbrType == 0x27);
+            return !p.IsUnallocated && (string.Equals((p.GptType ?? "").Trim('{', '}'), RecoveryGuid, StringComparison.OrdinalIgnoreCase) || p.MbrType == 0x27);
         }
 
         public static SysExtendPlan Plan(List<PartitionInfo> parts, string systemDrive, bool gpt) {

@@ -74,7 +74,7 @@ namespace DiskCloner.Tests
         {
             var parts = new System.Collections.Generic.List<PartitionInfo> {
                 P(1, 1, 100, "c12a7328-f81f-11d2-ba4b-00a0c93ec93b"), P(3, 117, 40 * 1024, DiskLayout.BasicDataGuid, "C"),
-                P(4, 117 + 40 * 1024, 2048, DiskLayout.RecoveryGuid),
+                P(4, 117 + 40 * 1024, 2048, "{" + DiskLayout.RecoveryGuid + "}"),
                 new PartitionInfo { IsUnallocated = true, Size = (ulong)((64 * 1024 - 100 - 42 * 1024) * MiB) } };  // GetPartitions : taille du disque moins les partitions
             SysExtendPlan plan = SystemExtend.Plan(parts, "C:", true);
             Assert.True(plan.Applicable, plan.Reason);
