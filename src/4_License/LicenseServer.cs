@@ -79,7 +79,7 @@ namespace DiskCloner
     }
     /// <summary>Active la licence a partir de la cle saisie : cle signee verifiee localement,
     /// cle au format serveur ou mot de passe technicien, puis confirmation par le serveur.</summary>
-    public static class LicenseActivator
+    public static partial class LicenseActivator
     {
         public static bool TryActivate(string keyText, out string error) { return TryActivate(keyText, null, out error); }
 
@@ -153,7 +153,7 @@ namespace DiskCloner
 
             LicenseStorage.SaveActivation(exp, precise, t.KeyId, local != null && local.BoundToMachine);
             OnlineLicense.ApplyReply(reply, "activate");
-            OnlineLicense.StoreContact(contact);
+            OnlineLicense.SaveContact(contact);
             StartupTrace.Log("Licence activee en ligne (expire " + (t.Expires.Length > 0 ? t.Expires : "jamais") + ")");
             OnlineLicense.RequestCheckSoon();
             return true;

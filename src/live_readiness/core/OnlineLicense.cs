@@ -434,14 +434,14 @@ namespace DiskCloner
             if (rr.Token == null)
                 return rr.Reached ? "Le serveur de licences a renvoye une reponse inattendue. Reessayez dans un instant."
                                   : "Impossible de joindre le serveur de licences. Verifiez la connexion Internet, puis reessayez.";
-            OnlineLicense.ApplyReply(rr, "check"); OnlineLicense.StoreContact(c);
+            OnlineLicense.ApplyReply(rr, "check"); OnlineLicense.SaveContact(c);
             if (!rr.Token.Ok) return rr.Token.Message.Length > 0 ? rr.Token.Message : "La licence a ete refusee par le serveur.";
             return null;
         }
 
         /// <summary>Mémorise les coordonnées du bénéficiaire pour pré-remplir le
         /// formulaire de réactivation.</summary>
-        public static void StoreContact(LicenseContact c)
+        public static void SaveContact(LicenseContact c)
         {
             if (c == null) return;
             OnlineState st = LoadState();
