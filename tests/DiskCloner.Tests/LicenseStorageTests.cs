@@ -29,7 +29,7 @@ namespace DiskCloner.Tests
         private static string B64u(byte[] b) { return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
 
         [Fact]
-        public void TamperedStoredActivationIsNotValid()
+        public void StoredActivationTamperedOrFromAnotherMachineIsNotValid()
         {
             Assert.Equal("missing", LicenseStorage.LoadAndValidate().Reason);
             LicenseStorage.SaveActivation(DateTime.Now.Date.AddDays(-2), false, "0A1B2C3D4E5F", false);
@@ -45,6 +45,13 @@ namespace DiskCloner.Tests
             LicenseCore.LicenseInfo tampered = LicenseStorage.LoadAndValidate();
             Assert.False(tampered.IsValid);
             Assert.Equal("corrupt", tampered.Reason);
+
+            // Activation d'une clé liée (EM-) dont l'identifiant n'est pas celui de ce PC.
+            LicenseStorage.SaveActivation(DateTime.Now.Date.AddDays(-2), false, "0A1B2C3D4E5F", true);
+            LicenseCore.LicenseInfo copied = LicenseStorage.LoadAndValidate();
+            Assert.False(copied.IsValid);
+            Assert.Equal("machine", copied.Reason);
+            Assert.Contains("autre ordinateur", copied.Error);
         }
 
         [Fact]
