@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 namespace DiskCloner
 {
-    public static partial class PcCareCleanup
+    public static class PcCareCleanup
     {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         private struct SHQUERYRBINFO

@@ -48,7 +48,7 @@ namespace DiskCloner
             _careSteps.Add(programsStep);
             win = new StepsWindow(new List<StepsWindow.Step> { cleanupStep, programsStep }, null);
             win.Show();
-            CareScanResult cScan = await Task.Run(() => PcCareApps.AnalyzeCleanup());
+            CareScanResult cScan = await Task.Run(() => PcCareCleanup.Scan(null));
             DescribeCleanup(cScan);
             _care.Cleanup = cScan; _care.CleanupDone = true;
             SaveState();

@@ -153,7 +153,7 @@ namespace DiskCloner {
             Task.Factory.StartNew(() => {
                 try {
                     string win = BsodPickWindows(phys, ref mount, m => _window.Dispatcher.Invoke(new Action(() => statusText.Text = "Analyse : " + m)));
-                    BsodAnalysis an = BsodRepairER.Analyze(win);
+                    BsodAnalysis an = BsodRepair.Analyze(win);
                     _window.Dispatcher.Invoke(new Action(() => {
                         current = target = an;
                         statusText.Text = "Analyse terminée.";
@@ -185,12 +185,12 @@ namespace DiskCloner {
                 string msg = null;
                 try {
                     if (!tgt.Online) {
-                        List<BsodFixResult> results = BsodRepairER.Apply(tgt, ids, m => _window.Dispatcher.Invoke(new Action(() => statusText.Text = m)));
+                        List<BsodFixResult> results = BsodRepair.Apply(tgt, ids, m => _window.Dispatcher.Invoke(new Action(() => statusText.Text = m)));
                         foreach (BsodFixResult rr in results)
                             logLine((rr.Success ? "REUSSI : " : "ECHEC : ") + rr.FixId + " — " + rr.Message);
                         int bootFixed = results.Count(x => x.Success);
                         bool anyAttempted = results.Count > 0;
-                        BsodRepairER.Reverify(tgt);
+                        BsodRepair.Reverify(tgt);
                         if (!anyAttempted) {
                             msg = "Aucune réparation automatique ne s'applique ici.\n\nTout a déjà été vérifié par l'application et le démarrage est correct : le problème se situe soit dans les pilotes matériels (mises à jour — voir la piste détaillée), soit au niveau du matériel lui-même. "
                                 + "Pour comparer le disque à un ordinateur qui fonctionne, quittez ce mode (« Fermer » remontera le disque) puis utilisez le menu principal « Réparer le Windows d'un disque » : il compare le disque et votre ordinateur, et prépare un rapport complet à remettre au client. "
@@ -214,10 +214,10 @@ namespace DiskCloner {
                                 + "Dans les deux cas : incitez le client à faire une sauvegarde (images universelles Macrium/AOMEI/Active Disk Image compatibles ssd/hdd/usb) le plus tard possible, car redémarrer n'enlève pas le besoin d'une sauvegarde." + BsodRapportSuffixe();
                         }
                     } else {
-                        List<BsodFixResult> results = BsodRepairER.ApplyOnline(tgt, ids, m => _window.Dispatcher.Invoke(new Action(() => statusText.Text = m)));
+                        List<BsodFixResult> results = BsodRepair.ApplyOnline(tgt, ids, m => _window.Dispatcher.Invoke(new Action(() => statusText.Text = m)));
                         foreach (BsodFixResult rr in results)
                             logLine((rr.Success ? "REUSSI : " : "ECHEC : ") + rr.FixId + " — " + rr.Message);
-                        BsodRepairER.ReverifyOnline(tgt);
+                        BsodRepair.ReverifyOnline(tgt);
                         bool anyAttempted = results.Count > 0;
                         if (!anyAttempted) {
                             msg = "Aucune réparation automatique ne s'applique à ce PC.\n\nmstpsv et NletSvc sont déjà signés par Microsoft (drapeau SHA1 seulement — rien à forcer), NgcPop/GeoInfoServices sont déjà désactivés, et le Référentiel des composants fonctionne déjà correctement. "
@@ -289,7 +289,7 @@ namespace DiskCloner {
             HashSet<uint> shown = new HashSet<uint>();
             foreach (DumpInfo d in an.Dumps) {
                 if (!shown.Add(d.Code)) continue;
-                BsodCodeInfo ci = BsodCatalog.Get(d.Code) ?? BsodCatalog.Unknown(d.Code);
+                BsodInfo ci = BsodCatalog.Get(d.Code) ?? BsodCatalog.Unknown(d.Code);
                 host.Children.Add(BuildBsodCard(ci, d));
             }
         }

@@ -1,6 +1,3 @@
-// La fenêtre des écrans bleus appelle ce moteur BsodRepairER : c'est BsodRepair, sous un second nom.
-global using BsodRepairER = DiskCloner.BsodRepair;
-
 using System;
 using System.Collections.Generic;
 using System.IO;
