@@ -16,6 +16,7 @@ namespace DiskCloner.Tests
         {
             private readonly byte[] _data;
             private readonly HashSet<long> _bad;
+            public long LowestRead = long.MaxValue;
             public FailingSource(byte[] data, params long[] badSectors)
             {
                 _data = data;
@@ -27,20 +28,11 @@ namespace DiskCloner.Tests
             {
                 for (long s = offset / 512; s < (offset + count + 511) / 512; s++)
                     if (_bad.Contains(s)) throw new IOException("erreur CRC secteur " + s);
+                LowestRead = Math.Min(LowestRead, offset);
                 Buffer.BlockCopy(_data, (int)offset, buffer, bufferOffset, count);
                 return count;
             }
             public override void Dispose() { }
-        }
-
-        private sealed class MemoryTarget : IRescueTarget
-        {
-            public readonly byte[] Data;
-            public MemoryTarget(long size) { Data = new byte[size]; }
-            public void WriteAt(long offset, byte[] buffer, int bufferOffset, int count) { Buffer.BlockCopy(buffer, bufferOffset, Data, (int)offset, count); }
-            public void FlushToDisk() { }
-            public string Location { get { return "memoire"; } }
-            public void Dispose() { }
         }
 
         [Fact]
@@ -50,50 +42,53 @@ namespace DiskCloner.Tests
             new Random(5).NextBytes(data);
             long[] bad = { 1500, 1501, 3000 };
             var src = new FailingSource(data, bad);
-            string map = Path.Combine(Path.GetTempPath(), "dc-carte-" + Guid.NewGuid().ToString("N") + ".carte.txt");
+            string dir = Path.Combine(Path.GetTempPath(), "dc-sauvetage-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string image = Path.Combine(dir, "disque.img");
             try
             {
-                var store = new PathMapStore(map);
+                var dest = new VerifiedDestination(dir, -1);
                 var opts = new AcquisitionOptions { BlockBytes = 65536, Retries = 2, MapCells = 16 };
-                // premiere session : mise en pause apres 8 blocs
+                // premiere session : mise en pause apres quelques blocs
                 var cts = new CancellationTokenSource();
                 int ticks = 0;
                 opts.PauseCheck = () => { if (++ticks == 8) cts.Cancel(); return null; };
-                var first = new MemoryTarget(data.Length);
-                AcquisitionResult r = AcquisitionEngine.RunCore(src, store, "CIBLE", resume => { Assert.False(resume); return first; }, opts, cts.Token, null);
+                AcquisitionResult r = AcquisitionEngine.Run(src, dest, "disque.img", opts, cts.Token, null);
                 Assert.False(r.Completed);
                 Assert.True(r.Cancelled);
                 long saved = r.ReadBytes;
                 Assert.InRange(saved, 65536L, data.Length / 2);
-                Assert.Throws<InvalidOperationException>(() => AcquisitionEngine.RunCore(src, store, "AUTRE", x => new MemoryTarget(data.Length), opts, CancellationToken.None, null));
+                var store = new PathMapStore(image + ".carte.txt");
+                Assert.Throws<InvalidOperationException>(() => AcquisitionEngine.RunCore(src, store, "AUTRE", x => null, opts, CancellationToken.None, null));
 
-                // reprise : seul ce qui restait est lu
+                // reprise : ce qui etait deja sauve n'est pas relu
                 opts.PauseCheck = null;
+                src.LowestRead = long.MaxValue;
                 var progress = new List<AcquisitionProgress>();
-                var second = new MemoryTarget(data.Length);
-                r = AcquisitionEngine.RunCore(src, store, "CIBLE", resume => { Assert.True(resume); return second; }, opts, CancellationToken.None, progress.Add);
+                r = AcquisitionEngine.Run(src, dest, "disque.img", opts, CancellationToken.None, progress.Add);
                 Assert.True(r.Completed);
                 Assert.Equal("FIN", r.FinalPass);
+                Assert.Equal(saved, src.LowestRead);
                 Assert.Equal(bad.Select(s => s * 512).ToArray(), r.Map.Snapshot(RangeState.Error).SelectMany(m => Enumerable.Range(0, (int)(m.Length / 512)).Select(i => m.Offset + i * 512L)).ToArray());
                 Assert.Equal(data.Length - 3 * 512, r.ReadBytes);
-                Assert.True(second.Data.Take((int)saved).All(b => b == 0));
-                for (int i = (int)saved; i < data.Length; i++)
-                    if (!bad.Contains(i / 512)) Assert.Equal(data[i], second.Data[i]);
+                byte[] copy = File.ReadAllBytes(image);
+                foreach (long b in bad) Array.Clear(data, (int)b * 512, 512);
+                Assert.Equal(data, copy);
                 Assert.Contains(progress, p => p.Pass == "C");
                 Assert.Equal((byte)RangeState.Error, progress.Last().Cells[5]);
 
-                // la carte, relue, rend les secteurs illisibles illisibles dans l'image
+                // l'image relue a travers sa carte : les secteurs illisibles le restent
                 SourceIdentity id; string key, marker;
-                AcquisitionMap m2 = AcquisitionMap.Parse(File.ReadAllText(map), out id, out key, out marker);
+                AcquisitionMap m2 = AcquisitionMap.Parse(File.ReadAllText(image + ".carte.txt"), out id, out key, out marker);
                 Assert.Equal("FIN", marker);
-                using (var img = new MappedImageSource(new MemorySource(second.Data), m2))
+                using (var img = new MappedImageSource(new ImageFileSource(image, 512), m2))
                 {
                     var buf = new byte[4096];
                     Assert.Equal(new[] { new ByteRange(1500 * 512, 1024) }, img.Read(1496 * 512, buf, 0, 4096).UnknownRanges.ToArray());
                     Assert.True(((IKnownUnreadable)img).OverlapsUnreadable(3000 * 512, 1));
                 }
             }
-            finally { File.Delete(map); }
+            finally { Directory.Delete(dir, true); }
         }
     }
 }
