@@ -77,11 +77,13 @@ namespace DiskCloner.Recovery
         /// <summary>Modele (fabricant + produit) et numero de serie annonces par le peripherique.</summary>
         public static void DeviceDescriptor(SafeFileHandle h, out string model, out string serial)
         {
+            // STORAGE_DEVICE_DESCRIPTOR : Version(4) Size(4) 4 octets de type, puis les positions des chaines :
+            // VendorIdOffset(12) ProductIdOffset(16) ProductRevisionOffset(20) SerialNumberOffset(24)
             byte[] o = Ioctl(h, IOCTL_STORAGE_QUERY_PROPERTY, Query(StorageDeviceProperty), 1024);
-            string vendor = Ascii(o, (int)BitConverter.ToUInt32(o, 8));
-            string product = Ascii(o, (int)BitConverter.ToUInt32(o, 12));
+            string vendor = Ascii(o, (int)BitConverter.ToUInt32(o, 12));
+            string product = Ascii(o, (int)BitConverter.ToUInt32(o, 16));
             model = (vendor.Length > 0 ? vendor + " " : "") + product;
-            serial = Ascii(o, (int)BitConverter.ToUInt32(o, 20));
+            serial = Ascii(o, (int)BitConverter.ToUInt32(o, 24));
         }
 
         /// <summary>Numeros des disques physiques sur lesquels se trouve le volume qui porte ce chemin.</summary>
