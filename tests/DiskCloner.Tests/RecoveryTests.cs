@@ -85,6 +85,16 @@ namespace DiskCloner.Tests
             Put(disk, dir, 11, 1, 0x20, 24, 2, (2020 - 1980) << 9 | 3 << 5 | 14, 20, 2, cluster >> 16, 26, 2, cluster & 0xFFFF, 28, 4, size);
         }
 
+        // Nom long d'une seule entree (13 caracteres au plus), supprime avec son entree courte.
+        private static void DeletedLfn(byte[] disk, long dir, string name, string name83)
+        {
+            int sum = 0;
+            foreach (byte b in Encoding.ASCII.GetBytes(name83)) sum = (((sum & 1) << 7) | (sum >> 1)) + b & 0xFF;
+            Put(disk, dir, 0, 1, 0xE5, 11, 1, 0x0F, 13, 1, sum);
+            int[] at = { 1, 3, 5, 7, 9, 14, 16, 18, 20, 22, 24, 28, 30 };
+            for (int i = 0; i < 13; i++) Put(disk, dir, at[i], 2, i < name.Length ? name[i] : i == name.Length ? 0 : 0xFFFF);
+        }
+
         private static byte[] Content(IReadOnlySource src, FsCandidate c)
         {
             bool incomplete;
@@ -133,17 +143,19 @@ namespace DiskCloner.Tests
         {
             byte[] png = Png(1200), disk = Fat32(new byte[1 << 20], 0);
             long root = FatCluster(0, 2);
-            FatEntry(disk, root, "PHOTO   PNG", 0xE5, 3, png.Length);             // supprime : chaine effacee, clusters libres
-            FatEntry(disk, root + 32, "OLD     PNG", 0xE5, 2, 500);               // supprime, cluster repris depuis
+            DeletedLfn(disk, root, "vacances.png", "VACANC~1PNG");
+            FatEntry(disk, root + 32, "VACANC~1PNG", 0xE5, 3, png.Length);        // supprime : chaine effacee, clusters libres
+            FatEntry(disk, root + 64, "OLD     PNG", 0xE5, 2, 500);               // supprime, cluster repris depuis
             png.CopyTo(disk, FatCluster(0, 3));
             var src = new MemorySource(disk);
             string why;
             FatVolume v = FatVolume.Open(src, 0, out why);
             Assert.Equal(32, v.FatBits);
             List<FatCandidate> list = FatRecovery.Analyze(v, false, null);
-            Assert.Equal(new[] { "_HOTO.PNG", "_LD.PNG" }, list.Select(c => c.Name).ToArray());
+            Assert.Equal(new[] { "vacances.png", "_LD.PNG" }, list.Select(c => c.Name).ToArray());
             FatCandidate photo = list[0];
             Assert.True(photo.Deleted);
+            Assert.Equal(MetadataStatus.Proven, photo.Entry.Metadata);            // nom long retrouve malgre la premiere lettre perdue
             Assert.Equal(ContentStatus.Complete, photo.Entry.Content);            // structure PNG verifiee sur 3 clusters
             Assert.Equal(ContentStatus.Partial, list[1].Entry.Content);
 
@@ -156,15 +168,15 @@ namespace DiskCloner.Tests
                 Assert.Equal(1, r.Partial);
                 Assert.Empty(r.Errors);
                 Assert.Equal(png, File.ReadAllBytes(dest.Resolve(Path.Combine("Fichiers", photo.Entry.SafeExportPath))));
-                Assert.Contains("_HOTO.PNG", File.ReadAllText(r.ReportPath));
+                Assert.Contains("vacances.png", File.ReadAllText(r.ReportPath));
                 // un second export dans le meme dossier n'ecrase rien
                 RecoveryExporter.Export(src, new List<FsCandidate> { photo }, dest, "Fichiers", null);
-                Assert.EndsWith("_HOTO (2).PNG", photo.Entry.SafeExportPath);
+                Assert.Equal("vacances (2).png", photo.Entry.SafeExportPath);
                 // arret demande : rien d'inacheve ne reste
                 r = RecoveryExporter.Export(src, new List<FsCandidate> { photo }, dest, "Arret", p => p.BytesDone == 0);
                 Assert.True(r.Cancelled);
                 Assert.Equal(0, r.Exported);
-                Assert.False(File.Exists(dest.Resolve(Path.Combine("Arret", "_HOTO.PNG"))));
+                Assert.False(File.Exists(dest.Resolve(Path.Combine("Arret", "vacances.png"))));
             }
             finally { Directory.Delete(dir, true); }
         }
