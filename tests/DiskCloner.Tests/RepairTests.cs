@@ -104,5 +104,31 @@ namespace DiskCloner.Tests
                 Assert.False(Assert.Single(res).Ok);
             }
         }
+    
+
+        [Fact]
+        public void GuardRecognisesOnlyTheFinishedCopyOfAMap()
+        {
+            var copy = new DiskInfo { Number = 3, Size = 2000398934016, FriendlyName = "WD Blue", SerialNumber = "WX1" };
+            var map = new AcquisitionMap(1000204886016);
+            map.Set(0, map.Size, RangeState.Read);
+            var id = new SourceIdentity { Kind = "physical", SizeBytes = map.Size, Serial = "S1" };
+            string path = Path.Combine(_dir, "sauvetage-0011.carte.txt");
+            File.WriteAllText(path, map.Format(id, DiskCloner.Rescue.RescueGuard.DestinationKey(copy), "FIN"));
+
+            string file;
+            long cloned;
+            Assert.Equal("", RepairGuard.Check(copy, _dir, out file, out cloned));
+            Assert.Equal(path, file);
+            Assert.Equal(map.Size, cloned);
+
+            var other = new DiskInfo { Number = 3, Size = copy.Size, FriendlyName = "WD Blue", SerialNumber = "WX2" };
+            Assert.NotEqual("", RepairGuard.Check(other, _dir, out file, out cloned));
+            copy.IsSystem = true;
+            Assert.NotEqual("", RepairGuard.Check(copy, _dir, out file, out cloned));
+            copy.IsSystem = false;
+            File.WriteAllText(path, map.Format(id, DiskCloner.Rescue.RescueGuard.DestinationKey(copy), "2"));
+            Assert.Contains("pas terminée", RepairGuard.Check(copy, _dir, out file, out cloned));
+        }
     }
 }
