@@ -5,26 +5,6 @@ namespace DiskCloner
 {
     #region Types d'échange
 
-    public enum HealthLevel { Unknown, Good, Watch, Degraded, Critical }
-
-    public enum FindingSeverity
-    {
-        Info,
-        Follow,
-        Notable,
-        Warning,
-        Critical
-    }
-
-    /// <summary>Un constat lisible : intitulé + détail.</summary>
-    public sealed class HealthFinding
-    {
-        public FindingSeverity Severity = FindingSeverity.Info;
-        public int Penalty;
-        public string Title = "";
-        public string Detail = "";
-    }
-
     /// <summary>Synthèse d'un journal d'autotest SMART.</summary>
     public sealed class SelfTestSummary
     {
@@ -81,20 +61,6 @@ namespace DiskCloner
         public ulong? CapacityBytes;
 
         public List<SmartAttribute> Attributes = new List<SmartAttribute>();
-    }
-
-    /// <summary>Le verdict : un score + l'intégralité du raisonnement.</summary>
-    public sealed class HealthAnalysis
-    {
-        public bool HasScore;
-        public int Score;
-        public HealthLevel Level = HealthLevel.Unknown;
-        public List<HealthFinding> Findings = new List<HealthFinding>();
-        public List<string> Sources = new List<string>();
-        public string SourceLine = "";
-        public int IndicatorsAnalyzed;
-        public bool Limited;
-        public int? SsdLifeLeftPercent;
     }
 
     #endregion
