@@ -12,7 +12,7 @@ namespace DiskCloner
     {
         const int RegionBytes = 1 << 20;
         const int Align = 4096;
-        const double SlowMs = 500;
+        const double SlowMs = 1500;   // lecture lente : plus d'une seconde et demie (HealthAnalyzer)
 
         public static SurfaceTestResult Run(uint number, long size, int regions, int budgetSec, Action<int, int> progress)
         {

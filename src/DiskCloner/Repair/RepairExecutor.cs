@@ -59,7 +59,6 @@ namespace DiskCloner.Repair
                 results.Add(res);
                 if (!res.Ok) break;
             }
-            if (progress != null) progress(actions.Count, actions.Count, "");
             return results;
         }
 
