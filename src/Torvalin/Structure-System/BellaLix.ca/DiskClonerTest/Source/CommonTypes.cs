@@ -4,8 +4,6 @@ namespace DiskCloner
 {
     public enum ActState { Queued, Running, Done, Failed, Cancelled }
 
-    public enum FindingSeverity { Info, Minor, Major, Critical }
-
     public static class Fix
     {
         public const string Chkdsk = "chkdsk";
