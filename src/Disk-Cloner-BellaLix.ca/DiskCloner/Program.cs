@@ -351,8 +351,8 @@ public static partial class Program {
         bool activated = false;
         Func<LicenseContact> readContact = delegate {
             LicenseContact c = new LicenseContact();
-            c.FirstName = Tr.Collapse(firstNameBox.Text);
-            c.LastName = Tr.Collapse(lastNameBox.Text);
+            c.First = Tr.Collapse(firstNameBox.Text);
+            c.Last = Tr.Collapse(lastNameBox.Text);
             c.Phone = Tr.Collapse(phoneBox.Text);
             c.Email = Tr.Collapse(emailBox.Text);
             return c;

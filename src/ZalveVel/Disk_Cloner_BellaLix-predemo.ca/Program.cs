@@ -331,8 +331,8 @@ namespace DiskCloner
                 Margin = new Thickness(0, 0, 0, 12)
             });
 
-            Func<string> readContact2;
-            Action focusContact2;
+            Func<LicenseContact> readContact2;
+            Action<string> focusContact2;
             panel.Children.Add(BuildContactForm(OnlineLicense.GetContact(), out readContact2, out focusContact2));
 
             panel.Children.Add(new TextBlock
@@ -395,13 +395,13 @@ namespace DiskCloner
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 ToolTip = "Pour utiliser la licence sur un autre ordinateur"
             };
-            releaseBtn.Click += (s, e) =>
+            releaseBtn.Click += async (s, e) =>
             {
                 MessageBoxResult confirm = System.Windows.MessageBox.Show(dlg, "Libérer cette licence ?\r\n\r\nLa licence sera désactivée sur Mon espace et ne pourra plus être utilisée sur ce poste. Vous pourrez ensuite l'activer sur un autre ordinateur.", "Disk Cloner E-S - Libérer la licence", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (confirm != MessageBoxResult.Yes) return;
-                SecretApiKey.Delete();
+                string releaseError = await Task.Run(() => OnlineLicense.ReleaseThisPc());
+                if (releaseError != null) { System.Windows.MessageBox.Show(dlg, releaseError, "Disk Cloner E-S - Libérer la licence", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
                 OnlineLicense.DeleteContact();
-                OnlineLicense.DeleteSnapshot();
                 if (System.Windows.MessageBox.Show(dlg, "La licence a été libérée. Elle n'est plus utilisable sur cet ordinateur et peut maintenant être envoyée à un autre ordinateur.", "Disk Cloner E-S - Licence libérée", MessageBoxButton.OK, MessageBoxImage.Information) == MessageBoxResult.OK)
                 {
                     dlg.Close();
@@ -412,22 +412,20 @@ namespace DiskCloner
             Action labelApply;
             labelApply = () =>
             {
-                bool hasKey = !string.IsNullOrEmpty(keyBox.GetKey());
+                bool hasKey = !string.IsNullOrEmpty(keyBox.Text.Trim());
                 applyBtn.Content = hasKey ? "Enregistrer la licence" : "Enregistrer";
             };
             keyBox.TextChanged += (s, e) => labelApply();
             labelApply();
             applyBtn.Click += (s, e) =>
             {
-                string typed = keyBox.GetKey();
+                string typed = keyBox.Text.Trim();
                 bool hasKey = !string.IsNullOrEmpty(typed);
-                string keyToValidate = hasKey ? typed : SecretApiKey.Load();
-                Contact contact = new Contact();
-                string nn, ee, pp, mm;
-                string contactErr = ValidateContactFields(readContact2(), out nn, out ee, out pp, out mm);
-                if (contactErr != null) { System.Windows.MessageBox.Show(dlg, contactErr, "Disk Cloner E-S - Coordonnées", MessageBoxButton.OK, MessageBoxImage.Information); focusContact2(); return; }
-                contact.FirstName = nn; contact.Name = ee; contact.Phone = pp; contact.Email = FirstEmail(mm);
-                if (!hasKey && contact.IsFilled)
+                string keyToValidate = hasKey ? typed : null;
+                LicenseContact contact = readContact2();
+                string contactErr = contact.Validate();
+                if (contactErr.Length > 0) { System.Windows.MessageBox.Show(dlg, contactErr, "Disk Cloner E-S - Coordonnées", MessageBoxButton.OK, MessageBoxImage.Information); focusContact2(contactErr); return; }
+                if (!hasKey && !contact.IsEmpty)
                 {
                     OnlineLicense.SaveContact(contact);
                     System.Windows.MessageBox.Show(dlg, "Vos coordonnées ont été enregistrées. Entrez une clé de licence pour valider l'activation.", "Disk Cloner E-S - Licence", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -440,9 +438,9 @@ namespace DiskCloner
                     keyBox.Focus();
                     return;
                 }
-                LicenseStatus cs = LicenseStatus.Evaluate(requireKey: false);
+                LicenseCore.LicenseInfo cs = LicenseStorage.LoadAndValidate();
                 bool dateExpired = false;
-                try { dateExpired = cs.State == LicenseState.Expired && cs.HasLicense && !cs.Summary.Contains("diminuée"); } catch { }
+                try { dateExpired = cs.Reason == "expired"; } catch { }
                 if (!hasKey && dateExpired)
                 {
                     System.Windows.MessageBox.Show(dlg, "Votre licence a expiré. Entrez une nouvelle clé de licence pour renouveler l'activation.", "Disk Cloner E-S - Licence expirée", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -461,15 +459,15 @@ namespace DiskCloner
                 {
                     if (isRenewal2)
                     {
-                        var r = OnlineLicense.Validate(keyUsed);
-                        validated.Ok = r.Ok; validated.Fatal = r.Fatal; validated.Reason = r.Reason;
-                        validated.ExpiresAt = OnlineLicense.LastExpiresAt;
+                        string reason;
+                        validated.Ok = LicenseActivator.TryActivateKey(keyUsed, contact, out reason); validated.Reason = reason;
+                        validated.ExpiresAt = LicenseStorage.LoadAndValidateRaw().ExpiryDate;
                     }
                     else
                     {
-                        var r = OnlineLicense.Validate(keyUsed);
-                        validated.Ok = r.Ok; validated.Fatal = r.Fatal; validated.Reason = r.Reason;
-                        validated.ExpiresAt = OnlineLicense.LastExpiresAt;
+                        string reason;
+                        validated.Ok = LicenseActivator.TryActivateKey(keyUsed, contact, out reason); validated.Reason = reason;
+                        validated.ExpiresAt = LicenseStorage.LoadAndValidateRaw().ExpiryDate;
                     }
                 }).ContinueWith(t =>
                 {
@@ -478,7 +476,7 @@ namespace DiskCloner
                     labelApply();
                     if (validated.Ok)
                     {
-                        if (isRenewal2) { SecretApiKey.Save(keyUsed); OnlineLicense.DeleteContact(); }
+                        if (isRenewal2) { OnlineLicense.DeleteContact(); }
                         LicenseUi.ShowFeedback(feedbackText, true, isRenewal2 ? "Licence renouvelée. Merci !" : "Vos coordonnées ont été enregistrées.");
                         refreshStatus();
                     }

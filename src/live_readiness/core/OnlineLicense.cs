@@ -14,7 +14,7 @@ namespace DiskCloner
     /// Vérification EN LIGNE de la licence : jetons signés RSA-2048 SHA-256. Le serveur
     /// détient la clé privée, ce binaire n'embarque que la publique.
     /// </summary>
-    public static class OnlineLicense
+    public static partial class OnlineLicense
     {
         // URL du serveur par défaut. Un repli (www. ↔ sans www) est tenté en silence
         // si la première URL est injoignable (voir Bases()).
@@ -177,6 +177,8 @@ namespace DiskCloner
 
         public static ServerReply Call(string action, string licenseKey, string priorToken, LicenseContact contact)
         {
+            Interlocked.Increment(ref _callsInFlight);
+            try {
             ServerReply lastReach = null;
             foreach (string baseUrl in Bases())
             {
@@ -185,6 +187,7 @@ namespace DiskCloner
                 lastReach = r;
             }
             return lastReach;
+            } finally { Interlocked.Decrement(ref _callsInFlight); }
         }
 
         private static ServerReply CallAt(string baseUrl, string action, string licenseKey, string priorToken, LicenseContact contact)
