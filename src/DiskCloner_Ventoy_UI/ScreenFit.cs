@@ -358,7 +358,7 @@ namespace DiskCloner
     }
 
     // Champ de clé masqué (●) avec un bouton œil pour afficher / masquer le texte.
-    internal sealed class SecretKeyBox : Grid
+    internal sealed partial class SecretKeyBox : Grid
     {
         private readonly PasswordBox _pb;
         private readonly TextBox _tb;

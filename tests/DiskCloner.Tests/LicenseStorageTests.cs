@@ -109,13 +109,19 @@ namespace DiskCloner.Tests
         }
 
         [Fact]
-        public void ServerReleaseClearsTheActivationButKeepsTheContact()
+        public void ReleaseClearsTheActivationButNotTheContactWhichDeleteContactAloneForgets()
         {
             LicenseStorage.SaveActivation(DateTime.Now.Date.AddDays(-1), false, "0A1B2C3D4E5F", false);
             OnlineLicense.SaveContact(new LicenseContact { First = "Marie", Last = "Tremblay", Email = "m@exemple.com" });
             OnlineLicense.ApplyReply(new ServerReply { Reached = true, Token = new OnlineToken { Status = "released" } }, "release");
             Assert.Equal("missing", LicenseStorage.LoadAndValidateRaw().Reason);
             Assert.Equal("Marie", OnlineLicense.GetContact().First);
+
+            // « Libérer » de la fenêtre Licence : les coordonnées sont oubliées, pas l'état en ligne.
+            OnlineLicense.SaveState(new OnlineState { Token = "jeton", KeyId = "0A1B2C3D4E5F", CFirst = "Marie" });
+            OnlineLicense.DeleteContact();
+            Assert.True(OnlineLicense.GetContact().IsEmpty);
+            Assert.Equal("jeton", OnlineLicense.LoadState().Token);
         }
     }
 }
