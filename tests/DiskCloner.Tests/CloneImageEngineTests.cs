@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace DiskCloner.Tests
+{
+    public class CloneImageEngineTests : IDisposable
+    {
+        const long MiB = 1 << 20;
+        readonly string dir = Path.Combine(Path.GetTempPath(), "dc-clone-" + Guid.NewGuid().ToString("N"));
+
+        public CloneImageEngineTests() { Directory.CreateDirectory(dir); }
+        public void Dispose() { try { Directory.Delete(dir, true); } catch (IOException) { } }
+
+        string MakeSource(long bytes, long winEndLba)
+        {
+            string p = Path.Combine(dir, "source.img");
+            using (var f = File.Create(p))
+                MadeDisk.Gpt(f, bytes, (2048, winEndLba, MadeDisk.BasicData, "Windows"),
+                    (winEndLba + 1, winEndLba + 2048, MadeDisk.Recovery, "Recovery"));
+            return p;
+        }
+
+        static string Blank(string path, long bytes)
+        {
+            using (var f = File.Create(path)) f.SetLength(bytes);
+            return path;
+        }
+
+        [Fact]
+        public void CapturedGptImageDeploysToALargerDiskWithBackupTableAtTheNewEnd()
+        {
+            long srcBytes = 40 * MiB, winEnd = 2048 + 30 * 2048 - 1;     // Windows : 30 Mo, puis 1 Mo de récupération
+            string src = MakeSource(srcBytes, winEnd), img = Path.Combine(dir, "disk.esi");
+            // l'espace libre de la fin du disque n'est pas capturé (plan intelligent)
+            long dataEnd = (winEnd + 2049) * 512;
+            var plan = CopyPlan.FromSkips(srcBytes, new List<Extent> { new Extent { Offset = dataEnd, Length = srcBytes - MiB - dataEnd } }, "");
+            ImageResult cap = ImageEngine.CaptureCore(src, img, plan, srcBytes, 512, "Disque test", new CloneProgressState(), CancellationToken.None);
+            Assert.True(cap.Success, cap.ErrorMessage);
+            Assert.True(cap.SkippedBytes > 0);
+            ImageInfo info = ImageEngine.ReadInfo(img);
+            Assert.Equal("GPT", info.Style);
+            Assert.Equal(dataEnd + 33 * 512, info.MinTargetBytes);
+
+            // trop petit pour la table : refus avant toute écriture
+            string small = Blank(Path.Combine(dir, "small.img"), dataEnd);
+            ImageResult no = ImageEngine.DeployCore(img, small, dataEnd, 512, new CloneProgressState(), CancellationToken.None);
+            Assert.False(no.Success);
+            Assert.Contains("trop petite", no.ErrorMessage);
+            Assert.All(MadeDisk.Get(small, 0, 1024), b => Assert.Equal(0, b));
+
+            long dstBytes = 64 * MiB;
+            string dst = Blank(Path.Combine(dir, "target.img"), dstBytes);
+            ImageResult dep = ImageEngine.DeployCore(img, dst, dstBytes, 512, new CloneProgressState(), CancellationToken.None);
+            Assert.True(dep.Success, dep.ErrorMessage);
+            Assert.True(dep.Verified);
+            Assert.True(dep.GptAdapted, dep.GptNote);
+            Assert.True(MadeDisk.Get(src, MiB, (int)(dataEnd - MiB)).SequenceEqual(MadeDisk.Get(dst, MiB, (int)(dataEnd - MiB))));
+            long lastLba = dstBytes / 512 - 1;
+            using (var io = DiskIo.Open(dst, true, false))
+            using (var ds = new DiskStream(io, dstBytes))
+            {
+                DiskLayout l = DiskLayout.Read(ds, dstBytes, 512);
+                Assert.Equal(lastLba, l.AltLba);
+                Assert.Equal(new long[] { 2048, winEnd + 1 }, l.Partitions.Select(p => p.StartLba).ToArray());
+            }
+            byte[] backup = MadeDisk.Get(dst, lastLba * 512, 512);
+            Assert.Equal("EFI PART", System.Text.Encoding.ASCII.GetString(backup, 0, 8));
+            Assert.Equal(lastLba, BitConverter.ToInt64(backup, 24));
+        }
+
+        [Fact]
+        public void InterruptedCloneResumesFromItsJournalOnlyWhenTheCopiedPartStillMatches()
+        {
+            long bytes = 112 * MiB;
+            string src = MakeSource(bytes, 2048 + 100 * 2048 - 1);
+            string dst = Blank(Path.Combine(dir, "target.img"), bytes);
+            var journal = Path.Combine(dir, "reprise");
+            var cts = new CancellationTokenSource();
+            CloneResult Run(bool resume, CancellationToken token)
+            {
+                var opt = new CloneOptions { JournalDir = journal, Resume = resume, SourceId = "src-1", TargetId = "dst-1", SleepMsBase = 1,
+                    WriteFaultInjector = (off, n) => { if (off >= 80 * MiB) cts.Cancel(); } };
+                return CloneEngine.CloneCore(src, dst, CopyPlan.Full(bytes, ""), bytes, bytes, 512, new CloneProgressState(), token, opt);
+            }
+
+            Assert.True(Run(false, cts.Token).Cancelled);
+            string jp = CloneJournal.PathFor(journal, "src-1", "dst-1");
+            Assert.Equal(96 * MiB, CloneJournal.Load(jp).CopiedBytes);
+
+            // la zone déjà copiée a changé sur la cible : pas de reprise, copie complète
+            byte[] tampered = MadeDisk.Get(dst, 30 * MiB, 4096);
+            tampered[0] ^= 0xFF;
+            using (var f = File.OpenWrite(dst)) MadeDisk.Put(f, 30 * MiB, tampered);
+            cts = new CancellationTokenSource();
+            Assert.True(Run(true, cts.Token).Cancelled);
+            Assert.Equal(MadeDisk.Get(src, 30 * MiB, 4096), MadeDisk.Get(dst, 30 * MiB, 4096));   // recopiée depuis le début
+
+            cts = new CancellationTokenSource();
+            CloneResult again = Run(true, CancellationToken.None);
+            Assert.True(again.Success, again.ErrorMessage);
+            Assert.True(again.Resumed, again.ResumeNote);
+            Assert.Equal(32 * MiB, again.ResumedFromBytes);
+            Assert.True(again.Verified && again.VerifiedRegions > 0);
+            Assert.False(File.Exists(jp));
+            Assert.True(MadeDisk.Get(src, MiB, (int)(bytes - 2 * MiB)).SequenceEqual(MadeDisk.Get(dst, MiB, (int)(bytes - 2 * MiB))));
+        }
+    }
+}
