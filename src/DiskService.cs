@@ -9,7 +9,7 @@ namespace DiskCloner
     /// Acces aux disques physiques via le provider WMI de stockage
     /// (namespace root\Microsoft\Windows\Storage)
     /// </summary>
-    public static class DiskService
+    public static partial class DiskService
     {
         private const string Namespace = @"root\Microsoft\Windows\Storage";
 

@@ -96,6 +96,12 @@ namespace DiskCloner.Tests
             Assert.Equal(12288L * 512 + 33 * 512, l.MinTargetBytes);
             Assert.Equal("", l.FitMessage(l.MinTargetBytes));
             Assert.Contains("trop petite", l.FitMessage(l.MinTargetBytes - 512));
+
+            ms.Position = 2 * 512 + 40;                 // une entrée modifiée sans recalcul du CRC
+            ms.WriteByte(0x7F);
+            DiskLayout bad = DiskLayout.Read(ms, 8 << 20, 512);
+            Assert.Equal("RAW", bad.Style);
+            Assert.Contains("CRC", bad.Note);
         }
 
         [Fact]
