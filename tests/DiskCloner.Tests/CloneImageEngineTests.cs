@@ -108,5 +108,24 @@ namespace DiskCloner.Tests
             Assert.False(File.Exists(jp));
             Assert.True(MadeDisk.Get(src, MiB, (int)(bytes - 2 * MiB)).SequenceEqual(MadeDisk.Get(dst, MiB, (int)(bytes - 2 * MiB))));
         }
+        [Fact]
+        public void SmartPlanSkipsOnlyLargeFreeRunsOfAConsistentBitmap()
+        {
+            // volume de 4096 clusters de 4 Ko à 1 Mo : début, MFT et un cluster isolé occupés
+            byte[] bm = new byte[512];
+            void Use(int from, int to) { for (int c = from; c < to; c++) bm[c >> 3] |= (byte)(1 << (c & 7)); }
+            Use(0, 256); Use(1024, 1280); Use(4000, 4001);
+            var skips = new List<Extent>();
+            Assert.True(SmartPlanner.ComputeSkips(bm, 4096, 4096, 3583, 4096, 1024, 0, MiB, 16 * MiB, skips));
+            Assert.Equal(new[] { MiB + 256 * 4096 + 65536, MiB + 1280 * 4096 + 65536 }, skips.Select(x => x.Offset).ToArray());
+            Assert.Equal(new[] { 768 * 4096 - 131072L, 2720 * 4096 - 131072L }, skips.Select(x => x.Length).ToArray());
+            var plan = CopyPlan.FromSkips(17 * MiB, skips, "");
+            Assert.True(plan.Smart);
+            Assert.Equal(17 * MiB - skips.Sum(x => x.Length), plan.PlannedBytes);
+
+            // carte incohérente (compte de clusters libres, MFT marquée libre) : copie complète
+            Assert.False(SmartPlanner.ComputeSkips(bm, 4096, 4096, 3583 + 100, 4096, 1024, 0, MiB, 16 * MiB, new List<Extent>()));
+            Assert.False(SmartPlanner.ComputeSkips(bm, 4096, 4096, 3583, 4096, 2000, 0, MiB, 16 * MiB, new List<Extent>()));
+        }
     }
 }
