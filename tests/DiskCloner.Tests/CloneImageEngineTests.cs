@@ -108,6 +108,7 @@ namespace DiskCloner.Tests
             Assert.False(File.Exists(jp));
             Assert.True(MadeDisk.Get(src, MiB, (int)(bytes - 2 * MiB)).SequenceEqual(MadeDisk.Get(dst, MiB, (int)(bytes - 2 * MiB))));
         }
+
         [Fact]
         public void SmartPlanSkipsOnlyLargeFreeRunsOfAConsistentBitmap()
         {
