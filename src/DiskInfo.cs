@@ -20,6 +20,7 @@ namespace DiskCloner
         public bool IsBoot;
         public bool IsOffline;
         public uint LogicalSectorSize = 512;
+        public int PartitionCount;            // MSFT_Disk.NumberOfPartitions
 
         /// <summary>Disque du système en cours : jamais d'écriture dessus.</summary>
         public bool IsProtected { get { return IsSystem || IsBoot; } }

@@ -39,6 +39,7 @@ namespace DiskCloner
                             IsSystem = Convert.ToBoolean(mo["IsSystem"]),
                             IsBoot = Convert.ToBoolean(mo["IsBoot"]),
                             IsOffline = Convert.ToBoolean(mo["IsOffline"]),
+                            PartitionCount = mo["NumberOfPartitions"] != null ? Convert.ToInt32(mo["NumberOfPartitions"]) : 0,
                             LogicalSectorSize = mo["LogicalSectorSize"] != null
                                 ? (uint)Convert.ToUInt32(mo["LogicalSectorSize"]) : 512
                         });
