@@ -97,6 +97,19 @@ namespace DiskCloner.Tests
         }
 
         [Fact]
+        public void EraseRequestsNeedTheStoredPassword()
+        {
+            var settings = new AppSettings();
+            Assert.False(EraseGuard.IsConfigured(settings));
+            Assert.False(EraseGuard.Verify(settings, ""));
+            settings.ErasePasswordHash = EraseGuard.HashPassword("atelier").ToUpperInvariant();
+            Assert.True(EraseGuard.IsConfigured(settings));
+            Assert.True(EraseGuard.Verify(settings, "atelier"));
+            Assert.False(EraseGuard.Verify(settings, "Atelier"));
+            Assert.False(EraseGuard.Verify(null, "atelier"));
+        }
+
+        [Fact]
         public void WindowsDiskPlansItsBootPartitionAsEspAndShrinksWhenTheTableHasNoRoom()
         {
             using (MemoryStream ms = new MemoryStream(MbrImage(Total - 1)))
