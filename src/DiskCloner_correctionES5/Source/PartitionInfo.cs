@@ -7,7 +7,7 @@ using System.Management;
 
 namespace DiskCloner
 {
-    public sealed class PartitionInfo
+    public sealed partial class PartitionInfo
     {
         public uint PartitionNumber { get; set; }
         public ulong Offset { get; set; }
@@ -170,6 +170,7 @@ namespace DiskCloner
                     using (part) {
                         var p = new PartitionInfo();
                         p.PartitionNumber = Convert.ToUInt32(part["PartitionNumber"]);
+                        p.DiskNumber = diskNumber;
                         p.Size = Convert.ToUInt64(part["Size"]);
                         try { p.Offset = Convert.ToUInt64(part["Offset"]); } catch { }
                         string letter = (part["DriveLetter"] ?? "").ToString().Trim();

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+
+namespace DiskCloner
+{
+    public sealed partial class PartitionInfo
+    {
+        /// <summary>Disque qui porte la partition (renseigné par PartitionService.GetPartitions).</summary>
+        public uint DiskNumber { get; set; }
+
+        /// <summary>Copie indépendante pour le cache des partitions.</summary>
+        public static PartitionInfo CacheCopy(PartitionInfo p)
+        {
+            return (PartitionInfo)p.MemberwiseClone();
+        }
+
+        /// <summary>Clé du cache des partitions d'un disque : son identité (numéro de série ou numéro, nom, taille).</summary>
+        public static string KeyOf(DiskInfo disk)
+        {
+            return disk.IdentityKey;
+        }
+
+        /// <summary>
+        /// Partitions relues du disque de ce numéro, seulement s'il s'agit toujours du même disque
+        /// (numéro de série, sinon nom) ; null si le disque a disparu ou a été remplacé.
+        /// </summary>
+        public static List<PartitionInfo> FreshForDiskData(uint diskNumber, string serial, string friendlyName)
+        {
+            DiskInfo d = DriveUtils.GetDiskByNumber(diskNumber);
+            if (d == null) return null;
+            bool same = (serial ?? "").Trim().Length > 0
+                ? string.Equals((d.SerialNumber ?? "").Trim(), serial.Trim(), StringComparison.OrdinalIgnoreCase)
+                : string.Equals(d.FriendlyName ?? "", friendlyName ?? "", StringComparison.OrdinalIgnoreCase);
+            return same ? PartitionService.GetPartitions(diskNumber, d.Size) : null;
+        }
+    }
+}
