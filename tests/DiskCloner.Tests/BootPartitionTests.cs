@@ -39,36 +39,6 @@ namespace DiskCloner.Tests
         }
 
         [Fact]
-        public void SysprepHelperReadsTheCauseFromAPantherLog()
-        {
-            string cwd = Environment.CurrentDirectory;
-            try
-            {
-                // Hors Windows, le dossier système est vide : Sysprep\Panther se lit depuis le dossier courant.
-                Environment.CurrentDirectory = dir;
-                string panther = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Sysprep", "Panther");
-                Directory.CreateDirectory(panther);
-                File.WriteAllLines(Path.Combine(panther, "setupact.log"), new[] {
-                    "2024-01-01 10:00:00, Info SYSPRP Sysprep started",
-                    "2024-01-01 10:00:01, Error SYSPRP Package Microsoft.Foo_1.2.3.0_x64__8wekyb3d8bbwe was installed for a user, but not provisioned for all users.",
-                    "2024-01-01 10:00:02, Error SYSPRP Failed while validating Sysprep session actions; hr = 0x80073cf2" });
-                var rep = new SysprepReport();
-                SysprepHelper.Diagnose(rep, DateTime.Now);
-                Assert.Equal(new[] { "Microsoft.Foo_1.2.3.0_x64__8wekyb3d8bbwe" }, rep.BlockingPackages.ToArray());
-                Assert.False(rep.RearmExhausted);
-                Assert.StartsWith("1 application(s) du Microsoft Store", rep.Summary);
-                Assert.Equal(2, rep.KeyErrors.Split('\n').Length);
-
-                File.WriteAllText(Path.Combine(panther, "setupact.log"), "Error SYSPRP RearmMaximum: the maximum number of times reached\n");
-                rep = new SysprepReport();
-                SysprepHelper.Diagnose(rep, DateTime.Now);
-                Assert.True(rep.RearmExhausted);
-                Assert.Empty(rep.BlockingPackages);
-            }
-            finally { Environment.CurrentDirectory = cwd; }
-        }
-
-        [Fact]
         public void PendingHibernationIsDetectedAndNeutralizedOnlyWhenValid()
         {
             string hib = Path.Combine(dir, "hiberfil.sys");
@@ -95,6 +65,47 @@ namespace DiskCloner.Tests
             Assert.Equal(12, lines.Length);
             Assert.Equal("ligne 19", lines[11]);
             Assert.Equal("", BootRepair.CondenseText(null));
+        }
+    }
+
+    /// <summary>Change le dossier courant : jamais en parallèle d'un autre test.</summary>
+    [CollectionDefinition("Dossier courant", DisableParallelization = true)]
+    public class DossierCourant { }
+
+    [Collection("Dossier courant")]
+    public class SysprepPantherTests
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "dc-panther-" + Guid.NewGuid().ToString("N"));
+
+        [Fact]
+        public void SysprepHelperReadsTheCauseFromAPantherLog()
+        {
+            string cwd = Environment.CurrentDirectory;
+            try
+            {
+                // Hors Windows, le dossier système est vide : Sysprep\Panther se lit depuis le dossier courant.
+                Directory.CreateDirectory(dir);
+                Environment.CurrentDirectory = dir;
+                string panther = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Sysprep", "Panther");
+                Directory.CreateDirectory(panther);
+                File.WriteAllLines(Path.Combine(panther, "setupact.log"), new[] {
+                    "2024-01-01 10:00:00, Info SYSPRP Sysprep started",
+                    "2024-01-01 10:00:01, Error SYSPRP Package Microsoft.Foo_1.2.3.0_x64__8wekyb3d8bbwe was installed for a user, but not provisioned for all users.",
+                    "2024-01-01 10:00:02, Error SYSPRP Failed while validating Sysprep session actions; hr = 0x80073cf2" });
+                var rep = new SysprepReport();
+                SysprepHelper.Diagnose(rep, DateTime.Now);
+                Assert.Equal(new[] { "Microsoft.Foo_1.2.3.0_x64__8wekyb3d8bbwe" }, rep.BlockingPackages.ToArray());
+                Assert.False(rep.RearmExhausted);
+                Assert.StartsWith("1 application(s) du Microsoft Store", rep.Summary);
+                Assert.Equal(2, rep.KeyErrors.Split('\n').Length);
+
+                File.WriteAllText(Path.Combine(panther, "setupact.log"), "Error SYSPRP RearmMaximum: the maximum number of times reached\n");
+                rep = new SysprepReport();
+                SysprepHelper.Diagnose(rep, DateTime.Now);
+                Assert.True(rep.RearmExhausted);
+                Assert.Empty(rep.BlockingPackages);
+            }
+            finally { Environment.CurrentDirectory = cwd; Directory.Delete(dir, true); }
         }
     }
 }
