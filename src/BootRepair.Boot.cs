@@ -64,7 +64,8 @@ namespace DiskCloner
                 if (prepareHardware) r.HardwareNote = HardwareReady.Apply(win.Root, L);
                 if (unattend != null) r.UnattendNote = UnattendBuilder.Write(win.Root, unattend, L);
 
-                bool uefi = DiskStyle(diskNumber) == 2;
+                DiskInfo disk = DriveUtils.GetDiskByNumber(diskNumber);
+                bool uefi = disk != null && disk.PartitionStyle == 2;
                 boot = uefi ? MountByType(diskNumber, EspGuid, L) : MountActive(diskNumber, win, L);
                 if (boot == null)
                 {

@@ -169,29 +169,13 @@ namespace DiskCloner
         /// <summary>Met le disque en ligne (et lève la lecture seule) ; message d'erreur ou "".</summary>
         public static string BringOnline(uint diskNumber, bool clearReadOnly, Action<string> log)
         {
-            try
-            {
-                using (ManagementObject d = StorageDisk(diskNumber))
-                {
-                    if (d == null) return "disque " + diskNumber + " introuvable";
-                    if (d["IsOffline"] is bool && (bool)d["IsOffline"])
-                    {
-                        uint rv = Convert.ToUInt32(d.InvokeMethod("Online", null));
-                        if (rv != 0) return "Windows refuse la mise en ligne (code " + rv + ")";
-                        if (log != null) log("disque " + diskNumber + " mis en ligne");
-                    }
-                    if (clearReadOnly && d["IsReadOnly"] is bool && (bool)d["IsReadOnly"])
-                    {
-                        ManagementBaseObject inp = d.GetMethodParameters("SetAttributes");
-                        inp["IsReadOnly"] = false;
-                        ManagementBaseObject outp = d.InvokeMethod("SetAttributes", inp, null);
-                        uint rv = outp != null ? Convert.ToUInt32(outp["ReturnValue"]) : 0;
-                        if (rv != 0) return "lecture seule non levée (code " + rv + ")";
-                    }
-                }
-                return "";
-            }
-            catch (ManagementException ex) { return ex.Message; }
+            string err = "";
+            if (clearReadOnly) err = DiskService.EnsureWritable(diskNumber);
+            else
+                try { DiskService.SetOffline(diskNumber, false); }
+                catch (Exception ex) { err = ex.Message; }
+            if (err.Length == 0 && log != null) log("disque " + diskNumber + " en ligne");
+            return err;
         }
 
         /// <summary>Numéro Windows de la partition qui commence à cet octet, 0 si aucune.</summary>
@@ -212,19 +196,6 @@ namespace DiskCloner
             if (!RunDiskpartScript(script, out code, out outp)) return "diskpart n'a pas répondu";
             if (log != null) log("formatage FAT32 de la partition EFI → code " + code);
             return code == 0 ? "" : "diskpart a échoué (code " + code + ") : " + CondenseText(outp);
-        }
-
-        static int DiskStyle(uint diskNumber)
-        {
-            using (ManagementObject d = StorageDisk(diskNumber))
-                return d == null ? 0 : Convert.ToInt32(d["PartitionStyle"]);
-        }
-
-        static ManagementObject StorageDisk(uint diskNumber)
-        {
-            using (ManagementObjectSearcher s = new ManagementObjectSearcher(StorageNs, "SELECT * FROM MSFT_Disk WHERE Number=" + diskNumber))
-                foreach (ManagementObject d in s.Get()) return d;
-            return null;
         }
 
         static List<ManagementObject> Partitions(uint diskNumber)
