@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Management;
-using System.Text;
 
 namespace DiskCloner
 {
@@ -45,7 +42,6 @@ namespace DiskCloner
             {
                 string on = BringOnline(diskNumber, true, L);
                 if (on.Length > 0) { r.Message = "Le disque n'a pas pu être mis en ligne : " + on; return r; }
-                L("disque " + diskNumber + " en ligne");
 
                 win = windowsPartition > 0 ? MountPartition(diskNumber, (uint)windowsPartition, L) : MountWindows(diskNumber, L);
                 if (win == null || !File.Exists(Path.Combine(win.Root, @"Windows\System32\config\SYSTEM")))
@@ -133,8 +129,7 @@ namespace DiskCloner
             string on = BringOnline(diskNumber, true, null);
             if (on.Length > 0) return on;
             BootRepairResult r = Repair(diskNumber, true);
-            if (r.Success) return "";
-            return r.NotApplicable ? "" : r.Message;
+            return r.Success ? "" : r.Message;
         }
 
         // ------------------------------------------------------------------ vérification
