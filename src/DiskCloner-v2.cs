@@ -539,8 +539,8 @@ namespace DiskCloner
             List<DiskHealthPair> healthBad = await Task.Run(() =>
             {
                 List<DiskHealthPair> bad = new List<DiskHealthPair>();
-                DiskHealth th = EvaluateDiskHealth(disk);
-                if (th.Level != HealthLevel.Ok && th.Level != HealthLevel.Unknown)
+                DiskHealthInfo th = DiskHealth.Read(disk.Number, disk.BusType);
+                if (th.Level != HealthLevel.Good && th.Level != HealthLevel.Unknown)
                     bad.Add(new DiskHealthPair { Disk = disk, RoleLabel = disk.IsProtected ? "Disque de démarrage" : "Disque", Health = th });
                 return bad;
             });
@@ -637,8 +637,8 @@ namespace DiskCloner
             List<DiskHealthPair> healthBad = await Task.Run(() =>
             {
                 List<DiskHealthPair> bad = new List<DiskHealthPair>();
-                DiskHealth th = EvaluateDiskHealth(disk);
-                if (th.Level != HealthLevel.Ok && th.Level != HealthLevel.Unknown)
+                DiskHealthInfo th = DiskHealth.Read(disk.Number, disk.BusType);
+                if (th.Level != HealthLevel.Good && th.Level != HealthLevel.Unknown)
                     bad.Add(new DiskHealthPair { Disk = disk, RoleLabel = disk.IsProtected ? "Disque de démarrage" : "Disque", Health = th });
                 return bad;
             });

@@ -229,7 +229,7 @@ namespace DiskCloner
                         health.Warnings = new List<string>();
                         foreach (HealthFinding finding in diag.Analysis.Findings)
                         {
-                            if (finding.Severity >= FindingSeverity.Warning)
+                            if (finding.Severity >= FindingSeverity.Minor)
                                 health.Warnings.Add(finding.Title + (finding.Detail.Length > 0 ? " — " + finding.Detail : ""));
                         }
                     }

@@ -149,7 +149,7 @@ namespace DiskCloner
         {
             _rcExpTick = null;
             if (_rcAct != null) {
-                ActFinish(_rcAct, cancelled ? ActState.Stopped : (done == 0 && errors > 0 ? ActState.Error : ActState.Success), detail);
+                ActFinish(_rcAct, cancelled ? ActState.Cancelled : (done == 0 && errors > 0 ? ActState.Failed : ActState.Done), detail);
                 _rcAct = null;
             }
             try {
