@@ -33,8 +33,8 @@ public static partial class Program {
             steps.Step(repairStep++, f.Title + "…");
             statusText.Text = "En cours : " + f.Title + "…";
             logLine("▶ " + f.Title);
-            Disk d = target;
-            string msg = await Task.Run(delegate { return BsodRepair.RunFix(d, id); });
+            BsodTarget d = target;
+            string msg = await Task.Run(delegate { return BsodRepair.RunFix(id, d, logLine); });
             logLine("   " + msg);
             results.Add((msg.StartsWith("OK") ? "✓ " : msg.StartsWith("ATTENTION") ? "⚠ " : "✕ ") + f.Title + "\n    " + msg);
             if (!msg.StartsWith("OK")) anyDamage = true;
