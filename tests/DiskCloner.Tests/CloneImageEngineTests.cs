@@ -105,6 +105,8 @@ namespace DiskCloner.Tests
             Assert.True(again.Resumed, again.ResumeNote);
             Assert.Equal(32 * MiB, again.ResumedFromBytes);
             Assert.True(again.Verified && again.VerifiedRegions > 0);
+            Assert.True(again.IdentityRegenerated, again.IdentityNote);
+            Assert.NotEqual(MadeDisk.Get(src, 512 + 56, 16), MadeDisk.Get(dst, 512 + 56, 16));   // nouveau GUID de disque
             Assert.False(File.Exists(jp));
             Assert.True(MadeDisk.Get(src, MiB, (int)(bytes - 2 * MiB)).SequenceEqual(MadeDisk.Get(dst, MiB, (int)(bytes - 2 * MiB))));
         }
