@@ -73,6 +73,24 @@ namespace DiskCloner.Tests
         }
 
         [Fact]
+        public void PartitionImageIsDeployedOnlyIntoTheChosenPartitionOfTheTarget()
+        {
+            long srcBytes = 8 * MiB, off = 5 * MiB, len = MiB;     // Windows de 1 à 5 Mo, récupération de 5 à 6 Mo
+            string src = MakeSource(srcBytes, 2048 + 4 * 2048 - 1), img = Path.Combine(dir, "part.esi");
+            var plan = CopyPlan.Full(srcBytes, "");
+            plan.Restrict(off, off + len);
+            ImageResult cap = ImageEngine.CaptureCore(src, img, plan, srcBytes, 512, "Disque test", off, len, new CloneProgressState(), CancellationToken.None);
+            Assert.True(cap.Success && cap.IsPartitionImage, cap.ErrorMessage);
+
+            string dst = Blank(Path.Combine(dir, "target.img"), 16 * MiB);
+            Assert.Contains("choisissez la partition", ImageEngine.DeployCore(img, dst, 16 * MiB, 512, new CloneProgressState(), CancellationToken.None).ErrorMessage);
+            ImageResult dep = ImageEngine.DeployCore(img, dst, 16 * MiB, 512, 9 * MiB, new CloneProgressState(), CancellationToken.None);
+            Assert.True(dep.Success && dep.Verified, dep.ErrorMessage);
+            Assert.True(MadeDisk.Get(src, off, (int)len).SequenceEqual(MadeDisk.Get(dst, 9 * MiB, (int)len)));
+            Assert.True(MadeDisk.Get(dst, 0, (int)(9 * MiB)).All(b => b == 0) && MadeDisk.Get(dst, 10 * MiB, (int)(6 * MiB)).All(b => b == 0));
+        }
+
+        [Fact]
         public void InterruptedCloneResumesFromItsJournalOnlyWhenTheCopiedPartStillMatches()
         {
             long bytes = 112 * MiB;
