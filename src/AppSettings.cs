@@ -10,6 +10,27 @@ namespace DiskCloner
         /// <summary>Empreinte SHA-256 du mot de passe d'effacement (vide = aucun mot de passe).</summary>
         public string ErasePasswordHash = "";
 
+        /// <summary>Contrôle de santé proposé à chaque disque branché.</summary>
+        public bool AutoHealthCheck = true;
+        /// <summary>Après une copie : la partition Windows occupe toute la capacité du disque.</summary>
+        public bool AutoMaximizeWindows = true;
+        /// <summary>Pendant l'agrandissement : la partition de récupération est fusionnée dans Windows (sinon déplacée).</summary>
+        public bool AutoMergeRecovery;
+        /// <summary>Copies simultanées d'une série multi-disques (0 = toutes).</summary>
+        public int MaxParallelCopies = 6;
+        /// <summary>Thème de l'interface (vide = premier thème).</summary>
+        public string Theme = "";
+        public bool AnimatedIcons = true;
+        /// <summary>Réponses automatiques (unattend.xml) appliquées au Windows déployé.</summary>
+        public bool UnattendEnabled;
+        public UnattendSettings Unattend = new UnattendSettings();
+        /// <summary>Déploiement : contrôle d'intégrité SHA-256 de l'image.</summary>
+        public bool VerifyHashOnDeploy = true;
+        /// <summary>Reprise d'un déploiement interrompu depuis son point de sécurité.</summary>
+        public bool ResumeInterrupted = true;
+        /// <summary>Nouvelle réparation du démarrage après l'agrandissement quand l'architecture a changé.</summary>
+        public bool AutoPostRepair = true;
+
         static string FilePath
         {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DiskClonerES", "reglages.xml"); }

@@ -70,6 +70,8 @@ namespace DiskCloner
                     return r;
                 }
                 string efiRoot = Path.Combine(boot.Root, "EFI");
+                r.RequiresArchChange = OtherArchBoot(uefi, boot.Root, win.Root);
+                if (r.RequiresArchChange) L("démarrage trouvé dans l'autre architecture : reconstruit en " + (uefi ? "UEFI" : "BIOS/Legacy"));
                 EspSnapshot snap = uefi ? EspGuard.Snapshot(efiRoot, L) : null;
 
                 int code; string outp;
@@ -130,6 +132,15 @@ namespace DiskCloner
             if (on.Length > 0) return on;
             BootRepairResult r = Repair(diskNumber, true);
             return r.Success ? "" : r.Message;
+        }
+
+        /// <summary>Le disque ne démarre que dans l'autre mode : aucun BCD du mode voulu, un BCD de l'autre.</summary>
+        static bool OtherArchBoot(bool uefi, string bootRoot, string winRoot)
+        {
+            string uefiBcd = Path.Combine(bootRoot, @"EFI\Microsoft\Boot\BCD");
+            string biosBcd = Path.Combine(bootRoot, @"Boot\BCD");
+            if (uefi) return !File.Exists(uefiBcd) && (File.Exists(biosBcd) || File.Exists(Path.Combine(winRoot, @"Boot\BCD")));
+            return !File.Exists(biosBcd) && (File.Exists(uefiBcd) || File.Exists(Path.Combine(winRoot, @"EFI\Microsoft\Boot\BCD")));
         }
 
         // ------------------------------------------------------------------ vérification

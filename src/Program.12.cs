@@ -56,7 +56,7 @@ namespace DiskCloner
                 try
                 {
                     pendingCleanupError = await Task.Run(() =>
-                        SysprepAccounts.RemovePending(oldAccounts));
+                        SysprepAccounts.Install(oldAccounts, delegate(string m) { }));
                 }
                 finally
                 {
@@ -97,7 +97,7 @@ namespace DiskCloner
                 SysprepReport rep;
                 try
                 {
-                    rep = await Task.Run(delegate { return SysprepHelper.RunSysprepGeneralize(SysprepHelper.LogFolder); });
+                    rep = await Task.Run(delegate { return SysprepHelper.Run(delegate(string m) { }); });
                     spw.Finish();
                 }
                 finally
@@ -129,7 +129,7 @@ namespace DiskCloner
                     if (!again) return;
                     _window.IsEnabled = false;
                     Mouse.OverrideCursor = Cursors.Wait;
-                    try { await Task.Run(delegate { return SysprepHelper.TryRemovePackages(rep.BlockingPackages); }); }
+                    try { await Task.Run(delegate { return SysprepHelper.RemovePackages(rep.BlockingPackages, delegate(string m) { }); }); }
                     finally { Mouse.OverrideCursor = null; _window.IsEnabled = true; }
                     continue;
                 }

@@ -211,17 +211,17 @@ namespace DiskCloner
             SysExtendPlan a = null;
             await RunBusyAsync("Analyse de la partition…", () =>
             {
-                a = AnalyzeSystemExtendCore((uint)deviceNumber, p.PartitionNumber,
-                    sp => _window.Dispatcher.Invoke(() => SetLedSpinner(sp)));
+                a = SystemExtend.Plan(new List<PartitionInfo>(PartitionService.GetPartitions((uint)deviceNumber, disk.Size)),
+                    p.DriveLetter, disk.PartitionStyle == 2);
                 return "";
             }, 60);
             if (a == null) return;
-            if (!a.CanExtend)
+            if (!a.Applicable)
             {
-                CustomMessageBox.Show("Procédure officielle impossible", a.Why, MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show("Procédure officielle impossible", a.Reason, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            PartitionInfo recovery = a.Windows.RecoveryAfter;
+            PartitionInfo recovery = a.Recovery;
             var dlg = BuildSystemExtendDialog(disk, a);
             dlg.Owner = _window;
             if (dlg.ShowDialog() != true) return;
@@ -248,8 +248,8 @@ namespace DiskCloner
 
             PartitionInfo fwRef = p;
             BootInfo bootRef = a.Boot;
-            WinReInfo winReRef = a.Windows.WinRe;
-            SysExtendResult result = await Task.Run(() => ExecuteSystemExtend((uint)deviceNumber, p, recovery, bootRef, winReRef, sim: _sim, log: log, ui: _window.Dispatcher, token: CancellationToken.None));
+            WinReInfo winReRef = a.WinRe;
+            SysExtendResult result = await Task.Run(() => SystemExtend.Run(disk, a, _sim, m => File.AppendAllText(log, m + "\r\n")));
             watch.Stop();
             SetBusy(false);
             _exitConfirmAllowed = false;
@@ -267,7 +267,7 @@ namespace DiskCloner
                     _extendPendingSync = true;
                 }
             }
-            ExtendStepsApply(result.Steps);
+            ExtendStepsApply(result.Log);
             _lblExtendStatus.Text = result.Success
                 ? (_sim ? "Simulation terminée : aucune modification effectuée." : Translated("La partition système a bien été étendue.")) : Translated("L'extension de la partition système a échoué. Vérifiez le disque.");
             _pbExtend.Value = result.Success ? 100 : Math.Max(0, _pbExtend.Value);
@@ -304,17 +304,17 @@ namespace DiskCloner
             SysExtendPlan a = null;
             await RunBusyAsync("Analyse de la partition…", () =>
             {
-                a = AnalyzeSystemExtendCore((uint)deviceNumber, p.PartitionNumber,
-                    sp => _window.Dispatcher.Invoke(() => SetLedSpinner(sp)));
+                a = SystemExtend.Plan(new List<PartitionInfo>(PartitionService.GetPartitions((uint)deviceNumber, disk.Size)),
+                    p.DriveLetter, disk.PartitionStyle == 2);
                 return "";
             }, 60);
             if (a == null) return;
-            if (!a.CanExtend)
+            if (!a.Applicable)
             {
-                CustomMessageBox.Show("Procédure officielle impossible", a.Why, MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show("Procédure officielle impossible", a.Reason, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            PartitionInfo recovery = a.Windows.RecoveryAfter;
+            PartitionInfo recovery = a.Recovery;
             var dlg = BuildSystemExtendDialog(disk, a);
             dlg.Owner = _window;
             if (dlg.ShowDialog() != true) return;
@@ -339,8 +339,8 @@ namespace DiskCloner
 
             PartitionInfo fwRef = p;
             BootInfo bootRef = a.Boot;
-            WinReInfo winReRef = a.Windows.WinRe;
-            SysExtendResult result = await Task.Run(() => ExecuteSystemExtend((uint)deviceNumber, p, recovery, bootRef, winReRef, sim: _sim, log: log, ui: _window.Dispatcher, token: CancellationToken.None));
+            WinReInfo winReRef = a.WinRe;
+            SysExtendResult result = await Task.Run(() => SystemExtend.Run(disk, a, _sim, m => File.AppendAllText(log, m + "\r\n")));
             watch.Stop();
             SetBusy(false);
             _exitConfirmAllowed = false;
@@ -358,7 +358,7 @@ namespace DiskCloner
                     _extendPendingSync = true;
                 }
             }
-            ExtendStepsApply(result.Steps);
+            ExtendStepsApply(result.Log);
             _lblExtendStatus.Text = result.Success
                 ? (_sim ? "Simulation terminée : aucune modification effectuée." : Translated("La partition système a bien été étendue.")) : Translated("L'extension de la partition système a échoué. Vérifiez le disque.");
             _pbExtend.Value = result.Success ? 100 : Math.Max(0, _pbExtend.Value);

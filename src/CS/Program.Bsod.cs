@@ -42,7 +42,7 @@ namespace DiskCloner
                 string error = "";
                 try
                 {
-                    p = await Task.Run(() => DiskConvertService.Analyze(d.Number));
+                    p = await Task.Run(() => DiskConvertService.Plan(d, null));
                 }
                 catch (Exception ex)
                 {
@@ -235,8 +235,8 @@ namespace DiskCloner
                         ConvertPlan pl = plan;
                         bool sys = viaMbr2Gpt;
                         result = await Task.Run(() => sys
-                            ? DiskConvertService.ConvertSystemMbrToGpt(disk.Number, cvLog)
-                            : DiskConvertService.Convert(disk.Number, pl, cvLog));
+                            ? DiskConvertService.ConvertRunningSystemToGpt(disk, cvLog)
+                            : DiskConvertService.Convert(disk, pl, cvLog));
                         cvw.Finish();
                     }
                     catch (Exception ex)

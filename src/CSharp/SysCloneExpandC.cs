@@ -6,7 +6,7 @@ namespace DiskCloner {
     //  Agrandissement de la partition Windows après un clonage :
     //  plan calculé et résultat de l'opération.
     // ============================================================
-    public sealed class SysExtendPlan {
+    public sealed partial class SysExtendPlan {
         public bool Applicable;
         public bool Gpt;
         public PartitionInfo Windows;

@@ -34,6 +34,7 @@ namespace DiskCloner {
             }
             plan.Recovery = ordered[w + 1];
             plan.RecoveryLock = true;
+            plan.Describe(parts);
             ulong diskEnd = 0;
             foreach (PartitionInfo p in parts) diskEnd += p.Size;
             ulong recEnd = plan.Recovery.Offset + plan.Recovery.Size;
@@ -62,7 +63,7 @@ namespace DiskCloner {
             int code; string outp;
 
             if (!Tool(dry, L, "reagentc.exe", "/disable", out code, out outp)) return Fail(res, L, "reagentc ne répond pas : rien n'a été modifié.");
-            string backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Recovery", "Winre.wim");
+            string backup = plan.WinRe.WimBackup;
             if (!dry && !File.Exists(backup)) {
                 Tool(false, L, "reagentc.exe", "/enable", out code, out outp);
                 return Fail(res, L, "Winre.wim n'a pas été retrouvé dans Windows après reagentc /disable : la récupération n'a pas été supprimée.");

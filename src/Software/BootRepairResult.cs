@@ -11,5 +11,6 @@ namespace DiskCloner
         public string HardwareNote = "";
         public string UnattendNote = "";
         public string Checks = "";
+        public bool RequiresArchChange;  // le démarrage a dû changer d'architecture (BIOS ↔ UEFI)
     }
 }

@@ -202,7 +202,7 @@ namespace DiskCloner
             _lblDeployEta.Text = ""; _lblDeploySpeed.Text = "";
             StepsSet(_deploySteps, 1);
             UnattendSettings unattendForDeploy = null;
-            if (_settings.AutoInstallAfterDeploy && _settings.Unattend.IsComplete && !string.IsNullOrEmpty(_unattendPassword))
+            if (_settings.UnattendEnabled && _settings.Unattend.IsComplete && !string.IsNullOrEmpty(_unattendPassword))
             {
                 unattendForDeploy = new UnattendSettings
                 {

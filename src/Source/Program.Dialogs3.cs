@@ -205,7 +205,7 @@ namespace DiskCloner
             }
             catch (Exception ex)
             {
-                res = new SysExtendResult { Log = "(exception : " + ex.Message + ")" };
+                res = new SysExtendResult { Log = new List<string> { "(exception : " + ex.Message + ")" } };
                 res.Errors.Add(ex.Message);
             }
             finally { Mouse.OverrideCursor = null; }

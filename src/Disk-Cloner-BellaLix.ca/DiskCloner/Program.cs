@@ -55,7 +55,7 @@ public static partial class Program {
                 say("Clonage réussi.");
                 bar.Value = 1;
                 percentLabel.Text = "100 %";
-                int dstNum = dst.Number;
+                uint dstNum = dst.Number;
                 status.Text = "Réparation du démarrage...";
                 NativeMethods.RefreshPartitionTable(dstNum);
                 DiskInfo cur = dst;
@@ -66,7 +66,7 @@ public static partial class Program {
 
                 if (_settings.AutoMaximizeWindows && offErr.Length == 0) {
                     status.Text = "Utilisation de toute la capacité du disque...";
-                    MaximizeResult mx = await Task.Run(delegate { return PartitionService.MaximizeSystemPartition(dstNum); });
+                    MaximizeResult mx = await Task.Run(delegate { return DiskPartitioner.MaximizeWindowsVolume(dstNum); });
                     say("Capacité : " + mx.Message);
                 }
 

@@ -147,13 +147,13 @@ namespace DiskCloner
                 _lblCloneStatus.Text = "Réduction temporaire de la partition Windows du disque source...";
                 SetActionButtonVisual(_btnClone, true, true, actionLabel, "Réduction de la partition source...");
                 string redMsg = await Task.Run<string>(() =>
-                    PartitionOps.ReducePartition(shrinkPlan.DiskNumber, shrinkPlan.PartitionNumber,
+                    PartitionOps.ReducePartition(shrinkPlan.DiskNumber, shrinkPlan.WinPartNumber,
                         shrinkPlan.NewWinBytes, out shrinkPart));
                 if (redMsg.Length > 0)
                 {
                     // `reduction impossible : source intacte, aucune ecriture encore -> on annule proprement
                     string rest = await Task.Run<string>(() =>
-                        PartitionOps.GrowPartition(shrinkPlan.DiskNumber, shrinkPlan.PartitionNumber,
+                        PartitionOps.GrowPartition(shrinkPlan.DiskNumber, shrinkPlan.WinPartNumber,
                             (UInt64)shrinkPlan.OldWinBytes, 0, 0));
                     try { DiskService.SetOffline(dst.Number, false); } catch { }
                     NativeMethods.PreventSleep(false);
@@ -193,7 +193,7 @@ namespace DiskCloner
                 _lblCloneStatus.Text = "Rétablissement de la taille d'origine de la partition source...";
                 SetActionButtonVisual(_btnClone, true, true, actionLabel, "Rétablissement de la source...");
                 shrinkRestoreError = await Task.Run<string>(() =>
-                    PartitionOps.GrowPartition(shrinkPlan.DiskNumber, shrinkPlan.PartitionNumber,
+                    PartitionOps.GrowPartition(shrinkPlan.DiskNumber, shrinkPlan.WinPartNumber,
                         (UInt64)shrinkPlan.OldWinBytes, 0, 0));
                 shrinkRestoreNote = shrinkRestoreError.Length == 0
                     ? "\n\nLa partition Windows du disque source a été remise à sa taille d'origine (" + PartitionInfo.FormatBytes((ulong)shrinkPlan.OldWinBytes) + ")."

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace DiskCloner
 {
-    public sealed class UnattendSettings
+    public sealed partial class UnattendSettings
     {
         public string ComputerName = "*";
         public string Language = "fr-CA";
