@@ -154,7 +154,7 @@ namespace DiskCloner
             refreshRestore = delegate
             {
                 restoreHost.Children.Clear();
-                List<PartitionBackup.RestoreCandidate> cands = PartitionBackup.ListRestorable();
+                List<TableBackup> cands = DiskConvertService.ListBackups();
                 if (cands.Count == 0) return;
                 Border card = new Border
                 {
@@ -176,27 +176,27 @@ namespace DiskCloner
                 {
                     List<string> labels = new List<string>();
                     List<string> subs = new List<string>();
-                    foreach (PartitionBackup.RestoreCandidate cand in cands)
+                    foreach (TableBackup cand in cands)
                     {
-                        labels.Add("Disque " + cand.DiskNumber + " · " + cand.Model);
-                        subs.Add("Sauvegarde du " + cand.TakenAt.ToString("dd/MM/yyyy HH:mm") + " · objectif " + cand.TargetStyle);
+                        labels.Add("Disque " + cand.DiskNumber + " · " + cand.SizeText);
+                        subs.Add("Sauvegarde du " + cand.When.ToString("dd/MM/yyyy HH:mm") + " · objectif " + cand.Style);
                     }
                     List<int> pick = PickFromList("Restauration", "Choisissez la sauvegarde à restaurer :",
                         labels, subs, false, "Restaurer");
                     if (pick == null) return;
-                    PartitionBackup.RestoreCandidate c = cands[pick[0]];
+                    TableBackup c = cands[pick[0]];
                     MessageBoxResult confirm = DarkMessageBox.Show(dlg,
                         "Restaurer la table de partitions du disque " + c.DiskNumber + " ?\n\n" +
-                        c.Model + "\nSauvegarde du " + c.TakenAt.ToString("dd/MM/yyyy HH:mm") + ".\n\n" +
+                        c.SizeText + "\nSauvegarde du " + c.When.ToString("dd/MM/yyyy HH:mm") + ".\n\n" +
                         "Cette opération réinitialise la disposition des partitions du disque pour correspondre à la sauvegarde. Les données des partitions (fichiers) ne sont pas effacées si les mêmes partitions sont recréées au même endroit.",
                         "Confirmer la restauration", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
                     if (confirm != MessageBoxResult.OK) return;
                     btn.IsEnabled = false;
-                    var rt = Task.Factory.StartNew(delegate { return PartitionBackup.Restore(c.File); });
+                    var rt = Task.Factory.StartNew(delegate { return DiskConvertService.RestoreTable(DriveUtils.GetDiskByNumber(c.DiskNumber), c, null); });
                     rt.ContinueWith(delegate
                     {
                         bool ok = rt.Result.Success;
-                        LogLine("Restauration depuis " + c.File + " : " + rt.Result.Message);
+                        LogLine("Restauration depuis " + c.Path + " : " + rt.Result.Message);
                         ShowResultDialog(ok ? "success" : "error", ok ? "Restauration effectuée" : "Restauration impossible", rt.Result.Message);
                         btn.IsEnabled = true;
                         if (ok)
@@ -263,7 +263,7 @@ namespace DiskCloner
             footer.Children.Add(convertBtn);
 
             DiskInfo selected = null;
-            DiskPartitioning plan = null;
+            ConvertPlan plan = null;
             bool viaMbr2Gpt = false;
             int counter = 0;
 
@@ -284,37 +284,37 @@ namespace DiskCloner
                 diskLine.Text = "Analyse du disque en cours…";
                 diskLine.Foreground = textSecondary;
                 counter++;
-                Task<DiskPartitioning> read = Task.Factory.StartNew(
-                    delegate { return PartitionConversion.Analyze(chosen.Number); });
+                Task<ConvertPlan> read = Task.Factory.StartNew(
+                    delegate { return DiskConvertService.Plan(chosen, null); });
                 read.ContinueWith(delegate
                 {
                     if (selected != chosen) return;
-                    DiskPartitioning p = read.Result;
+                    ConvertPlan p = read.Result;
                     plan = p;
                     viaMbr2Gpt = false;
-                    if (!p.Success && PartitionConversion.Mbr2GptTool() != null &&
-                        PartitionConversion.IsProbablyWindowsBootDisk(chosen) &&
-                        p.Message.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (!p.Feasible && DiskConvertService.SystemMbr2GptAvailable().Length > 0 &&
+                        BootRepair.DiskHasWindows(chosen.Number, null) &&
+                        p.Error.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         viaMbr2Gpt = true;
-                        p.Success = true;
-                        p.CanConvert = true;
-                        p.Message = "Le disque contient Windows : conversion via l'outil officiel de Microsoft (il gère seul le démarrage du système).";
+                        p.Feasible = true;
+                        p.Feasible = true;
+                        p.Error = "Le disque contient Windows : conversion via l'outil officiel de Microsoft (il gère seul le démarrage du système).";
                     }
-                    if (!p.Success)
+                    if (!p.Feasible)
                     {
-                        diskLine.Text = p.Message;
+                        diskLine.Text = p.Error;
                         diskLine.Foreground = BrH("#C62828");
                         convertBtn.IsEnabled = false;
-                        AddConvertCard(resultHost, "error", "Conversion indisponible", p.Message);
+                        AddConvertCard(resultHost, "error", "Conversion indisponible", p.Error);
                         return;
                     }
-                    diskLine.Text = (p.OriginalStyle == "MBR" ? "MBR → GPT" : "GPT → MBR") +
-                        (p.ContainsWindows ? "  ·  Windows détecté (démarrage reconstruit automatiquement)" : "");
+                    diskLine.Text = (p.From == "MBR" ? "MBR → GPT" : "GPT → MBR") +
+                        (p.WindowsDisk ? "  ·  Windows détecté (démarrage reconstruit automatiquement)" : "");
                     diskLine.Foreground = textSecondary;
                     AddConvertCard(resultHost, "info", "Opération prévue",
-                        p.Summary + "\n" + p.Sure1.Replace("\r\n", "\n"));
-                    convertBtn.IsEnabled = p.CanConvert;
+                        p.Summary + "\n" + string.Join("\n", p.Warnings.ToArray()));
+                    convertBtn.IsEnabled = p.Feasible;
                 }, TaskScheduler.FromCurrentSynchronizationContext());
             };
 
@@ -331,15 +331,15 @@ namespace DiskCloner
 
             convertBtn.Click += delegate
             {
-                if (plan == null || !plan.Success) return;
-                string targetName = plan.OriginalStyle == "MBR" ? "GPT" : "MBR";
+                if (plan == null || !plan.Feasible) return;
+                string targetName = plan.From == "MBR" ? "GPT" : "MBR";
                 bool onlyFree = plan.PartitionsOnly;
                 StackPanel warn = new StackPanel { Margin = new Thickness(22, 18, 22, 14) };
-                warn.Children.Add(Tb("Conversion du disque " + selected.Number + " (" + plan.OriginalStyle + " → " + targetName + ")",
+                warn.Children.Add(Tb("Conversion du disque " + selected.Number + " (" + plan.From + " → " + targetName + ")",
                     14, FontWeights.Bold, textPrimary, new Thickness(0, 0, 0, 8)));
                 warn.Children.Add(Tb((onlyFree
                         ? "Aucune partition ne sera modifiée : seul le style des TABLES de partitions est changé."
-                        : "Cette opération réécrit les tables de partitions du disque pour passer de " + plan.OriginalStyle + " à " + targetName + ".") +
+                        : "Cette opération réécrit les tables de partitions du disque pour passer de " + plan.From + " à " + targetName + ".") +
                     "\n\nVos fichiers ne sont pas effacés, mais par sécurité, faites d'abord une sauvegarde de vos données importantes. Ne coupez pas l'alimentation pendant l'opération.",
                     12.5, FontWeights.Normal, textPrimary, new Thickness(0, 0, 0, 10)));
                 Border chk = new Border
@@ -413,7 +413,7 @@ namespace DiskCloner
                 closeBtn.IsEnabled = false;
                 combo.IsEnabled = false;
                 resultHost.Children.Clear();
-                setHero.Text = "Conversion du disque " + selected.Number + "  (" + plan.OriginalStyle + " → " + targetName + ")";
+                setHero.Text = "Conversion du disque " + selected.Number + "  (" + plan.From + " → " + targetName + ")";
                 setHeroBusy.Text = "Étape 1/3 · Sauvegarde des tables actuelles";
 
                 uint diskNum = selected.Number;
@@ -422,8 +422,8 @@ namespace DiskCloner
                 {
                     try
                     {
-                        if (useTool) return PartitionConversion.ConvertWithMbr2Gpt(diskNum);
-                        return PartitionConversion.ConvertNative(diskNum, delegate(string s) { LogLine(s); });
+                        if (useTool) return DiskConvertService.ConvertRunningSystemToGpt(DriveUtils.GetDiskByNumber(diskNum), delegate(string s) { LogLine(s); }).Success;
+                        return DiskConvertService.Convert(DriveUtils.GetDiskByNumber(diskNum), plan, delegate(string s) { LogLine(s); }).Success;
                     }
                     catch (Exception ex)
                     {
@@ -442,9 +442,9 @@ namespace DiskCloner
                         setHero.Text = "Conversion terminée";
                         setHeroBusy.Text = "";
                         AddConvertCard(resultHost, "success", "Le disque a été converti",
-                            (plan.OriginalStyle == "MBR" ? "Le disque est désormais en GPT (UEFI/Windows 11). " : "Le disque est désormais en MBR (BIOS/legacy). ") +
+                            (plan.From == "MBR" ? "Le disque est désormais en GPT (UEFI/Windows 11). " : "Le disque est désormais en MBR (BIOS/legacy). ") +
                             "Aucune partition n'a été effacée ni recopiée. " +
-                            (plan.ContainsWindows ? "Le démarrage Windows a été reconstruit." : "Tous vos volumes sont toujours accessibles.") +
+                            (plan.WindowsDisk ? "Le démarrage Windows a été reconstruit." : "Tous vos volumes sont toujours accessibles.") +
                             "\n\nUne copie des anciennes tables est conservée dans Documents\\DiskClonerES.");
                         ShowResultDialog("success", "Conversion réussie",
                             "Le disque " + selected.Number + " est maintenant en " + targetName + ". Toutes les partitions et vos données ont été conservées.");

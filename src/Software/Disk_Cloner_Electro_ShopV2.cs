@@ -344,7 +344,7 @@ namespace DiskCloner
 namespace DiskCloner
 {
     /// <summary>Un volume concerné, vu par BitLocker.</summary>
-    public sealed class BlVolume
+    public sealed partial class BlVolume
     {
         public string Letter;          // « C: »
         public string Label = "";      // libellé (peut être vide pour un lecteur verrouillé)

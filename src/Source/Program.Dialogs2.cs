@@ -153,7 +153,7 @@ namespace DiskCloner
             }
 
             // Warn only if Windows reports a Windows installation (bandeau Sauvegarder only), else go straight on.
-            if (todo.Exists(v => v.IsOs) && !ShowConfirmDialog("Réparation BitLocker",
+            if (todo.Exists(v => v.IsSystem) && !ShowConfirmDialog("Réparation BitLocker",
                     "Ce disque est la partition Windows elle-même. Vous pouvez continuer ; Windows reste allumé pendant le déchiffrement, mais vous le perfomerez depuis un WinPE ou depuis un autre PC électron branché.",
                     "Continuer", "Annuler"))
                 return;
