@@ -14,7 +14,7 @@ namespace DiskCloner
     /// Vérification EN LIGNE de la licence : jetons signés RSA-2048 SHA-256. Le serveur
     /// détient la clé privée, ce binaire n'embarque que la publique.
     /// </summary>
-    public static class OnlineLicense
+    public static partial class OnlineLicense
     {
         // URL du serveur par défaut. Un repli (www. ↔ sans www) est tenté en silence
         // si la première URL est injoignable (voir Bases()).
@@ -177,6 +177,8 @@ namespace DiskCloner
 
         public static ServerReply Call(string action, string licenseKey, string priorToken, LicenseContact contact)
         {
+            Interlocked.Increment(ref _callsInFlight);
+            try {
             ServerReply lastReach = null;
             foreach (string baseUrl in Bases())
             {
@@ -185,6 +187,7 @@ namespace DiskCloner
                 lastReach = r;
             }
             return lastReach;
+            } finally { Interlocked.Decrement(ref _callsInFlight); }
         }
 
         private static ServerReply CallAt(string baseUrl, string action, string licenseKey, string priorToken, LicenseContact contact)
@@ -434,14 +437,14 @@ namespace DiskCloner
             if (rr.Token == null)
                 return rr.Reached ? "Le serveur de licences a renvoye une reponse inattendue. Reessayez dans un instant."
                                   : "Impossible de joindre le serveur de licences. Verifiez la connexion Internet, puis reessayez.";
-            OnlineLicense.ApplyReply(rr, "check"); OnlineLicense.StoreContact(c);
+            OnlineLicense.ApplyReply(rr, "check"); OnlineLicense.SaveContact(c);
             if (!rr.Token.Ok) return rr.Token.Message.Length > 0 ? rr.Token.Message : "La licence a ete refusee par le serveur.";
             return null;
         }
 
         /// <summary>Mémorise les coordonnées du bénéficiaire pour pré-remplir le
         /// formulaire de réactivation.</summary>
-        public static void StoreContact(LicenseContact c)
+        public static void SaveContact(LicenseContact c)
         {
             if (c == null) return;
             OnlineState st = LoadState();
