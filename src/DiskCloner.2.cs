@@ -25,7 +25,7 @@ namespace DiskCloner
                 // Chaque lecture a son propre planning : on ne perd plus le volet de
                 // l'un parce que celui qui passe derrière se termine avant.
                 uint sdn = disk.Number; ulong sds = disk.Size;
-                var task = Task.Run(() => DiskService.GetPartitionsForDisk(sdn, sds));
+                var task = Task.Run(() => PartitionService.GetPartitions(sdn, sds));
                 // Aucun volet ne doit rester sur « lecture… » s'il manque des volumes. On
                 // accepte 20 s (un disque lent qui fouille peut tarder), puis on affiche
                 // ce qu'on a déjà.

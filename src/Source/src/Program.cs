@@ -309,7 +309,7 @@ namespace DiskCloner
         private static async void LoadPartitionsAsync(DiskInfo disk, Border holder, int token)
         {
             List<PartitionInfo> parts = null;
-            try { parts = await System.Threading.Tasks.Task.Run(() => DiskService.GetPartitions(disk.Number)); }
+            try { parts = await System.Threading.Tasks.Task.Run(() => PartitionService.GetPartitions(disk.Number, disk.Size)); }
             catch { parts = new List<PartitionInfo>(); }
             if (parts == null) parts = new List<PartitionInfo>();
             _partCache[PartKey(disk)] = parts;
