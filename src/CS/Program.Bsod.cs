@@ -269,12 +269,12 @@ namespace DiskCloner
                 }
 
                 RefreshDisksAsync(null);
-                DiskInfo again = _allDisks.FirstOrDefault(x => x.Serial == disk.Serial);
+                DiskInfo again = _allDisks.FirstOrDefault(x => x.SerialNumber == disk.SerialNumber);
                 combo.Items.Clear();
                 foreach (DiskInfo c in _allDisks)
                     combo.Items.Add(c);
                 if (again != null)
-                    combo.SelectedItem = combo.Items.Cast<DiskInfo>().FirstOrDefault(x => x.Serial == again.Serial);
+                    combo.SelectedItem = combo.Items.Cast<DiskInfo>().FirstOrDefault(x => x.SerialNumber == again.SerialNumber);
             }
         }
 

@@ -160,7 +160,7 @@ namespace DiskCloner
                     Mouse.OverrideCursor = null;
                 }
                 if (shrinkError.Length > 0) {
-                    string restoreError = await Task.Run(() => ShrinkClone.Restore(analysis));
+                    string restoreError = await Task.Run(() => ShrinkClone.RestoreSource(analysis));
                     foreach (DiskInfo d in smaller) {
                         if (!ready.Contains(d)) continue;
                         int un = d.Number;

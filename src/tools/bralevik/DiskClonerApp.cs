@@ -87,7 +87,7 @@ namespace DiskCloner
 
             // reprise du clonage interrompu s`il en existe un pour cette paire (signature src+dst+plan)
             bool resumeConfirmed = false;
-            CloneJournal resume = CloneEngine.FindResume(src, dst);
+            ResumeInfo resume = CloneEngine.FindResume(src, dst);
             if (resume != null)
             {
                 string resumeMsg = "Une copie de ce disque vers ce disque a été interrompue à " + resume.Percent + " % (" + resume.SavedUtc.ToLocalTime().ToString("g") + ").\n\nReprendre fait gagner du temps : seule la fin est recopiée, après contrôle des derniers blocs déjà copiés. Ne reprenez que si le disque SOURCE n'a pas été utilisé ni modifié depuis (le logiciel vérifie, et recommence tout seul si les derniers blocs ne correspondent plus).\n\n« Recommencer » efface le point de reprise et recopie tout le disque.";
