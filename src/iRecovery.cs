@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using DiskCloner.Iso;
 using DiskCloner.Recovery;
 
 namespace DiskCloner
@@ -280,21 +279,21 @@ namespace DiskCloner
                     if (img != null)
                     {
                         status("Lecture de l’image disque : " + Path.GetFileName(img) + "…");
-                        src = new FileSource(img);
+                        src = new ImageFileSource(img, 512);
                     }
                     else
                     {
                         status("Accès au disque physique " + disk + "…");
-                        src = new RawDiskSource(@"\\.\PhysicalDrive" + disk);
+                        src = new PhysicalDiskSource(disk);
                     }
                     _rcScanSrc = src;
 
                     List<RecoveredEntry> all;
                     if (carving)
                     {
-                        List<CarvedFile> carved = CarveEngine.Scan(src, token, delegate(int p) { pct(p);
-                                status(p > 0 ? "Recherche directe des fichiers… " + p + " %" : "Recherche directe des fichiers…"); });
-                        all = CarveEngine.ToEntries(carved);
+                        List<CarvedCandidate> carved = CarvingEngine.Scan(src, 0L, src.Length, delegate(CarvingProgress cp) { int p = (int)(cp.Scanned * 100 / Math.Max(1L, cp.Total)); pct(p);
+                                status(p > 0 ? "Recherche directe des fichiers… " + p + " %" : "Recherche directe des fichiers…"); token.ThrowIfCancellationRequested(); return true; });
+                        all = RecoveryEngine.ToEntries(carved);
                     }
                     else
                     {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using DiskCloner.Recovery;
 using DiskCloner.Rescue;
@@ -89,6 +90,42 @@ namespace DiskCloner.Tests
                 }
             }
             finally { Directory.Delete(dir, true); }
+        }
+
+        // Support de debit connu (chaque lecture dure le temps de ses octets), illisible de badFrom a la fin.
+        private sealed class TimedSource : BlockSourceBase
+        {
+            private readonly long _badFrom;
+            public TimedSource(long size, long badFrom)
+            {
+                _badFrom = badFrom;
+                _identity = new SourceIdentity { Kind = "disk", SizeBytes = size, LogicalSectorSize = 512 };
+            }
+            protected override int ReadRaw(long offset, byte[] buffer, int bufferOffset, int count)
+            {
+                if (offset + count > _badFrom) throw new IOException("secteur illisible");
+                Thread.Sleep((int)(count * 10L / (1 << 20)));     // 100 Mo/s
+                return count;
+            }
+            public override void Dispose() { }
+        }
+
+        [Fact]
+        public void RescueEstimateTimesTheSourceAndGradesUnreadableSectorsWorse()
+        {
+            const long size = 20L << 30;
+            var healthy = new TimedSource(size, size);
+            QualityReport q = QualityAnalyzer.Quick(healthy, CancellationToken.None);
+            SpeedProfile p = SpeedProbe.Sample(healthy, 16, 4 << 20, CancellationToken.None);
+            Assert.Equal(0, q.Grade);
+            RescueEstimate e = RescueEstimateService.Compute((ulong)size, q, p);
+            Match m = Regex.Match(e.Duration, @"environ (\d+) min (\d+) s");
+            Assert.True(m.Success, e.Duration);
+            Assert.InRange(int.Parse(m.Groups[1].Value) * 60 + int.Parse(m.Groups[2].Value), 200, 320);   // 20 Go a 100 Mo/s : 205 s
+
+            QualityReport bad = QualityAnalyzer.Quick(new TimedSource(size, size - size / 10), CancellationToken.None);
+            Assert.Equal(2, bad.Grade);
+            Assert.Contains("au moins", RescueEstimateService.Compute((ulong)size, bad, p).Duration);
         }
     }
 }

@@ -537,7 +537,7 @@ namespace DiskCloner
 
             DateTime started = DateTime.Now;
             bool fragile = _rsFragile, thermalOn = _rsThermal, newSig = _rsNewSig;
-            DiskCloner.Rescue.SourceTwins twins = RescueGuard.Twins(src, dst);
+            bool twins = RescueGuard.Twins(src, dst);
             string kind = src.BusType == 17 ? "NVMe" : fragile ? "HDD" : "SSD";
             CancellationToken token = _rsCts.Token;
             BuildDiagPage();
@@ -549,8 +549,8 @@ namespace DiskCloner
                 {
                     session = extra ? RescueSession.StartExtra(src, dst)
                         : (resume ? RescueSession.Resume(src, dst) : RescueSession.Start(src, dst));
-                    Diag.ThermalPolicy thermal = thermalOn
-                        ? Diag.ThermalPolicy.For(kind) : Diag.ThermalPolicy.For("unknown");
+                    ThermalGate thermal = thermalOn
+                        ? new ThermalGate(kind, true, () => DiskHealth.Read(src.Number, src.BusType).TemperatureC, null) : new ThermalGate("unknown", false, null, null);
                     int tempFails = 0;
                     Action<string, string> note = delegate(string a, string b) { if (a == "thermal") _rsNote = b; };
                     Func<long, string> temp = delegate(long offset)
