@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace DiskCloner
@@ -21,6 +22,42 @@ namespace DiskCloner
         public bool IsOffline;
         public uint LogicalSectorSize = 512;
         public int PartitionCount;            // MSFT_Disk.NumberOfPartitions
+        public string Model = "";             // MSFT_Disk.Model
+        public string VendorId = "";          // « ven_ » de l'identifiant PnP (MSFT_Disk.Path)
+        public string ProductId = "";         // « prod_ » de l'identifiant PnP
+
+        private List<PartitionInfo> _partitions;
+
+        /// <summary>Partitions du disque, espaces non alloués compris (MSFT_Partition), lues à la première demande.</summary>
+        public List<PartitionInfo> Partitions
+        {
+            get
+            {
+                if (_partitions == null) _partitions = PartitionService.GetPartitions(Number, Size);
+                return _partitions;
+            }
+        }
+
+        /// <summary>Santé du disque lue à la demande (température pour le contrôle thermique).</summary>
+        public DiskHealthSnapshot Health { get { return new DiskHealthSnapshot(this); } }
+
+        /// <summary>Disque du système en cours, branché en interne (pas sur USB).</summary>
+        public bool IsInternalSystem { get { return IsProtected && BusType != 7; } }
+
+        /// <summary>Met le disque en ligne ou hors ligne (MSFT_Disk Online/Offline) ; "" si c'est fait, sinon la raison.</summary>
+        public string SetOnlineState(bool online)
+        {
+            try
+            {
+                DiskService.SetOffline(Number, !online);
+                IsOffline = !online;
+                return "";
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
 
         /// <summary>Disque du système en cours : jamais d'écriture dessus.</summary>
         public bool IsProtected { get { return IsSystem || IsBoot; } }

@@ -111,7 +111,7 @@ namespace DiskCloner
             var failures = new List<string>();
             var pending = new List<KeyValuePair<DiskInfo, Task<string>>>();
             foreach (DiskInfo d in chosen) {
-                int dn = d.Number;
+                uint dn = d.Number;
                 if (DiskInUse(c, dn, null)) {
                     failures.Add("Disque " + dn + " : déjà utilisé par une copie en cours.");
                 } else {
@@ -139,7 +139,7 @@ namespace DiskCloner
                         ready.Remove(d);
                         replaced.Add("Disque " + d.Number + " (" + d.DisplayName + ") : débranché ou remplacé pendant la préparation — non lancé.");
                         if (now != null) {
-                            int wn = d.Number;
+                            uint wn = d.Number;
                             await AwaitOrTimeout(Task.Run(() => ReleaseTargetDisk(c, wn)), 30, "");
                         }
                     }
@@ -163,7 +163,7 @@ namespace DiskCloner
                     string restoreError = await Task.Run(() => ShrinkClone.RestoreSource(analysis));
                     foreach (DiskInfo d in smaller) {
                         if (!ready.Contains(d)) continue;
-                        int un = d.Number;
+                        uint un = d.Number;
                         await AwaitOrTimeout(Task.Run(() => ReleaseTargetDisk(c, un)), 30, "");
                         ready.Remove(d);
                     }
@@ -179,7 +179,7 @@ namespace DiskCloner
                         if (plan.Error.Length == 0) continue;
                         ready.Remove(d);
                         tooSmall.Add("Disque " + d.Number + " : " + plan.Error);
-                        int tn = d.Number;
+                        uint tn = d.Number;
                         await AwaitOrTimeout(Task.Run(() => ReleaseTargetDisk(c, tn)), 30, "");
                     }
                     if (tooSmall.Count > 0)

@@ -275,7 +275,7 @@ namespace DiskCloner
                 plan = null;
                 resultHost.Children.Clear();
                 convertBtn.IsEnabled = false;
-                if (chosen.IsBusy || chosen.IsProtected)
+                if (_busyDisks.Contains(chosen.Number) || chosen.IsProtected)
                 {
                     diskLine.Text = "Ce disque ne peut pas être converti.";
                     diskLine.Foreground = BrH("#C62828");

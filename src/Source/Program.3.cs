@@ -268,14 +268,14 @@ namespace DiskCloner
                     var resumeDd = _settings.ResumeInterrupted && File.Exists(_cloneStatePath) && File.Exists(_cloneStatePath + ".bak");
                     if (resumeDd) LogLine("[DEPLOY] Reprise d'un déploiement interrompu depuis leur point de sécurité.", LogType.Info);
                     bool from83;
-                    var identity8dot3 = dst.PartitionStyle == "MBR" && (Is8dot3VolumeLabel(dst.VolumeLabel) || Is8dot3VolumeLabel(dst.Partitions.Select(p => p.VolumeLabel).FirstOrDefault(l => !string.IsNullOrEmpty(l))));
+                    var identity8dot3 = dst.PartitionStyleName == "MBR" && (Is8dot3VolumeLabel(dst.VolumeLabel) || Is8dot3VolumeLabel(dst.Partitions.Select(p => p.VolumeLabel).FirstOrDefault(l => !string.IsNullOrEmpty(l))));
                     if (identity8dot3 && AreWindowsVolumesInUse(dst.Number))
                     {
                         from83 = _lastEditionImageIsWim && File.Exists(_lastCloneImage);
                         LogLine("[DEPLOY][SECURITE][008] Étiquette 8.3 d'un volume Windows en service sur le disque MBR cible — " + (from83 ? "apprentissage depuis l'image (originale sauvegardée auparavant)." : "restauration de l'originale bloquée, rien n'est écrit."), LogType.Warning);
                     }
                     else from83 = false;
-                    result = await Task.Run(() => _lastCloneImageIsWim ? ImageService.Deploy(offNum, _lastCloneImage, selectedIdx, _cloneCts.Token, progress, ddHashOk, editionFileDeploy, labelHintDeploy, unattendForDeploy, dlRecovery, resumeDd, from83) : DiskService.Restore(offNum, _lastCloneImage, _cloneCts.Token, progress, ddHashOk));
+                    result = await Task.Run(() => _lastCloneImageIsWim ? ImageService.Deploy(offNum, _lastCloneImage, selectedIdx, _cloneCts.Token, progress, ddHashOk, editionFileDeploy, labelHintDeploy, unattendForDeploy, dlRecovery, resumeDd, from83) : ImageEngine.DeployAsync(_lastCloneImage, dst, progress, _cloneCts.Token).Result);
                     if (_cloneCts.IsCancellationRequested)
                     {
                         UndoProtection();
@@ -285,7 +285,7 @@ namespace DiskCloner
                     else if (!result.Success)
                     {
                         FlashEject(offNum);
-                        LogLine("[DEPLOY] " + result.Message, LogType.Error);
+                        LogLine("[DEPLOY] " + result.ErrorMessage, LogType.Error);
                         _lblDeployStatus.Text = "Échec du déploiement."; _pbDeploy.Value = 0;
                     }
                     else

@@ -55,7 +55,7 @@ public static partial class Program {
                 say("Clonage réussi.");
                 bar.Value = 1;
                 percentLabel.Text = "100 %";
-                int dstNum = dst.Number;
+                uint dstNum = dst.Number;
                 status.Text = "Réparation du démarrage...";
                 NativeMethods.RefreshPartitionTable(dstNum);
                 DiskInfo cur = dst;

@@ -218,7 +218,7 @@ namespace DiskCloner
                 });
                 nextFin();
                 _lblCloneStatus.Text = "Remise en ligne du disque...";
-                onlineError = await Task.Run<string>(() => dst.SetOnlineState(true, state));
+                onlineError = await Task.Run<string>(() => dst.SetOnlineState(true));
                 if (_settings.AutoMaximizeWindows && onlineError.Length == 0)
                 {
                     nextFin();
