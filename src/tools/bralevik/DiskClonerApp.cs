@@ -137,7 +137,7 @@ namespace DiskCloner
             long totalBytes = (long)src.Size;
             var state = new CloneProgressState();
             state.ResumeRequested = resumeConfirmed;
-            ActivityEntry act = ActBegin("Clonage", dst, state, totalBytes, false);
+            ActivityItem act = ActBegin("Clonage", dst, state, totalBytes, false);
             _cts = new CancellationTokenSource();
             ResetLossTracking(); // le timer n`a pas encore sonde, ne pas le compter comme perte
             PartitionInfo shrinkPart = null;
