@@ -137,7 +137,7 @@ namespace DiskCloner
             long totalBytes = (long)src.Size;
             var state = new CloneProgressState();
             state.ResumeRequested = resumeConfirmed;
-            ActivityEntry act = ActBegin("Clonage", dst, state, totalBytes, false);
+            ActivityItem act = ActBegin("Clonage", dst, state, totalBytes, false);
             _cts = new CancellationTokenSource();
             ResetLossTracking(); // le timer n`a pas encore sonde, ne pas le compter comme perte
             PartitionInfo shrinkPart = null;
@@ -218,7 +218,7 @@ namespace DiskCloner
                 });
                 nextFin();
                 _lblCloneStatus.Text = "Remise en ligne du disque...";
-                onlineError = await Task.Run<string>(() => dst.SetOnlineState(true, state));
+                onlineError = await Task.Run<string>(() => dst.SetOnlineState(true));
                 if (_settings.AutoMaximizeWindows && onlineError.Length == 0)
                 {
                     nextFin();
