@@ -402,6 +402,7 @@ namespace DiskCloner
                 string releaseError = await Task.Run(() => OnlineLicense.ReleaseThisPc());
                 if (releaseError != null) { System.Windows.MessageBox.Show(dlg, releaseError, "Disk Cloner E-S - Libérer la licence", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
                 OnlineLicense.DeleteContact();
+                OnlineLicense.ClearState();
                 if (System.Windows.MessageBox.Show(dlg, "La licence a été libérée. Elle n'est plus utilisable sur cet ordinateur et peut maintenant être envoyée à un autre ordinateur.", "Disk Cloner E-S - Licence libérée", MessageBoxButton.OK, MessageBoxImage.Information) == MessageBoxResult.OK)
                 {
                     dlg.Close();
