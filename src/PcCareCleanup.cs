@@ -25,7 +25,7 @@ namespace DiskCloner
         private const uint SHERB_NOSOUND = 0x00000004;
 
         // ---------------------------------------------------------------- helpers
-        private static long DirSize(string dir, out int fileCount)
+        internal static long DirSize(string dir, out int fileCount)
         {
             fileCount = 0;
             long total = 0;

@@ -106,7 +106,8 @@ namespace DiskCloner
                     string name = Path.GetFileName(d);
                     if (Array.IndexOf(Shared, name.ToLowerInvariant()) >= 0 || name.StartsWith("Windows", StringComparison.OrdinalIgnoreCase)) continue;
                     if (Claimed(d, Key(name), keys, locations)) continue;
-                    res.Add(new OrphanFolder { Path = d, SizeBytes = Size(d) });
+                    int files;
+                    res.Add(new OrphanFolder { Path = d, SizeBytes = PcCareCleanup.DirSize(d, out files) });
                 }
             }
             res.Sort((a, b) => b.SizeBytes.CompareTo(a.SizeBytes));
@@ -135,33 +136,13 @@ namespace DiskCloner
             return sb.ToString();
         }
 
-        static long Size(string dir)
-        {
-            long t = 0;
-            try { foreach (string f in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories)) { try { t += new FileInfo(f).Length; } catch { } } }
-            catch { }
-            return t;
-        }
-
         /// <summary>Lance le désinstalleur d'origine du programme. Renvoie "" ou le message d'erreur.</summary>
         public static string LaunchUninstaller(InstalledProgram p)
         {
             string cmd = Environment.ExpandEnvironmentVariables(p.UninstallString.Trim());
             if (cmd.Length == 0) return "Ce programme n'indique pas de désinstalleur.";
-            string exe, args;
-            if (cmd.StartsWith("\""))
-            {
-                int end = cmd.IndexOf('"', 1);
-                exe = end > 1 ? cmd.Substring(1, end - 1) : cmd.Trim('"');
-                args = end > 1 ? cmd.Substring(end + 1).Trim() : "";
-            }
-            else
-            {
-                int x = cmd.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-                int cut = x > 0 ? x + 4 : (cmd.IndexOf(' ') > 0 ? cmd.IndexOf(' ') : cmd.Length);
-                exe = cmd.Substring(0, cut);
-                args = cmd.Substring(cut).Trim();
-            }
+            string exe = PcCareStartup.ExePath(cmd);
+            string args = cmd.Substring(Math.Min(cmd.Length, exe.Length + (cmd.StartsWith("\"") ? 2 : 0))).Trim();
             try
             {
                 Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = true });

@@ -12,7 +12,6 @@ namespace DiskCloner
     public sealed class StartupItem
     {
         public string Name = "";
-        public string Command = "";
         public string Publisher = "";
         public bool IsFolderItem;
         public bool IsMicrosoft;
@@ -24,7 +23,6 @@ namespace DiskCloner
     /// <summary>Durée d'un démarrage de Windows, relevée dans le journal Diagnostics-Performance.</summary>
     public sealed class BootTiming
     {
-        public DateTime When;
         public long Milliseconds;
     }
 
@@ -65,7 +63,7 @@ namespace DiskCloner
                     {
                         string cmd = Convert.ToString(k.GetValue(name)) ?? "";
                         if (name.Length == 0 || cmd.Trim().Length == 0) continue;
-                        list.Add(Describe(new StartupItem { Name = name, Command = cmd, Hive = hive, Wow32 = wow32, ValueName = name }, ExePath(cmd)));
+                        list.Add(Describe(new StartupItem { Name = name, Hive = hive, Wow32 = wow32, ValueName = name }, ExePath(cmd)));
                     }
                 }
             }
@@ -82,7 +80,7 @@ namespace DiskCloner
                     string file = Path.GetFileName(f);
                     if (file.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
                     string target = file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ? ShortcutTarget(f) : f;
-                    list.Add(Describe(new StartupItem { Name = Path.GetFileNameWithoutExtension(f), Command = target.Length > 0 ? target : f,
+                    list.Add(Describe(new StartupItem { Name = Path.GetFileNameWithoutExtension(f),
                         IsFolderItem = true, Hive = hive, ValueName = file }, target));
                 }
             }
@@ -102,7 +100,7 @@ namespace DiskCloner
         }
 
         // Chemin de l'exécutable d'une ligne de commande : entre guillemets, ou jusqu'au « .exe ».
-        static string ExePath(string cmd)
+        internal static string ExePath(string cmd)
         {
             string c = Environment.ExpandEnvironmentVariables(cmd.Trim());
             if (c.StartsWith("\""))
@@ -187,7 +185,7 @@ namespace DiskCloner
                         using (r)
                         {
                             long ms = BootTimeOf(r.ToXml());
-                            if (ms > 0) list.Add(new BootTiming { When = r.TimeCreated ?? DateTime.MinValue, Milliseconds = ms });
+                            if (ms > 0) list.Add(new BootTiming { Milliseconds = ms });
                         }
                 }
             }

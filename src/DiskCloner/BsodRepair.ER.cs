@@ -47,15 +47,16 @@ namespace DiskCloner
             return 0;
         }
 
-        /// <summary>Applique les remèdes cochés (automatiques et proposés pour ce Windows), la reconstruction du démarrage en dernier.</summary>
+        /// <summary>Applique les remèdes cochés (automatiques et proposés pour ce Windows) dans l'ordre de la
+        /// réparation automatique (AutoRepair.Order) : fichiers et registre d'abord, reconstruction du démarrage en dernier.</summary>
         public static List<BsodFixResult> Apply(BsodAnalysis an, List<string> ids, Action<string> status)
         {
             List<BsodFixResult> res = new List<BsodFixResult>();
             Action<string> log = status ?? NoLog;
-            List<FixItem> todo = an.Fixes.FindAll(f => f.Automatic && ids.Contains(f.Id) && f.Id != "boot");
-            todo.AddRange(an.Fixes.FindAll(f => f.Automatic && ids.Contains(f.Id) && f.Id == "boot"));
-            foreach (FixItem f in todo)
+            foreach (string id in AutoRepair.Order)
             {
+                FixItem f = an.Fixes.Find(x => x.Id == id);
+                if (f == null || !f.Automatic || !ids.Contains(id)) continue;
                 log(f.Title + "…");
                 string r = RunFix(f.Id, an.Target, log);
                 int sep = r.IndexOf(" : ", StringComparison.Ordinal);

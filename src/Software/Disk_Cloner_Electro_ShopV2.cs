@@ -23,7 +23,7 @@ namespace DiskCloner
         /// Ordre d'application des correctifs : les correctifs de fichiers d'abord, et la
         /// reconstruction du démarrage en dernier (elle doit refléter l'état final).
         /// </summary>
-        private static readonly string[] Order =
+        internal static readonly string[] Order =
             { "hibernation", "regback", "revert-pending", "storage", "chkdsk", "sfc", "dism-restore", "crashcfg", "boot" };
 
         public static AutoRepairReport Run(DiskInfo disk, bool online, bool includeAdvanced, Action<string> log)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -115,6 +116,20 @@ namespace DiskCloner.Tests
             foreach (string id in new[] { "sfc", "chkdsk", "crashcfg" })
                 Assert.StartsWith("aucun code d'erreur", a.Fixes.Find(f => f.Id == id).Reason);
             Assert.False(a.Fixes.Find(f => f.Id == "boot").Recommended);
+        }
+
+        [Fact]
+        public void ApplyRunsTheCheckedAutomaticFixesInTheRepairOrder()
+        {
+            BsodAnalysis a = BsodRepair.Analyze(MadeWindows());
+
+            List<BsodFixResult> r = BsodRepair.Apply(a, new List<string> { "crashcfg", "drivers", "regback", "hibernation" }, null);
+
+            Assert.Equal(new[] { "hibernation", "regback", "crashcfg" }, r.ConvertAll(x => x.FixId).ToArray()); // registre restauré avant d'y écrire ; pas d'outil interactif
+            Assert.True(r[0].Success);
+            Assert.Equal("aucun état d'hibernation à supprimer.", r[0].Message);
+            Assert.False(r[1].Success);
+            Assert.Equal("aucun dossier RegBack sur ce Windows.", r[1].Message);
         }
     }
 }
