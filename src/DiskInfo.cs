@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace DiskCloner
 {
@@ -67,16 +66,7 @@ namespace DiskCloner
             get { return string.IsNullOrWhiteSpace(FriendlyName) ? "Disque " + Number : FriendlyName.Trim(); }
         }
 
-        public string SizeFormatted { get { return FormatSize(Size); } }
-
-        /// <summary>Taille lisible en Mo, Go ou To.</summary>
-        public static string FormatSize(ulong bytes)
-        {
-            double gb = bytes / 1024.0 / 1024.0 / 1024.0;
-            if (gb < 1) return (bytes / 1024.0 / 1024.0).ToString("N0", Fr) + " Mo";
-            if (gb < 1024) return gb.ToString("N1", Fr) + " Go";
-            return (gb / 1024.0).ToString("N2", Fr) + " To";
-        }
+        public string SizeFormatted { get { return Tri.TriEngine.FormatSize(Size); } }
 
         public string BusTypeName
         {
@@ -132,7 +122,5 @@ namespace DiskCloner
         }
 
         public string HeaderLabel { get { return PickerLabel; } }
-
-        private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
     }
 }

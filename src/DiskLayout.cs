@@ -112,11 +112,11 @@ namespace DiskCloner
             if (targetBytes >= min) return "";
             if (Style == "RAW")
                 return "Aucune table de partitions reconnue sur la source (" + Note + ") : la destination ("
-                    + DiskInfo.FormatSize((ulong)targetBytes) + ") doit être au moins aussi grande que la source ("
-                    + DiskInfo.FormatSize((ulong)min) + ").";
-            return "La destination (" + DiskInfo.FormatSize((ulong)targetBytes) + ") est trop petite : la dernière partition "
-                + "de la source se termine à " + DiskInfo.FormatSize((ulong)LastPartition.EndBytes)
-                + ", il faut un disque d'au moins " + DiskInfo.FormatSize((ulong)min) + ".";
+                    + Tri.TriEngine.FormatSize((ulong)targetBytes) + ") doit être au moins aussi grande que la source ("
+                    + Tri.TriEngine.FormatSize((ulong)min) + ").";
+            return "La destination (" + Tri.TriEngine.FormatSize((ulong)targetBytes) + ") est trop petite : la dernière partition "
+                + "de la source se termine à " + Tri.TriEngine.FormatSize((ulong)LastPartition.EndBytes)
+                + ", il faut un disque d'au moins " + Tri.TriEngine.FormatSize((ulong)min) + ".";
         }
 
         public static DiskLayout ReadFromDisk(uint diskNumber, long diskBytes, int sectorSize)

@@ -24,10 +24,8 @@ namespace DiskCloner
         internal const uint GENERIC_WRITE = 0x40000000;
         internal const uint FILE_SHARE_READ = 1, FILE_SHARE_WRITE = 2, FILE_SHARE_DELETE = 4;
         internal const uint OPEN_EXISTING = 3;
-        internal const uint FILE_FLAG_WRITE_THROUGH = 0x80000000;
 
         internal const uint IOCTL_DISK_GET_DRIVE_GEOMETRY_EX = 0x000700A0;
-        internal const uint IOCTL_DISK_GET_LENGTH_INFO = 0x0007405C;
         internal const uint IOCTL_DISK_UPDATE_PROPERTIES = 0x00070140;
         internal const uint FSCTL_LOCK_VOLUME = 0x00090018;
         internal const uint FSCTL_UNLOCK_VOLUME = 0x0009001C;

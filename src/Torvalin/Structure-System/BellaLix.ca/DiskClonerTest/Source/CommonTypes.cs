@@ -4,6 +4,8 @@ namespace DiskCloner
 {
     public enum ActState { Queued, Running, Done, Failed, Cancelled }
 
+    public delegate int DiskReadFunc(long offset, byte[] buffer, int bufferOffset, int count);
+
     public static class Fix
     {
         public const string Chkdsk = "chkdsk";
