@@ -130,6 +130,27 @@ namespace DiskCloner.Tests
         }
 
         [Fact]
+        public void CloneToASmallerDiskMovesTheRecoveryAndTheBackupTableToItsEnd()
+        {
+            long srcBytes = 160 * MiB, dstBytes = 96 * MiB, winEnd = 2048 + 19 * 2048 - 1;   // Windows de 1 à 20 Mo
+            string src = MakeSource(srcBytes, winEnd), dst = Blank(Path.Combine(dir, "small.img"), dstBytes);
+            var plan = CopyPlan.Full(srcBytes, "");
+            plan.ClipTo(dstBytes);
+            CloneResult r = CloneEngine.CloneCore(src, dst, plan, srcBytes, dstBytes, 512, new CloneProgressState(), CancellationToken.None);
+            Assert.True(r.Success, r.ErrorMessage);
+            Assert.True(r.GptAdapted, r.GptNote);
+            Assert.True(MadeDisk.Get(src, MiB, (int)(19 * MiB)).SequenceEqual(MadeDisk.Get(dst, MiB, (int)(19 * MiB))));
+            using (var io = DiskIo.Open(dst, true, false))
+            using (var ds = new DiskStream(io, dstBytes))
+            {
+                DiskLayout l = DiskLayout.Read(ds, dstBytes, 512);
+                Assert.Equal(dstBytes / 512 - 1, l.AltLba);
+                Assert.Equal(94 * MiB, l.LastPartition.StartBytes);          // récupération replacée en fin de cible (alignée au Mo)
+                Assert.True(MadeDisk.Get(src, (winEnd + 1) * 512, (int)MiB).SequenceEqual(MadeDisk.Get(dst, l.LastPartition.StartBytes, (int)MiB)));
+            }
+        }
+
+        [Fact]
         public void SmartPlanSkipsOnlyLargeFreeRunsOfAConsistentBitmap()
         {
             // volume de 4096 clusters de 4 Ko à 1 Mo : début, MFT et un cluster isolé occupés
