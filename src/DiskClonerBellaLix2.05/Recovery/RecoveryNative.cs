@@ -15,23 +15,10 @@ namespace DiskCloner.Recovery
     /// </summary>
     public static class RecoveryNative
     {
-        private const uint GENERIC_READ = 0x80000000;
-        private const uint FILE_SHARE_READ = 1, FILE_SHARE_WRITE = 2;
-        private const uint OPEN_EXISTING = 3;
-        private const uint IOCTL_DISK_GET_LENGTH_INFO = 0x0007405C;
-        private const uint IOCTL_DISK_GET_DRIVE_GEOMETRY_EX = 0x000700A0;
         private const uint IOCTL_STORAGE_QUERY_PROPERTY = 0x002D1400;
         private const uint IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS = 0x00560000;
         private const int StorageDeviceProperty = 0, StorageAccessAlignmentProperty = 6;
         private const int ERROR_MORE_DATA = 234;
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern SafeFileHandle CreateFile(string name, uint access, uint share, IntPtr security,
-            uint creation, uint flags, IntPtr template);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool DeviceIoControl(SafeFileHandle h, uint code, byte[] inBuf, int inSize,
-            byte[] outBuf, int outSize, out int returned, IntPtr overlapped);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool GetVolumePathName(string path, StringBuilder volumePath, int length);
@@ -44,15 +31,13 @@ namespace DiskCloner.Recovery
         /// <summary>Ouvre un peripherique (\\.\PhysicalDriveN) en lecture seule, partage avec le systeme.</summary>
         public static FileStream OpenReadOnly(string path)
         {
-            SafeFileHandle h = CreateFile(path, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
-            if (h.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Ouverture impossible de " + path);
-            return new FileStream(h, FileAccess.Read, 1, false);
+            return new FileStream(NativeMethods.OpenRaw(path, true, false), FileAccess.Read, 1, false);
         }
 
         /// <summary>Taille du disque en octets (IOCTL_DISK_GET_LENGTH_INFO).</summary>
         public static long DiskLength(SafeFileHandle h)
         {
-            byte[] o = Ioctl(h, IOCTL_DISK_GET_LENGTH_INFO, null, 8);
+            byte[] o = Ioctl(h, NativeMethods.IOCTL_DISK_GET_LENGTH_INFO, null, 8);
             return BitConverter.ToInt64(o, 0);
         }
 
@@ -69,7 +54,7 @@ namespace DiskCloner.Recovery
             }
             catch (Win32Exception) { }
             // DISK_GEOMETRY_EX : Cylinders(8) MediaType(4) TracksPerCylinder(4) SectorsPerTrack(4) BytesPerSector(4)
-            byte[] g = Ioctl(h, IOCTL_DISK_GET_DRIVE_GEOMETRY_EX, null, 256);
+            byte[] g = Ioctl(h, NativeMethods.IOCTL_DISK_GET_DRIVE_GEOMETRY_EX, null, 256);
             logical = (int)BitConverter.ToUInt32(g, 20);
             physical = logical;
         }
@@ -99,9 +84,8 @@ namespace DiskCloner.Recovery
             // \\?\Volume{GUID}\ : le peripherique s'ouvre sans la barre finale, sans droit d'acces.
             string dev = volume.ToString().TrimEnd('\\');
             var disks = new List<int>();
-            using (SafeFileHandle h = CreateFile(dev, 0, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
+            using (SafeFileHandle h = NativeMethods.OpenRaw(dev, false, false))
             {
-                if (h.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Ouverture impossible du volume " + dev);
                 // VOLUME_DISK_EXTENTS : NumberOfDiskExtents(4) + alignement(4), puis DISK_EXTENT de 24 octets
                 // (DiskNumber(4) + alignement(4) + StartingOffset(8) + ExtentLength(8)).
                 byte[] o = Ioctl(h, IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS, null, 8 + 24 * 32);
@@ -127,7 +111,7 @@ namespace DiskCloner.Recovery
         {
             var o = new byte[outSize];
             int got;
-            if (!DeviceIoControl(h, code, input, input == null ? 0 : input.Length, o, o.Length, out got, IntPtr.Zero))
+            if (!NativeMethods.DeviceIoControl(h, code, input, input == null ? 0 : input.Length, o, o.Length, out got, IntPtr.Zero))
             {
                 int err = Marshal.GetLastWin32Error();
                 if (err != ERROR_MORE_DATA) throw new Win32Exception(err);
