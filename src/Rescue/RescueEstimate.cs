@@ -47,14 +47,14 @@ namespace DiskCloner.Rescue
                 token.ThrowIfCancellationRequested();
                 long at = count > 1 ? (s.Length - n) / (count - 1) * i / sector * sector : 0;
                 Stopwatch clock = Stopwatch.StartNew();
-                ReadResult r = s.Read(at, buf, 0, n);
+                // lecture d'un bloc sans reprise secteur par secteur : un disque abime n'est pas insiste
+                string error;
+                bool ok = s.TryReadBlock(at, buf, 0, n, out error);
                 double sec = clock.Elapsed.TotalSeconds;
-                long unread = 0;
-                foreach (ByteRange u in r.UnknownRanges) unread += u.Length;
                 p.Reads++;
-                p.BytesRead += n - unread;
+                if (ok) p.BytesRead += n;
                 p.Seconds += sec;
-                if (unread > 0) p.Errors++;
+                if (!ok) p.Errors++;
                 else if (sec * 1000 >= SlowMs) p.Slow++;
                 else { p.GoodBytes += n; p.GoodSeconds += sec; }
             }

@@ -96,6 +96,7 @@ namespace DiskCloner.Tests
         private sealed class TimedSource : BlockSourceBase
         {
             private readonly long _badFrom;
+            public int RawReads;
             public TimedSource(long size, long badFrom)
             {
                 _badFrom = badFrom;
@@ -103,6 +104,7 @@ namespace DiskCloner.Tests
             }
             protected override int ReadRaw(long offset, byte[] buffer, int bufferOffset, int count)
             {
+                RawReads++;
                 if (offset + count > _badFrom) throw new IOException("secteur illisible");
                 Thread.Sleep((int)(count * 10L / (1 << 20)));     // 100 Mo/s
                 return count;
@@ -123,8 +125,10 @@ namespace DiskCloner.Tests
             Assert.True(m.Success, e.Duration);
             Assert.InRange(int.Parse(m.Groups[1].Value) * 60 + int.Parse(m.Groups[2].Value), 200, 400);   // 20 Go a 100 Mo/s : 205 s
 
-            QualityReport bad = QualityAnalyzer.Quick(new TimedSource(size, size - size / 10), CancellationToken.None);
+            var failing = new TimedSource(size, size - size / 10);
+            QualityReport bad = QualityAnalyzer.Quick(failing, CancellationToken.None);
             Assert.Equal(2, bad.Grade);
+            Assert.Equal(64, failing.RawReads);                                 // un bloc en echec n'est pas relu secteur par secteur
             Assert.Contains("au moins", RescueEstimateService.Compute((ulong)size, bad, p).Duration);
         }
     }
