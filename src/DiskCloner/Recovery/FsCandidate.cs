@@ -58,11 +58,6 @@ namespace DiskCloner.Recovery
     {
         public long Offset;
         public long Length;
-
-        public override List<ContentSegment> Segments()
-        {
-            return new List<ContentSegment> { new ContentSegment { SourceOffset = Offset, Length = Length } };
-        }
     }
 
     /// <summary>Avancement de la recherche par contenu.</summary>
