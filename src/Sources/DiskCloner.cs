@@ -545,7 +545,7 @@ namespace DiskCloner.Recovery
 				e.FsVariant = "NTFS";
 				bool viaDir;
 				e.OriginalPath = NtfsPaths.Build(f, byRecord, out viaDir);
-				e.Metadata = e.OriginalPath != null ? MetadataStatus.Complete : MetadataStatus.Partial;
+				e.Metadata = e.OriginalPath != null ? MetadataStatus.Proven : MetadataStatus.Orphan;
 				e.Provenance = "Enregistrement MFT n° " + f.Record + (f.InUse ? " (en usage)" : " (supprime)")
 					+ ", sequence " + f.Sequence + (viaDir ? ", via un dossier supprime" : "");
 				if (e.OriginalPath == null)

@@ -40,7 +40,7 @@ namespace DiskCloner.Recovery
 
     public enum JpegVerdict { Verified, Damaged, Inconclusive }
 
-    public enum MetadataStatus { Unknown, Proven, Orphan, Generated, Complete, Partial, Hypothesis }
+    public enum MetadataStatus { Unknown, Proven, Orphan, Generated, Hypothesis }
 
     public enum PartitionConfidence { Confirmed, Probable }
 
