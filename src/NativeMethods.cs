@@ -27,6 +27,7 @@ namespace DiskCloner
 
         internal const uint IOCTL_DISK_GET_DRIVE_GEOMETRY_EX = 0x000700A0;
         internal const uint IOCTL_DISK_UPDATE_PROPERTIES = 0x00070140;
+        internal const uint IOCTL_DISK_GET_LENGTH_INFO = 0x0007405C;
         internal const uint FSCTL_LOCK_VOLUME = 0x00090018;
         internal const uint FSCTL_UNLOCK_VOLUME = 0x0009001C;
         internal const uint FSCTL_GET_NTFS_VOLUME_DATA = 0x00090064;
