@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Management;
 using System.Text;
@@ -223,50 +222,16 @@ namespace DiskCloner
             return s.Length > 1200 ? s.Substring(s.Length - 1200) : s;
         }
 
+        /// <summary>Script diskpart : celui de DiagFixer (fichier temporaire, diskpart /s).</summary>
         internal static bool RunDiskpartScript(string script, out int code, out string output)
         {
-            code = -1; output = "";
-            string path = Path.Combine(Path.GetTempPath(), "dces_diag_" + Guid.NewGuid().ToString("N") + ".txt");
-            try
-            {
-                File.WriteAllText(path, script, Encoding.ASCII);
-                return RunTool("diskpart.exe", "/s \"" + path + "\"", 90000, out code, out output);
-            }
-            catch (IOException) { return false; }
-            catch (UnauthorizedAccessException) { return false; }
-            finally { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+            return DiskCloner.Diag.DiagFixer.RunDiskpart(script, out code, out output);
         }
 
+        /// <summary>Outil Windows lancé sans fenêtre, sortie capturée : celui de DiagFixer.</summary>
         internal static bool RunTool(string exe, string args, int timeoutMs, out int exitCode, out string output)
         {
-            exitCode = -1; output = "";
-            try
-            {
-                ProcessStartInfo psi = new ProcessStartInfo(exe, args);
-                psi.UseShellExecute = false;
-                psi.CreateNoWindow = true;
-                psi.RedirectStandardOutput = true;
-                psi.RedirectStandardError = true;
-                using (Process pr = Process.Start(psi))
-                {
-                    StringBuilder sb = new StringBuilder();
-                    pr.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
-                    pr.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
-                    pr.BeginOutputReadLine();
-                    pr.BeginErrorReadLine();
-                    if (!pr.WaitForExit(timeoutMs))
-                    {
-                        try { pr.Kill(); } catch (InvalidOperationException) { }
-                        return false;
-                    }
-                    pr.WaitForExit();
-                    exitCode = pr.ExitCode;
-                    lock (sb) { output = sb.ToString(); }
-                    return true;
-                }
-            }
-            catch (System.ComponentModel.Win32Exception) { return false; }
-            catch (InvalidOperationException) { return false; }
+            return DiskCloner.Diag.DiagFixer.Run(exe, args, timeoutMs, out exitCode, out output);
         }
     }
 }

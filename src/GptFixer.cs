@@ -1174,13 +1174,13 @@ namespace DiskCloner
             Array.Copy(b, 0, sector, 16, 4);
         }
 
-        private static void WriteInt64(byte[] buf, int offset, long value)
+        internal static void WriteInt64(byte[] buf, int offset, long value)
         {
             byte[] b = BitConverter.GetBytes(value);
             Array.Copy(b, 0, buf, offset, 8);
         }
 
-        private static byte[] ReadSectors(Stream s, long lba, long count, int sectorSize)
+        internal static byte[] ReadSectors(Stream s, long lba, long count, int sectorSize)
         {
             byte[] data = new byte[count * sectorSize];
             for (int attempt = 0; ; attempt++)
@@ -1205,7 +1205,7 @@ namespace DiskCloner
             }
         }
 
-        private static void WriteSectors(Stream s, long lba, byte[] data, int sectorSize)
+        internal static void WriteSectors(Stream s, long lba, byte[] data, int sectorSize)
         {
             for (int attempt = 0; ; attempt++)
             {

@@ -94,7 +94,7 @@ namespace DiskCloner {
 
             string create = "select disk " + n + "\r\ncreate partition primary" + (plan.Gpt ? " id=" + RecoveryGuid : " id=27") + "\r\n"
                 + "format quick fs=ntfs label=\"Windows RE tools\"\r\n"
-                + (plan.Gpt ? "gpt attributes=0xc000000000000001\r\n" : "");
+                + (plan.Gpt ? "gpt attributes=0x8000000000000001\r\n" : "");
             if (!Diskpart(dry, L, "recréation", create, out code) || code != 0)
                 res.Errors.Add("la partition de récupération n'a pas pu être recréée (diskpart code " + code + ")");
             if (!Tool(dry, L, "reagentc.exe", "/enable", out code, out outp) || code != 0)

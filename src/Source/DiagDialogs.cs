@@ -153,12 +153,48 @@ namespace DiskCloner.Diag
 
         internal static bool RunDiskpart(string script, out int code, out string output)
         {
-            return BootRepair.RunDiskpartScript(script, out code, out output);
+            code = -1; output = "";
+            string path = Path.Combine(Path.GetTempPath(), "dces_diag_" + Guid.NewGuid().ToString("N") + ".txt");
+            try
+            {
+                File.WriteAllText(path, script, Encoding.ASCII);
+                return Run("diskpart.exe", "/s \"" + path + "\"", 90000, out code, out output);
+            }
+            catch (IOException) { return false; }
+            catch (UnauthorizedAccessException) { return false; }
+            finally { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
         }
 
-        static bool Run(string exe, string args, int timeoutMs, out int exitCode, out string output)
+        internal static bool Run(string exe, string args, int timeoutMs, out int exitCode, out string output)
         {
-            return BootRepair.RunTool(exe, args, timeoutMs, out exitCode, out output);
+            exitCode = -1; output = "";
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo(exe, args);
+                psi.UseShellExecute = false;
+                psi.CreateNoWindow = true;
+                psi.RedirectStandardOutput = true;
+                psi.RedirectStandardError = true;
+                using (Process pr = Process.Start(psi))
+                {
+                    StringBuilder sb = new StringBuilder();
+                    pr.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
+                    pr.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
+                    pr.BeginOutputReadLine();
+                    pr.BeginErrorReadLine();
+                    if (!pr.WaitForExit(timeoutMs))
+                    {
+                        try { pr.Kill(); } catch (InvalidOperationException) { }
+                        return false;
+                    }
+                    pr.WaitForExit();
+                    exitCode = pr.ExitCode;
+                    lock (sb) { output = sb.ToString(); }
+                    return true;
+                }
+            }
+            catch (System.ComponentModel.Win32Exception) { return false; }
+            catch (InvalidOperationException) { return false; }
         }
     }
 }

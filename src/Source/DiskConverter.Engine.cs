@@ -43,7 +43,7 @@ namespace DiskCloner
             }
             if (l.Style == "MBR")
             {
-                byte[] mbr = ReadSectors(s, 0, 1, sector);
+                byte[] mbr = GptFixer.ReadSectors(s, 0, 1, sector);
                 foreach (ConvPart c in p.Parts)
                     for (int i = 0; i < 4; i++)
                         if (mbr[446 + i * 16] == 0x80 && BitConverter.ToUInt32(mbr, 446 + i * 16 + 8) == c.StartLba) c.Active = true;
@@ -163,7 +163,7 @@ namespace DiskCloner
             long ebr = extStart;
             for (int guard = 0; guard < 128; guard++)
             {
-                byte[] b = ReadSectors(s, ebr, 1, p.Sector);
+                byte[] b = GptFixer.ReadSectors(s, ebr, 1, p.Sector);
                 if (b[510] != 0x55 || b[511] != 0xAA) return;
                 byte type = b[446 + 4];
                 uint rel = BitConverter.ToUInt32(b, 446 + 8), cnt = BitConverter.ToUInt32(b, 446 + 12);
@@ -193,7 +193,7 @@ namespace DiskCloner
             else { c.Kind = "unknown"; c.Note = t.Length > 0 ? "type " + t : "type 0x" + mbrType.ToString("X2"); }
             if (c.Kind != "msr")
             {
-                byte[] vbr = ReadSectors(s, start, 1, p.Sector);
+                byte[] vbr = GptFixer.ReadSectors(s, start, 1, p.Sector);
                 if (Encoding.ASCII.GetString(vbr, 3, 8) == "NTFS    ") c.Fs = "ntfs";
                 else if (Encoding.ASCII.GetString(vbr, 3, 8) == "EXFAT   ") c.Fs = "exfat";
                 else if (Encoding.ASCII.GetString(vbr, 82, 5) == "FAT32") c.Fs = "fat32";
@@ -264,9 +264,9 @@ namespace DiskCloner
                 int o = i++ * EntrySize;
                 Buffer.BlockCopy(c.TypeGuid.ToByteArray(), 0, table, o, 16);
                 Buffer.BlockCopy(Guid.NewGuid().ToByteArray(), 0, table, o + 16, 16);
-                PutLong(table, o + 32, c.StartLba);
-                PutLong(table, o + 40, c.EndLba);
-                PutLong(table, o + 48, c.Kind == "recovery" ? unchecked((long)0x8000000000000001UL) : 0);
+                GptFixer.WriteInt64(table, o + 32, c.StartLba);
+                GptFixer.WriteInt64(table, o + 40, c.EndLba);
+                GptFixer.WriteInt64(table, o + 48, c.Kind == "recovery" ? unchecked((long)0x8000000000000001UL) : 0);
                 string name = c.Name.Length > 0 ? c.Name : c.Kind == "esp" ? "EFI system partition" : c.Kind == "recovery" ? "Recovery" : "Basic data partition";
                 byte[] n = Encoding.Unicode.GetBytes(name.Length > 36 ? name.Substring(0, 36) : name);
                 Buffer.BlockCopy(n, 0, table, o + 56, n.Length);
@@ -276,20 +276,13 @@ namespace DiskCloner
             byte[] primary = GptHeader(ss, 1, last, 2 + tableSectors, last - 1 - tableSectors, 2, disk, tableCrc);
             byte[] backup = GptHeader(ss, last, 1, 2 + tableSectors, last - 1 - tableSectors, last - tableSectors, disk, tableCrc);
 
-            byte[] mbr = ReadSectors(s, 0, 1, ss);
-            Array.Clear(mbr, 446, 64);
-            mbr[446 + 1] = 0x00; mbr[446 + 2] = 0x02; mbr[446 + 3] = 0x00;
-            mbr[446 + 4] = 0xEE;
-            mbr[446 + 5] = 0xFF; mbr[446 + 6] = 0xFF; mbr[446 + 7] = 0xFF;
-            PutUInt(mbr, 446 + 8, 1);
-            PutUInt(mbr, 446 + 12, (uint)Math.Min(last, 0xFFFFFFFFL));
-            mbr[510] = 0x55; mbr[511] = 0xAA;
+            byte[] mbr = Repair.GptTool.ProtectiveMbr(GptFixer.ReadSectors(s, 0, 1, ss), p.TotalSectors, ss);
 
-            WriteSectors(s, last - tableSectors, table, ss);
-            WriteSectors(s, last, backup, ss);
-            WriteSectors(s, 2, table, ss);
-            WriteSectors(s, 1, primary, ss);
-            WriteSectors(s, 0, mbr, ss);
+            GptFixer.WriteSectors(s, last - tableSectors, table, ss);
+            GptFixer.WriteSectors(s, last, backup, ss);
+            GptFixer.WriteSectors(s, 2, table, ss);
+            GptFixer.WriteSectors(s, 1, primary, ss);
+            GptFixer.WriteSectors(s, 0, mbr, ss);
         }
 
         static byte[] GptHeader(int ss, long my, long alt, long firstUsable, long lastUsable, long entriesLba, byte[] diskGuid, uint tableCrc)
@@ -298,12 +291,12 @@ namespace DiskCloner
             Encoding.ASCII.GetBytes("EFI PART", 0, 8, h, 0);
             PutUInt(h, 8, 0x00010000);
             PutUInt(h, 12, 92);
-            PutLong(h, 24, my);
-            PutLong(h, 32, alt);
-            PutLong(h, 40, firstUsable);
-            PutLong(h, 48, lastUsable);
+            GptFixer.WriteInt64(h, 24, my);
+            GptFixer.WriteInt64(h, 32, alt);
+            GptFixer.WriteInt64(h, 40, firstUsable);
+            GptFixer.WriteInt64(h, 48, lastUsable);
             Buffer.BlockCopy(diskGuid, 0, h, 56, 16);
-            PutLong(h, 72, entriesLba);
+            GptFixer.WriteInt64(h, 72, entriesLba);
             PutUInt(h, 80, Entries);
             PutUInt(h, 84, EntrySize);
             PutUInt(h, 88, tableCrc);
@@ -314,7 +307,7 @@ namespace DiskCloner
         static void WriteMbr(ConvertPlan p, Stream s, byte[] mbrCode)
         {
             int ss = p.Sector;
-            byte[] mbr = ReadSectors(s, 0, 1, ss);
+            byte[] mbr = GptFixer.ReadSectors(s, 0, 1, ss);
             if (mbrCode != null) Buffer.BlockCopy(mbrCode, 0, mbr, 0, Math.Min(440, mbrCode.Length));
             byte[] sig = Guid.NewGuid().ToByteArray();
             Buffer.BlockCopy(sig, 0, mbr, 440, 4);
@@ -335,9 +328,9 @@ namespace DiskCloner
             mbr[510] = 0x55; mbr[511] = 0xAA;
             // Plus aucune trace de GPT : en-têtes et tables effacés au début et à la fin.
             long tableSectors = Math.Max(EntriesSectors(ss), ((long)p.SrcNumEntries * p.SrcEntrySize + ss - 1) / ss);
-            WriteSectors(s, 1, new byte[(1 + tableSectors) * ss], ss);
-            WriteSectors(s, p.TotalSectors - 1 - tableSectors, new byte[(1 + tableSectors) * ss], ss);
-            WriteSectors(s, 0, mbr, ss);
+            GptFixer.WriteSectors(s, 1, new byte[(1 + tableSectors) * ss], ss);
+            GptFixer.WriteSectors(s, p.TotalSectors - 1 - tableSectors, new byte[(1 + tableSectors) * ss], ss);
+            GptFixer.WriteSectors(s, 0, mbr, ss);
         }
 
         // ------------------------------------------------------------------ sauvegarde
@@ -348,15 +341,15 @@ namespace DiskCloner
             byte[] h = new byte[36];
             Encoding.ASCII.GetBytes("DCESCV1", 0, 7, h, 0);
             PutUInt(h, 8, (uint)sector);
-            PutLong(h, 12, total);
-            PutLong(h, 20, head);
-            PutLong(h, 28, tail);
+            GptFixer.WriteInt64(h, 12, total);
+            GptFixer.WriteInt64(h, 20, head);
+            GptFixer.WriteInt64(h, 28, tail);
             using (FileStream f = new FileStream(path, FileMode.Create, FileAccess.Write))
             {
                 f.Write(h, 0, h.Length);
-                byte[] a = ReadSectors(s, 0, head, sector);
+                byte[] a = GptFixer.ReadSectors(s, 0, head, sector);
                 f.Write(a, 0, a.Length);
-                byte[] b = ReadSectors(s, total - tail, tail, sector);
+                byte[] b = GptFixer.ReadSectors(s, total - tail, tail, sector);
                 f.Write(b, 0, b.Length);
                 f.Flush(true);
             }
@@ -373,8 +366,8 @@ namespace DiskCloner
             byte[] a = new byte[head * sector], b = new byte[tail * sector];
             Buffer.BlockCopy(f, 36, a, 0, a.Length);
             Buffer.BlockCopy(f, 36 + a.Length, b, 0, b.Length);
-            WriteSectors(s, total - tail, b, sector);
-            WriteSectors(s, 0, a, sector);
+            GptFixer.WriteSectors(s, total - tail, b, sector);
+            GptFixer.WriteSectors(s, 0, a, sector);
             s.Flush();
         }
 
@@ -382,27 +375,6 @@ namespace DiskCloner
 
         static long EntriesSectors(int ss) { return ((long)Entries * EntrySize + ss - 1) / ss; }
 
-        static byte[] ReadSectors(Stream s, long lba, long count, int ss)
-        {
-            byte[] b = new byte[count * ss];
-            s.Seek(lba * ss, SeekOrigin.Begin);
-            int got = 0;
-            while (got < b.Length)
-            {
-                int r = s.Read(b, got, b.Length - got);
-                if (r <= 0) throw new IOException("lecture impossible au secteur " + (lba + got / ss));
-                got += r;
-            }
-            return b;
-        }
-
-        static void WriteSectors(Stream s, long lba, byte[] data, int ss)
-        {
-            s.Seek(lba * ss, SeekOrigin.Begin);
-            s.Write(data, 0, data.Length);
-        }
-
-        static void PutLong(byte[] b, int o, long v) { Buffer.BlockCopy(BitConverter.GetBytes(v), 0, b, o, 8); }
         static void PutUInt(byte[] b, int o, uint v) { Buffer.BlockCopy(BitConverter.GetBytes(v), 0, b, o, 4); }
     }
 }

@@ -54,18 +54,6 @@ namespace DiskCloner.Tests
             Assert.False(File.Exists(hib));
             Assert.False(BootRepair.HibernationPending(dir));
         }
-
-        [Fact]
-        public void CondenseTextKeepsTheLastUsefulLines()
-        {
-            string raw = "\r\nMicrosoft DiskPart\r\n\r\nMicrosoft DiskPart\r\n";
-            for (int i = 0; i < 20; i++) raw += "ligne " + i + "\r\n";
-            string c = BootRepair.CondenseText(raw);
-            string[] lines = c.Split('\n');
-            Assert.Equal(12, lines.Length);
-            Assert.Equal("ligne 19", lines[11]);
-            Assert.Equal("", BootRepair.CondenseText(null));
-        }
     }
 
     /// <summary>Change le dossier courant : jamais en parallèle d'un autre test.</summary>
