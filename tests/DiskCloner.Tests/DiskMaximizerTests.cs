@@ -48,6 +48,7 @@ namespace DiskCloner.Tests
             Assert.Single(plan.ToRemove);
             Assert.Equal(117 * MiB, plan.LeftNewStartBytes);
             Assert.Equal((1024 - 117) * MiB, plan.LeftGapBytes);
+            Assert.Equal((l.LastUsableLba + 1) * 512 - l.Partitions[2].EndBytes + plan.LeftGapBytes, plan.GainBytes);
         }
 
         [Fact]
