@@ -18,6 +18,9 @@ namespace DiskCloner {
     public sealed partial class SysExtendPlan {
         public BootInfo Boot;
         public WinReInfo WinRe;
+        public bool RecoveryLock;        // une récupération sépare Windows de l'espace libre
+        public long DropSizeMb;          // taille de la récupération recréée (0 = inchangée)
+        public bool CanRevertBoneType;   // la récupération peut être recréée plus petite
 
         // Démarrage et WinRE du plan, d'après les partitions du disque.
         internal void Describe(List<PartitionInfo> parts) {
@@ -27,5 +30,12 @@ namespace DiskCloner {
                 WimBackup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Recovery", "Winre.wim")
             };
         }
+    }
+
+    // Erreurs et issue de l'extension (SystemExtend.Run).
+    public sealed partial class SysExtendResult {
+        public List<string> Errors      = new List<string>();
+        public bool OsExtended;
+        public string ErrorMessage      = "";
     }
 }
