@@ -1150,14 +1150,14 @@ namespace DiskCloner
             return issues;
         }
 
-        private static bool HasGptSignature(byte[] sector)
+        internal static bool HasGptSignature(byte[] sector)
         {
             byte[] sig = System.Text.Encoding.ASCII.GetBytes("EFI PART");
             for (int i = 0; i < 8; i++) if (sector[i] != sig[i]) return false;
             return true;
         }
 
-        private static bool HeaderCrcOk(byte[] sector, int headerSize)
+        internal static bool HeaderCrcOk(byte[] sector, int headerSize)
         {
             uint stored = BitConverter.ToUInt32(sector, 16);
             byte[] tmp = new byte[headerSize];
@@ -1166,7 +1166,7 @@ namespace DiskCloner
             return Crc32(tmp, 0, headerSize) == stored;
         }
 
-        private static void SetHeaderCrc(byte[] sector, int headerSize)
+        internal static void SetHeaderCrc(byte[] sector, int headerSize)
         {
             sector[16] = 0; sector[17] = 0; sector[18] = 0; sector[19] = 0;
             uint crc = Crc32(sector, 0, headerSize);

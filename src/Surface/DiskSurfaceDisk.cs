@@ -1,48 +1,35 @@
 using System;
-using System.IO;
 using DiskCloner.Recovery;
+using DiskCloner.Repair;
 
 namespace DiskCloner.Surface
 {
     /// <summary>
-    /// Le disque dur à réparer, lu et écrit dans ses limites par secteurs ; le disque
-    /// du système est refusé.
+    /// Le disque dur à réparer : le disque de la réparation de copie (DiskRepairDisk, lu et
+    /// écrit dans ses limites, disque du système refusé), avec sa taille de secteur physique.
     /// </summary>
     internal sealed class DiskSurfaceDisk : ISurfaceDisk
     {
-        readonly DiskIo _io;
-        readonly long _len;
-        readonly int _ss, _phys;
+        readonly DiskRepairDisk _disk;
+        readonly int _phys;
 
         public DiskSurfaceDisk(DiskInfo d, int phys)
         {
-            if (d == null) throw new ArgumentNullException("d");
-            if (d.IsProtected) throw new InvalidOperationException("Refus : le disque du système n'est jamais réparé par cet outil.");
-            _len = (long)d.Size;
-            _ss = (int)Math.Max(512u, d.LogicalSectorSize);
-            _phys = Math.Max(_ss, phys);
-            _io = DiskIo.Open(@"\\.\PhysicalDrive" + d.Number, true, true);
+            _disk = new DiskRepairDisk(d);
+            _phys = Math.Max(_disk.SectorSize, phys);
         }
 
-        public long Length { get { return _len; } }
-        public int SectorSize { get { return _ss; } }
+        public long Length { get { return _disk.Length; } }
+        public int SectorSize { get { return _disk.SectorSize; } }
         public int PhysicalSectorSize { get { return _phys; } }
 
-        public bool TryRead(long offset, byte[] buffer, int count)
-        {
-            try { return offset >= 0 && offset + count <= _len && _io.Read(offset, buffer, 0, count) == count; }
-            catch (IOException) { return false; }
-        }
+        public bool TryRead(long offset, byte[] buffer, int count) { return _disk.TryRead(offset, buffer, count); }
 
-        public void Write(long offset, byte[] buffer, int count)
-        {
-            if (offset < 0 || offset + count > _len) throw new IOException("Écriture hors du disque refusée.");
-            _io.Write(offset, buffer, count);
-        }
+        public void Write(long offset, byte[] buffer, int count) { _disk.Write(offset, buffer, count); }
 
-        public void Flush() { _io.Flush(); }
+        public void Flush() { _disk.Flush(); }
 
-        public void Dispose() { _io.Dispose(); }
+        public void Dispose() { _disk.Dispose(); }
     }
 
     /// <summary>Destination de l'analyse de surface : les lectures ne sont copiées nulle part.</summary>

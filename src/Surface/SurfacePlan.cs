@@ -14,7 +14,6 @@ namespace DiskCloner.Surface
     {
         public string Origin = "";
         public int SectorSize = 512;
-        public long DiskLength;
         public List<MapRange> Ranges = new List<MapRange>();
         /// <summary>Identité du disque analysé : la réparation refuse un autre disque.</summary>
         public SourceIdentity Identity;
@@ -24,11 +23,9 @@ namespace DiskCloner.Surface
             get { long n = 0; foreach (MapRange r in Ranges) n += r.Length; return n; }
         }
 
-        public long Sectors { get { return TotalBytes / SectorSize; } }
-
         public static SurfacePlan FromErrorRanges(List<MapRange> errs, int sector, long length, string origin)
         {
-            var plan = new SurfacePlan { Origin = origin ?? "", SectorSize = Math.Max(512, sector), DiskLength = length };
+            var plan = new SurfacePlan { Origin = origin ?? "", SectorSize = Math.Max(512, sector) };
             var spans = new List<MapRange>();
             foreach (MapRange e in errs ?? new List<MapRange>())
             {
@@ -55,7 +52,6 @@ namespace DiskCloner.Surface
     {
         public long DoneBytes;
         public long TotalBytes;
-        public long CurrentOffset;
         public long RewrittenBytes;
         public long ResistingBytes;
         public long ReadableBytes;
@@ -72,7 +68,6 @@ namespace DiskCloner.Surface
         public long ResistingBytes;
         /// <summary>Octets visés qui se lisaient de nouveau : rien n'y est écrit.</summary>
         public long ReadableBytes;
-        public List<long> ResistingOffsets = new List<long>();
         public bool Completed;
         public bool Cancelled;
         public string StopReason = "";

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using DiskCloner.Recovery;
@@ -35,16 +34,15 @@ namespace DiskCloner.Surface
                         int n = (int)Math.Min(phys, disk.Length - at);
                         long lo = Math.Max(at, r.Offset), hi = Math.Min(at + n, r.End);
                         long targeted = hi - lo;
-                        p.CurrentOffset = at;
                         if (disk.TryRead(at, block, n))
                             res.ReadableBytes += targeted;
                         else
                         {
-                            var bad = new List<long>();
+                            int bad = 0;
                             for (int o = 0; o < n; o += ss)
                             {
                                 if (disk.TryRead(at + o, one, ss)) Array.Copy(one, 0, block, o, ss);
-                                else { Array.Clear(block, o, ss); bad.Add(at + o); }
+                                else { Array.Clear(block, o, ss); bad++; }
                             }
                             bool ok;
                             try
@@ -55,9 +53,9 @@ namespace DiskCloner.Surface
                                 ok = disk.TryRead(at, back, n) && Same(back, block, n);
                             }
                             catch (IOException) { ok = false; }
-                            long badBytes = (long)bad.Count * ss;
+                            long badBytes = (long)bad * ss;
                             if (ok) res.RewrittenBytes += badBytes;
-                            else { res.ResistingBytes += badBytes; res.ResistingOffsets.AddRange(bad); }
+                            else res.ResistingBytes += badBytes;
                         }
                         p.DoneBytes += targeted;
                         p.RewrittenBytes = res.RewrittenBytes;

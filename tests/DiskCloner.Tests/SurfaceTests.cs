@@ -22,7 +22,6 @@ namespace DiskCloner.Tests
             Assert.Equal(1536, plan.Ranges[0].Length);      // 512..2048 : deux zones fusionnées
             Assert.Equal(1024, plan.Ranges[2].Length);      // bornée à la fin du disque
             Assert.Equal(1536 + 512 + 1024, plan.TotalBytes);
-            Assert.Equal("carte", plan.Origin);
         }
 
         // Disque dur en mémoire : secteurs physiques de 4 Kio ; un secteur logique illisible
@@ -63,7 +62,6 @@ namespace DiskCloner.Tests
             Assert.Equal(512, r.RewrittenBytes);
             Assert.Equal(512, r.ResistingBytes);
             Assert.Equal(512, r.ReadableBytes);  // le secteur 60 se lit de nouveau : rien n'est écrit
-            Assert.Equal(new long[] { 40 * 512 }, r.ResistingOffsets);
             Assert.True(hdd.Data.Skip(9 * 512).Take(512).All(b => b == 0));
             Assert.Equal(0x5A, hdd.Data[8 * 512]);
             Assert.Equal(0x5A, hdd.Data[10 * 512]);

@@ -33,14 +33,10 @@ namespace DiskCloner.Repair
         {
             err = "";
             if (sec == null || sec.Length < 512) { err = "secteur illisible"; return null; }
-            if (Encoding.ASCII.GetString(sec, 0, 8) != "EFI PART") { err = "signature GPT absente"; return null; }
+            if (!GptFixer.HasGptSignature(sec)) { err = "signature GPT absente"; return null; }
             int hs = BitConverter.ToInt32(sec, 12);
             if (hs < 92 || hs > sec.Length) { err = "taille d'en-tête invalide"; return null; }
-            uint crc = BitConverter.ToUInt32(sec, 16);
-            var tmp = new byte[hs];
-            Array.Copy(sec, tmp, hs);
-            tmp[16] = tmp[17] = tmp[18] = tmp[19] = 0;
-            if (GptFixer.Crc32(tmp, 0, hs) != crc) { err = "somme de contrôle de l'en-tête fausse"; return null; }
+            if (!GptFixer.HeaderCrcOk(sec, hs)) { err = "somme de contrôle de l'en-tête fausse"; return null; }
             var h = new GptHeader
             {
                 Raw = (byte[])sec.Clone(),
@@ -132,12 +128,6 @@ namespace DiskCloner.Repair
             return b;
         }
 
-        static void SetCrc(byte[] hdr, int hs)
-        {
-            hdr[16] = hdr[17] = hdr[18] = hdr[19] = 0;
-            Array.Copy(BitConverter.GetBytes(GptFixer.Crc32(hdr, 0, hs)), 0, hdr, 16, 4);
-        }
-
         /// <summary>L'en-tête principal (LBA 1, tableau en LBA 2) refait depuis l'en-tête de secours.</summary>
         public static byte[] PrimaryFromBackup(GptHeader bkp, int ss)
         {
@@ -146,7 +136,7 @@ namespace DiskCloner.Repair
             Array.Copy(BitConverter.GetBytes(1L), 0, b, 24, 8);
             Array.Copy(BitConverter.GetBytes(bkp.MyLba), 0, b, 32, 8);
             Array.Copy(BitConverter.GetBytes(2L), 0, b, 72, 8);
-            SetCrc(b, bkp.HeaderSize);
+            GptFixer.SetHeaderCrc(b, bkp.HeaderSize);
             return b;
         }
 
@@ -192,7 +182,7 @@ namespace DiskCloner.Repair
                 Array.Copy(BitConverter.GetBytes(DefaultEntries), 0, h, 80, 4);
                 Array.Copy(BitConverter.GetBytes(DefaultEntrySize), 0, h, 84, 4);
                 Array.Copy(BitConverter.GetBytes(arrCrc), 0, h, 88, 4);
-                SetCrc(h, 92);
+                GptFixer.SetHeaderCrc(h, 92);
                 return h;
             };
             long last0 = sectors - 1;
