@@ -87,6 +87,37 @@ namespace DiskCloner.Tests
             Assert.Equal(broken, File.ReadAllBytes(path));
         }
 
+        // Secteur de démarrage NTFS de « sectors » secteurs de 512 octets, clusters de 4 Kio.
+        private static byte[] NtfsBoot(long sectors)
+        {
+            var b = new byte[512];
+            System.Text.Encoding.ASCII.GetBytes("NTFS    ", 0, 8, b, 3);
+            b[12] = 2; b[13] = 8;
+            Array.Copy(BitConverter.GetBytes(sectors), 0, b, 0x28, 8);
+            b[0x30] = 4; b[0x38] = 2;
+            b[510] = 0x55; b[511] = 0xAA;
+            return b;
+        }
+
+        [Fact]
+        public void NtfsBootSectorIsRestoredOnlyFromABackupThatFitsThePartition()
+        {
+            var img = new byte[8 << 20];
+            string path = Path.Combine(_dir, "ntfs.img");
+            foreach (RepairWrite w in GptTool.BuildNew(new List<RepairPartition> { new RepairPartition { Offset = 1 << 20, Length = 4 << 20 } }, img.Length, 512, null))
+                Array.Copy(w.Data, 0, img, w.Offset, w.Data.Length);
+            long backupAt = (5 << 20) - 512;
+            Array.Copy(NtfsBoot(8191), 0, img, backupAt, 512);
+            File.WriteAllBytes(path, img);
+            RepairAction act = Assert.Single(Analyze(path).Actions, a => a.Id == "boot-ntfs");
+            Assert.Equal(1L << 20, Assert.Single(act.Writes).Offset);
+            Assert.Equal(NtfsBoot(8191), act.Writes[0].Data);
+
+            Array.Copy(NtfsBoot(8193), 0, img, backupAt, 512);      // volume plus grand que la partition
+            File.WriteAllBytes(path, img);
+            Assert.DoesNotContain(Analyze(path).Actions, a => a.Id == "boot-ntfs");
+        }
+
         [Fact]
         public void FailedWriteStopsTheFollowingActions()
         {

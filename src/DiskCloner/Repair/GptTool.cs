@@ -10,7 +10,6 @@ namespace DiskCloner.Repair
         public byte[] Raw;          // le secteur d'en-tête tel que lu
         public int HeaderSize;
         public long MyLba;
-        public long AltLba;
         public long FirstUsable;
         public long LastUsable;
         public long EntriesLba;
@@ -42,7 +41,6 @@ namespace DiskCloner.Repair
                 Raw = (byte[])sec.Clone(),
                 HeaderSize = hs,
                 MyLba = BitConverter.ToInt64(sec, 24),
-                AltLba = BitConverter.ToInt64(sec, 32),
                 FirstUsable = BitConverter.ToInt64(sec, 40),
                 LastUsable = BitConverter.ToInt64(sec, 48),
                 EntriesLba = BitConverter.ToInt64(sec, 72),
