@@ -24,6 +24,22 @@ namespace DiskCloner.Tests
             Assert.Equal(1536 + 512 + 1024, plan.TotalBytes);
         }
 
+        [Fact]
+        public void GuardAcceptsOnlyANonSystemSpinningDisk()
+        {
+            var d = new DiskInfo { Number = 2, BusType = 11 };
+            Assert.Equal("", SurfaceGuard.Check(d, 7200, "", false));
+            Assert.Equal("", SurfaceGuard.Check(d, 0, "HDD", false));
+            Assert.NotEqual("", SurfaceGuard.Check(d, 1, "", true));          // rotation 1 : SSD, même si l'on force
+            Assert.NotEqual("", SurfaceGuard.Check(d, 0, "SSD", true));
+            Assert.NotEqual("", SurfaceGuard.Check(d, 0, "", false));          // type inconnu
+            Assert.Equal("", SurfaceGuard.Check(d, 0, "", true));
+            d.BusType = 17;
+            Assert.NotEqual("", SurfaceGuard.Check(d, 7200, "HDD", true));
+            d.BusType = 11; d.IsSystem = true;
+            Assert.NotEqual("", SurfaceGuard.Check(d, 7200, "HDD", true));
+        }
+
         // Disque dur en mémoire : secteurs physiques de 4 Kio ; un secteur logique illisible
         // tant qu'il n'est pas réécrit, un autre illisible pour toujours.
         private sealed class FakeHdd : ISurfaceDisk
