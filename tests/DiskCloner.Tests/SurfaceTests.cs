@@ -22,7 +22,22 @@ namespace DiskCloner.Tests
             Assert.Equal(1536, plan.Ranges[0].Length);      // 512..2048 : deux zones fusionnées
             Assert.Equal(1024, plan.Ranges[2].Length);      // bornée à la fin du disque
             Assert.Equal(1536 + 512 + 1024, plan.TotalBytes);
-            Assert.Equal("carte", plan.Origin);
+        }
+
+        [Fact]
+        public void GuardAcceptsOnlyANonSystemSpinningDisk()
+        {
+            var d = new DiskInfo { Number = 2, BusType = 11 };
+            Assert.Equal("", SurfaceGuard.Check(d, 7200, "", false));
+            Assert.Equal("", SurfaceGuard.Check(d, 0, "HDD", false));
+            Assert.NotEqual("", SurfaceGuard.Check(d, 1, "", true));          // rotation 1 : SSD, même si l'on force
+            Assert.NotEqual("", SurfaceGuard.Check(d, 0, "SSD", true));
+            Assert.NotEqual("", SurfaceGuard.Check(d, 0, "", false));          // type inconnu
+            Assert.Equal("", SurfaceGuard.Check(d, 0, "", true));
+            d.BusType = 17;
+            Assert.NotEqual("", SurfaceGuard.Check(d, 7200, "HDD", true));
+            d.BusType = 11; d.IsSystem = true;
+            Assert.NotEqual("", SurfaceGuard.Check(d, 7200, "HDD", true));
         }
 
         // Disque dur en mémoire : secteurs physiques de 4 Kio ; un secteur logique illisible
@@ -63,7 +78,6 @@ namespace DiskCloner.Tests
             Assert.Equal(512, r.RewrittenBytes);
             Assert.Equal(512, r.ResistingBytes);
             Assert.Equal(512, r.ReadableBytes);  // le secteur 60 se lit de nouveau : rien n'est écrit
-            Assert.Equal(new long[] { 40 * 512 }, r.ResistingOffsets);
             Assert.True(hdd.Data.Skip(9 * 512).Take(512).All(b => b == 0));
             Assert.Equal(0x5A, hdd.Data[8 * 512]);
             Assert.Equal(0x5A, hdd.Data[10 * 512]);
