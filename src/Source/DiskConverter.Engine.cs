@@ -273,8 +273,8 @@ namespace DiskCloner
             }
             uint tableCrc = GptFixer.Crc32(table, 0, Entries * EntrySize);
             byte[] disk = Guid.NewGuid().ToByteArray();
-            byte[] primary = GptHeader(ss, 1, last, 2 + tableSectors, last - 1 - tableSectors, 2, disk, tableCrc);
-            byte[] backup = GptHeader(ss, last, 1, 2 + tableSectors, last - 1 - tableSectors, last - tableSectors, disk, tableCrc);
+            byte[] primary = Repair.GptTool.NewHeader(ss, 1, last, 2 + tableSectors, last - 1 - tableSectors, 2, disk, tableCrc);
+            byte[] backup = Repair.GptTool.NewHeader(ss, last, 1, 2 + tableSectors, last - 1 - tableSectors, last - tableSectors, disk, tableCrc);
 
             byte[] mbr = Repair.GptTool.ProtectiveMbr(GptFixer.ReadSectors(s, 0, 1, ss), p.TotalSectors, ss);
 
@@ -283,25 +283,6 @@ namespace DiskCloner
             GptFixer.WriteSectors(s, 2, table, ss);
             GptFixer.WriteSectors(s, 1, primary, ss);
             GptFixer.WriteSectors(s, 0, mbr, ss);
-        }
-
-        static byte[] GptHeader(int ss, long my, long alt, long firstUsable, long lastUsable, long entriesLba, byte[] diskGuid, uint tableCrc)
-        {
-            byte[] h = new byte[ss];
-            Encoding.ASCII.GetBytes("EFI PART", 0, 8, h, 0);
-            PutUInt(h, 8, 0x00010000);
-            PutUInt(h, 12, 92);
-            GptFixer.WriteInt64(h, 24, my);
-            GptFixer.WriteInt64(h, 32, alt);
-            GptFixer.WriteInt64(h, 40, firstUsable);
-            GptFixer.WriteInt64(h, 48, lastUsable);
-            Buffer.BlockCopy(diskGuid, 0, h, 56, 16);
-            GptFixer.WriteInt64(h, 72, entriesLba);
-            PutUInt(h, 80, Entries);
-            PutUInt(h, 84, EntrySize);
-            PutUInt(h, 88, tableCrc);
-            PutUInt(h, 16, GptFixer.Crc32(h, 0, 92));
-            return h;
         }
 
         static void WriteMbr(ConvertPlan p, Stream s, byte[] mbrCode)

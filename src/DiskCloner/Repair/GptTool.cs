@@ -165,33 +165,35 @@ namespace DiskCloner.Repair
             }
             uint arrCrc = GptFixer.Crc32(entries, 0, arrBytes);
             byte[] diskGuid = Guid.NewGuid().ToByteArray();
-            Func<long, long, long, byte[]> header = delegate (long my, long alt, long entLba)
-            {
-                var h = new byte[ss];
-                Encoding.ASCII.GetBytes("EFI PART", 0, 8, h, 0);
-                Array.Copy(BitConverter.GetBytes(0x00010000u), 0, h, 8, 4);
-                Array.Copy(BitConverter.GetBytes(92), 0, h, 12, 4);
-                Array.Copy(BitConverter.GetBytes(my), 0, h, 24, 8);
-                Array.Copy(BitConverter.GetBytes(alt), 0, h, 32, 8);
-                Array.Copy(BitConverter.GetBytes(firstUsable), 0, h, 40, 8);
-                Array.Copy(BitConverter.GetBytes(lastUsable), 0, h, 48, 8);
-                Array.Copy(diskGuid, 0, h, 56, 16);
-                Array.Copy(BitConverter.GetBytes(entLba), 0, h, 72, 8);
-                Array.Copy(BitConverter.GetBytes(DefaultEntries), 0, h, 80, 4);
-                Array.Copy(BitConverter.GetBytes(DefaultEntrySize), 0, h, 84, 4);
-                Array.Copy(BitConverter.GetBytes(arrCrc), 0, h, 88, 4);
-                GptFixer.SetHeaderCrc(h, 92);
-                return h;
-            };
             long last0 = sectors - 1;
             return new List<RepairWrite>
             {
                 new RepairWrite { Offset = 0, Data = ProtectiveMbr(lba0, sectors, ss), Why = "MBR de protection" },
-                new RepairWrite { Offset = ss, Data = header(1, last0, 2), Why = "en-tête GPT principal" },
+                new RepairWrite { Offset = ss, Data = NewHeader(ss, 1, last0, firstUsable, lastUsable, 2, diskGuid, arrCrc), Why = "en-tête GPT principal" },
                 new RepairWrite { Offset = 2L * ss, Data = entries, Why = "tableau de partitions principal" },
                 new RepairWrite { Offset = (last0 - arrSectors) * ss, Data = (byte[])entries.Clone(), Why = "tableau de partitions de secours" },
-                new RepairWrite { Offset = last0 * ss, Data = header(last0, 1, last0 - arrSectors), Why = "en-tête GPT de secours" }
+                new RepairWrite { Offset = last0 * ss, Data = NewHeader(ss, last0, 1, firstUsable, lastUsable, last0 - arrSectors, diskGuid, arrCrc), Why = "en-tête GPT de secours" }
             };
+        }
+
+        /// <summary>En-tête GPT (révision 1.0, 128 entrées de 128 octets) avec son CRC.</summary>
+        public static byte[] NewHeader(int ss, long my, long alt, long firstUsable, long lastUsable, long entriesLba, byte[] diskGuid, uint tableCrc)
+        {
+            var h = new byte[ss];
+            Encoding.ASCII.GetBytes("EFI PART", 0, 8, h, 0);
+            Array.Copy(BitConverter.GetBytes(0x00010000u), 0, h, 8, 4);
+            Array.Copy(BitConverter.GetBytes(92), 0, h, 12, 4);
+            Array.Copy(BitConverter.GetBytes(my), 0, h, 24, 8);
+            Array.Copy(BitConverter.GetBytes(alt), 0, h, 32, 8);
+            Array.Copy(BitConverter.GetBytes(firstUsable), 0, h, 40, 8);
+            Array.Copy(BitConverter.GetBytes(lastUsable), 0, h, 48, 8);
+            Array.Copy(diskGuid, 0, h, 56, 16);
+            Array.Copy(BitConverter.GetBytes(entriesLba), 0, h, 72, 8);
+            Array.Copy(BitConverter.GetBytes(DefaultEntries), 0, h, 80, 4);
+            Array.Copy(BitConverter.GetBytes(DefaultEntrySize), 0, h, 84, 4);
+            Array.Copy(BitConverter.GetBytes(tableCrc), 0, h, 88, 4);
+            GptFixer.SetHeaderCrc(h, 92);
+            return h;
         }
 
         /// <summary>Secteur 0 avec une table MBR des partitions retrouvées (4 au plus) ; code de démarrage et signature conservés.</summary>
