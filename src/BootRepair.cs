@@ -82,7 +82,7 @@ namespace DiskCloner
                 m.Root = have + @":\";
                 return m;
             }
-            char free = FreeLetter();
+            char free = DiskCloner.Repair.RepairWin.FindFreeLetter();
             if (free == '\0') { log("aucune lettre de lecteur libre"); return null; }
             int code; string outp;
             if (!RunDiskpartScript("select disk " + diskNumber + "\r\nselect partition " + partitionNumber
@@ -119,15 +119,6 @@ namespace DiskCloner
             int code; string outp;
             RunDiskpartScript("select disk " + diskNumber + "\r\nselect partition " + partitionNumber + "\r\nactive\r\n", out code, out outp);
             log("partition " + partitionNumber + " marquée active (code " + code + ")");
-        }
-
-        static char FreeLetter()
-        {
-            HashSet<char> used = new HashSet<char>();
-            foreach (string d in Environment.GetLogicalDrives()) if (d.Length > 0) used.Add(char.ToUpperInvariant(d[0]));
-            for (char c = 'S'; c <= 'Z'; c++) if (!used.Contains(c)) return c;
-            for (char c = 'R'; c >= 'D'; c--) if (!used.Contains(c)) return c;
-            return '\0';
         }
 
         // ------------------------------------------------------------------ hibernation

@@ -39,7 +39,7 @@ namespace DiskCloner.Repair
             return l.ToString();
         }
 
-        static char FindFreeLetter()
+        internal static char FindFreeLetter()
         {
             var used = new HashSet<char>();
             foreach (var s in Directory.GetLogicalDrives()) if (s.Length > 0) used.Add(char.ToUpperInvariant(s[0]));
