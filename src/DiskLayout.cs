@@ -152,7 +152,7 @@ namespace DiskCloner
         {
             int ss = l.SectorSize;
             byte[] h = ReadAt(disk, ss, ss);
-            if (h == null || Encoding.ASCII.GetString(h, 0, 8) != "EFI PART") { l.Note = "MBR protecteur sans en-tête GPT"; return; }
+            if (h == null || !GptFixer.HasGptSignature(h)) { l.Note = "MBR protecteur sans en-tête GPT"; return; }
             l.HeaderSize = BitConverter.ToInt32(h, 12);
             l.AltLba = BitConverter.ToInt64(h, 32);
             l.FirstUsableLba = BitConverter.ToInt64(h, 40);
@@ -163,9 +163,7 @@ namespace DiskCloner
             if (l.HeaderSize < 92 || l.HeaderSize > ss || l.NumEntries == 0 || l.NumEntries > 4096
                 || l.EntrySize < 128 || l.EntrySize > 1024 || l.EntriesLba < 2)
             { l.Note = "en-tête GPT non valide"; return; }
-            uint headerCrc = BitConverter.ToUInt32(h, 16);
-            Array.Clear(h, 16, 4);
-            if (GptFixer.Crc32(h, 0, l.HeaderSize) != headerCrc) { l.Note = "CRC de l'en-tête GPT faux"; return; }
+            if (!GptFixer.HeaderCrcOk(h, l.HeaderSize)) { l.Note = "CRC de l'en-tête GPT faux"; return; }
             byte[] t = ReadAt(disk, l.EntriesLba * ss, (int)(l.EntriesSectors * ss));
             if (t == null) { l.Note = "table des entrées GPT illisible"; return; }
             if (GptFixer.Crc32(t, 0, (int)(l.NumEntries * l.EntrySize)) != BitConverter.ToUInt32(h, 88)) { l.Note = "CRC de la table GPT faux"; return; }
