@@ -36,17 +36,8 @@ namespace DiskCloner
         private static string _rcError;
         private static string _rcImgSource;
         private static Action<DiskCloner.Recovery.AcquisitionProgress> _rcOnProgress;
-        private static bool _rcFragile;
-        private static int _rcCase;
-        private static int _rcState;
-        // Couleur principale unique de l'interface.
-        internal static string AccentHex;
-        internal static string AccentLightHex;
         private const int RcCells = 384;
 
-        // Verrou d'action. Évite de relancer une écriture ou une réparation
-        // pendant qu'une autre opération tourne encore.
-        private static bool _isBusy { get; set; }
 
         // v2.0.34 : sauvetage + helpers d'affichage. UI pure : AUCUNE récupération dans
         // le GUI, tout passe par DiskCloner.Recovery.AcquisitionEngine en thread de fond.

@@ -1,6 +1,5 @@
 using System;using System.IO;using System.Collections.Generic;using System.Diagnostics;using System.Linq;using System.Text;using System.Windows;using System.Windows.Controls;using System.Windows.Media;using System.Windows.Shapes;using System.Windows.Media.Animation;using System.Security.Principal;using System.Management;using System.Threading;using System.Text.RegularExpressions;using System.Runtime.InteropServices;
 namespace DiskCloner{public static partial class Program{
-static bool _isBusy{get;set;}
 
 static FrameworkElement BuildWidthFillFlourish(string colorHex){
 var cv=new Canvas(){ClipToBounds=true};

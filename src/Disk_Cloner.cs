@@ -18,12 +18,6 @@ namespace DiskCloner
 {
     public static partial class Program
     {
-        private const string RcInk = "#14213D";
-        private const string RcMut = "#5B6B85";
-        private const string RcSoft = "#8A97AD";
-        private const string RcLine = "#DCE3EE";
-        private const string RcLine2 = "#EAEFF6";
-        private static Window _window;
         private static System.Windows.Controls.Primitives.ToggleButton _navDiag;
         private static Grid _diagPanel;
         private static DiskInfo _rpDisk;
@@ -33,15 +27,7 @@ namespace DiskCloner
         private static int _rpStepIdx;
         private static Action _rpTick;
         private static int _dgMode;
-        private static bool _isBusy { get; set; }
-        private static readonly HashSet<uint> _busyDisks = new HashSet<uint>();
 
-        private static int _rpState;
-        private static string _rpError;
-        private static readonly List<string> _rpStepNames = new List<string>();
-        private static string _rpStepNote;
-        private static string _rpReportPath;
-        private static readonly HashSet<DiskCloner.Repair.RepairAction> _rpOff = new HashSet<DiskCloner.Repair.RepairAction>();
 
         private static void RpStartRepair()
         {

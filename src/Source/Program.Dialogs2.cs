@@ -40,53 +40,6 @@ namespace DiskCloner
             return grid;
         }
 
-        static void ShowResultDialog(string kind, string title, string message)
-        {
-            var dlg = new Window
-            {
-                Title = title, Width = 520, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterScreen,
-                ResizeMode = ResizeMode.NoResize, WindowStyle = WindowStyle.None, AllowsTransparency = true,
-                Background = System.Windows.Media.Brushes.Transparent, Foreground = TextPrimary,
-                FontFamily = new System.Windows.Media.FontFamily("Segoe UI"), Owner = Application.Current.MainWindow
-            };
-            var root = new Border { Background = BgPanel, BorderBrush = LineBrush, BorderThickness = new Thickness(1), CornerRadius = CrLg, Padding = new Thickness(26, 24, 26, 24) };
-            dlg.Content = root;
-
-            var col = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
-
-            // Title bar (drag + close)
-            var titleBar = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
-            var titleTb = new TextBlock { Text = title, FontSize = 19, FontWeight = FontWeights.Bold, Foreground = TextPrimary };
-            var close = new Button { Content = "Fermer", Padding = new Thickness(10, 4, 10, 4), FontSize = 12, Foreground = TextPrimary, Background = BgCard, BorderBrush = LineBrush, BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
-            close.Click += delegate { dlg.Close(); };
-            titleBar.Children.Add(close); DockPanel.SetDock(close, Dock.Right); titleBar.Children.Add(titleTb);
-            col.Children.Add(titleBar);
-            dlg.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) { if (e.ClickCount == 1) dlg.DragMove(); };
-
-            // Icon + message
-            var body = new DockPanel { Margin = new Thickness(0, 4, 0, 18) };
-            var icon = StatusIcon(kind);
-            icon.VerticalAlignment = VerticalAlignment.Top;
-            body.Children.Add(icon);
-            DockPanel.SetDock(icon, Dock.Left);
-            var msg = new TextBlock { Text = message, Foreground = TextSecondary, FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(16, 2, 0, 0) };
-            body.Children.Add(msg);
-            col.Children.Add(body);
-
-            var btns = new DockPanel();
-            var okCol = new StackPanel();
-            var ok = new Button { Content = "OK", MinWidth = 110, HorizontalAlignment = HorizontalAlignment.Center };
-            StyleButton(ok, true); ok.Click += delegate { dlg.Close(); };
-            okCol.Children.Add(ok);
-            btns.Children.Add(okCol);
-            DockPanel.SetDock(okCol, Dock.Right);
-            col.Children.Add(btns);
-
-            root.Child = col;
-            dlg.PreviewKeyDown += delegate(object sender, KeyEventArgs e) { if (e.Key == Key.Escape) dlg.Close(); };
-            dlg.ShowDialog();
-        }
-
         // "PC mort ? Partager ses infos de bureau gratuitement pour d'autres personnes"
         static void OnPartageInfosClick()
         {
