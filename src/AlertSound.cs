@@ -17,6 +17,12 @@ namespace DiskCloner
 
         public static void PlayRemoved(Action fallback) { Play(SoundLibrary.Settings.Removed, fallback); }
 
+        /// <summary>Fin d'une opération réussie (son « Done » des réglages).</summary>
+        public static void PlayDone(Action fallback) { Play(SoundLibrary.Settings.Done, fallback); }
+
+        /// <summary>Échec d'une copie : le signal pour aller remplacer le disque (son « Failed »).</summary>
+        public static void PlayFailed(Action fallback) { Play(SoundLibrary.Settings.Failed, fallback); }
+
         static void Play(string soundId, Action fallback)
         {
             SoundSettings s = SoundLibrary.Settings;

@@ -191,6 +191,9 @@ namespace DiskCloner
                     b.Padding = new Thickness((gpath.Length > 12 ? 14 : 18), 2, 0, 0);
                     b.BorderThickness = new Thickness(isPrim ? 0 : 1);
                     b.BorderBrush = (Brush)_window.FindResource("BorderMed");
+                    // « Aperçu » garde la récupération (mode 1), l'autre carte fusionne tout (mode 2).
+                    b.IsEnabled = isPrim;
+                    b.Click += delegate { MaximizeDiskAsync(sel, -1, tag == "Aperçu" ? 1 : 2); };
                     sp.Children.Add(b);
                     card.Child = sp;
                     Grid.SetColumn(card, colIdx);
@@ -216,6 +219,17 @@ namespace DiskCloner
                 }
                 body.Children.Add(duo);
             }
+
+            // Partitions du disque, chacune avec les actions que Windows sait faire (étendre, réduire,
+            // formater, supprimer).
+            List<PartitionInfo> own = null;
+            if (PartsProviderForTest == null)
+            {
+                try { own = await Task.Run(() => sel.Partitions); } catch { }
+                if (tok != _partsToken) return;
+            }
+            if (own != null && own.Any(x => !x.IsUnallocated))
+                body.Children.Add(ParCard(BuildPartActions(sel, own, textPrimary, textSecondary), "#FFFFFF", "#E1E7F0"));
 
             // Trust footer sous les actions.
             StackPanel trust = new StackPanel();

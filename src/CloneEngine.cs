@@ -188,6 +188,45 @@ namespace DiskCloner
                 && (DateTime.UtcNow - saved.SavedUtc) <= TimeSpan.FromDays(14) ? saved : null;
         }
 
+        /// <summary>
+        /// Apres un clonage reussi : la derniere image ISO du cache de l'application
+        /// (%ProgramData%\DiskClonerES\cache) est recopiee dans le dossier SysMaestro
+        /// (%ProgramData%\SysMaestro\iso), sauf si elle y est deja. Rend "" (copie faite, ou aucune
+        /// ISO en cache) ou la note a ajouter au compte rendu ; localIso = la copie locale.
+        /// </summary>
+        public static string CloneCacheIsoToSysMaestro(CloneProgressState state, out string localIso)
+        {
+            localIso = "";
+            string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            string cacheDir = Path.Combine(common, "DiskClonerES", "cache");
+            try
+            {
+                if (!Directory.Exists(cacheDir)) return "";
+                FileInfo newest = null;
+                foreach (FileInfo f in new DirectoryInfo(cacheDir).GetFiles("*.iso"))
+                    if (newest == null || f.LastWriteTimeUtc > newest.LastWriteTimeUtc) newest = f;
+                if (newest == null) return "";
+                string destDir = Path.Combine(common, "SysMaestro", "iso");
+                Directory.CreateDirectory(destDir);
+                string dest = Path.Combine(destDir, newest.Name);
+                if (!File.Exists(dest) || new FileInfo(dest).Length != newest.Length)
+                {
+                    state.Note = "Copie de l'image ISO " + newest.Name + "...";
+                    File.Copy(newest.FullName, dest, true);
+                }
+                localIso = dest;
+                return "";
+            }
+            catch (Exception ex)
+            {
+                return "\n\n⚠ L'image ISO en cache n'a pas pu être recopiée dans SysMaestro : " + ex.Message;
+            }
+            finally
+            {
+                state.Note = "";
+            }
+        }
+
         /// <summary>Plan de copie, copie, puis secours en copie complete si la copie intelligente echoue.</summary>
         internal static CloneResult RunWithFallback(string srcPath, string dstPath, Func<CopyPlan> smartPlan,
             string unavailableNote, long total, long targetBytes, int sectorSize, CloneProgressState state,

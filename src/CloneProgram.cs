@@ -23,7 +23,7 @@ namespace DiskCloner
             c.Starting = true;
             try
             {
-                List<DiskInfo> picked = await PrepareDestinations(c, chosen);
+                List<DiskInfo> picked = await PrepareMultiTargetsAsync(c, chosen);
                 if (picked == null || picked.Count == 0) return;
                 if (!c.Running && _isBusy)
                 {
@@ -70,10 +70,10 @@ namespace DiskCloner
                     ShowResultDialog("error", "Source indisponible", "Le disque source ne répond plus : rebranchez-le puis rouvrez cette fenêtre.");
                     return;
                 }
-                List<DiskInfo> chosen = await ChooseDisks(c, row, false);
+                List<DiskInfo> chosen = await PickTargetDisksAsync(c, row, false);
                 if (chosen == null || chosen.Count == 0) return;
 
-                List<DiskInfo> picked = await PrepareDestinations(c, chosen);
+                List<DiskInfo> picked = await PrepareMultiTargetsAsync(c, chosen);
                 if (picked == null || picked.Count == 0) return;
                 if (!c.Running && _isBusy)
                 {
@@ -99,7 +99,7 @@ namespace DiskCloner
                 row.RetryBtn.Visibility = Visibility.Collapsed;
                 SetRowState(row, "idle", "En attente");
                 ShowRunMode(c);
-                LaunchRow(c, row);
+                StartMultiRow(c, row);
             }
             catch (Exception ex)
             {

@@ -23,7 +23,7 @@ namespace DiskCloner
             public string title; public string subtitle; public string opName; public Func<string> work; public int timeoutSec; public Window owner;
             public string result;
             public Func<string> workCall;
-            public re closure;
+            public StepsJob closure;
             private TaskAwaiter<string> awaiter;
 
             void IAsyncStateMachine.MoveNext()
@@ -35,7 +35,7 @@ namespace DiskCloner
                     if (state != 0)
                     {
                         workCall = null;
-                        closure = new re();
+                        closure = new StepsJob();
                         closure.opName = opName;
                         closure.work = work;
                         _isBusy = true;
@@ -50,7 +50,7 @@ namespace DiskCloner
                         {
                             if (workCall == null)
                             {
-                                workCall = new Func<string>(closure.dou);
+                                workCall = new Func<string>(closure.Run);
                             }
                             pending = AwaitOrTimeout(Task.Run<string>(workCall), timeoutSec, "délai dépassé : Windows ne répond plus")
                             .GetAwaiter();
@@ -343,6 +343,8 @@ namespace DiskCloner
             public int counter;
             public Action<DiskInfo> analyze;
             public DiskInfo start; public DiskInfo preselect;
+            // Plan de conversion de remplacement (rendu de la page hors Windows, tests) ; null = DiskConvertService.Plan.
+            internal static Func<DiskInfo, ConvertPlan> ConvertPlanProvider;
             public ConvertPage() { }
             public void RefreshRestore()
             {
@@ -628,6 +630,122 @@ namespace DiskCloner
                 public PlanRequest request;
                 private TaskAwaiter<ConvertPlan> awaiter;
                 private object stack;
+                void IAsyncStateMachine.MoveNext()
+                {
+                    try
+                    {
+                        TaskAwaiter<ConvertPlan> pending;
+                        if (state != 0)
+                        {
+                            if (!page.BeginAnalysis(d, out ticket))
+                            {
+                                state = -2; builder.SetResult(); return;
+                            }
+                            analyzedPlan = null;
+                            summary = "";
+                            request = new PlanRequest { page = page, d = d };
+                            planCall = new Func<ConvertPlan>(request.BuildPlan);
+                        }
+                        try
+                        {
+                            if (state != 0)
+                            {
+                                pending = Task.Run<ConvertPlan>(planCall).GetAwaiter();
+                                if (!pending.IsCompleted)
+                                {
+                                    state = 0;
+                                    awaiter = pending;
+                                    builder.AwaitUnsafeOnCompleted(ref pending, ref this);
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                pending = awaiter;
+                                awaiter = default(TaskAwaiter<ConvertPlan>);
+                                state = -1;
+                            }
+                            analyzedPlan = pending.GetResult();
+                        }
+                        catch (Exception ex)
+                        { summary = ex.Message; }
+                        page.ShowAnalysis(d, ticket, analyzedPlan, summary);
+                    }
+                    catch (Exception ex) { state = -2; builder.SetException(ex); return; }
+                    state = -2;
+                    builder.SetResult();
+                }
+                [DebuggerHidden]
+                void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+                { builder.SetStateMachine(stateMachine); }
+            }
+            [StructLayout(LayoutKind.Auto)]
+            internal struct so : IAsyncStateMachine
+            {
+                public int dsm;
+                public AsyncVoidMethodBuilder dsn;
+                public ConvertPage dso;
+                public ConvertRun run;
+                public ConvertCall call;
+                public ConvertResult result;
+                private TaskAwaiter<ConvertResult> awaiter;
+                void IAsyncStateMachine.MoveNext()
+                {
+                    try
+                    {
+                        bool releaseOnExit = true;
+                        if (dsm != 0)
+                        {
+                            run = dso.BeginConvert();
+                            if (run == null)
+                            {
+                                dsm = -2; dsn.SetResult(); return;
+                            }
+                            result = null;
+                        }
+                        try
+                        {
+                            try
+                            {
+                                TaskAwaiter<ConvertResult> pending;
+                                if (dsm != 0)
+                                {
+                                    call = dso.PrepareCall(run);
+                                    pending = Task.Run<ConvertResult>(new Func<ConvertResult>(call.Execute)).GetAwaiter();
+                                    if (!pending.IsCompleted)
+                                    {
+                                        dsm = 0;
+                                        awaiter = pending;
+                                        dsn.AwaitUnsafeOnCompleted(ref pending, ref this);
+                                        releaseOnExit = false;
+                                        return;
+                                    }
+                                }
+                                else
+                                {
+                                    pending = awaiter;
+                                    awaiter = default(TaskAwaiter<ConvertResult>);
+                                    dsm = -1;
+                                }
+                                result = pending.GetResult();
+                                run.cvw.Finish();
+                            }
+                            catch (Exception ex)
+                            { result = new ConvertResult { Message = ex.Message }; }
+                        }
+                        finally
+                        {
+                            if (releaseOnExit) dso.EndConvert(run);
+                        }
+                        dso.ShowConvertResult(run, result);
+                    }
+                    catch (Exception ex) { dsm = -2; dsn.SetException(ex); return; }
+                    dsm = -2;
+                    dsn.SetResult();
+                }
+                [DebuggerHidden]
+                void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+                { dsn.SetStateMachine(stateMachine); }
             }
         }
     }

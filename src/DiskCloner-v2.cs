@@ -254,7 +254,8 @@ namespace DiskCloner
             }
 
             Window dlg = BuildShrinkPartitionDialog(disk, p, info);
-            dlg.ShowDialog();
+            if (dlg.ShowDialog() != true) return;
+            ShrinkPartitionTo(disk, p, info, dlg.Tag as string);
         }
 
         static Window BuildShrinkPartitionDialog(DiskInfo disk, PartitionInfo p, PartitionSizeInfo info)
@@ -423,7 +424,7 @@ namespace DiskCloner
             cancelBtn.Click += delegate { dlg.DialogResult = false; };
             row.Children.Add(cancelBtn);
             Button okBtn = MakeFlatButton("Réduire", AccentColor, System.Windows.Media.Colors.White);
-            okBtn.Click += delegate { dlg.DialogResult = true; };
+            okBtn.Click += delegate { dlg.Tag = sizeBox.Text; dlg.DialogResult = true; };
             row.Children.Add(okBtn);
             body.Children.Add(row);
 

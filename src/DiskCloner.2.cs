@@ -92,7 +92,7 @@ namespace DiskCloner
 
                 if (r.Success)
                 {
-                    PlaySound("success");
+                    PlayCompletionSound();
                     ShowResultDialog("success", "Démarrage réparé",
                         r.Message + "\n\nLe disque est maintenant en ligne et prêt à être testé.");
                 }

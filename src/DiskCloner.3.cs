@@ -19,7 +19,7 @@ namespace DiskCloner
         // ===================================================================
         //  PAGE RÉCUPÉRATION DE DONNÉES — liste des fichiers trouvés, filtres, sélection, export
         // ===================================================================
-        private sealed partial class pe
+        private sealed partial class RecoveryResultsView
         {
             public void OnSearchTextChanged(object sender, TextChangedEventArgs e)
             {

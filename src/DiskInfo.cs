@@ -37,6 +37,20 @@ namespace DiskCloner
             }
         }
 
+        /// <summary>Nom du premier volume nommé du disque ; "" s'il n'y en a pas.</summary>
+        public string VolumeLabel
+        {
+            get
+            {
+                foreach (PartitionInfo p in Partitions)
+                {
+                    string l = p.VolumeLabel;
+                    if (l.Length > 0) return l;
+                }
+                return "";
+            }
+        }
+
         /// <summary>Santé du disque lue à la demande (température pour le contrôle thermique).</summary>
         public DiskHealthSnapshot Health { get { return new DiskHealthSnapshot(this); } }
 

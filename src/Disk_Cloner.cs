@@ -318,6 +318,7 @@ namespace DiskCloner
             {
                 _dgMode = 2;
                 _navDiag.IsChecked = true;
+                BuildDiagPage();
             });
         }
 

@@ -55,6 +55,12 @@ namespace DiskCloner {
         public string IdentityNote = "";
         public string LayoutNote = "";
         public string ErrorMessage = "";
+        // Déploiement d'une image Windows (WIM) : édition appliquée et environnement de récupération.
+        public int EditionApplied;               // index de l'édition appliquée, 0 = aucune
+        public bool EditionAppliedApplicable;    // l'image se déploie par édition (WIM)
+        public bool EditionNeedsArch;            // démarrage à écrire pour l'architecture du Windows déployé
+        public string RecoveryError;             // null = récupération inscrite ou non demandée
+        public bool RecoveryClaimed;             // environnement de récupération inscrit
     }
 
     public sealed class ImageInfo {

@@ -347,7 +347,7 @@ namespace DiskCloner
             c.AddBtn = MakeFlatButton("＋ Ajouter des disques", (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(AccentLightHex), AccentColor);
             c.AddBtn.Margin = new Thickness(0, 0, 10, 0);
             c.AddBtn.Visibility = Visibility.Collapsed;
-            c.AddBtn.Click += (s, e) => AddMultiDisks(c);
+            c.AddBtn.Click += (s, e) => AddDisks(c);
             footer.Children.Add(c.AddBtn);
             c.StartBtn = MakeFlatButton(deploy ? "Déployer sur les disques cochés" : "Cloner vers les disques cochés", System.Windows.Media.Color.FromRgb(196, 30, 58), System.Windows.Media.Colors.White);
             footer.Children.Add(c.StartBtn);
@@ -392,7 +392,7 @@ namespace DiskCloner
                 if (targets.Count < 1) return;
                 if (c.Confirm.IsChecked != true) return;
                 if (c.Running) return;
-                RunMultiOperation(c, targets);
+                RunMultiSession(c, targets);
             };
 
             // Pendant la copie, on empêche de quitter la fenêtre.

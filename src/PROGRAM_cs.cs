@@ -10,7 +10,7 @@ namespace DiskCloner
 {
     public static partial class Program
     {
-        private sealed partial class HardwarePanel
+        private sealed partial class HardwareTabContext
         {
             internal async void AnalyzeHardware()
             {
@@ -18,11 +18,11 @@ namespace DiskCloner
                 {
                     return;
                 }
-                analyzeBtn.IsEnabled = false;
-                resultHost.Children.Clear();
-                statRow.Children.Clear();
-                statusText.Text = "Analyse en cours…";
-                setHeroBusy(true);
+                AnalyzeBtn.IsEnabled = false;
+                ResultHost.Children.Clear();
+                StatRow.Children.Clear();
+                StatusText.Text = "Analyse en cours…";
+                SetHeroBusy(true);
                 BatteryReport battery = null;
                 List<ReliabilityEvent> events = null;
                 StepsWindow steps = Program.StepsOpenDelayed("Analyse du matériel", "Lecture seule.", new string[] { "Rapport de batterie (Windows)", "Historique de fiabilité" }, "Windows génère le rapport de batterie lui-même : cette étape dure quelques secondes sans pourcentage.", 1500);
@@ -37,40 +37,40 @@ namespace DiskCloner
                 finally
                 {
                     steps.Close();
-                    setHeroBusy(false);
-                    analyzeBtn.IsEnabled = true;
+                    SetHeroBusy(false);
+                    AnalyzeBtn.IsEnabled = true;
                 }
                 int errors = events.Count(e => e.IsError && e.When >= DateTime.Now.AddDays(-30d));
                 string batterySummary = battery.HasBattery ? "batterie à " + battery.WearPercent + " % d'usure" : "pas de batterie";
                 Program._careSummary["hardware"] = batterySummary + ", " + errors + " erreur(s) système récente(s).";
                 Program._careSummaryKind["hardware"] = (battery.HasBattery && battery.WearPercent >= 30) || errors >= 5 ? "warn" : "ok";
                 Program.UpdateCareBadgeHardware(errors);
-                statRow.Children.Add(Program.PcCareStatRow(new Border[]
+                StatRow.Children.Add(Program.PcCareStatRow(new Border[]
                 {
                     Program.PcCareStat("Batterie", battery.HasBattery ? battery.WearPercent + " % usure" : "absente", battery.HasBattery && battery.WearPercent >= 30 ? "#D9364A" : "#1E8E3E"),
                     Program.PcCareStat("Erreurs (30 j)", errors.ToString(), errors >= 5 ? "#B26A00" : "#1E8E3E"),
                     Program.PcCareStat("Historique lu", events.Count.ToString(), "#7C3AED")
                 }));
-                statusText.Text = "Analyse terminée.";
-                resultHost.Children.Add(Program.PcCareGroupLabel("Batterie — analyse approfondie", -1, "#7C3AED"));
+                StatusText.Text = "Analyse terminée.";
+                ResultHost.Children.Add(Program.PcCareGroupLabel("Batterie — analyse approfondie", -1, "#7C3AED"));
                 if (battery.HasBattery && battery.FullCapacity > 0L)
                 {
                     string wearColor = battery.WearPercent >= 30 ? "#D9364A" : battery.WearPercent >= 15 ? "#B26A00" : "#1E8E3E";
                     string batteryName = (battery.Manufacturer.Length > 0 ? battery.Manufacturer : "Batterie") + (battery.Chemistry.Length > 0 ? " · " + battery.Chemistry : "");
-                    resultHost.Children.Add(Program.PcCareRow("🔋", wearColor, "Usure : " + battery.WearPercent + " %  (" + batteryName + ")",
+                    ResultHost.Children.Add(Program.PcCareRow("🔋", wearColor, "Usure : " + battery.WearPercent + " %  (" + batteryName + ")",
                         "Capacité de conception : " + (battery.DesignCapacity / 1000d).ToString("0.0") + " Wh  ·  capacité actuelle à pleine charge : " + (battery.FullCapacity / 1000d).ToString("0.0") + " Wh."
                         + (battery.WearPercent >= 30 ? "  →  Batterie fortement usée : proposez un remplacement au client." : battery.WearPercent >= 15 ? "  →  Usure modérée, à surveiller." : "  →  Bon état."),
                         "", "", "", null, false));
-                    resultHost.Children.Add(Program.PcCareRow("⚡", "#2563EB", "Charge actuelle : " + battery.ChargePercent + " %", (battery.OnAcPower ? "Sur secteur" : "Sur batterie") + (battery.Charging ? ", en charge" : "") + ".", "", "", "", null, true));
-                    resultHost.Children.Add(Program.PcCareRow("♻", battery.CycleCount >= 0 ? "#2563EB" : "#8B95A8", "Cycles de charge" + (battery.CycleCount >= 0 ? " : " + battery.CycleCount : ""),
+                    ResultHost.Children.Add(Program.PcCareRow("⚡", "#2563EB", "Charge actuelle : " + battery.ChargePercent + " %", (battery.OnAcPower ? "Sur secteur" : "Sur batterie") + (battery.Charging ? ", en charge" : "") + ".", "", "", "", null, true));
+                    ResultHost.Children.Add(Program.PcCareRow("♻", battery.CycleCount >= 0 ? "#2563EB" : "#8B95A8", "Cycles de charge" + (battery.CycleCount >= 0 ? " : " + battery.CycleCount : ""),
                         battery.CycleCount >= 0 ? "Nombre de cycles complets de charge/décharge effectués." : "Ce modèle de batterie ne communique pas son nombre de cycles à Windows.",
                         "", "", "", null, battery.CycleCount < 0));
                 }
                 else
                 {
-                    resultHost.Children.Add(Program.PcCareRow("🔋", "#8B95A8", "Batterie", battery.Error.Length > 0 ? battery.Error : "Aucune batterie détectée (PC de bureau).", "", "", "", null, true));
+                    ResultHost.Children.Add(Program.PcCareRow("🔋", "#8B95A8", "Batterie", battery.Error.Length > 0 ? battery.Error : "Aucune batterie détectée (PC de bureau).", "", "", "", null, true));
                 }
-                resultHost.Children.Add(Program.PcCareGroupLabel("Mémoire vive", -1, "#7C3AED"));
+                ResultHost.Children.Add(Program.PcCareGroupLabel("Mémoire vive", -1, "#7C3AED"));
                 Button diagnosticBtn = Program.PcCareGhostBtn("Lancer le diagnostic");
                 diagnosticBtn.Click += (object sender, RoutedEventArgs args) =>
                 {
@@ -80,15 +80,15 @@ namespace DiskCloner
                     }
                     PcCareHardware.LaunchMemoryDiagnostic();
                 };
-                resultHost.Children.Add(Program.PcCareRow("🧠", "#7C3AED", "Diagnostic de la mémoire Windows", "Outil officiel intégré à Windows (mdsched.exe) : redémarrage nécessaire.", "", "", "", diagnosticBtn, false));
-                resultHost.Children.Add(Program.PcCareGroupLabel("Historique de fiabilité Windows (récent)", events.Count, "#8B95A8"));
+                ResultHost.Children.Add(Program.PcCareRow("🧠", "#7C3AED", "Diagnostic de la mémoire Windows", "Outil officiel intégré à Windows (mdsched.exe) : redémarrage nécessaire.", "", "", "", diagnosticBtn, false));
+                ResultHost.Children.Add(Program.PcCareGroupLabel("Historique de fiabilité Windows (récent)", events.Count, "#8B95A8"));
                 if (events.Count == 0)
                 {
-                    resultHost.Children.Add(Program.PcCareRow("i", "#8B95A8", "Aucun évènement", "L'historique de fiabilité de Windows est vide sur ce PC.", "", "", "", null, true));
+                    ResultHost.Children.Add(Program.PcCareRow("i", "#8B95A8", "Aucun évènement", "L'historique de fiabilité de Windows est vide sur ce PC.", "", "", "", null, true));
                 }
                 foreach (ReliabilityEvent ev in events)
                 {
-                    resultHost.Children.Add(Program.PcCareRow(ev.IsError ? "✕" : "i", ev.IsError ? "#D9364A" : "#8B95A8", ev.When.ToString("dd/MM/yyyy HH:mm") + " — " + ev.Source, ev.Message, "", "", "", null, !ev.IsError));
+                    ResultHost.Children.Add(Program.PcCareRow(ev.IsError ? "✕" : "i", ev.IsError ? "#D9364A" : "#8B95A8", ev.When.ToString("dd/MM/yyyy HH:mm") + " — " + ev.Source, ev.Message, "", "", "", null, !ev.IsError));
                 }
             }
         }

@@ -45,7 +45,7 @@ namespace DiskCloner
 
             if (sm.Note.Length > 0)
             {
-                body.Children.Add(RcNote(sm.Note, warn: false));
+                body.Children.Add(RcNote(sm.Note, info: true));
             }
 
             var card = new StackPanel();
@@ -106,6 +106,9 @@ namespace DiskCloner
         }
         
         internal static Color AccentColor => (Color)ColorConverter.ConvertFromString(AccentHex);
+
+        // Thème appliqué (ApplyTheme) : repère de la carte sélectionnée et couleurs des icônes.
+        internal static AppTheme CurrentTheme;
         
         internal static AppTheme FindTheme(string id)
         {

@@ -375,9 +375,9 @@ namespace DiskCloner
             var buyLink = new TextBlock { Margin = new Thickness(0,24,0,0) };
             var buyHyper = new System.Windows.Documents.Hyperlink(
                 new System.Windows.Documents.Run("Ma licence a expiré, je veux en obtenir une nouvelle"));
-            buyHyper.NavigateUri = new Uri(BuyUrl);
+            buyHyper.NavigateUri = new Uri(LicenseActivator.SiteUrl);
             buyHyper.RequestNavigate += delegate (object s, System.Windows.Navigation.RequestNavigateEventArgs e) {
-                Process.Start(new ProcessStartInfo(BuyUrl) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(LicenseActivator.SiteUrl) { UseShellExecute = true });
                 e.Handled = true;
             };
             buyLink.Inlines.Add(buyHyper);
@@ -388,7 +388,7 @@ namespace DiskCloner
             var inner = new StackPanel { Margin = new Thickness(28) };
             inner.Children.Add(titleClose);
             inner.Children.Add(new TextBlock { Text = "Gestion de licence", FontSize = 20, FontWeight = FontWeights.Bold, Margin = new Thickness(0,0,0,6) });
-            inner.Children.Add(new TextBlock { Text = "Disk Cloner BellaLix · v" + AppVersion, Foreground = HintBrush, FontSize = 11.5, Margin = new Thickness(0,0,0,16) });
+            inner.Children.Add(new TextBlock { Text = "Disk Cloner BellaLix · v" + OnlineLicense.AppVersion(), Foreground = HintBrush, FontSize = 11.5, Margin = new Thickness(0,0,0,16) });
             inner.Children.Add(statusCard);
             var contactControls = AddContactFields(inner);
             readContact2 = contactControls.readContact;

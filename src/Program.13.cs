@@ -47,47 +47,47 @@ namespace DiskCloner
         static void ResizePart_Click(DiskInfo disk, PartitionInfo p, PartitionSizeInfo info)
         {
             double curGb = p.Size / 1073741824.0, maxGb = info.Max / 1073741824.0;
-            Window dlg = Dialog(DiskerConfig.ProductName + " · Étendre la partition", 620, Lang(386, 300), ResizeBackdrop);
+            StackPanel toolBody, toolFoot; Window dlg = MakeToolWindow("Étendre la partition", 620, 386, out toolBody, out toolFoot);
             // filets d'accord du thème (jaune → orange) sur le bord haut du panneau
             Border resizeAccent = new Border(); resizeAccent.Height = 3;
-            resizeAccent.Background = new LinearGradientBrush(B("#EAB308"), B("#F97316"), new Point(0, 0), new Point(1, 0));
+            resizeAccent.Background = new LinearGradientBrush((Color)ColorConverter.ConvertFromString("#EAB308"), (Color)ColorConverter.ConvertFromString("#F97316"), new Point(0, 0), new Point(1, 0));
             resizeAccent.HorizontalAlignment = HorizontalAlignment.Stretch; resizeAccent.VerticalAlignment = VerticalAlignment.Top;
             ((Grid)dlg.Content).Children.Add(resizeAccent);
 
             TextBox sizeBox = new TextBox();
             StackPanel body = new StackPanel(); body.Margin = new Thickness(20, 14, 20, 18);
-            TextBlock sub = new TextBlock(); sub.Text = "ÉTENDRE LA PARTITION"; sub.Foreground = B("#FACC15"); sub.FontWeight = FontWeights.Bold; sub.FontSize = 12;
+            TextBlock sub = new TextBlock(); sub.Text = "ÉTENDRE LA PARTITION"; sub.Foreground = BrH("#FACC15"); sub.FontWeight = FontWeights.Bold; sub.FontSize = 12;
             body.Children.Add(sub);
             TextBlock h = new TextBlock(); h.Text = "Partition " + p.PartitionNumber + (string.IsNullOrEmpty(p.DriveLetter) ? "" : " (" + p.DriveLetter + ":)");
-            h.Foreground = B("#0F172A"); h.FontWeight = FontWeights.Bold; h.FontSize = 16; h.Margin = new Thickness(0, 2, 0, 12); body.Children.Add(h);
+            h.Foreground = BrH("#0F172A"); h.FontWeight = FontWeights.Bold; h.FontSize = 16; h.Margin = new Thickness(0, 2, 0, 12); body.Children.Add(h);
             TextBlock curT = new TextBlock(); curT.Text = "Actuelle : " + p.SizeFormatted + " (" + curGb.ToString("0.00") + " Go)";
-            curT.Foreground = B("#334155"); body.Children.Add(curT);
+            curT.Foreground = BrH("#334155"); body.Children.Add(curT);
             StackPanel maxRow = new StackPanel(); maxRow.Orientation = System.Windows.Controls.Orientation.Horizontal; maxRow.Margin = new Thickness(0, 4, 0, 12);
             TextBlock maxT = new TextBlock(); maxT.Text = "Maximum possible : " + PartitionInfo.FormatBytes(info.Max) + " (" + maxGb.ToString("0.00") + " Go)";
-            maxT.Foreground = B("#16A34A"); maxT.FontWeight = FontWeights.SemiBold; maxT.VerticalAlignment = VerticalAlignment.Center; maxRow.Children.Add(maxT);
+            maxT.Foreground = BrH("#16A34A"); maxT.FontWeight = FontWeights.SemiBold; maxT.VerticalAlignment = VerticalAlignment.Center; maxRow.Children.Add(maxT);
             Button maxBtn = new Button(); maxBtn.Content = "Utiliser le maximum"; maxBtn.Margin = new Thickness(10, 0, 0, 0);
-            maxBtn.Cursor = System.Windows.Input.Cursors.Hand; StyleSecondaryButton(maxBtn);
+            maxBtn.Cursor = System.Windows.Input.Cursors.Hand; StyleButton(maxBtn, false);
             maxBtn.MouseLeftButtonUp += delegate(object sender, MouseButtonEventArgs e) { sizeBox.Text = maxGb.ToString("0.00"); };
             maxRow.Children.Add(maxBtn);
             body.Children.Add(maxRow);
-            TextBlock lbl = new TextBlock(); lbl.Text = "Nouvelle taille (en Go) :"; lbl.Foreground = B("#0F172A"); lbl.FontWeight = FontWeights.SemiBold; lbl.Margin = new Thickness(0, 0, 0, 4);
+            TextBlock lbl = new TextBlock(); lbl.Text = "Nouvelle taille (en Go) :"; lbl.Foreground = BrH("#0F172A"); lbl.FontWeight = FontWeights.SemiBold; lbl.Margin = new Thickness(0, 0, 0, 4);
             body.Children.Add(lbl);
             sizeBox.Height = 34; sizeBox.FontSize = 14; sizeBox.Padding = new Thickness(6, 5, 6, 0);
             sizeBox.VerticalContentAlignment = VerticalAlignment.Center; sizeBox.Text = maxGb.ToString("0.00");
-            sizeBox.Style = (Style)dlg.Resources["SoftInput"];
+            sizeBox.Style = (Style)_window.FindResource("FieldBox");
             body.Children.Add(sizeBox);
-            TextBlock hint = new TextBlock(); hint.Text = "Plus grand que la taille actuelle, sans dépasser le maximum. Le pourcentage n'est pas utilisé : Windows exploite l'espace libre contigu juste après cette partition."; hint.Foreground = B("#475569");
+            TextBlock hint = new TextBlock(); hint.Text = "Plus grand que la taille actuelle, sans dépasser le maximum. Le pourcentage n'est pas utilisé : Windows exploite l'espace libre contigu juste après cette partition."; hint.Foreground = BrH("#475569");
             hint.Margin = new Thickness(0, 8, 0, 0); hint.FontSize = 12; hint.TextWrapping = TextWrapping.Wrap;
             body.Children.Add(hint);
-            TextBlock errText = new TextBlock(); errText.Foreground = B("#EF4444"); errText.Margin = new Thickness(0, 8, 0, 0); errText.TextWrapping = TextWrapping.Wrap;
+            TextBlock errText = new TextBlock(); errText.Foreground = BrH("#EF4444"); errText.Margin = new Thickness(0, 8, 0, 0); errText.TextWrapping = TextWrapping.Wrap;
             body.Children.Add(errText);
             StackPanel btns = new StackPanel(); btns.Orientation = System.Windows.Controls.Orientation.Horizontal; btns.HorizontalAlignment = HorizontalAlignment.Right; btns.Margin = new Thickness(0, 14, 0, 0);
             Button cancelBtn = new Button(); cancelBtn.Content = "Annuler"; cancelBtn.Width = 110; cancelBtn.Height = 36; cancelBtn.Margin = new Thickness(0, 0, 8, 0);
-            StyleSecondaryButton(cancelBtn);
+            StyleButton(cancelBtn, false);
             cancelBtn.Click += delegate(object sender, RoutedEventArgs e) { if (!_isBusy) dlg.Close(); };
             btns.Children.Add(cancelBtn);
             Button okBtn = new Button(); okBtn.Content = "Étendre"; okBtn.Width = 160; okBtn.Height = 36;
-            StylePrimaryButton(okBtn);
+            StyleButton(okBtn, true);
             okBtn.Click += async delegate(object sender, RoutedEventArgs e)
             {
                 if (_isBusy) return;
@@ -122,7 +122,7 @@ namespace DiskCloner
             };
             btns.Children.Add(okBtn);
             body.Children.Add(btns);
-            ((Grid)dlg.Content).Children.Add(body);
+            toolBody.Children.Add(body);
             dlg.Show();
         }
 
@@ -131,7 +131,12 @@ namespace DiskCloner
         /// (timeoutSec) coupe les opérations bloquées.</summary>
         static Task<string> RunBusyStepsAsync(string title, string diskLine, string stepLine, Func<string> work, int timeoutSec, Window dlg)
         {
-            return RunBusyStepsAsync(title, diskLine, stepLine, work, timeoutSec, dlg, null, null);
+            // Fenêtre d'étapes et délai maximal : StepsRunMachine (Cloner.cs).
+            StepsRunMachine m = new StepsRunMachine { title = title, subtitle = diskLine, opName = stepLine, work = work, timeoutSec = timeoutSec, owner = dlg };
+            m.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<string>.Create();
+            m.state = -1;
+            m.builder.Start(ref m);
+            return m.builder.Task;
         }
         static async System.Threading.Tasks.Task<string> RunBusyStepsAsync(string title, string diskLine, string stepLine, Func<string> work, int timeoutSec, Window dlg, string[] steps, string status)
         {

@@ -100,7 +100,7 @@ namespace DiskCloner
                         ActStart(r.Act, r.State);
                         r.Detail.Text = r.Disk.SizeFormatted + "  ·  " + r.Disk.BusTypeName;
                     }
-                    await RunMultiOne(c, r);
+                    await RunRowAsync(c, r);
                 }
                 catch (OperationCanceledException)
                 {

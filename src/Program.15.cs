@@ -41,9 +41,9 @@ namespace DiskCloner
                     ShowResultDialog("error", "Source indisponible", "Le disque source ne répond plus : rebranchez-le puis rouvrez cette fenêtre.");
                     return;
                 }
-                List<DiskInfo> picked = await ChooseDisks(c, null, true);
+                List<DiskInfo> picked = await PickTargetDisksAsync(c, null, true);
                 if (picked == null || picked.Count == 0) return;
-                List<DiskInfo> accepted = await PrepareDestinations(c, picked);
+                List<DiskInfo> accepted = await PrepareMultiTargetsAsync(c, picked);
                 if (accepted == null || accepted.Count == 0) return;
                 if (!c.Running && _isBusy)
                 {

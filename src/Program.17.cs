@@ -10,9 +10,12 @@ using System.Windows.Threading;
 
 namespace DiskCloner {
 public static partial class Program {
+    private sealed partial class BsodRepairContext {
 
+    // Réparations cochées dans le résultat de l'analyse.
+    bool IsFixChecked(string id) { CheckBox c; return fixChecks.TryGetValue(id, out c) && c.IsChecked == true; }
 
-    static async void Repair() {
+    internal async void Repair() {
     if (target == null) return;
     if (!EnsureLicensed()) return;
     string[] all = new string[]{ "regback", "revert-pending", "storage", "chkdsk", "sfc", "dism-restore", "crashcfg", "boot" };
@@ -47,6 +50,7 @@ public static partial class Program {
     }
     PlayCompletionSound();
     ShowResultDialog(anyDamage ? "warning" : "success", anyDamage ? "Réparations terminées avec réserves" : "Réparations terminées", string.Join("\n\n", results.ToArray()) + "\n\n" + "Redémarrez l'ordinateur concerné pour vérifier que l'écran bleu a disparu. Si le problème persiste, relancez l'analyse : elle tient compte du nouvel état.");
+}
 }
 }
 }

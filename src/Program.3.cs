@@ -331,7 +331,7 @@ namespace DiskCloner
                 launchBtn.IsEnabled = false;
                 chk.Checked += delegate { launchBtn.IsEnabled = true; };
                 chk.Unchecked += delegate { launchBtn.IsEnabled = false; };
-                launchBtn.Click += async delegate { await LaunchSysprep(); dlg.Close(); };
+                launchBtn.Click += async delegate { _sysprepOldAccounts = TickedSysprepAccounts(chkRemoveOld, accChecks); await RunSysprepFlow(); dlg.Close(); };
                 btnPanel.Children.Add(launchBtn);
                 body.Children.Add(btnPanel);
                 Grid.SetRow(body, 1);

@@ -231,6 +231,7 @@ namespace DiskCloner
             // interrompues en plein vol laisseraient la manipulation
             // (registre, reagentc /disable) à moitié faite.
 
+            ShowExtendProgress(disk, log);
             _exitConfirmAllowed = true;
             StepsReset(_modeExtend);
             StepsSet(_modeExtend, 0);
@@ -243,7 +244,7 @@ namespace DiskCloner
             var t0 = DateTime.UtcNow;
             var watch = new DispatcherTimer();
             watch.Interval = TimeSpan.FromSeconds(20);
-            watch.Tick += (s, ev) => ExtendProgressUI(new PartitionSizeInfo(), Translated(log), t0);
+            watch.Tick += (s, ev) => ExtendProgressUI(new PartitionSizeInfo(), log, t0);
             watch.Start();
 
             PartitionInfo fwRef = p;
@@ -269,7 +270,7 @@ namespace DiskCloner
             }
             ExtendStepsApply(result.Log);
             _lblExtendStatus.Text = result.Success
-                ? (_sim ? "Simulation terminée : aucune modification effectuée." : Translated("La partition système a bien été étendue.")) : Translated("L'extension de la partition système a échoué. Vérifiez le disque.");
+                ? (_sim ? "Simulation terminée : aucune modification effectuée." : "La partition système a bien été étendue.") : "L'extension de la partition système a échoué. Vérifiez le disque.";
             _pbExtend.Value = result.Success ? 100 : Math.Max(0, _pbExtend.Value);
             _lblExtendPercent.Text = result.Success ? "100 %" : _lblExtendPercent.Text;
             _btnExtendSysAction.IsEnabled = true;
@@ -292,7 +293,7 @@ namespace DiskCloner
             CustomMessageBox.Show("Étendre la partition système", msg, MessageBoxButton.OK,
                 result.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
 
-            RefreshDisksUI();
+            RefreshDisksAsync();
         }
 
         private static async void OnExtendSystemClick(DiskInfo disk, PartitionInfo p)
@@ -322,19 +323,20 @@ namespace DiskCloner
             string log = Path.Combine(AppDir, "system-extend-log.txt");
             // Annulation sans jeton (voir OnExtendPartitionClick).
 
+            ShowExtendProgress(disk, log);
             _exitConfirmAllowed = true;
             StepsReset(_modeExtend);
             StepsSet(_modeExtend, 0);
             _pbExtend.Value = 0; _pbExtend.IsIndeterminate = false;
             _lblExtendPercent.Text = "0 %";
             _lblExtendSpeed.Text = ""; _lblExtendEta.Text = "";
-            _lblExtendStatus.Text = _sim ? "Simulation en cours..." : Translated("Extension de la partition système en cours...");
+            _lblExtendStatus.Text = _sim ? "Simulation en cours..." : "Extension de la partition système en cours...";
             _btnExtendSysAction.IsEnabled = false;
             SetBusy(true);
             var t0 = DateTime.UtcNow;
             var watch = new DispatcherTimer();
             watch.Interval = TimeSpan.FromSeconds(20);
-            watch.Tick += (s, ev) => ExtendProgressUI(new PartitionSizeInfo(), Translated(log), t0);
+            watch.Tick += (s, ev) => ExtendProgressUI(new PartitionSizeInfo(), log, t0);
             watch.Start();
 
             PartitionInfo fwRef = p;
@@ -360,7 +362,7 @@ namespace DiskCloner
             }
             ExtendStepsApply(result.Log);
             _lblExtendStatus.Text = result.Success
-                ? (_sim ? "Simulation terminée : aucune modification effectuée." : Translated("La partition système a bien été étendue.")) : Translated("L'extension de la partition système a échoué. Vérifiez le disque.");
+                ? (_sim ? "Simulation terminée : aucune modification effectuée." : "La partition système a bien été étendue.") : "L'extension de la partition système a échoué. Vérifiez le disque.";
             _pbExtend.Value = result.Success ? 100 : Math.Max(0, _pbExtend.Value);
             _lblExtendPercent.Text = result.Success ? "100 %" : _lblExtendPercent.Text;
             _btnExtendSysAction.IsEnabled = true;
@@ -369,21 +371,21 @@ namespace DiskCloner
             if (result.Success)
             {
                 msg = _sim
-                    ? Translated("La procédure a été entièrement simulée : les étapes ci-dessous auraient été exécutées.")
-                    : Translated("La partition système a été étendue. Elle occupe maintenant tout l'espace du disque.");
+                    ? "La procédure a été entièrement simulée : les étapes ci-dessous auraient été exécutées."
+                    : "La partition système a été étendue. Elle occupe maintenant tout l'espace du disque.";
                 if (_extendPendingSync)
                 {
-                    msg += "\r\n\r\n" + Translated("Windows n'a pas pu recopier immédiatement le manifeste des images WinRE (partition système en cours d'utilisation) : la synchronisation sera faite automatiquement avant votre prochain démarrage.");
+                    msg += "\r\n\r\nWindows n'a pas pu recopier immédiatement le manifeste des images WinRE (partition système en cours d'utilisation) : la synchronisation sera faite automatiquement avant votre prochain démarrage.";
                 }
             }
             else
             {
-                msg = result.ErrorMessage + "\r\n\r\n" + Translated("Rapport d'exécution :") + "\r\n" + log;
+                msg = result.ErrorMessage + "\r\n\r\nRapport d'exécution :\r\n" + log;
             }
             CustomMessageBox.Show("Étendre la partition système", msg, MessageBoxButton.OK,
                 result.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
 
-            RefreshDisksUI();
+            RefreshDisksAsync();
         }
 
         // Petite boîte "outil" (fenêtre modale carrée, barre de titre de l'app).
@@ -536,7 +538,7 @@ namespace DiskCloner
                 ulong targetBytes = (ulong)(targetMb * 1048576.0);
                 bool directMode = info.Current > uint.MaxValue || targetBytes > uint.MaxValue;
                 string msg = "Étendre la partition " + p.PartitionNumber + (string.IsNullOrEmpty(p.DriveLetter) ? "" : " (" + p.DriveLetter + ":)") + " du disque " + disk.Number + " de " + curGb.ToString("0.00") + " Go à " + gb.ToString("0.00") + " Go ?" +
-                    (directMode ? " (" + Translated("Opération directe : partition supérieure à 4 Go") + ")." : "");
+                    (directMode ? " (Opération directe : partition supérieure à 4 Go)." : "");
                 if (CustomMessageBox.Show("Étendre la partition", msg, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 {
                     return;
@@ -556,6 +558,7 @@ namespace DiskCloner
         {
             _deviceLost = false;
             _goneDisks.Clear();
+            _lastGoodDisks = null;
         }
 
         // Attend une Task sans jamais bloquer le thread UI, avec un délai de
@@ -604,26 +607,8 @@ namespace DiskCloner
             {
                 return await job;
             }
-            RefreshPartsInBackground(d, DiskCloner.PartitionInfo.KeyOf(d));
+            RefreshPartsInBackground(d, PartKey(d));
             return d.Partitions;
-        }
-
-        private static async void RefreshPartsInBackground(DiskInfo d, string key)
-        {
-            string serial = d.SerialNumber, friendly = d.FriendlyName;
-            // L'analyse des volumes peut bloquer même en arrière-plan : on borne
-            // aussi cette lecture pour qu'un disque défaillant ne laisse jamais
-            // de tâches de fond inachevées s'accumuler.
-            Task<List<PartitionInfo>> fresh = Task.Run(() => DiskCloner.PartitionInfo.FreshForDiskData(d.Number, serial, friendly));
-            int waited = await Task.WhenAny(fresh, Task.Delay(12000)) == fresh ? 0 : 1;
-            if (waited == 0)
-            {
-                List<PartitionInfo> list = fresh.Result;
-                if (list != null && list.Count > 0)
-                {
-                    lock (ScanCache.Lock) { ScanCache.Parts[key] = list.Select(PartitionInfo.CacheCopy).ToList(); }
-                }
-            }
         }
 
         // Ferme la boîte d'affichage de fin de clonage si l'un de SES disques
@@ -808,12 +793,12 @@ namespace DiskCloner
                 DiskBusyScreen = BusyScreen;
                 DiskSourceNumber = _sourceDisk == null ? uint.MaxValue : _sourceDisk.Number;
                 DiskDestNumber = _destDisk == null ? uint.MaxValue : _destDisk.Number;
-                DiskImageOpen = (DistributionMode && (_fRestore != null && _fRestore.Checked) && File.Exists(GetSelectedImagePath()));
+                DiskImageOpen = (DistributionMode && (_radioImageDeploy != null && _radioImageDeploy.IsChecked == true) && File.Exists(GetSelectedImagePath()));
                 DiskGoneList = _goneDisks;
                 DiskPresentInCurrent = DisksPresentInCurrent;
                 DiskProbeGone = DiskIsGone;
                 DiskProbeNumberKnownGone = DiskNumberKnownGone;
-                DiskBackupImageOpen = (_fBackup == null || !_fBackup.Checked) && !BackupScreen;
+                DiskBackupImageOpen = (_radioImageCapture == null || _radioImageCapture.IsChecked != true) && !BackupScreen;
                 DiskFirstNotifierPass = current == null || current.Count <= 0;
                 DiskLostCandidates = TryClassifyLostDisksAsync(_lastGoodDisks, current);
             }

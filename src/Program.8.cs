@@ -29,13 +29,13 @@ namespace DiskCloner
             _imagePanel.Visibility = Visibility.Collapsed;
             _pcCarePanel.Visibility = Visibility.Collapsed;
             _partsPanel.Visibility = Visibility.Visible;
-            BuildPartitionsPage();
+            RenderPartsLayout();
         }
 
         internal static void RefreshPartitionsPage()
         {
             if (_partsPanel == null || _partsPanel.Visibility != Visibility.Visible || _isBusy) return;
-            BuildPartitionsPage();
+            RenderPartsLayout();
         }
 
         private static List<BarSeg> SegsFromParts(List<PartitionInfo> parts, MaximizePlan plan)

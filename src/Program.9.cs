@@ -248,7 +248,7 @@ namespace DiskCloner
             string img = _rcImgSource; int disk = _rcDisk != null ? (int)_rcDisk.Number : -1;
             _rcScanName = img != null ? Path.GetFileName(img) : "Disque " + disk + " · " + _rcDisk.DisplayName;
             _rcPartDisk = _rcScanName;
-            _rcPct = -1; _rcDone = 0; _rcTotal = 0; _rcKinds = new int[8]; _rcLastFound = null; _rcLastFoundKind = -1; _rcT0 = DateTime.UtcNow;
+            _rcPct = -1; _rcDone = 0; _rcTotal = 0; _rcUnread = 0; _rcKinds = new int[8]; _rcLastFound = null; _rcLastFoundKind = -1; _rcT0 = DateTime.UtcNow;
             _rcScanning = true; _isBusy = true; _rcState = 4; _rcScanCts = new System.Threading.CancellationTokenSource();
             System.Threading.CancellationToken tok = _rcScanCts.Token;
             BuildRecoveryPage();
@@ -304,7 +304,7 @@ namespace DiskCloner
                                     "• Si le disque est chiffré (BitLocker) ou utilise un autre système de fichiers (Linux, Mac), ses partitions ne sont pas reconnues ici.";
                     if (_rcParts.Count > 0) {
                         _rcPartSel = 0;
-                        for (int pi = 0; pi < _rcParts.Count; pi++) if (_rcParts[pi].Confidence == DiskCloner.Recovery.ArtifactConfidence.Complete && _rcParts[pi].Explorable) { _rcPartSel = pi; break; }
+                        for (int pi = 0; pi < _rcParts.Count; pi++) if (_rcParts[pi].Confidence == DiskCloner.Recovery.PartitionConfidence.Confirmed && _rcParts[pi].Explorable) { _rcPartSel = pi; break; }
                         _rcState = 6;
                     } else _rcState = 4;
                     if (_recoveryPanel.Visibility == Visibility.Visible) BuildRecoveryPage();

@@ -189,12 +189,11 @@ namespace DiskCloner
 				return;
 			}
 
-			if (args.Length > 0 && args[0] == "--bcd-selftest") { RunBcdSelfTestAndExit(); return; }
-			if (args.Length > 0 && args[0] == "--render") { LoadWindow(); RenderPreviews(args.Length > 1 ? args[1] : "."); return; }
-
 			// Activation : si aucune licence valide n'est obtenue, on quitte proprement.
 			StartupTrace.Log("Verification de la licence");
 			if (!RunActivationFlow()) { StartupTrace.Log("Licence non activee : fermeture demandee"); return; }
+			if (args.Length > 0 && args[0] == "--bcd-selftest") { RunBcdSelfTestAndExit(); return; }
+			if (args.Length > 0 && args[0] == "--render") { LoadWindow(); RenderPreviews(args.Length > 1 ? args[1] : "."); return; }
 			StartupTrace.Log("Licence valide : chargement de la fenetre principale");
 			LoadWindow();
 			StartupTrace.Log("Fenetre principale chargee");

@@ -133,37 +133,7 @@ namespace DiskCloner
             _rpCts = new System.Threading.CancellationTokenSource();
             System.Threading.CancellationToken tok = _rpCts.Token;
             BuildDiagPage();
-            System.Threading.Tasks.Task.Factory.StartNew(delegate
-            {
-                try
-                {
-                    RepairReport rep = Repairer.Analyze(d, map, cloned, delegate { return tok.IsCancellationRequested; },
-                        delegate(string phase) { _rpPhase = phase; _rpScanFrac = -1; _rpScanText = ""; },
-                        delegate(double f, string txt) { _rpScanFrac = f; _rpScanText = txt; });
-                    Dispatcher.Invoke((Action)delegate
-                    {
-                        _rpRunning = false; _rpRep = rep; _rpState = 3;
-                        BuildDiagPage();
-                    });
-                }
-                catch (OperationCanceledException)
-                {
-                    Dispatcher.Invoke((Action)delegate
-                    {
-                        _rpRunning = false; _rpState = 1;
-                        BuildDiagPage();
-                    });
-                }
-                catch (Exception ex)
-                {
-                    string msg = ex.Message;
-                    Dispatcher.Invoke((Action)delegate
-                    {
-                        _rpRunning = false; _rpState = 1; _rpError = msg;
-                        BuildDiagPage();
-                    });
-                }
-            });
+            System.Threading.Tasks.Task.Factory.StartNew(new RpAnalyzeJob { d = d, sb = cloned, tok = tok }.Run);
         }
 
         // État « analyse en cours » : repère ②, progression chiffrée, message serein.

@@ -134,6 +134,7 @@ namespace DiskCloner
                     {
                         _dgMode = 3;
                         _navDiag.IsChecked = true;
+                        BuildDiagPage();
                     });
 
             // Analyse finie : la page est reconstruite. Sinon seule l'écoute se
@@ -403,7 +404,7 @@ namespace DiskCloner
                             BuildDiagPage();
                             return;
                         }
-                        _dgMode = 0; _dgSel = selFacts.Number;
+                        _dgMode = 0; _dgSel = selFacts.Number; if (!_dgWorking) _dgState = 1;
                         _dgList = null; DgLoadList();
                         BuildDiagPage();
                     };

@@ -252,6 +252,7 @@ namespace DiskCloner
             _rcPct = -1;
             _rcDone = 0;
             _rcTotal = 0;
+            _rcUnread = 0;
             _rcKinds = new int[8];
             _rcLastFound = null;
             _rcLastFoundKind = -1;
@@ -271,135 +272,8 @@ namespace DiskCloner
             {
                 _window.Dispatcher.BeginInvoke(new Action(delegate { _rcPct = v; if (_rcScanTick != null) _rcScanTick(); }));
             };
-            Task.Run(delegate
-            {
-                try
-                {
-                    IReadOnlySource src;
-                    if (img != null)
-                    {
-                        status("Lecture de l’image disque : " + Path.GetFileName(img) + "…");
-                        src = new ImageFileSource(img, 512);
-                    }
-                    else
-                    {
-                        status("Accès au disque physique " + disk + "…");
-                        src = new PhysicalDiskSource(disk);
-                    }
-                    _rcScanSrc = src;
-
-                    List<RecoveredEntry> all;
-                    if (carving)
-                    {
-                        List<CarvedCandidate> carved = CarvingEngine.Scan(src, 0L, src.Length, delegate(CarvingProgress cp) { int p = (int)(cp.Scanned * 100 / Math.Max(1L, cp.Total)); pct(p);
-                                status(p > 0 ? "Recherche directe des fichiers… " + p + " %" : "Recherche directe des fichiers…"); token.ThrowIfCancellationRequested(); return true; });
-                        all = RecoveryEngine.ToEntries(carved);
-                    }
-                    else
-                    {
-                        status("Lecture de la structure du disque…");
-                        RecoveryResult res = RecoveryEngine.AcquireUniverse(src, token, delegate(int p) { pct(p);
-                                status(p > 0 ? "Recherche des fichiers… " + p + " %" : "Recherche des fichiers…"); });
-                        _rcResult = res;
-                        all = res.All;
-                    }
-                    _rcScanError = null;
-
-                    long[] cnt = new long[8];
-                    long[] vol = new long[8];
-                    // Plafond d'acquisition : plus de 250 Mo ne tiennent pas dans la mémoire.
-                    long plafond = 250L * 1024L * 1024L;
-                    List<FsCandidate> accepted = new List<FsCandidate>();
-                    foreach (RecoveredEntry e in all)
-                    {
-                        if (accepted.Count >= 4000) break;
-                        if (e.Size > plafond) continue;
-                        FsCandidate c = new FsCandidate(e);
-                        c.Kind = FileTypeDetector.Detect(e.Name);
-                        int k = RcKindIndex(c.Kind);
-                        c.KindIndex = k;
-                        cnt[k]++; vol[k] += c.Size;
-                        accepted.Add(c);
-                    }
-                    for (int k = 0; k < 8; k++) { _rcKinds[k] = (int)cnt[k]; _rcVols.Add(RcSize(vol[k])); }
-
-                    status("Construction des fichiers…");
-                    for (int i = 0; i < accepted.Count; i++)
-                    {
-                        token.ThrowIfCancellationRequested();
-                        FsCandidate c = accepted[i];
-                        string tmp = Path.Combine(Path.GetTempPath(), "DC_r_" + i + "_" + Guid.NewGuid().ToString("N"));
-                        bool wrote = false;
-                        try
-                        {
-                            wrote = RecoveryEngine.WriteEntryToFile(src, accepted[i].Entry, tmp, token, null);
-                            if (wrote) c.TempFile = tmp;
-                        }
-                        catch (OperationCanceledException) { throw; }
-                        catch (Exception) { }
-                        RcItem it = RcMakeItem(accepted[i]);
-                        int ii = i; int ok = wrote ? 1 : 0;
-                        _window.Dispatcher.BeginInvoke(new Action(delegate
-                        {
-                            it.CacheAttempted = true;
-                            it.Cached = ok == 1;
-                            if (ok == 1) RcApplyStatus(it);
-                            it.Refresh();
-                            _rcLastFound = it.Name;
-                            _rcLastFoundKind = RcKindIndex(it.Cand.Kind);
-                            try
-                            {
-                                BitmapSource bmp = RcLoadImage(it.Cand, 120);
-                                if (bmp != null) it.Thumb = bmp;
-                            }
-                            catch (Exception) { }
-                            _rcItems.Add(it);
-                            if (it.Cand.Entry.Content == ContentStatus.Complete)
-                                _rcDone++;
-                            if (_rcScanTick != null) _rcScanTick();
-                        }));
-                    }
-
-                    _window.Dispatcher.BeginInvoke(new Action(delegate
-                    {
-                        RcCloseSource();
-                        if (_rcNoPartition) { _rcState = 7; }
-                        else
-                        {
-                            _rcState = 5;
-                        }
-                        _rcScanning = false;
-                        _isBusy = false;
-                        UpdateSummary();
-                        BuildRecoveryPage();
-                    }));
-                }
-                catch (OperationCanceledException)
-                {
-                    _window.Dispatcher.BeginInvoke(new Action(delegate
-                    {
-                        RcCloseSource();
-                        _rcScanning = false;
-                        _isBusy = false;
-                        _rcState = 0;
-                        BuildRecoveryPage();
-                    }));
-                }
-                catch (Exception ex)
-                {
-                    string msg = RcTech(ex.Message);
-                    if (msg.Length == 0) msg = "Le fichier ne peut pas être lu : il est corrompu, tronqué ou son format n'est pas reconnu.";
-                    _window.Dispatcher.BeginInvoke(new Action(delegate
-                    {
-                        RcCloseSource();
-                        _rcScanError = msg;
-                        _rcScanning = false;
-                        _isBusy = false;
-                        _rcState = 6;
-                        BuildRecoveryPage();
-                    }));
-                }
-            });
+            // La recherche elle-même (volumes NTFS, exFAT, FAT, ext ou contenu) : RecoveryScanJob, qui publie la liste.
+            Task.Run(new Action(new RecoveryScanJob { img = img, disk = disk, carving = carving, token = token, status = status, pct = pct }.Run));
         }
 
         private static string RcDuration(double sec)

@@ -38,21 +38,18 @@ namespace DiskCloner
             allBtn.Content = "Analyse de toutes les sections…";
             allBtn.Opacity = 0.6;
 
-            StepsWindow win;
-            var cleanupStep = new StepsWindow.Step { Title = "Nettoyage des dossiers temporaires", Detail = "Fichiers inutiles, corbeille, caches de mise à jour…" };
-            var programsStep = new StepsWindow.Step { Title = "Recherche des applications fantômes", Detail = "Résidus laissés par des programmes déjà désinstallés…" };
-            cleanupStep.Log.Add("On supprime uniquement les fichiers temporaires : rien de ce qui appartient à Windows n'est touché.");
-            programsStep.Log.Add("Cette liste ne sert pas à installer ni supprimer quoi que ce soit.");
-            _careSteps.Clear();
-            _careSteps.Add(cleanupStep);
-            _careSteps.Add(programsStep);
-            win = new StepsWindow(new List<StepsWindow.Step> { cleanupStep, programsStep }, null);
-            win.Show();
+            StepsWindow win = StepsOpen("Maintenance approfondie de Windows", "Analyse en lecture seule.",
+                new[] { "Nettoyage des dossiers temporaires", "Recherche des applications fantômes" },
+                "On supprime uniquement les fichiers temporaires : rien de ce qui appartient à Windows n'est touché. " +
+                "La liste des applications ne sert pas à installer ni supprimer quoi que ce soit.");
+            win.Step(0, "Fichiers inutiles, corbeille, caches de mise à jour…", -1);
             CareScanResult cScan = await Task.Run(() => PcCareCleanup.Scan(null));
-            DescribeCleanup(cScan);
+            win.Step(0, DescribeCleanup(cScan), 1);
             _care.Cleanup = cScan; _care.CleanupDone = true;
             SaveState();
             UpdatePcCareSummary("cleanup");
+            win.Step(1, "Nettoyage terminé : " + Plural(cScan.TotalFiles) + " fichier(s) à retirer — environ " + Readable(cScan.TotalBytes) +
+                ". Résidus laissés par des programmes déjà désinstallés…", -1);
             var startupItems = await Task.Run(() => PcCareStartup.Inspect());
             List<SecCheck> secChecks = await Task.Run(() => PcCareSecurity.Inspect());
             var installedProgs = await Task.Run(() => PcCarePrograms.ListInstalled());
@@ -67,17 +64,11 @@ namespace DiskCloner
             _care.Orphans = orphans;
             SaveState();
 
-            programsStep.Log.Add(installedProgs.Count + " applications listées dans le menu Windows.");
-            if (orphans.Count == 0) programsStep.Log.Add("Aucun dossier orphelin trouvé.");
-            else programsStep.Log.Add(orphans.Count + " dossier(s) orphelin(s) trouvé(s).");
-
-            cleanupStep.State = StepsWindow.StepState.Done;
-            cleanupStep.Title = "Nettoyage terminé";
-            cleanupStep.Detail = Plural(cScan.TotalFiles) + " à retirer — environ " + Readable(cScan.TotalBytes);
-
-            programsStep.State = StepsWindow.StepState.Done;
-            programsStep.Title = "Analyse des applications terminée";
-            programsStep.Detail = orphans.Count == 0 ? Plural(installedProgs.Count) + " trouvées, rien de suspect" : Plural(installedProgs.Count) + " trouvées — " + Plural(orphans.Count) + " dossier(s) fantôme(s)";
+            UpdatePcCareSummary("startup");
+            UpdatePcCareSummary("security");
+            UpdatePcCareSummary("programs");
+            win.Finish();
+            win.Close();
 
             render();
             SaveApps(orphans.Select(o => o.Path).ToList());

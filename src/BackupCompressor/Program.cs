@@ -18,6 +18,16 @@ namespace DiskCloner
     {
         private sealed partial class fh
         {
+            public SecretKeyBox keyBox;
+            public Func<LicenseContact> readContact2;
+            public Action<string> focusContact2;
+            public TextBlock feedbackText;
+            public Color goodAccent;
+            public Color badAccent;
+            public Button applyBtn;
+            public Action labelApply;
+            public Action refreshStatus;
+
             internal async void OnApply()
             {
                 fi request = new fi();
@@ -73,6 +83,27 @@ namespace DiskCloner
                     feedbackText.Foreground = new SolidColorBrush(badAccent);
                     feedbackText.Text = info.Error;
                 }
+            }
+        }
+
+        // Demande d'enregistrement de la fenêtre « Licence » : coordonnées seules, ou nouvelle clé.
+        private sealed class fi
+        {
+            public fh bts;
+            public string activationError;
+            public string keyText;
+            public LicenseContact contact2;
+
+            // Coordonnées envoyées au serveur de licences ; null si enregistrées, message sinon.
+            public string btt()
+            {
+                return OnlineLicense.UpdateContactOnline(this.contact2);
+            }
+
+            // Activation en ligne de la clé saisie avec les coordonnées.
+            public bool btu()
+            {
+                return LicenseActivator.TryActivateKey(this.keyText.Trim(), this.contact2, out this.activationError);
             }
         }
 

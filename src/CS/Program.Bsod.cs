@@ -16,11 +16,13 @@ namespace DiskCloner
         // =================================================================
         // Conversion MBR / GPT : analyse du disque choisi et conversion.
         // =================================================================
-        private sealed partial class sf
+        private sealed partial class ConvertPage
         {
-            public async void AnalyzeDisk(DiskInfo d)
+            // Début de l'analyse du disque choisi (avant la lecture du plan, AnalyzeMachine) :
+            // false si aucun disque n'est choisi.
+            internal bool BeginAnalysis(DiskInfo d, out int run)
             {
-                int run = ++counter;
+                run = ++counter;
                 selected = d;
                 plan = null;
                 viaMbr2Gpt = false;
@@ -28,7 +30,7 @@ namespace DiskCloner
                 convertBtn.Content = "Convertir";
                 resultHost.Children.Clear();
                 if (d == null)
-                    return;
+                    return false;
 
                 diskLine.Text = d.DisplayName + "  ·  " + d.SizeFormatted + "  ·  " + d.BusTypeName
                               + "  ·  style actuel : " + d.PartitionStyleName
@@ -37,17 +39,12 @@ namespace DiskCloner
                         d.PartitionStyle == 1 ? "GPT" : d.PartitionStyle == 2 ? "MBR" : "—");
                 resultHost.Children.Add(Tb("Analyse du disque en cours…", 12.5, FontWeights.Normal, textSecondary,
                     new Thickness(0, 0, 0, 10)));
+                return true;
+            }
 
-                ConvertPlan p = null;
-                string error = "";
-                try
-                {
-                    p = await Task.Run(() => DiskConvertService.Plan(d, null));
-                }
-                catch (Exception ex)
-                {
-                    error = ex.Message;
-                }
+            // Fin de l'analyse : le plan de DiskConvertService.Plan (ou l'erreur de lecture) est affiché.
+            internal void ShowAnalysis(DiskInfo d, int run, ConvertPlan p, string error)
+            {
                 // Une autre sélection a eu lieu pendant l'analyse
                 if (run != counter)
                     return;
@@ -178,14 +175,17 @@ namespace DiskCloner
                         "Le BIOS de l'ordinateur doit démarrer en mode Legacy/CSM (et non UEFI) pour que ce disque démarre. Le Secure Boot ne s'applique plus.");
             }
 
-            public async void OnConvertClick(object sender, RoutedEventArgs e)
+            // Début de la conversion (so) : confirmation, écran occupé, fenêtre d'étapes ; null si
+            // la conversion n'a pas lieu.
+            internal ConvertRun BeginConvert()
             {
                 if (selected == null)
-                    return;
+                    return null;
                 if (!EnsureLicensed())
-                    return;
+                    return null;
 
-                DiskInfo disk = selected;
+                ConvertRun run = new ConvertRun { page = this, disk = selected };
+                DiskInfo disk = run.disk;
                 string direction = disk.PartitionStyleName + " → " + (disk.PartitionStyle == 1 ? "GPT" : "MBR");
                 StringBuilder msg = new StringBuilder();
                 msg.Append("Vous allez convertir le disque " + disk.Number + " (" + disk.DisplayName + ", " + disk.SizeFormatted
@@ -201,7 +201,7 @@ namespace DiskCloner
                     msg.Append("Le format MBR est limité à 4 partitions principales et 2 To par partition.\n\n");
                 msg.Append("Continuer ?");
                 if (!ShowConfirmDialog("Confirmer la conversion", msg.ToString()))
-                    return;
+                    return null;
 
                 _isBusy = true;
                 NativeMethods.PreventSleep(true);
@@ -213,7 +213,6 @@ namespace DiskCloner
                 resultHost.Children.Add(Tb("Conversion en cours… ne débranchez pas le disque.", 13, FontWeights.SemiBold,
                     BrH(AccentHex), new Thickness(0, 0, 0, 10)));
 
-                ConvertResult result = null;
                 StepsWindow cvw = StepsOpen("Conversion du disque " + disk.Number,
                     disk.DisplayName + " · " + disk.SizeFormatted,
                     new[]
@@ -226,35 +225,33 @@ namespace DiskCloner
                     "Ne débranchez pas le disque. Vos données ne sont pas effacées : la table d'origine est sauvegardée et rétablie automatiquement en cas d'échec.",
                     dlg);
                 cvw.Step(0, "Sauvegarde de la table de partitions actuelle…", -1);
-                Action<string> cvLog = line => _window.Dispatcher.BeginInvoke((Action)(() => cvw.Log(line)));
+                run.cvw = cvw;
+                run.cvLog = run.ReportLog;
+                return run;
+            }
 
-                try
-                {
-                    try
-                    {
-                        ConvertPlan pl = plan;
-                        bool sys = viaMbr2Gpt;
-                        result = await Task.Run(() => sys
-                            ? DiskConvertService.ConvertRunningSystemToGpt(disk, cvLog)
-                            : DiskConvertService.Convert(disk, pl, cvLog));
-                        cvw.Finish();
-                    }
-                    catch (Exception ex)
-                    {
-                        result = new ConvertResult();
-                        result.Message = ex.Message;
-                    }
-                }
-                finally
-                {
-                    cvw.Close();
-                    _isBusy = false;
-                    NativeMethods.PreventSleep(false);
-                    setHeroBusy(false);
-                    closeBtn.IsEnabled = true;
-                    combo.IsEnabled = true;
-                }
+            // L'appel long, sur un thread de fond : mbr2gpt pour le disque système en marche,
+            // sinon réécriture de la table d'après le plan analysé.
+            internal ConvertCall PrepareCall(ConvertRun run)
+            {
+                return new ConvertCall { run = run, page = this, pl = plan, sys = viaMbr2Gpt };
+            }
 
+            // Fin de la conversion, réussie ou non : fenêtre d'étapes fermée, écran rendu.
+            internal void EndConvert(ConvertRun run)
+            {
+                run.cvw.Close();
+                _isBusy = false;
+                NativeMethods.PreventSleep(false);
+                setHeroBusy(false);
+                closeBtn.IsEnabled = true;
+                combo.IsEnabled = true;
+            }
+
+            // Résultat de la conversion, puis disques relus et disque converti resélectionné.
+            internal void ShowConvertResult(ConvertRun run, ConvertResult result)
+            {
+                DiskInfo disk = run.disk;
                 string summary = result.Message
                     + (result.BackupPath.Length > 0 ? "\n\nSauvegarde de l'ancienne table : " + result.BackupPath : "");
                 if (result.Success)
@@ -269,7 +266,7 @@ namespace DiskCloner
                 }
 
                 RefreshDisksAsync(null);
-                DiskInfo again = _allDisks.FirstOrDefault(x => x.SerialNumber == disk.SerialNumber);
+                DiskInfo again = run.again = _allDisks.FirstOrDefault(x => x.SerialNumber == disk.SerialNumber);
                 combo.Items.Clear();
                 foreach (DiskInfo c in _allDisks)
                     combo.Items.Add(c);
@@ -304,7 +301,7 @@ namespace DiskCloner
         // =================================================================
         // Écrans bleus : état partagé de la fenêtre de réparation.
         // =================================================================
-        private sealed partial class su
+        private sealed partial class BsodRepairContext
         {
             public Brush textPrimary;
             public Brush textSecondary;
@@ -334,12 +331,7 @@ namespace DiskCloner
 
             public void AppendLog(string s)
             {
-                dlg.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    logBox.Visibility = Visibility.Visible;
-                    logBox.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + s + "\n");
-                    logBox.ScrollToEnd();
-                }));
+                BsodLog(logBox, s);
             }
 
             public void CloseDialog(object sender, RoutedEventArgs e) { dlg.Close(); }
@@ -377,9 +369,9 @@ namespace DiskCloner
 
             public bool IsPreferredDisk(BsodTargetItem x) { return x.Disk != null && x.Disk.Number == pre.Number; }
 
-            public List<DriverEntry> ListDrivers() { return BsodRepair.ListDrivers(target, logLine); }
+            public List<DriverEntry> ReadDrivers() { return BsodRepair.ListDrivers(target, logLine); }
 
-            private static string DriverTitle(DriverEntry e) { return e.Provider + " — " + e.ClassName + " (" + e.Published + ")"; }
+            private static string DriverLabel(DriverEntry e) { return e.Provider + " — " + e.ClassName + " (" + e.Published + ")"; }
 
             private static string DriverDetail(DriverEntry e)
             {
@@ -387,9 +379,9 @@ namespace DiskCloner
                      + "  ·  version " + e.Version + "  ·  " + e.Original;
             }
 
-            public List<PackageEntry> ListPackages() { return BsodRepair.ListPackages(target, logLine); }
+            public List<PackageEntry> ReadPackages() { return BsodRepair.ListPackages(target, logLine); }
 
-            private static string PackageTitle(PackageEntry e) { return e.Name; }
+            private static string PackageLabel(PackageEntry e) { return e.Name; }
 
             private static string PackageDetail(PackageEntry e)
             {
@@ -397,44 +389,44 @@ namespace DiskCloner
                      + (e.InstallTime == default(DateTime) ? "?" : e.InstallTime.ToString("dd/MM/yyyy HH:mm"));
             }
 
-            internal sealed class sy
+            internal sealed class DriverChoice
             {
-                public Program.su owner;
+                public BsodRepairContext session;
                 public List<DriverEntry> top;
                 public List<string> labels;
 
-                public string LabelLine(int i) { return "• " + labels[i]; }
-                public string DriverLine(int i) { return top[i].Provider + " (" + top[i].Published + ")"; }
+                public string ConfirmLine(int i) { return "• " + labels[i]; }
+                public string StepLabel(int i) { return top[i].Provider + " (" + top[i].Published + ")"; }
             }
 
-            internal sealed class sz
+            internal sealed class DriverRemoval
             {
-                public Program.su.sy group;
-                public Program.su owner;
+                public DriverChoice choice;
+                public BsodRepairContext session;
                 public string name;
 
-                public string RemoveDriver() { return BsodRepair.RemoveDriver(owner.target, name, owner.logLine); }
+                public string Remove() { return BsodRepair.RemoveDriver(session.target, name, session.logLine); }
             }
 
-            internal sealed class ta
+            internal sealed class PackageRemoval
             {
-                public Program.su owner;
+                public BsodRepairContext session;
                 public string pkg;
 
-                public string RemovePackage() { return BsodRepair.RemovePackage(owner.target, pkg, owner.logLine); }
+                public string Uninstall() { return BsodRepair.RemovePackage(session.target, pkg, session.logLine); }
             }
 
-            internal sealed class tc
+            internal sealed class AnalysisState
             {
                 public BsodTarget tgt;
                 public string err;
                 public BootRepair.MountedWindows old;
             }
 
-            internal sealed class td
+            internal sealed class AnalysisRun
             {
-                public Program.su.tc state;
-                public Program.su owner;
+                public AnalysisState state;
+                public BsodRepairContext session;
                 public BsodTargetItem it;
 
                 public BsodAnalysis Analyze()
@@ -447,41 +439,41 @@ namespace DiskCloner
                     }
                     else
                     {
-                        var m = BootRepair.MountWindows(it.Disk.Number, owner.logLine);
+                        var m = BootRepair.MountWindows(it.Disk.Number, session.logLine);
                         if (m == null)
                         {
                             state.err = "Aucun Windows n'a été trouvé sur ce disque (disque de données, ou système absent).";
                             return null;
                         }
-                        owner.mount = m;
+                        session.mount = m;
                         state.tgt = new BsodTarget { Root = m.Root, Online = false, DiskNumber = it.Disk.Number, Label = it.Label };
                     }
-                    return BsodRepair.Analyze(state.tgt, owner.logLine);
+                    return BsodRepair.Analyze(state.tgt, session.logLine);
                 }
             }
 
-            internal sealed class te
+            internal sealed class AutoRepairRun
             {
-                public Program.su owner;
+                public BsodRepairContext session;
                 public BsodTargetItem item;
                 public bool adv;
                 public string pdfPath;
 
-                public AutoRepairReport RunAutoRepair() { return AutoRepair.Run(item.Disk, item.Online, adv, owner.logLine); }
+                public AutoRepairReport Run() { return DiskCloner.AutoRepair.Run(item.Disk, item.Online, adv, session.logLine); }
 
-                public void OpenReport()
+                public void OpenPdf()
                 {
                     try { Process.Start(new ProcessStartInfo(pdfPath) { UseShellExecute = true }); }
                     catch { }
                 }
             }
 
-            internal sealed partial class tf
+            internal sealed partial class FixLookup
             {
-                public Program.su owner;
+                public BsodRepairContext session;
                 public List<FixItem> all;
 
-                public bool IsChecked(string id) { CheckBox c; return owner.fixChecks.TryGetValue(id, out c) && c.IsChecked == true; }
+                public bool IsChecked(string id) { CheckBox c; return session.fixChecks.TryGetValue(id, out c) && c.IsChecked == true; }
 
                 public string FixLine(string id)
                 {

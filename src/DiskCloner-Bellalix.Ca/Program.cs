@@ -200,7 +200,7 @@ public static partial class Program
         r.RetryBtn.FontSize = 12;
         r.RetryBtn.Visibility = Visibility.Collapsed;
         var rowRef = r;
-        r.RetryBtn.Click += (_, _) => RetryMultiRow(c, rowRef);
+        r.RetryBtn.Click += (_, _) => RetryFailedRow(c, rowRef);
         Grid.SetColumn(text, 1);
         top.Children.Add(text);
 
@@ -415,7 +415,7 @@ public static partial class Program
             _goneDisks.Remove(d.Number);
             var r = AddRowCard(c, d);
             InitRowState(c, r);
-            LaunchRow(c, r);
+            StartMultiRow(c, r);
         }
     }
 
@@ -453,6 +453,6 @@ public static partial class Program
     {
         if (c.Starting || c.Ending) return;
         bool shrinkApplied = c.ShrinkBase != null && c.ShrinkBase.Applied;
-        if ((c.Running && c.ActiveRows <= 0) || (!c.Running && shrinkApplied && c.ActiveRows <= 0)) EndMultiRun(c);
+        if ((c.Running && c.ActiveRows <= 0) || (!c.Running && shrinkApplied && c.ActiveRows <= 0)) FinalizeMultiClone(c);
     }
 }

@@ -57,7 +57,7 @@ namespace DiskCloner {
         autoBtn.Padding = new Thickness(26, 10, 26, 10);
         autoInner.Children.Add(autoBtn);
         // Tableau de bord animé pendant le scan : afficheur 7 segments + compteur FPS
-        FrameworkElement scanHero = BuildScanHero("", "#1E8E3E", out SevenSegDisplay setScan);
+        FrameworkElement scanHero = BuildScanHero("", "#1E8E3E", out Action<bool> setScan);
         Grid autoGrid = new Grid();
         autoGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         autoGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -121,6 +121,11 @@ namespace DiskCloner {
         dlg.Closed += (s, e) => BsodUnmount(ref mount);
 
         Func<DiskInfo> systemDisk = () => _allDisks.FirstOrDefault(x => x.IsSystem) ?? _allDisks.FirstOrDefault(x => x.IsBoot);
+        // Outils interactifs (pilotes, mises à jour, santé du disque) et réparation automatique avec rapport PDF : fenêtre BsodRepairContext
+        BsodRepairContext ctx = new BsodRepairContext { textPrimary = textPrimary, textSecondary = textSecondary, muted = muted, dlg = dlg,
+            combo = combo, chkAdv = chkAdv, autoBtn = autoBtn, setScan = setScan, analyzeBtn = analyzeBtn, statusText = statusText,
+            resultHost = resultHost, searchBox = searchBox, searchBtn = searchBtn, searchHost = searchHost, logBox = logBox, logLine = logLine,
+            closeBtn = closeBtn, repairBtn = repairBtn, fixChecks = fixChecks, systemDisk = systemDisk, pre = preselect };
         Action<string> openInteractive = null;
         openInteractive = fixId => {
             if (target == null) return;
@@ -138,8 +143,10 @@ namespace DiskCloner {
                 return;
             }
             if (fixId == "memory") { BsodQuickHelp(fixId); return; }
-            logLine("Outil interactif : " + fixId);
+            ctx.target = target.Target; ctx.current = combo.SelectedItem as BsodTargetItem;
+            ctx.OpenInteractive(fixId);
         };
+        ctx.openInteractive = openInteractive;
 
         Action analyzeTarget = () => {
             if (combo.SelectedItem == null) return;
@@ -247,7 +254,7 @@ namespace DiskCloner {
             });
             return true;
         };
-        autoBtn.Click += (s, e) => repairRun(1, new List<string>());
+        autoBtn.Click += (s, e) => { BsodUnmount(ref mount); ctx.AutoRepair(); };
 
         repairBtn.Click += (s, e) => {
             List<string> ids = new List<string>();

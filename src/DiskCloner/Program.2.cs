@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Input;
 
 namespace DiskCloner
@@ -52,7 +53,9 @@ namespace DiskCloner
                 return;
             }
 
-            BuildShrinkPartitionDialog(disk, p, info).ShowDialog();
+            Window dlg = BuildShrinkPartitionDialog(disk, p, info);
+            if (dlg.ShowDialog() != true) return;
+            ShrinkPartitionTo(disk, p, info, dlg.Tag as string);
         }
 
         private static async void StartFormatPartition(DiskInfo disk, PartitionInfo p)

@@ -31,6 +31,17 @@ namespace DiskCloner
         private static async void DeployButton_Click(object sender, RoutedEventArgs e)
         {
             if (_isBusy) return;
+            // Image Windows (WIM/ESD) : appliquée par dism (OnDeployRun).
+            if (ImageService.IsWim(_deployImagePath))
+            {
+                if (_chkConfirmDeploy.IsChecked != true || !EnsureLicensed()) return;
+                var wimTarget = _cmbImageTarget.SelectedItem as DiskInfo;
+                if (wimTarget == null || !await EnsureDisksHealthy(new List<KeyValuePair<string, DiskInfo>>
+                    { new KeyValuePair<string, DiskInfo>("Destination", wimTarget) })) return;
+                _deployProgressPanel.Visibility = Visibility.Visible;
+                OnDeployRun();
+                return;
+            }
             var dst = (DiskInfo)_cmbImageTarget.SelectedItem;
             if (_deployImageInfo == null || dst == null) return;
             bool partitionMode = _deployImageInfo.IsPartitionImage;
@@ -308,8 +319,8 @@ namespace DiskCloner
                     ShowResultDialog("success", "Déploiement terminé", message, resultLabel, delegate
                     {
                         string recover = BootRepair.RecoverDeployTarget(dstForActions);
-                        if (recover.Length > 0) runMessage("error", "Démarrage non réparé", "La réparation du démarrage a échoué : " + recover);
-                        else RefreshDisksAsync(dstForActions.ToString());
+                        if (recover.Length > 0) ShowResultDialog("error", "Démarrage non réparé", "La réparation du démarrage a échoué : " + recover);
+                        else RefreshDisksAsync(null);
                     });
                 }
             }
@@ -371,7 +382,7 @@ namespace DiskCloner
                 List<BlVolume> prepared = BlPrepare(found, v => PromptBitLockerSecret(v));
                 if (prepared.Count == 0) return;
 
-                List<string> errors = await BlStartAll(prepared);
+                List<string> errors = await StartDecryptAll(prepared);
                 List<BlVolume> workable = prepared.Where(t => !errors.Any(err => err.StartsWith(t.Letter + " "))).ToList();
                 if (workable.Count == 0)
                 {

@@ -17,6 +17,9 @@ namespace DiskCloner
 {
     public static partial class Program
     {
+        // Une relecture de la liste des disques est en cours.
+        private static bool _refreshing;
+
         // Runs the work in the background and waits for it at most the given number of seconds
         private static async Task RunBounded(Action work, int seconds)
         {
@@ -24,7 +27,7 @@ namespace DiskCloner
             await Task.WhenAny(job, Task.Delay(seconds * 1000));
         }
 
-        private static async void RefreshDisksAsync(Action then)
+        private static async void RefreshDisksAsync(Action then = null)
         {
             if (_refreshing) return;
             _refreshing = true;
@@ -46,15 +49,16 @@ namespace DiskCloner
                 List<DiskInfo> r = await AwaitOrTimeout(task, 20, null);
                 if (r == null)
                 {
-                    ShowToast("warning", "Actualisation impossible", "Windows ne répond pas à la lecture des disques. Réessayez dans quelques secondes (ou rebranchez le disque qui pose problème).");
+                    ShowToast("warning", "Actualisation impossible", "Windows ne répond pas à la lecture des disques. Réessayez dans quelques secondes (ou rebranchez le disque qui pose problème).", null, null);
                     return;
                 }
                 _allDisks = r;
                 if (_monitor != null) _monitor.SetKnown(r);
                 RefreshCurrentView();
-                ShowToast("success", "Liste actualisée", r.Count + (r.Count > 1 ? " disques détectés." : " disque détecté."));
+                if (then != null) then();
+                ShowToast("success", "Liste actualisée", r.Count + (r.Count > 1 ? " disques détectés." : " disque détecté."), null, null);
             }
-            catch (Exception exn) { try { ShowToast("warning", "Actualisation impossible", exn.Message); } catch { } }
+            catch (Exception exn) { try { ShowToast("warning", "Actualisation impossible", exn.Message, null, null); } catch { } }
             finally { Mouse.OverrideCursor = null; _refreshing = false; }
         }
 

@@ -194,7 +194,7 @@ namespace DiskCloner
             _btnClone = (Button)_window.FindName("btnClone");
             _btnCloneCancel = (Button)_window.FindName("btnCloneCancel");
             _btnSystemDiskPeClone = (Button)_window.FindName("btnSystemDiskPeClone");
-            _btnSystemDiskPeClone.Click += OnSystemDiskPeCloneClick;
+            _btnSystemDiskPeClone.Click += (s, e) => OnCloneSystemDiskClick();
             ((Button)_window.FindName("btnMultiClone")).Click += (s, e) => ShowMultiTargetDialog(false);
             ((Button)_window.FindName("btnMultiDeploy")).Click += (s, e) => ShowMultiTargetDialog(true);
             _cloneProgressPanel = (Border)_window.FindName("cloneProgressPanel");
@@ -267,7 +267,7 @@ namespace DiskCloner
             _unattendPanel = (Border)_window.FindName("unattendPanel");
             _chkUnattend.IsChecked = _settings.UnattendEnabled;
             _chkUnattend.Click += (s, e) => { _settings.UnattendEnabled = _chkUnattend.IsChecked == true; _settings.Save(); };
-            _btnUnattendSettings.Click += (s, e) => ShowUnattendDialog();
+            _btnUnattendSettings.Click += (s, e) => ShowUnattendDialog(_window);
             _txtDeployValidation = (TextBlock)_window.FindName("txtDeployValidation");
             _btnDeploy = (Button)_window.FindName("btnDeploy");
             _btnDeployCancel = (Button)_window.FindName("btnDeployCancel");
@@ -468,7 +468,7 @@ namespace DiskCloner
             wireCareNav(_navCareHardware, "hardware");
 
             // Refresh button
-            _btnRefresh.Click += (s, e) => OnRefreshClick();
+            _btnRefresh.Click += (s, e) => RefreshDisksAsync();
 
             // Sound settings button
             _btnSoundSettings.Click += (s, e) => ShowSoundSettingsDialog();
@@ -519,7 +519,7 @@ namespace DiskCloner
             _cardCheckHealth.Click += (s, e) => ShowDiskHealthPicker();
             _cardConvert.Click += (s, e) => ShowConvertDialog(null);
             _cardBsod.Click += (s, e) => ShowBsodDialog(null);
-            ((Button)_window.FindName("cardClearLocks")).Click += (s, e) => OnClearLocksClick();
+            ((Button)_window.FindName("cardClearLocks")).Click += BitLockerFixer_Click;
             _cardPcCare.Click += (s, e) =>
             {
                 if (!_carePanelExpanded) ToggleCarePanelGroup(); // affiche les 6 onglets
@@ -543,7 +543,7 @@ namespace DiskCloner
             _chkConfirmClone.Click += (s, e) => UpdateCloneValidation();
 
             // Clone button
-            _btnClone.Click += OnCloneClick;
+            _btnClone.Click += BtnClone_Click;
 
             // Cancel button
             _btnCloneCancel.Click += (s, e) =>
@@ -560,8 +560,8 @@ namespace DiskCloner
             _chkConfirmErase.Click += (s, e) => UpdateEraseValidation();
 
             // Erase button
-            _btnErase.Click += OnEraseClick;
-            _btnInitDisk.Click += OnInitDiskClick;
+            _btnErase.Click += (s, e) => StartErase();
+            _btnInitDisk.Click += (s, e) => MakeEraseTargetVisible();
 
             // Erase cancel button
             _btnEraseCancel.Click += (s, e) =>
@@ -589,7 +589,7 @@ namespace DiskCloner
             };
 
             // Capture panel
-            _cmbImageSource.SelectionChanged += (s, e) => RefreshCapturePartitionCombo();
+            _cmbImageSource.SelectionChanged += (s, e) => RefreshCapturePartitions();
             _radioCaptureWhole.Checked += (s, e) =>
             {
                 _cmbCapturePartition.Visibility = Visibility.Collapsed;
@@ -598,11 +598,11 @@ namespace DiskCloner
             _radioCapturePartition.Checked += (s, e) =>
             {
                 _cmbCapturePartition.Visibility = Visibility.Visible;
-                RefreshCapturePartitionCombo();
+                RefreshCapturePartitions();
             };
             _cmbCapturePartition.SelectionChanged += (s, e) => UpdateCaptureValidation();
             _btnBrowseCapture.Click += OnBrowseCaptureClick;
-            _btnCapture.Click += OnCaptureClick;
+            _btnCapture.Click += (s, e) => StartCapture();
             _btnCaptureCancel.Click += (s, e) =>
             {
                 if (_cts != null) _cts.Cancel();
@@ -615,7 +615,7 @@ namespace DiskCloner
             _cmbImageTarget.SelectionChanged += (s, e) => UpdateImageDeployDetails();
             _cmbDeployTargetPartition.SelectionChanged += (s, e) => UpdateDeployValidation();
             _chkConfirmDeploy.Click += (s, e) => UpdateDeployValidation();
-            _btnDeploy.Click += OnDeployClick;
+            _btnDeploy.Click += DeployButton_Click;
             _btnDeployCancel.Click += (s, e) =>
             {
                 if (_cts != null) _cts.Cancel();

@@ -228,8 +228,8 @@ namespace DiskCloner
 
             TextBlock heroTitle;
             TextBlock heroDetail;
-            TextBlock setHero;
-            TextBlock setHeroBusy;
+            Action<string, string> setHero;
+            Action<bool> setHeroBusy;
             body.Children.Add(BuildConvertHero(out heroTitle, out heroDetail, out setHero, out setHeroBusy));
 
             StackPanel resultHost = new StackPanel();
@@ -309,6 +309,7 @@ namespace DiskCloner
                         AddConvertCard(resultHost, "error", "Conversion indisponible", p.Error);
                         return;
                     }
+                    setHero(p.From, p.To);
                     diskLine.Text = (p.From == "MBR" ? "MBR → GPT" : "GPT → MBR") +
                         (p.WindowsDisk ? "  ·  Windows détecté (démarrage reconstruit automatiquement)" : "");
                     diskLine.Foreground = textSecondary;
@@ -367,7 +368,7 @@ namespace DiskCloner
                 ask.Width = 560;
                 ask.Background = Brushes.White;
                 ask.Icon = IconData.GetBitmap();
-                ask.Title = "Confirmation — " + AppUpdate.DisplayName;
+                ask.Title = "Confirmation — Disk Cloner E-S";
                 Grid askRoot = new Grid();
                 askRoot.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50) });
                 askRoot.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -413,8 +414,8 @@ namespace DiskCloner
                 closeBtn.IsEnabled = false;
                 combo.IsEnabled = false;
                 resultHost.Children.Clear();
-                setHero.Text = "Conversion du disque " + selected.Number + "  (" + plan.From + " → " + targetName + ")";
-                setHeroBusy.Text = "Étape 1/3 · Sauvegarde des tables actuelles";
+                setHero(plan.From, targetName);
+                setHeroBusy(true);
 
                 uint diskNum = selected.Number;
                 bool useTool = viaMbr2Gpt;
@@ -439,8 +440,7 @@ namespace DiskCloner
                     bool ok = conv.Result;
                     if (ok)
                     {
-                        setHero.Text = "Conversion terminée";
-                        setHeroBusy.Text = "";
+                        setHeroBusy(false);
                         AddConvertCard(resultHost, "success", "Le disque a été converti",
                             (plan.From == "MBR" ? "Le disque est désormais en GPT (UEFI/Windows 11). " : "Le disque est désormais en MBR (BIOS/legacy). ") +
                             "Aucune partition n'a été effacée ni recopiée. " +
@@ -452,8 +452,7 @@ namespace DiskCloner
                     }
                     else
                     {
-                        setHero.Text = "Conversion impossible";
-                        setHeroBusy.Text = "";
+                        setHeroBusy(false);
                         AddConvertCard(resultHost, "error", "La conversion a été annulée",
                             "Aucune modification n'a été apportée au disque. Les tables d'origine ont été restaurées à l'identique à partir de la sauvegarde.\n\nVos partitions et fichiers n'ont pas été effacés.\n\nSi votre disque n'est plus vu correctement, employez le bouton « Restaurer une sauvegarde… » en haut de cette fenêtre pour réappliquer la disposition de partitions d'origine.");
                         ShowResultDialog("error", "Conversion échouée", "La conversion n'a pas pu aboutir. Le disque n'a pas été modifié.");
@@ -589,7 +588,7 @@ namespace DiskCloner
             };
             iconBg.Child = new TextBlock { Text = cat.Icon, FontFamily = new FontFamily("Segoe UI Symbol"), FontSize = 26, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Foreground = Brushes.White };
             PopIn(iconBg, 0.05);
-            iconBg.MouseEnter += delegate { BlipAnim(iconBg); };
+            iconBg.MouseEnter += delegate { Wobble(iconBg); };
             head.Children.Add(iconBg);
             StackPanel htxt = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             htxt.Children.Add(new TextBlock { Text = cat.Name, FontSize = 16, FontWeight = FontWeights.Bold, Foreground = Brushes.White });

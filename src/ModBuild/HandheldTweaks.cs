@@ -482,6 +482,11 @@ namespace DiskCloner
             public StackPanel StatRow;
             public TextBlock StatusText;
             public StackPanel ResultHost;
+
+            public void OnAnalyzeClick(object sender, RoutedEventArgs e)
+            {
+                RunVirusAndProgramsScan(AnalyzeBtn, SetHeroBusy, StatRow, StatusText, ResultHost);
+            }
         }
 
         private sealed partial class HardwareTabContext
@@ -491,6 +496,11 @@ namespace DiskCloner
             public StackPanel StatRow;
             public TextBlock StatusText;
             public StackPanel ResultHost;
+
+            public void OnAnalyzeClick(object sender, RoutedEventArgs e)
+            {
+                AnalyzeHardware();
+            }
         }
     }
 }

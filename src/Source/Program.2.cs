@@ -89,7 +89,7 @@ namespace DiskCloner
             string compactNote = "";
             if (!partMode && _chkCompactCapture.IsChecked == true)
             {
-                compactPlan = await Task.Run(() => PlanCompactCapture(src));
+                compactPlan = await Task.Run(() => ShrinkClone.AnalyzeCompact(src));
                 if (compactPlan.Error.Length > 0)
                 {
                     compactNote = "\n\n↘ Image compacte non disponible cette fois (" + compactPlan.Error + ") : le disque sera capturé à sa taille actuelle.\n";
@@ -157,7 +157,7 @@ namespace DiskCloner
             {
                 _lblCaptureStatus.Text = "Réduction temporaire de la partition Windows du disque source...";
                 SetActionButtonVisual(_btnCapture, true, true, "Créer l'image", "Réduction de la partition source...");
-                shrinkError = await Task.Run(() => ShrinkForCompact(compactPlan));
+                shrinkError = await Task.Run(() => ShrinkClone.Apply(compactPlan));
             }
 
             ImageResult result;
@@ -192,7 +192,7 @@ namespace DiskCloner
                 }
                 _lblCaptureStatus.Text = "Rétablissement de la taille d'origine de la partition source...";
                 SetActionButtonVisual(_btnCapture, true, true, "Créer l'image", "Rétablissement de la source...");
-                string restoreError = await Task.Run(() => RestoreAfterCompact(compactPlan));
+                string restoreError = await Task.Run(() => ShrinkClone.RestoreSource(compactPlan));
                 restoreNote = restoreError.Length == 0
                     ? "\n\nLa partition Windows du disque source a été remise à sa taille d'origine (" + PartitionInfo.FormatBytes((ulong)compactPlan.OldWinBytes) + ")."
                     : "\n\n⚠ La partition Windows du disque source n'a pas pu être remise à sa taille d'origine (" + restoreError + "). Agrandissez-la avec le Gestionnaire de disques de Windows (clic droit sur la partition > Étendre le volume).";
@@ -261,6 +261,15 @@ namespace DiskCloner
             UpdateDeployCountBadge();
             string readPath = _deployImagePath;
             _txtDeployImageInfo.Text = "Lecture de l'image…";
+            if (ImageService.IsWim(readPath))
+            {
+                // Image Windows : l'édition sera choisie au déploiement (OnDeployRun).
+                _lastEditionIndex = 0;
+                _lastEditionImageFile = null;
+                ApplySmartSourceShape(readPath);
+                UpdateImageDeployDetails();
+                return;
+            }
             ImageInfo info = null;
             string readError = "";
             try

@@ -46,17 +46,17 @@ namespace DiskCloner
     {
         private static void ShowUnattendDialog(Window owner)
         {
-            System.Windows.Media.Brush textPrimary = _textPrimary;
+            System.Windows.Media.Brush textPrimary = TextPrimary;
             var dlg = new Window
             {
                 Title = "Réponses de l'installation automatique",
                 Width = 580, Height = 640,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = owner, WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ResizeMode = ResizeMode.NoResize,
-                Background = _bgCard, Foreground = textPrimary,
+                Background = BgCard, Foreground = textPrimary,
                 FontFamily = new System.Windows.Media.FontFamily("Segoe UI"),
             };
-            if (_iconBitmap != null) dlg.Icon = _iconBitmap;
+            if (IconData.GetBitmap() != null) dlg.Icon = IconData.GetBitmap();
 
             var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             var grid = new Grid { Margin = new Thickness(20, 8, 20, 0) };
@@ -87,7 +87,7 @@ namespace DiskCloner
             var chkSkip = (System.Windows.Controls.CheckBox)addRow("", StyleField(new System.Windows.Controls.CheckBox { Content = "Ignorer l'expérience d'accueil (OOBE)", IsChecked = _settings.Unattend?.SkipOobe ?? true, Foreground = textPrimary }));
             chkSkip.Height = 32;
 
-            var errText = new TextBlock { Foreground = _accentAmber, FontSize = 12, Margin = new Thickness(0, 2, 0, 8), TextWrapping = TextWrapping.Wrap };
+            var errText = new TextBlock { Foreground = (System.Windows.Media.Brush)_window.FindResource("WarningAmber"), FontSize = 12, Margin = new Thickness(0, 2, 0, 8), TextWrapping = TextWrapping.Wrap };
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Grid.SetRow(errText, row); Grid.SetColumn(errText, 0); Grid.SetColumnSpan(errText, 2);
             grid.Children.Add(errText);
@@ -136,12 +136,12 @@ namespace DiskCloner
             panelButtons.Children.Add(btnCancel);
             var spacer = new Border { Width = 12 }; panelButtons.Children.Add(spacer);
             panelButtons.Children.Add(btnSave);
-            var panel = new DockPanel { Margin = new Thickness(20, 6, 20, 18), Background = _bgCard };
+            var panel = new DockPanel { Margin = new Thickness(20, 6, 20, 18), Background = BgCard };
             DockPanel.SetDock(panelButtons, System.Windows.Controls.Dock.Bottom);
             panel.Children.Add(panelButtons);
             panel.Children.Add(grid);
             dlg.Content = panel;
-            dlg.Background = _bgCard;
+            dlg.Background = BgCard;
             dlg.SourceInitialized += (_, __) => NativeMethods.TryRoundCorners(new System.Windows.Interop.WindowInteropHelper(dlg).Handle);
 
             dlg.ShowDialog();
@@ -182,7 +182,7 @@ namespace DiskCloner
             }
             ApplySmartSourceShape(ddSmartShape);
 
-            var confirmMsg = "Cette opération écrase entièrement le disque : " + dst.Label + " (" + dst.SizeText + ").\n\nL'image va être restaurée sur ce disque. Continuer ?";
+            var confirmMsg = "Cette opération écrase entièrement le disque : " + dst.DisplayName + " (" + dst.SizeFormatted + ").\n\nL'image va être restaurée sur ce disque. Continuer ?";
             bool resumeDecision;
             if (TrySkipDeployConfirm(dst.Number, out resumeDecision))
             {
@@ -195,7 +195,7 @@ namespace DiskCloner
             _cloneCts = new CancellationTokenSource();
             _cloneStatePath = GetCloneStatePath();
             _cloneStatePath = EnsureUniqueStatePath(_cloneStatePath);
-            LogLine("[DEPLOY] Début " + (_dualBoot == null || !_dualBoot.HasValue ? await ProbeDualBootAbsenceAsync(dst) : _dualBoot.Value) + " → " + dst.Label, LogType.Info);
+            LogLine("[DEPLOY] Début " + (_dualBoot == null || !_dualBoot.HasValue ? await ProbeDualBootAbsenceAsync(dst) : _dualBoot.Value) + " → " + dst.DisplayName, LogType.Info);
             _progressTimer.Start();
             _btnDeploy.Content = "Fermer"; _btnDeploy.Tag = "cancel";
             _pbDeploy.Value = 0; _lblDeployPercent.Text = ""; _lblDeployStatus.Text = "Préparation...";
@@ -230,7 +230,7 @@ namespace DiskCloner
                 var progress = new CloneProgressState { IsCloning = true, StatePath = _cloneStatePath, JobId = System.IO.Path.GetFileNameWithoutExtension(_cloneStatePath), Operation = "deploy", EditionIndex = _lastEditionIndex };
                 OperationUi.Current = _window;
                 var window = _window;
-                window.Dispatcher.BeginInvoke((Action)delegate { window.Title = (string)window.Tag + "  —  Déploiement en cours « " + dst.Label + " »"; });
+                window.Dispatcher.BeginInvoke((Action)delegate { window.Title = (string)window.Tag + "  —  Déploiement en cours « " + dst.DisplayName + " »"; });
                 var ticker = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
                 ticker.Tick += delegate
                 {
@@ -355,9 +355,9 @@ namespace DiskCloner
                         }
                         else if (result.RecoveryClaimed || result.RecoveryError != null)
                         {
-                            _window.Dispatcher.BeginInvoke((Action)delegate { _cbRecovery.Items.Clear(); _cbRecovery.Foreground = _textPrimary; _window.Dispatcher.BeginInvoke((Action)delegate { if (selectedSourcePartition != null) PopulateRecoveryList(selectedSourcePartition); }, System.Windows.Threading.DispatcherPriority.ApplicationIdle); });
-                            if (_panelUnattend != null) _panelUnattend.Visibility = Visibility.Collapsed;
-                            if (_chkAutoInstall != null) _chkAutoInstall.IsChecked = false;
+                            _window.Dispatcher.BeginInvoke((Action)delegate { _cbRecovery.Items.Clear(); _cbRecovery.Foreground = TextPrimary; _window.Dispatcher.BeginInvoke((Action)delegate { if (selectedSourcePartition != null) PopulateRecoveryList(selectedSourcePartition); }, System.Windows.Threading.DispatcherPriority.ApplicationIdle); });
+                            if (_unattendPanel != null) _unattendPanel.Visibility = Visibility.Collapsed;
+                            if (_chkUnattend != null) _chkUnattend.IsChecked = false;
                         }
                     }
                 }
@@ -373,7 +373,7 @@ namespace DiskCloner
                 try { DiskService.SetOffline(dst.Number, false); } catch (Exception exOn) { LogLine("[DEPLOY][WARN] remise en ligne : " + exOn.Message, LogType.Warning); }
                 _cloneJobId = null;
                 WorkImages.Cleanup();
-                RefreshDisks();
+                RefreshDisksAsync(null);
             }
         }
     }

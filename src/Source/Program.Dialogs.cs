@@ -6,7 +6,7 @@ namespace DiskCloner
     using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Controls;
-    using BitLockerFixer;
+    using static DiskCloner.BitLockerFixer;
 
     // Repair (decrypt) BitLocker partitions (in-process).
     public static partial class Program

@@ -13,9 +13,8 @@ namespace DiskCloner
     using System.Windows.Media;
     using System.Windows.Threading;
     using Microsoft.Win32;
-    using DiskCloner.Core;
     using System.IO.Compression;
-    using BitLockerFixer;
+    using static DiskCloner.BitLockerFixer;
 
     public static partial class Program
     {
@@ -89,7 +88,7 @@ namespace DiskCloner
             if (_isBusy) return;
             _isBusy = true;
             IEnumerable<BlVolume> found;
-            try { found = await Task.Run(() => Backend.QueryAll()); }
+            try { found = await Task.Run(() => Backend.Scan()); }
             finally { _isBusy = false; }
             var list = found.ToList();
             if (list.Count == 0)

@@ -11,7 +11,6 @@ namespace DiskCloner
     using System.Windows.Input;
     using System.Windows.Media;
     using Microsoft.Win32;
-    using DiskCloner.Core;
     using System.IO.Compression;
 
     public static partial class Program
@@ -77,7 +76,7 @@ namespace DiskCloner
                         ? "Solution professionnelle : DÉPLACER votre partition vers le début du disque (copie vérifiée), puis l'agrandir sur tout l'espace libéré."
                         : "Solution professionnelle : DÉPLACER cette partition (récupération...) tout au bout du disque, sans la supprimer, puis agrandir votre partition jusqu'à l'espace libéré.";
                     if (ShowConfirmDialog("Extension : réorganiser les partitions", analysis.Why + "\n\n" + how + " Voulez-vous voir le détail et continuer ?", "Voir le détail", "Annuler"))
-                        OnMaximizeDiskClick(disk, (long)p.Offset, 0);
+                        MaximizeDiskAsync(disk, (long)p.Offset, 0);
                 }
                 else
                 {
@@ -86,97 +85,7 @@ namespace DiskCloner
                 return;
             }
 
-            BuildExtendDialog(disk, p, size).ShowDialog();
-        }
-
-        // Dialog: extend the Windows system partition (recovery partition lock included).
-        static async void OnExtendSystemClick(DiskInfo disk, PartitionInfo p)
-        {
-            if (_isBusy) return;
-            string systemDrive = Environment.GetEnvironmentVariable("SystemDrive") ?? "C:";
-            _isBusy = true;
-            Mouse.OverrideCursor = Cursors.Wait;
-            List<PartitionInfo> parts = null;
-            try { parts = await Task.Run(() => new List<PartitionInfo>(PartitionService.GetPartitions(disk.Number, disk.Size))); }
-            catch { parts = null; }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-                _isBusy = false;
-            }
-
-            var plan = SystemExtend.Plan(parts, systemDrive, disk.PartitionStyle == 2);
-            if (!plan.Applicable)
-            {
-                ShowResultDialog("warning", "Étendre la partition système", plan.Reason);
-                return;
-            }
-
-            var dlg = BuildSystemExtendDialog(disk, plan);
-            dlg.ShowDialog();
-        }
-
-        static Window BuildSystemExtendDialog(DiskInfo disk, SysExtendPlan plan)
-        {
-            var dlg = new Window
-            {
-                Title = "Étendre la partition système",
-                Width = 600, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterScreen,
-                ResizeMode = ResizeMode.NoResize, WindowStyle = WindowStyle.None, AllowsTransparency = true,
-                Background = System.Windows.Media.Brushes.Transparent, Foreground = TextPrimary,
-                FontFamily = new System.Windows.Media.FontFamily("Segoe UI"), Owner = Application.Current.MainWindow
-            };
-            var root = new Border { Background = BgPanel, BorderBrush = LineBrush, BorderThickness = new Thickness(1), CornerRadius = CrLg, Padding = new Thickness(26, 24, 26, 24) };
-            dlg.Content = root;
-
-            var info = new Border { Background = BgCard, BorderBrush = LineBrush, BorderThickness = new Thickness(1), CornerRadius = CrMd, Padding = new Thickness(16), Margin = new Thickness(0, 4, 0, 14) };
-            var infoText = "Le Windows en cours tente d'étendre lui-même sa partition ; s'il en est empêché , puisqu'un logiciel n'a pas l'autorisation d'étendre une partition qui est occupée. Par exemple , parce que Windows l'utilise en ce moment) ou à cause de la partition de récupération verrou.\n\nLe programme effectue donc l'agrandissement à la place , soit immédiatement (si le Windows en cours y autorise), soit via la clé WinPE) : il retire d'abord la partition de récupération, agrandit la partition système, puis recrée une partition de récupération de 996 Mo (GPT type 0x2700, attributs RequiredPartition + NoDefaultDriveLetter + HiddenPartition) et y copie Winre.wim." + (disk.PartitionStyle == 2 ? "\n\nDisque GPT (aucun démarrage ne dépend de cette partition) : l'extension se fait directement, sans déplacer les données." : "\n\nDisque MBR : pour des raisons de sécurité au démarrage, l'extension déplace d'abord vos fichiers pour compacter les données (s'il y a de la place avant, sinon après la partition elle-même) , déplacés près de l'avant du disque ; cette copie est vérifiée (octets réels avant d'agrandir) et peut durer un moment.") + "\n\nOptions : si la récupération verrou est plus grande qu'une partition standard, elle peut être réduite de N Mo à ce montant sans perte de fichiers. Sinon, activez « Faire aussi passer AUTO » : Windows vous aidera à passer du boot BIOS au boot AUTO ; sinon l'option ne sera pas cochée automatiquement donc ne pas la cocher.";
-            AddRich(info, infoText);
-
-            var wrap = new StackPanel();
-            var titleBar2 = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
-            var title2 = new TextBlock { Text = "Étendre la partition système", FontSize = 19, FontWeight = FontWeights.Bold, Foreground = TextPrimary };
-            var close2 = MiniButton("Fermer"); close2.Click += delegate { if (!_isBusy) dlg.Close(); };
-            titleBar2.Children.Add(close2); DockPanel.SetDock(close2, Dock.Right); titleBar2.Children.Add(title2);
-            dlg.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) { if (e.ClickCount == 1) dlg.DragMove(); };
-            wrap.Children.Add(titleBar2);
-            wrap.Children.Add(info);
-
-            CheckBox sim = null;
-            if (plan.CanRevertBoneType && plan.RecoveryLock && plan.DropSizeMb > 0)
-            {
-                // Reduce the recovery partition into a standard one
-                var red = new Border { Background = BgCard, BorderBrush = LineBrush, BorderThickness = new Thickness(1), CornerRadius = CrMd, Padding = new Thickness(16), Margin = new Thickness(0, 0, 0, 10) };
-                red.Child = new TextBlock { Text = "☑  Réduire automatiquement la partition de récupération à " + plan.DropSizeMb.ToString(CultureInfo.InvariantCulture) + " Mo (elle devient une partition standard, garantit au démarrage vu qu'elle accepte de nouveaux fichiers)", FontSize = 13, Foreground = TextPrimary, TextWrapping = TextWrapping.Wrap };
-                wrap.Children.Add(red);
-            }
-
-            sim = new CheckBox { Content = "  ☑  Faire aussi passer le boot BIOS → AUTO (conserver les NVRAM, aide les anciennes écritures (irstV) de changer le mode de boot ; sinon l'option ne sera pas cochée automatiquement donc ne pas la cocher)", Foreground = TextPrimary, FontSize = 13, Margin = new Thickness(0, 0, 0, 12) };
-            wrap.Children.Add(sim);
-
-            var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 380, Content = wrap };
-            TextBlock.SetLineHeight(scroll, 20);
-
-            var btns = new DockPanel();
-            var cancel = new Button { Content = "Annuler" }; StyleButton(cancel, false); cancel.Click += delegate { if (!_isBusy) dlg.Close(); };
-            btns.Children.Add(cancel);
-            DockPanel.SetDock(cancel, Dock.Left);
-            var proceed = new Button { Content = "Étendre" }; StyleButton(proceed, true);
-            proceed.Click += async delegate
-            {
-                if (_isBusy) return;
-                dlg.Close();
-                await RunSystemExtend(disk, plan, sim.IsChecked == true);
-            };
-            btns.Children.Add(proceed);
-            DockPanel.SetDock(proceed, Dock.Right);
-
-            var dock = new DockPanel();
-            dock.Children.Add(btns); DockPanel.SetDock(btns, Dock.Bottom);
-            dock.Children.Add(scroll);
-            root.Child = dock;
-
-            return dlg;
+            ResizePart_Click(disk, p, size);
         }
 
         // Runs the step-by-step extension inside an hourglass dialog.

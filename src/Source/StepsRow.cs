@@ -16,7 +16,7 @@ namespace DiskCloner {
         private readonly Border[] _chips;
         private readonly TextBlock[] _tops;
         public readonly int Count;
-        public StepsRow(string[] names) {
+        public StepsRow(params string[] names) {
             Count = names.Length;
             Root = new UniformGrid { Columns = Count, Margin = new Thickness(0, 0, -6, 12) };
             _chips = new Border[Count]; _tops = new TextBlock[Count];

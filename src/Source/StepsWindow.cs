@@ -16,6 +16,12 @@ namespace DiskCloner {
         private ColumnDefinition _cDone, _cRest;
         private Border _fill;
         private readonly string[] _steps;
+        private readonly string _title, _subtitle;
+        private string _pageNote;
+        private StackPanel _body;
+        private TextBox _log;
+        private Button _closeBtn;
+        private bool _failed;
         private DispatcherTimer _timer;
         private double _inner;
         private bool _closed;
@@ -31,8 +37,12 @@ namespace DiskCloner {
 
         internal StepsWindow(string[] steps) { _steps = steps; }
 
+        /// <summary>Fenêtre sans liste d'étapes : un titre, puis ShowPage/Step pour le texte, Finish/Fail pour l'issue.</summary>
+        public StepsWindow(string title, string subtitle) { _steps = new string[0]; _title = title ?? ""; _subtitle = subtitle ?? ""; }
+
         internal void Build(Window win, StackPanel body, string subtitle, string note) {
             Win = win;
+            _body = body;
             if (subtitle.Length > 0)
                 body.Children.Add(new TextBlock { Text = subtitle, FontSize = 12.5, Foreground = BrHx("#5B6B85"),
                     TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
@@ -108,7 +118,7 @@ namespace DiskCloner {
             return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         }
 
-        public void Step(int i, string detail, double inner) {
+        public void Step(int i, string detail, double inner = -1) {
             Run(() => { _cur = i; _inner = inner; _overall = -1; _detailText = detail ?? ""; Render(); });
         }
         public void Overall(double frac, string detail) {
@@ -119,6 +129,69 @@ namespace DiskCloner {
         }
         public void Finish() {
             Run(() => { _cur = _steps.Length; _inner = 0; _overall = 1; _detailText = "Terminé"; Render(); });
+        }
+        /// <summary>Fin réussie avec son message ; la fenêtre reste ouverte jusqu'au clic sur Fermer.</summary>
+        public void Finish(string title, string detail) {
+            Run(() => { _cur = _steps.Length; _inner = 0; _overall = 1; _detailText = Join(title, detail); Ended(); Render(); });
+        }
+        /// <summary>Échec : l'étape en cours passe en rouge avec l'explication.</summary>
+        public void Fail(string title, string detail) {
+            Run(() => { _failed = true; _detailText = Join(title, detail); Ended(); Render(); });
+        }
+        /// <summary>Avancement de l'étape en cours (0 à 1).</summary>
+        public void Update(double inner) {
+            Run(() => { _inner = inner; _overall = -1; Render(); });
+        }
+        /// <summary>Ajoute une ligne au journal affiché sous les étapes.</summary>
+        public void Log(string line) {
+            Run(() => {
+                if (_log == null) {
+                    _log = new TextBox { IsReadOnly = true, Height = 130, FontFamily = new FontFamily("Consolas"), FontSize = 11,
+                        TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                        Margin = new Thickness(0, 12, 0, 0), Background = BrHx("#F7F9FC"), BorderBrush = BrHx("#DCE3EE") };
+                    _body.Children.Add(_log);
+                }
+                _log.AppendText((line ?? "") + Environment.NewLine);
+                _log.ScrollToEnd();
+            });
+        }
+        /// <summary>Page affichée : titre de l'opération en cours et explication sous la jauge.</summary>
+        public void ShowPage(string kind, string heading, string detail) {
+            _detailText = heading ?? "";
+            _pageNote = detail;
+            Run(Render);
+        }
+        /// <summary>Construit (constructeur titre/sous-titre) puis affiche la fenêtre.</summary>
+        public void Show() {
+            if (Win == null) {
+                var win = new Window { Title = _title, Width = 540, SizeToContent = SizeToContent.Height,
+                    ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false, Background = Brushes.White,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner };
+                try { if (Application.Current != null && Application.Current.MainWindow != null) win.Owner = Application.Current.MainWindow; } catch (Exception) { }
+                if (win.Owner == null) win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                var outer = new DockPanel { Margin = new Thickness(24, 20, 24, 18) };
+                var foot = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+                    Margin = new Thickness(0, 16, 0, 0) };
+                DockPanel.SetDock(foot, Dock.Bottom);
+                _closeBtn = new Button { Content = "Fermer", Padding = new Thickness(20, 7, 20, 7), IsEnabled = false };
+                _closeBtn.Click += (s, e) => win.Close();
+                foot.Children.Add(_closeBtn);
+                outer.Children.Add(foot);
+                var body = new StackPanel();
+                body.Children.Add(new TextBlock { Text = _title, FontSize = 18, FontWeight = FontWeights.SemiBold,
+                    Foreground = BrHx("#14213D"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
+                outer.Children.Add(body);
+                win.Content = outer;
+                Build(win, body, _subtitle, _pageNote);
+            }
+            Win.Show();
+        }
+        private static string Join(string title, string detail) {
+            return (title ?? "") + (string.IsNullOrEmpty(detail) ? "" : Environment.NewLine + detail);
+        }
+        private void Ended() {
+            if (_timer != null) _timer.Stop();
+            if (_closeBtn != null) _closeBtn.IsEnabled = true;
         }
         public void Close() {
             _cancelShow = true;
@@ -151,9 +224,12 @@ namespace DiskCloner {
             int n = _steps.Length;
             double frac = _overall >= 0 ? _overall
                 : n > 0 ? Math.Max(0, Math.Min(1, (Math.Max(0, _cur) + Math.Max(0, _inner)) / n)) : 0;
-            if (_cur >= n) frac = 1;
+            if (_cur >= n && n > 0) frac = 1;
             bool showPct = _overall >= 0 || (_inner >= 0 && _cur >= 0 && _cur < n);
-            _big.Text = _cur >= n ? "✓"
+            _big.Foreground = BrHx(_failed ? "#C41E3A" : "#1D5BD8");
+            _big.Text = _failed ? "✕"
+                : _cur >= n && (n > 0 || _overall >= 1) ? "✓"
+                : n == 0 ? "…"
                 : showPct ? Math.Floor(frac * 100).ToString("0") + " %"
                 : (Math.Max(0, _cur) + 1) + " / " + n;
             _detail.Text = _detailText;
@@ -162,11 +238,11 @@ namespace DiskCloner {
             _fill.Visibility = frac > 0 ? Visibility.Visible : Visibility.Collapsed;
             for (int i = 0; i < n; i++) {
                 bool done = i < _cur, current = i == _cur;
-                _dots[i].Background = BrHx(done ? "#1E8E3E" : current ? "#1D5BD8" : "#C9D3E2");
+                _dots[i].Background = BrHx(done ? "#1E8E3E" : current ? (_failed ? "#C41E3A" : "#1D5BD8") : "#C9D3E2");
                 _dotText[i].Text = done ? "✓" : (i + 1).ToString();
                 _names[i].Foreground = BrHx(done || current ? "#14213D" : "#5B6B85");
                 _names[i].FontWeight = current ? FontWeights.SemiBold : FontWeights.Normal;
-                _state[i].Text = current ? "en cours" : "";
+                _state[i].Text = current ? (_failed ? "échec" : "en cours") : "";
             }
             RenderElapsed();
         }

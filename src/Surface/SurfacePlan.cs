@@ -103,5 +103,62 @@ namespace DiskCloner.Surface
         {
             return (bytes / (1024.0 * 1024.0)).ToString(bytes < 10L * 1024 * 1024 ? "0.##" : "0", Fr) + " Mo";
         }
+
+        /// <summary>
+        /// Verdict d'une réparation de surface : ce que la réparation a fait (secteurs réécrits,
+        /// résistants, de nouveau lisibles) et ce que le disque en dit (SMART avant / après).
+        /// Niveau « ok », « warn » ou « bad ».
+        /// </summary>
+        public static SurfaceVerdict Judge(SurfaceResult r, SmartSnap before, SmartSnap after)
+        {
+            var v = new SurfaceVerdict();
+            r = r ?? new SurfaceResult();
+            bool smart = before != null && after != null && before.Available && after.Available;
+            bool pendingLeft = after != null && after.Available && after.HavePending && after.Pending > 0;
+            ulong reallocGrowth = smart && before.HaveRealloc && after.HaveRealloc && after.Realloc > before.Realloc ? after.Realloc - before.Realloc : 0;
+            bool lowScore = after != null && after.Available && after.Score.HasValue && after.Score.Value <= 25;
+
+            if (!r.Completed)
+            {
+                v.Level = "warn";
+                v.Title = r.Cancelled ? "Réparation arrêtée" : "Réparation interrompue";
+                v.Detail = (r.StopReason.Length > 0 ? r.StopReason + " " : "") + "Déjà fait : " + Mo(r.RewrittenBytes) + " réécrits et relus, "
+                    + Mo(r.ResistingBytes) + " résistent. Relancez la réparation pour traiter le reste.";
+                v.Usage = "À ne pas utiliser tant que la réparation n'est pas terminée";
+            }
+            else if (r.ResistingBytes > 0 || lowScore)
+            {
+                v.Level = "bad";
+                v.Title = r.ResistingBytes > 0 ? "Des secteurs restent illisibles" : "Disque en fin de vie";
+                v.Detail = r.ResistingBytes > 0
+                    ? Mo(r.ResistingBytes) + " refusent encore la lecture après réécriture : le disque ne peut plus les remplacer."
+                    : "La réparation est terminée, mais l'état SMART du disque est critique (" + after.Score.Value + " %).";
+                v.Usage = "Récupérer les données, puis remplacer le disque";
+                v.Advice.Add("Copiez les données importantes sans attendre (sauvetage de disque).");
+                v.Advice.Add("Ne confiez plus de système ni de données uniques à ce disque.");
+            }
+            else if (r.RewrittenBytes == 0)
+            {
+                v.Level = pendingLeft ? "warn" : "ok";
+                v.Title = "Aucun secteur à réécrire";
+                v.Detail = "Les " + Mo(r.ReadableBytes) + " visés se lisent de nouveau : rien n'a été écrit.";
+                v.Usage = pendingLeft ? "Utilisable, à surveiller" : "Utilisable";
+            }
+            else
+            {
+                v.Level = pendingLeft || reallocGrowth > 0 ? "warn" : "ok";
+                v.Title = "Surface réparée";
+                v.Detail = Mo(r.RewrittenBytes) + " réécrits puis relus sans erreur" + (r.ReadableBytes > 0 ? " ; " + Mo(r.ReadableBytes) + " se lisaient de nouveau et n'ont pas été touchés" : "") + ".";
+                v.Usage = v.Level == "ok" ? "Utilisable, à surveiller" : "Disque de stockage secondaire, à surveiller";
+            }
+
+            if (reallocGrowth > 0)
+                v.Advice.Add("Le disque a remplacé " + reallocGrowth + " secteur(s) par sa réserve : un nombre qui continue de grandir annonce sa fin.");
+            if (pendingLeft)
+                v.Advice.Add(after.Pending + " secteur(s) restent en attente (197) : lancez une nouvelle analyse de surface.");
+            if (!smart)
+                v.Advice.Add("Relevé SMART indisponible avant ou après : seul le résultat de la réécriture est connu.");
+            return v;
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using DiskCloner.Recovery;
 using Xunit;
 
@@ -180,33 +179,6 @@ namespace DiskCloner.Tests
                 Assert.False(File.Exists(dest.Resolve(Path.Combine("Arret", "vacances.png"))));
             }
             finally { Directory.Delete(dir, true); }
-        }
-
-        // ---- recherche sur tous les volumes (page Recuperation) : fiche seule, puis extraction vers un fichier
-
-        [Fact]
-        public void RecoveryEngineFindsTheDeletedFileAndWritesItFromItsEntry()
-        {
-            byte[] png = Png(1200), disk = Fat32(new byte[1 << 20], 0);
-            long root = FatCluster(0, 2);
-            DeletedLfn(disk, root, "vacances.png", "VACANC~1PNG");
-            FatEntry(disk, root + 32, "VACANC~1PNG", 0xE5, 3, png.Length);
-            png.CopyTo(disk, FatCluster(0, 3));
-            var src = new MemorySource(disk);
-            RecoveredEntry e = RecoveryEngine.AcquireUniverse(src, CancellationToken.None, null).All.Single();
-            Assert.Equal("vacances.png " + png.Length, e.Name + " " + e.Size);
-            Assert.Equal("PNG", FileTypeDetector.Detect(e.Name));
-            string tmp = Path.GetTempFileName();
-            try
-            {
-                // la fiche d'un candidat refait a partir d'elle garde le plan de clusters de FatRecovery
-                Assert.True(RecoveryEngine.WriteEntryToFile(src, new FsCandidate(e).Entry, tmp, CancellationToken.None, null));
-                Assert.Equal(png, File.ReadAllBytes(tmp));
-                Assert.Equal(ContentStatus.Complete, e.Content);
-                Assert.Throws<OperationCanceledException>(() => RecoveryEngine.WriteEntryToFile(src, e, tmp, new CancellationToken(true), null));
-                Assert.False(File.Exists(tmp));
-            }
-            finally { File.Delete(tmp); }
         }
 
         // ---- exFAT, ext4, NTFS : un fichier connu rendu a l'identique

@@ -72,6 +72,7 @@ public static partial class Program
         ShowToast(rep.Perfect ? "success" : "warning", "Clone de sauvetage terminé", rep.Title, "Voir", () => {
             _dgMode = 1;
             _navDiag.IsChecked = true;
+            BuildDiagPage();
         });
     }
 

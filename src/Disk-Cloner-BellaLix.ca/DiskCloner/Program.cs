@@ -22,7 +22,7 @@ public static partial class Program {
         Action<string> say = delegate(string m) {
             string line = DateTime.Now.ToString("HH:mm:ss") + "  " + m;
             log.AppendLine(line);
-            AppLog.Info(m);
+            StartupTrace.Log(m);
         };
         try {
             status.Text = "Recherche des disques...";
@@ -44,7 +44,7 @@ public static partial class Program {
             CancellationTokenSource cts = new CancellationTokenSource();
             DispatcherTimer ui = new DispatcherTimer();
             ui.Interval = TimeSpan.FromMilliseconds(300);
-            ui.Tick += delegate { RefreshProgressUi(state, bar, percentLabel, speedLabel, etaLabel, totalBytes); };
+            ui.Tick += delegate { UpdateProgressUi(state, totalBytes, bar, percentLabel, speedLabel, etaLabel); };
             ui.Start();
 
             say("Clonage disque " + src.Number + " -> disque " + dst.Number + " (intelligent=" + plan.SmartClone + ")");
@@ -102,8 +102,8 @@ public static partial class Program {
         SolidColorBrush accentBrush = new SolidColorBrush(Color.FromArgb(accent.A, accent.R, accent.G, accent.B));
 
         Window dlg = new Window();
-        dlg.Title = Tr.T("license.title", "Activation Disk Cloner BellaLix");
-        dlg.Width = 470; dlg.Height = 392;
+        dlg.Title = "Activation Disk Cloner BellaLix";
+        dlg.Width = 470; dlg.SizeToContent = SizeToContent.Height;
         dlg.WindowStartupLocation = WindowStartupLocation.CenterScreen;
         dlg.ResizeMode = ResizeMode.NoResize;
         dlg.WindowStyle = WindowStyle.None;
@@ -135,19 +135,55 @@ public static partial class Program {
         root.Children.Add(iconBox);
 
         TextBlock tsTitle = new TextBlock();
-        tsTitle.Text = Tr.T("license.heading", "Activation de la licence");
+        tsTitle.Text = "Activation de la licence";
         tsTitle.Foreground = new SolidColorBrush(Color.FromArgb(textC.A, textC.R, textC.G, textC.B));
         tsTitle.FontSize = 19; tsTitle.FontWeight = FontWeights.Bold;
         tsTitle.HorizontalAlignment = HorizontalAlignment.Center;
         root.Children.Add(tsTitle);
 
         TextBlock tsSub = new TextBlock();
-        tsSub.Text = Tr.T("license.sub", "Saisissez la clé de licence :");
+        tsSub.Text = "Saisissez vos coordonnées et la clé de licence :";
         tsSub.Foreground = new SolidColorBrush(Color.FromArgb(muted.A, muted.R, muted.G, muted.B));
         tsSub.FontSize = 11;
         tsSub.TextWrapping = TextWrapping.Wrap; tsSub.TextAlignment = TextAlignment.Center;
         tsSub.Margin = new Thickness(0, 6, 0, 20);
         root.Children.Add(tsSub);
+
+        //-------- coordonnees du client (obligatoires pour l'activation) --------
+        Grid contactGrid = new Grid();
+        contactGrid.Margin = new Thickness(0, 0, 0, 6);
+        contactGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        contactGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
+        contactGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        contactGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        contactGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.Children.Add(contactGrid);
+        LicenseContact known = OnlineLicense.GetContact();
+        Func<string, string, int, int, TextBox> contactField = delegate(string label, string value, int row, int col) {
+            StackPanel cell = new StackPanel();
+            cell.Margin = new Thickness(0, 0, 0, 8);
+            TextBlock lbl = new TextBlock();
+            lbl.Text = label; lbl.FontSize = 11; lbl.Margin = new Thickness(2, 0, 0, 3);
+            lbl.Foreground = new SolidColorBrush(Color.FromArgb(muted.A, muted.R, muted.G, muted.B));
+            cell.Children.Add(lbl);
+            TextBox tb = new TextBox();
+            tb.Text = value ?? "";
+            tb.FontSize = 13; tb.Padding = new Thickness(8, 6, 8, 6);
+            tb.Background = new SolidColorBrush(Color.FromArgb(input.A, input.R, input.G, input.B));
+            tb.Foreground = new SolidColorBrush(Color.FromArgb(textC.A, textC.R, textC.G, textC.B));
+            tb.CaretBrush = new SolidColorBrush(Color.FromArgb(textC.A, textC.R, textC.G, textC.B));
+            tb.BorderBrush = borderLight; tb.BorderThickness = new Thickness(1);
+            tb.GotKeyboardFocus += delegate { tb.BorderBrush = accentBrush; };
+            tb.LostKeyboardFocus += delegate { tb.BorderBrush = borderLight; };
+            cell.Children.Add(tb);
+            Grid.SetRow(cell, row); Grid.SetColumn(cell, col);
+            contactGrid.Children.Add(cell);
+            return tb;
+        };
+        TextBox firstNameBox = contactField("Prénom", known.First, 0, 0);
+        TextBox lastNameBox = contactField("Nom", known.Last, 0, 2);
+        TextBox phoneBox = contactField("Téléphone", known.Phone, 1, 0);
+        TextBox emailBox = contactField("Courriel", known.Email, 1, 2);
 
         //-------- saisie de la cle --------
         Border keyWrap = new Border();
@@ -323,7 +359,6 @@ public static partial class Program {
         //-------- actions --------
         string siteUrl = LicenseActivator.SiteUrl;
         TextBlock whereText = new TextBlock();
-        whereText.Text = "Pas encore de clé ? " + siteUrl;
         whereText.Inlines.Add(new Run("Pas encore de clé ? "));
         Button siteBtn = new Button();
         siteBtn.Content = siteUrl;
@@ -346,6 +381,12 @@ public static partial class Program {
             try { Process.Start(new ProcessStartInfo(siteUrl) { UseShellExecute = true }); } catch { }
         };
         closeBtn.Click += delegate { dlg.Close(); };
+        whereText.Foreground = new SolidColorBrush(Color.FromArgb(muted.A, muted.R, muted.G, muted.B));
+        whereText.FontSize = 11;
+        whereText.HorizontalAlignment = HorizontalAlignment.Center;
+        whereText.Margin = new Thickness(0, 16, 0, 4);
+        root.Children.Add(whereText);
+        root.Children.Add(closeBtn);
 
         //-------- activation --------
         bool activated = false;
@@ -360,9 +401,9 @@ public static partial class Program {
         Action<string> focusContact = delegate(string fieldMessage) {
             string msg = fieldMessage ?? "";
             if (msg.IndexOf("Prénom", StringComparison.OrdinalIgnoreCase) >= 0) { firstNameBox.FocusAndSelect(); return; }
+            if (msg.IndexOf("E-mail", StringComparison.OrdinalIgnoreCase) >= 0 || msg.IndexOf("courriel", StringComparison.OrdinalIgnoreCase) >= 0) { emailBox.FocusAndSelect(); return; }
             if (msg.IndexOf("Nom", StringComparison.OrdinalIgnoreCase) >= 0) { lastNameBox.FocusAndSelect(); return; }
             if (msg.IndexOf("Téléphone", StringComparison.OrdinalIgnoreCase) >= 0 || msg.IndexOf("108", StringComparison.Ordinal) >= 0) { phoneBox.FocusAndSelect(); return; }
-            if (msg.IndexOf("E-mail", StringComparison.OrdinalIgnoreCase) >= 0) { emailBox.FocusAndSelect(); return; }
             keyBox.FocusAndSelect();
         };
         Action doActivate = async delegate {
@@ -419,7 +460,7 @@ public static partial class Program {
         //en ligne, l'appareil peut etre deja associe a un compte
         string machineCode = LicenseStorage.GetMachineCode();
         Button copyBtn = new Button();
-        copyBtn.Content = Tr.T("license.copy", "Copier");
+        copyBtn.Content = "Copier";
         copyBtn.Padding = new Thickness(10, 3, 10, 3);
         copyBtn.FontSize = 10;
         copyBtn.VerticalAlignment = VerticalAlignment.Center;
@@ -428,6 +469,19 @@ public static partial class Program {
         copyBtn.Click += delegate {
             try { Clipboard.SetText(machineCode); copyBtn.Content = "Copié"; } catch { }
         };
+        StackPanel machineRow = new StackPanel();
+        machineRow.Orientation = Orientation.Horizontal;
+        machineRow.HorizontalAlignment = HorizontalAlignment.Center;
+        machineRow.Margin = new Thickness(0, 10, 0, 0);
+        TextBlock machineText = new TextBlock();
+        machineText.Text = "Code machine : " + machineCode;
+        machineText.FontFamily = new FontFamily("Consolas"); machineText.FontSize = 11;
+        machineText.Foreground = new SolidColorBrush(Color.FromArgb(muted.A, muted.R, muted.G, muted.B));
+        machineText.VerticalAlignment = VerticalAlignment.Center;
+        machineText.Margin = new Thickness(0, 0, 8, 0);
+        machineRow.Children.Add(machineText);
+        machineRow.Children.Add(copyBtn);
+        root.Children.Insert(root.Children.IndexOf(whereText), machineRow);
         DispatcherTimer autoTimer = new DispatcherTimer();
         autoTimer.Interval = TimeSpan.FromSeconds(2);
         int ticks = 0;

@@ -17,22 +17,11 @@ namespace DiskCloner.Recovery
         public DateTime Modified = DateTime.MinValue;
         /// <summary>Dossier d'export quand le chemin d'origine est inconnu (fichiers trouves par contenu).</summary>
         public string ExportFolderHint;
-        /// <summary>Famille du fichier (JPEG, PNG, ZIP...) et son rang dans la liste des familles affichees.</summary>
+        /// <summary>Famille du fichier (JPEG, PNG, ZIP...).</summary>
         public string Kind;
-        public int KindIndex;
-        /// <summary>Copie temporaire du contenu deja extraite, ou null.</summary>
-        public string TempFile;
         public readonly RecoveredEntry Entry;
 
         public FsCandidate() { Entry = new RecoveredEntry(); }
-
-        /// <summary>Fichier decrit par sa seule fiche : son contenu est celui de ses extensions sur la source.</summary>
-        public FsCandidate(RecoveredEntry e)
-        {
-            Entry = e;
-            Name = e.Name ?? "";
-            Size = e.Size;
-        }
 
         /// <summary>Un contenu a ete localise : il peut etre exporte (meme partiel ou non verifie).</summary>
         public bool Exportable

@@ -46,33 +46,4 @@ namespace DiskCloner.Repair
                 : "Pas une copie de sauvetage de ce logiciel (aucune carte ne désigne ce disque).";
         }
     }
-
-    /// <summary>Point d'entrée des pages : analyse de la copie, les zones jamais lues de l'original restant inconnues.</summary>
-    public static class Repairer
-    {
-        public static RepairReport Analyze(DiskInfo d, string mapFile, long clonedBytes, Func<bool> cancelled,
-            Action<string> phase, Action<double, string> scan)
-        {
-            var raw = new PhysicalDiskSource((int)d.Number);
-            try
-            {
-                SourceIdentity id;
-                string dest, marker;
-                AcquisitionMap map = AcquisitionMap.Parse(File.ReadAllText(mapFile), out id, out dest, out marker);
-                using (var src = new MappedImageSource(raw, map))
-                {
-                    RepairReport rep = RepairPlanner.Analyze(src, clonedBytes, delegate (PartitionScanProgress p)
-                    {
-                        if (scan != null)
-                            scan(p.Total > 0 ? (double)p.Scanned / p.Total : -1,
-                                (p.Phase ?? "Recherche des partitions") + (string.IsNullOrEmpty(p.Last) ? "" : " · " + p.Last));
-                        return !cancelled();
-                    }, phase);
-                    if (cancelled()) throw new OperationCanceledException();
-                    return rep;
-                }
-            }
-            finally { raw.Dispose(); }
-        }
-    }
 }

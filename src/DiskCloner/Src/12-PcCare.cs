@@ -56,7 +56,7 @@ namespace DiskCloner
             foreach (var th in result.Threats)
                 _capAvResultHost.Children.Add(PcCareRow("⚠", "#D9364A", th.Name,
                     (th.Resource.Length > 0 ? th.Resource + "  ·  " : "") + "Gravité : " + th.Severity,
-                    "quarantaine", "#D9364A", "#FDECEA"));
+                    "quarantaine", "#D9364A", "#FDECEA", null, false));
             if (result.Threats.Count > 0)
             {
                 _careSummary["security"] = result.Threats.Count + " menace(s) détectée(s) lors de la dernière analyse antivirus.";
@@ -109,7 +109,7 @@ namespace DiskCloner
             StepsWindow winClean = StepsOpen(
                 "Nettoyage du PC",
                 PartitionInfo.FormatBytes((ulong)Math.Max(0L, cleanTotal)) + " à nettoyer · les fichiers verrouillés sont simplement ignorés",
-                selected.Select(ci => ci.Title).ToArray());
+                selected.Select(ci => ci.Title).ToArray(), null);
             winClean.Step(0, "Nettoyage : " + selected[0].Title + "…");
             Action<string> clLog = _ =>
             {

@@ -25,7 +25,7 @@ namespace DiskCloner
             }
         }
 
-        public static void FormatPartition(uint diskNumber, uint partitionNumber, string fileSystem)
+        public static void FormatPartition(uint diskNumber, uint partitionNumber, string fileSystem, string label = null)
         {
             // Le formatage s'adresse au volume de la partition (via
             // MSFT_Volume.Format). Une partition sans volume associé n'est
@@ -53,6 +53,7 @@ namespace DiskCloner
                                     // tout le disque.
                                     p["FileSystem"] = fileSystem;
                                     p["Full"] = false;
+                                    if (!string.IsNullOrEmpty(label)) p["FileSystemLabel"] = label;
                                     using (ManagementBaseObject r = vol.InvokeMethod("Format", p, null)) { }
                                 }
                                 break;

@@ -41,6 +41,23 @@ namespace DiskCloner
         {
             get { return string.IsNullOrEmpty(DriveLetter) ? "*:" : DriveLetter + ":"; }
         }
+        // Nom du volume (Win32_Volume.Label), lu à la demande par la lettre ; "" sans lettre ou sans nom.
+        public string VolumeLabel
+        {
+            get
+            {
+                string l = (DriveLetter ?? "").Trim().TrimEnd(':');
+                if (IsUnallocated || l.Length != 1) return "";
+                try
+                {
+                    using (ManagementObjectSearcher s = new ManagementObjectSearcher("SELECT Label FROM Win32_Volume WHERE DriveLetter='" + l + ":'"))
+                        foreach (ManagementObject v in s.Get())
+                            return Convert.ToString(v["Label"]) ?? "";
+                }
+                catch (ManagementException) { }
+                return "";
+            }
+        }
         static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
         public static string FormatBytes(ulong bytes)
         {

@@ -542,90 +542,11 @@ namespace DiskCloner
             CancellationToken token = _rsCts.Token;
             BuildDiagPage();
 
-            System.Threading.Tasks.Task.Factory.StartNew(delegate
+            System.Threading.Tasks.Task.Factory.StartNew(new RsCopyJob
             {
-                RescueSession session = null;
-                try
-                {
-                    session = extra ? RescueSession.StartExtra(src, dst)
-                        : (resume ? RescueSession.Resume(src, dst) : RescueSession.Start(src, dst));
-                    ThermalGate thermal = thermalOn
-                        ? new ThermalGate(kind, true, () => DiskHealth.Read(src.Number, src.BusType).TemperatureC, null) : new ThermalGate("unknown", false, null, null);
-                    int tempFails = 0;
-                    Action<string, string> note = delegate(string a, string b) { if (a == "thermal") _rsNote = b; };
-                    Func<long, string> temp = delegate(long offset)
-                    {
-                        try
-                        {
-                            long t = src.Health.ReadTemperatureMilliCelsius();
-                            if (t != DiskHealthSnapshot.UnknownTemperature)
-                            {
-                                tempFails = 0;
-                                return (t / 1000.0).ToString("0.0", RcCulture) + " °C";
-                            }
-                        }
-                        catch (Exception ex) { CloneLog.Debug("temp", ex.Message); }
-                        tempFails++;
-                        return tempFails >= 12 ? "indisponible" : null;
-                    };
-                    ReadLoopResult run = session.ReadLoop(src, dst, twins, fragile, thermal, newSig,
-                        started, token, RsOnProgress, note, temp);
-
-                    _rsStep = 2;
-                    _rsOnProgress = null;
-                    string finishNote;
-                    string verify = session.Finish(dst, newSig, RsFinishTarget, out finishNote);
-                    session.Close();
-                    NativeMethods.RefreshPartitionTable(dst.Number);
-                    DiskService.SetOffline(dst.Number, false);
-
-                    RescueReportData rep = session.Report(verify, finishNote == null ? run.Message : finishNote,
-                        RsDir(), started, DateTime.Now);
-                    rep.Save(RsDir());
-                    DgPost(delegate
-                    {
-                        _rsRunning = false;
-                        NativeMethods.PreventSleep(false);
-                        _busyDisks.Clear();
-                        _isBusy = false;
-                        _rsRep = rep;
-                        _rsReportPath = System.IO.Path.Combine(RsDir(),
-                            rep.Started.ToString("yyyy-MM-dd_HH-mm-ss") + "_" + rep.KeyPart + ".txt");
-                        _rsState = 3;
-                        RefreshDisksAsync(null);
-                        BuildDiagPage();
-                    });
-                }
-                catch (Exception ex)
-                {
-                    string fatal = ex.Message;
-                    if (session != null)
-                    {
-                        App.Log(ex.ToString());
-                        try { session.Close(); }
-                        catch (Exception cex)
-                        {
-                            if (!(cex is System.IO.IOException) && !(cex is ObjectDisposedException)
-                                && !(cex is InvalidOperationException)) throw;
-                        }
-                    }
-                    try { DiskService.SetOffline(dst.Number, false); }
-                    catch (Exception sex)
-                    {
-                        if (!(sex is System.Management.ManagementException)
-                            && !(sex is InvalidOperationException)) throw;
-                    }
-                    DgPost(delegate
-                    {
-                        _rsRunning = false;
-                        NativeMethods.PreventSleep(false);
-                        _busyDisks.Clear();
-                        _isBusy = false;
-                        _rsCts = null;
-                        RsBackToChoose("La copie a été interrompue : " + fatal, false);
-                    });
-                }
-            });
+                src = src, dst = dst, started = started, fragile = fragile, thermalOn = thermalOn, newSig = newSig,
+                twins = twins, kind = kind, token = token, resume = resume, extra = extra
+            }.Run);
         }
 
         static string RsFinishTarget(DiskInfo dst, PhysicalDiskSource source, bool newSig, out bool online)

@@ -257,7 +257,7 @@ namespace DiskCloner
             DiskInfo match = _cmbTarget.Items.Cast<DiskInfo>().FirstOrDefault(d => d.Number == target.Number);
             if (match != null) _cmbTarget.SelectedItem = match;
         }
-        private static void ShowToast(string kind, string title, string text, string actionText, Action action)
+        private static void ShowToast(string kind, string title, string text, string actionText = null, Action action = null)
         {
             string color, icon;
             switch (kind)

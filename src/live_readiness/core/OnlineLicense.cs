@@ -292,7 +292,7 @@ namespace DiskCloner
             catch { return Environment.OSVersion.VersionString; }
         }
 
-        private static string AppVersion()
+        internal static string AppVersion()
         {
             try { return Assembly.GetExecutingAssembly().GetName().Version.ToString(); }
             catch { return "0"; }

@@ -529,7 +529,7 @@ namespace DiskCloner
             app.ShutdownMode = ShutdownMode.OnMainWindowClose;
             w.Loaded += delegate
             {
-                RunPeCloneWorkflow(plan, status, bar, percentLabel, speedLabel, etaLabel, detailText, rebootBtn);
+                DoClone(plan, status, bar, percentLabel, speedLabel, etaLabel, detailText, rebootBtn);
             };
             w.Show();
             app.Run(w);

@@ -51,7 +51,7 @@ namespace DiskCloner
 
                 if (id == "memory")
                 {
-                    ShowResultDialog("warning", "Tester la mémoire vive (RAM)", "Une mémoire défectueuse est l'une des premières causes d'écran bleu.\n\n1) Sur ce PC : ouvrez le menu Démarrer, tapez « Diagnostic de mémoire Windows », choisissez « Redémarrer maintenant et rechercher les problèmes », puis lisez le résultat après le redémarrage.\n\n2) Plus fiable : démarrez sur MemTest86 (clé USB) et laissez tourner 2 passages complets.\n\n3) Retirez les barrettes une à une pour isoler celle qui est défectueuse ; nettoyez les contacts.");
+                    BsodQuickHelp(id);
                     return;
                 }
 

@@ -61,6 +61,7 @@ namespace DiskCloner {
             public BlVolume Vol;
             public TextBlock Pct, State;
             public Border Fill;
+            public Border Frame;
             public ColumnDefinition Done, Rest;
             public bool Finished, Gone;
             public DateTime T0;

@@ -22,6 +22,9 @@ namespace DiskCloner
     {
         public const string Auto = "";
 
+        /// <summary>Langues proposées pour l'interface et la locale (forme fr-CA).</summary>
+        public static readonly string[] LocaleIds = new string[] { "fr-CA", "fr-FR", "fr-BE", "fr-CH", "en-CA", "en-US", "en-GB" };
+
         public static string LabelFor(string value)
         {
             string v = (value ?? "").Trim();
@@ -54,6 +57,20 @@ namespace DiskCloner
             {
                 Label = "";
                 Value = "";
+            }
+        }
+    }
+
+    /// <summary>Fuseaux horaires Windows connus de cet ordinateur (identifiants du registre).</summary>
+    public static class TimeZones
+    {
+        public static string[] All
+        {
+            get
+            {
+                var ids = new System.Collections.Generic.List<string>();
+                foreach (TimeZoneInfo z in TimeZoneInfo.GetSystemTimeZones()) ids.Add(z.Id);
+                return ids.ToArray();
             }
         }
     }
