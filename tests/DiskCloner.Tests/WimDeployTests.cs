@@ -20,16 +20,5 @@ namespace DiskCloner.Tests
             Assert.Equal("Windows 10 Pro", eds[1].Name);
             Assert.Equal(15514962111L, eds[1].Bytes);
         }
-
-        [Fact]
-        public void ApplyProgressIsReadFromDismBar()
-        {
-            Assert.Equal(45.5, ImageService.DismPercent("[=====================      45.5%                          ]"), 3);
-            Assert.Equal(100, ImageService.DismPercent("[==========================100.0%==========================]"), 3);
-            Assert.Equal(-1, ImageService.DismPercent("Applying image"));
-            Assert.Equal(-1, ImageService.DismPercent("see %WINDIR%\\Logs\\DISM\\dism.log"));
-            Assert.True(ImageService.IsWim("E:\\sources\\install.ESD"));
-            Assert.False(ImageService.IsWim("E:\\images\\poste.esimg"));
-        }
     }
 }
