@@ -92,7 +92,7 @@ namespace DiskCloner
 
                 if (r.Success)
                 {
-                    PlayCompletionSound();
+                    PlaySound("success");
                     ShowResultDialog("success", "Démarrage réparé",
                         r.Message + "\n\nLe disque est maintenant en ligne et prêt à être testé.");
                 }

@@ -347,5 +347,12 @@ namespace DiskCloner
             b.Click += onClick;
             return b;
         }
+
+        // ==================== DISK HEALTH DIALOG ====================
+
+        private static Window BuildDiskHealthDialog(DiskInfo disk, DiskHealthInfo health, SmartRawInfo raw)
+        {
+            return BuildDiskHealthDialog(disk, health, raw, (SurfaceTestResult)null);
+        }
     }
 }

@@ -67,7 +67,7 @@ namespace DiskCloner
             maxT.Foreground = BrH("#16A34A"); maxT.FontWeight = FontWeights.SemiBold; maxT.VerticalAlignment = VerticalAlignment.Center; maxRow.Children.Add(maxT);
             Button maxBtn = new Button(); maxBtn.Content = "Utiliser le maximum"; maxBtn.Margin = new Thickness(10, 0, 0, 0);
             maxBtn.Cursor = System.Windows.Input.Cursors.Hand; StyleButton(maxBtn, false);
-            maxBtn.MouseLeftButtonUp += delegate(object sender, MouseButtonEventArgs e) { sizeBox.Text = maxGb.ToString("0.00"); };
+            maxBtn.Click += delegate(object sender, RoutedEventArgs e) { sizeBox.Text = maxGb.ToString("0.00"); };
             maxRow.Children.Add(maxBtn);
             body.Children.Add(maxRow);
             TextBlock lbl = new TextBlock(); lbl.Text = "Nouvelle taille (en Go) :"; lbl.Foreground = BrH("#0F172A"); lbl.FontWeight = FontWeights.SemiBold; lbl.Margin = new Thickness(0, 0, 0, 4);

@@ -187,7 +187,7 @@ namespace DiskCloner
             };
         }
 
-        private static Border PcCareRow(string icon, string colorHex, string title, string subtitle, string pillText, string pillFg, string pillBg, Button actionBtn, bool muted)
+        private static Border PcCareRow(string icon, string colorHex, string title, string subtitle, string pillText, string pillFg, string pillBg, Button actionBtn = null, bool muted = false)
         {
             Border card = new Border()
             {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -55,44 +53,6 @@ namespace DiskCloner
                 etaLabel.Text = eta > 0 ? FormatDuration(eta) + " restantes" : "";
             }
             return percent;
-        }
-
-        // Santé des disques avant une opération : le diagnostic (mis en cache) de chaque disque
-        // est attendu ; un disque en état critique ou préoccupant est signalé et l'opérateur
-        // choisit de continuer ou non. Rend true pour continuer.
-        private static async Task<bool> EnsureDisksHealthy(List<KeyValuePair<string, DiskInfo>> disks)
-        {
-            var problems = new List<string>();
-            bool critical = false;
-            // Diagnostics lancés ensemble, puis attendus un par un.
-            var running = new List<Task<DiskDiagnostics>>();
-            foreach (KeyValuePair<string, DiskInfo> entry in disks)
-                running.Add(entry.Value != null ? HealthTask(entry.Value) : Task.FromResult<DiskDiagnostics>(null));
-            for (int i = 0; i < disks.Count; i++)
-            {
-                KeyValuePair<string, DiskInfo> entry = disks[i];
-                DiskInfo d = entry.Value;
-                if (d == null) continue;
-                DiskDiagnostics diag = await AwaitOrTimeout(running[i], 60, null);
-                if (diag == null || diag.Analysis == null || !diag.Analysis.HasScore) continue;
-                HealthLevel level = diag.Analysis.Level;
-                if (level != HealthLevel.Warning && level != HealthLevel.Critical) continue;
-                if (level == HealthLevel.Critical) critical = true;
-                string findings = string.Join("\n", diag.Analysis.Findings
-                    .Where(f => f.Penalty > 0).Take(3).Select(f => "   • " + f.Title).ToArray());
-                problems.Add(entry.Key + " — Disque " + d.Number + " (" + d.DisplayName + ") : "
-                    + (level == HealthLevel.Critical ? "état CRITIQUE" : "état préoccupant")
-                    + ", score " + diag.Analysis.Score + "/100"
-                    + (findings.Length > 0 ? "\n" + findings : ""));
-            }
-            if (problems.Count == 0) return true;
-            string msg = (critical
-                    ? "Un disque de cette opération est en mauvaise santé : il peut lâcher pendant l'opération."
-                    : "Un disque de cette opération montre des signes d'usure.")
-                + "\n\n" + string.Join("\n\n", problems.ToArray())
-                + "\n\nLe détail est dans « Vérifier la santé d'un disque ». Continuer quand même ?";
-            return ShowConfirmDialog(critical ? "Disque en mauvaise santé" : "Santé du disque", msg,
-                "Continuer quand même", "Annuler");
         }
 
         // Disque de destination remis en ligne, lecture seule levée, table relue ; erreur ou "".

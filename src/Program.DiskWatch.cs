@@ -104,7 +104,8 @@ namespace DiskCloner
         }
 
         // Disques qui réapparaissent sous un autre numéro après le déverrouillage ou le déchiffrement
-        // d'un volume BitLocker (Windows relance la pile du disque) : ils ne sont pas perdus.
+        // d'un volume BitLocker (Windows relance la pile du disque) : ils ne sont pas perdus, leur
+        // ancienne entrée sort de la surveillance.
         // system : traite le disque système (true) ou les autres (false).
         private static int DropDecryptBlockers(List<DiskInfo> current, List<DiskInfo> last, bool system)
         {
@@ -115,8 +116,6 @@ namespace DiskCloner
                 DiskInfo again = current.FirstOrDefault(c => c.Number != d.Number && SameDiskIdentity(c, d));
                 if (again == null || current.Any(c => c.Number == d.Number && SameDiskIdentity(c, d))) continue;
                 last.Remove(d);
-                last.Add(again);
-                if (_busyDisks.Remove(d.Number)) _busyDisks.Add(again.Number);
                 n++;
             }
             return n;

@@ -91,7 +91,7 @@ namespace DiskCloner
                 Button extend = PartActionButton("Étendre", false);
                 extend.Click += delegate { OnExtendClick(disk, part); };
                 Button shrink = PartActionButton("Réduire", false);
-                shrink.Click += delegate { StartShrinkPartition(disk, part); };
+                shrink.Click += delegate { OnShrinkPartitionClick(disk, part); };
                 Button format = PartActionButton("Formater", false);
                 format.Click += delegate { OnFormatPartitionClick(disk, part); };
                 Button delete = PartActionButton("Supprimer", true);

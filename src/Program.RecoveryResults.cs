@@ -355,16 +355,16 @@ namespace DiskCloner
                 default: meta = "Inconnu"; break;
             }
             var s = new StackPanel { Margin = new Thickness(12) };
-            s.Children.Add(RcKv("Nom", it.Name));
-            s.Children.Add(RcKv("Dossier", it.Folder));
-            s.Children.Add(RcKv("Taille", it.SizeText + " (" + Math.Max(0L, c.Size).ToString("N0", RcCulture) + " octets)"));
-            s.Children.Add(RcKv("Type", it.TypeText));
-            s.Children.Add(RcKv("Modifié le", it.DateText));
-            s.Children.Add(RcKv("Créé le", c.Created > DateTime.MinValue ? c.Created.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : "—"));
-            s.Children.Add(RcKv("Système", e.FsVariant.Length > 0 ? e.FsVariant : c.FileSystem));
-            s.Children.Add(RcKv("Fichier", c.Deleted ? "Supprimé" : "Présent"));
-            s.Children.Add(RcKv("Nom d’origine", meta));
-            s.Children.Add(RcKv("Contenu", it.StatusText));
+            s.Children.Add(RcKvSmall("Nom", it.Name));
+            s.Children.Add(RcKvSmall("Dossier", it.Folder));
+            s.Children.Add(RcKvSmall("Taille", it.SizeText + " (" + Math.Max(0L, c.Size).ToString("N0", RcCulture) + " octets)"));
+            s.Children.Add(RcKvSmall("Type", it.TypeText));
+            s.Children.Add(RcKvSmall("Modifié le", it.DateText));
+            s.Children.Add(RcKvSmall("Créé le", c.Created > DateTime.MinValue ? c.Created.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : "—"));
+            s.Children.Add(RcKvSmall("Système", e.FsVariant.Length > 0 ? e.FsVariant : c.FileSystem));
+            s.Children.Add(RcKvSmall("Fichier", c.Deleted ? "Supprimé" : "Présent"));
+            s.Children.Add(RcKvSmall("Nom d’origine", meta));
+            s.Children.Add(RcKvSmall("Contenu", it.StatusText));
             return new ScrollViewer { Content = s, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         }
 
@@ -380,14 +380,7 @@ namespace DiskCloner
                 foreach (string ev in e.ValidationEvidence)
                     s.Children.Add(new TextBlock { Text = "• " + ev, FontSize = 12.5, Foreground = BrH(RcMut), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 3) });
             }
-            if (e.Extents.Count > 0)
-            {
-                s.Children.Add(new TextBlock { Text = "Emplacement sur le support", FontWeight = FontWeights.SemiBold, Foreground = BrH(RcInk), Margin = new Thickness(0, 10, 0, 4) });
-                for (int i = 0; i < e.Extents.Count && i < 8; i++)
-                    s.Children.Add(new TextBlock { Text = "Octet " + e.Extents[i].Offset.ToString("N0", RcCulture) + " · " + RcSize(e.Extents[i].Length), FontSize = 12.5, Foreground = BrH(RcMut) });
-                if (e.Extents.Count > 8)
-                    s.Children.Add(new TextBlock { Text = "… et " + (e.Extents.Count - 8) + " autre(s) morceau(x)", FontSize = 12.5, Foreground = BrH(RcMut) });
-            }
+            s.Children.Add(RcKvSmall("Emplacement", RcLocation(it.Cand)));
             if (e.UnknownRanges.Count > 0)
             {
                 long unread = 0;

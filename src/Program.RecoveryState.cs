@@ -14,7 +14,7 @@ namespace DiskCloner
         private static bool _rcCancelled;
         private static bool _rcNoPartition;
         private static CancellationTokenSource _rcScanCts;
-        // Rafraîchit la page d'analyse affichée (null quand elle n'est pas à l'écran).
+        // Rafraîchit la page d'analyse (posé par BuildRcScanning).
         private static Action _rcScanTick;
         // Source ouverte en lecture seule : gardée pour l'aperçu et la récupération des fichiers trouvés.
         private static DiskCloner.Recovery.IReadOnlySource _rcScanSrc;

@@ -121,11 +121,8 @@ namespace DiskCloner {
         dlg.Closed += (s, e) => BsodUnmount(ref mount);
 
         Func<DiskInfo> systemDisk = () => _allDisks.FirstOrDefault(x => x.IsSystem) ?? _allDisks.FirstOrDefault(x => x.IsBoot);
-        // Outils interactifs (pilotes, mises à jour, santé du disque) et réparation automatique avec rapport PDF : fenêtre BsodRepairContext
-        BsodRepairContext ctx = new BsodRepairContext { textPrimary = textPrimary, textSecondary = textSecondary, muted = muted, dlg = dlg,
-            combo = combo, chkAdv = chkAdv, autoBtn = autoBtn, setScan = setScan, analyzeBtn = analyzeBtn, statusText = statusText,
-            resultHost = resultHost, searchBox = searchBox, searchBtn = searchBtn, searchHost = searchHost, logBox = logBox, logLine = logLine,
-            closeBtn = closeBtn, repairBtn = repairBtn, fixChecks = fixChecks, systemDisk = systemDisk, pre = preselect };
+        // Outils interactifs (pilotes, mises à jour, santé du disque) : fenêtre BsodRepairContext
+        BsodRepairContext ctx = new BsodRepairContext { dlg = dlg, statusText = statusText, logLine = logLine, systemDisk = systemDisk };
         Action<string> openInteractive = null;
         openInteractive = fixId => {
             if (target == null) return;
@@ -146,7 +143,6 @@ namespace DiskCloner {
             ctx.target = target.Target; ctx.current = combo.SelectedItem as BsodTargetItem;
             ctx.OpenInteractive(fixId);
         };
-        ctx.openInteractive = openInteractive;
 
         Action analyzeTarget = () => {
             if (combo.SelectedItem == null) return;
@@ -254,7 +250,7 @@ namespace DiskCloner {
             });
             return true;
         };
-        autoBtn.Click += (s, e) => { BsodUnmount(ref mount); ctx.AutoRepair(); };
+        autoBtn.Click += (s, e) => repairRun(1, new List<string>());
 
         repairBtn.Click += (s, e) => {
             List<string> ids = new List<string>();

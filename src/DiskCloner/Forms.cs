@@ -83,7 +83,7 @@ namespace DiskCloner
             foreach (DiskInfo d in chosen)
                 health.Add(new KeyValuePair<string, DiskInfo>("Destination " + d.Number, d));
             Task<List<DiskInfo>> rescan = Task.Run(() => DiskService.GetDisks());
-            if (!await EnsureDisksHealthy(health)) return null;
+            if (!await CheckDisksHealthBeforeCloneAsync(health)) return null;
 
             // Les numéros de disque ont pu changer pendant la confirmation : revérifier l'identité.
             List<DiskInfo> current = await AwaitOrTimeout(rescan, 20, null);

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Input;
 
 namespace DiskCloner
@@ -53,9 +52,7 @@ namespace DiskCloner
                 return;
             }
 
-            Window dlg = BuildShrinkPartitionDialog(disk, p, info);
-            if (dlg.ShowDialog() != true) return;
-            ShrinkPartitionTo(disk, p, info, dlg.Tag as string);
+            BuildShrinkPartitionDialog(disk, p, info).ShowDialog();
         }
 
         private static async void StartFormatPartition(DiskInfo disk, PartitionInfo p)

@@ -36,9 +36,10 @@ namespace DiskCloner
             {
                 if (_chkConfirmDeploy.IsChecked != true || !EnsureLicensed()) return;
                 var wimTarget = _cmbImageTarget.SelectedItem as DiskInfo;
-                if (wimTarget == null || !await EnsureDisksHealthy(new List<KeyValuePair<string, DiskInfo>>
+                if (wimTarget == null || !await CheckDisksHealthBeforeCloneAsync(new List<KeyValuePair<string, DiskInfo>>
                     { new KeyValuePair<string, DiskInfo>("Destination", wimTarget) })) return;
                 _deployProgressPanel.Visibility = Visibility.Visible;
+                _btnDeployCancel.IsEnabled = true;   // annule _cts, qui est le _cloneCts d'OnDeployRun
                 OnDeployRun();
                 return;
             }
@@ -60,7 +61,7 @@ namespace DiskCloner
             {
                 Mouse.OverrideCursor = Cursors.Wait;
                 SetActionButtonVisual(_btnDeploy, true, true, "Déployer l'image", "Vérification du disque...");
-                if (!await EnsureDisksHealthy(healthTargets)) return;
+                if (!await CheckDisksHealthBeforeCloneAsync(healthTargets)) return;
             }
             finally
             {

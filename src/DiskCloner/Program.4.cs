@@ -49,16 +49,16 @@ namespace DiskCloner
                 List<DiskInfo> r = await AwaitOrTimeout(task, 20, null);
                 if (r == null)
                 {
-                    ShowToast("warning", "Actualisation impossible", "Windows ne répond pas à la lecture des disques. Réessayez dans quelques secondes (ou rebranchez le disque qui pose problème).", null, null);
+                    ShowToast("warning", "Actualisation impossible", "Windows ne répond pas à la lecture des disques. Réessayez dans quelques secondes (ou rebranchez le disque qui pose problème).");
                     return;
                 }
                 _allDisks = r;
                 if (_monitor != null) _monitor.SetKnown(r);
                 RefreshCurrentView();
                 if (then != null) then();
-                ShowToast("success", "Liste actualisée", r.Count + (r.Count > 1 ? " disques détectés." : " disque détecté."), null, null);
+                ShowToast("success", "Liste actualisée", r.Count + (r.Count > 1 ? " disques détectés." : " disque détecté."));
             }
-            catch (Exception exn) { try { ShowToast("warning", "Actualisation impossible", exn.Message, null, null); } catch { } }
+            catch (Exception exn) { try { ShowToast("warning", "Actualisation impossible", exn.Message); } catch { } }
             finally { Mouse.OverrideCursor = null; _refreshing = false; }
         }
 

@@ -16,7 +16,7 @@ namespace DiskCloner
 
         /// <summary>
         /// Accueil nominatif : les 8 actions de WelcomeOps en tuiles. Un clic ferme l'accueil
-        /// et ouvre l'action ; « Continuer » ou Échap ferme l'accueil seul.
+        /// et ouvre l'action ; « Continuer » ferme l'accueil seul.
         /// </summary>
         private static void ShowTechWelcome(string firstName, string lastName)
         {
@@ -90,19 +90,10 @@ namespace DiskCloner
             Panel.SetZIndex(overlay, 1000);
             host.Children.Add(overlay);
             _techWelcome = overlay;
-            _window.PreviewKeyDown += TechWelcomeKey;
-        }
-
-        private static void TechWelcomeKey(object sender, KeyEventArgs e)
-        {
-            if (e.Key != Key.Escape || _techWelcome == null) return;
-            e.Handled = true;
-            CloseTechWelcome();
         }
 
         private static void CloseTechWelcome()
         {
-            if (_window != null) _window.PreviewKeyDown -= TechWelcomeKey;
             if (_techWelcome == null) return;
             Panel parent = _techWelcome.Parent as Panel;
             if (parent != null) parent.Children.Remove(_techWelcome);

@@ -39,7 +39,7 @@ namespace DiskCloner
             };
             List<KeyValuePair<string, DiskInfo>> checkList = new List<KeyValuePair<string, DiskInfo>>();
             checkList.Add(new KeyValuePair<string, DiskInfo>("Source", src));
-            if (!await EnsureDisksHealthy(checkList))
+            if (!await CheckDisksHealthBeforeCloneAsync(checkList))
             {
                 restoreUi();
                 return;

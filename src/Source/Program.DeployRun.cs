@@ -237,22 +237,10 @@ namespace DiskCloner
                 return Task.FromResult<ImageService.Edition>(null);
             }
             if (editions.Count == 1) return Task.FromResult(editions[0]);
-            StackPanel body, footer;
-            Window dlg = MakeToolWindow("Édition de Windows à déployer", 480, 460, out body, out footer);
-            body.Children.Add(Tb("L'image " + Path.GetFileName(image) + " contient plusieurs éditions : choisissez celle à installer.",
-                12.5, FontWeights.Normal, (Brush)_window.FindResource("TextSecondary"), new Thickness(0, 0, 0, 10)));
-            var list = new ListBox { ItemsSource = editions, SelectedIndex = 0, MinHeight = 180, FontSize = 13 };
-            body.Children.Add(list);
-            ImageService.Edition picked = null;
-            var cancel = MakeFlatButton("Annuler", Color.FromRgb(0xEE, 0xF0, 0xF3), Color.FromRgb(0x24, 0x27, 0x2D));
-            cancel.Margin = new Thickness(0, 0, 10, 0);
-            cancel.Click += delegate { dlg.Close(); };
-            footer.Children.Add(cancel);
-            var ok = MakeFlatButton("Déployer cette édition", AccentColor, Colors.White);
-            ok.Click += delegate { picked = list.SelectedItem as ImageService.Edition; dlg.Close(); };
-            footer.Children.Add(ok);
-            dlg.ShowDialog();
-            return Task.FromResult(picked);
+            List<int> pick = PickFromList("Édition de Windows à déployer",
+                "L'image " + Path.GetFileName(image) + " contient plusieurs éditions : choisissez celle à installer.",
+                editions.Select(x => x.ToString()).ToList(), editions.Select(x => x.Description).ToList(), false, "Déployer cette édition");
+            return Task.FromResult(pick == null ? null : editions[pick[0]]);
         }
 
         // Description de l'image à déployer : pour une image Windows (WIM), l'édition qui sera appliquée.

@@ -18,8 +18,6 @@ namespace DiskCloner {
         private readonly string[] _steps;
         private readonly string _title, _subtitle;
         private string _pageNote;
-        private StackPanel _body;
-        private TextBox _log;
         private Button _closeBtn;
         private bool _failed;
         private DispatcherTimer _timer;
@@ -42,7 +40,6 @@ namespace DiskCloner {
 
         internal void Build(Window win, StackPanel body, string subtitle, string note) {
             Win = win;
-            _body = body;
             if (subtitle.Length > 0)
                 body.Children.Add(new TextBlock { Text = subtitle, FontSize = 12.5, Foreground = BrHx("#5B6B85"),
                     TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
@@ -141,19 +138,6 @@ namespace DiskCloner {
         /// <summary>Avancement de l'étape en cours (0 à 1).</summary>
         public void Update(double inner) {
             Run(() => { _inner = inner; _overall = -1; Render(); });
-        }
-        /// <summary>Ajoute une ligne au journal affiché sous les étapes.</summary>
-        public void Log(string line) {
-            Run(() => {
-                if (_log == null) {
-                    _log = new TextBox { IsReadOnly = true, Height = 130, FontFamily = new FontFamily("Consolas"), FontSize = 11,
-                        TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-                        Margin = new Thickness(0, 12, 0, 0), Background = BrHx("#F7F9FC"), BorderBrush = BrHx("#DCE3EE") };
-                    _body.Children.Add(_log);
-                }
-                _log.AppendText((line ?? "") + Environment.NewLine);
-                _log.ScrollToEnd();
-            });
         }
         /// <summary>Page affichée : titre de l'opération en cours et explication sous la jauge.</summary>
         public void ShowPage(string kind, string heading, string detail) {

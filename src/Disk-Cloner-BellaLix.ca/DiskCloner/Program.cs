@@ -142,7 +142,7 @@ public static partial class Program {
         root.Children.Add(tsTitle);
 
         TextBlock tsSub = new TextBlock();
-        tsSub.Text = "Saisissez vos coordonnées et la clé de licence :";
+        tsSub.Text = "Saisissez la clé de licence :";
         tsSub.Foreground = new SolidColorBrush(Color.FromArgb(muted.A, muted.R, muted.G, muted.B));
         tsSub.FontSize = 11;
         tsSub.TextWrapping = TextWrapping.Wrap; tsSub.TextAlignment = TextAlignment.Center;

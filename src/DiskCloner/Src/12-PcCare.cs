@@ -56,7 +56,7 @@ namespace DiskCloner
             foreach (var th in result.Threats)
                 _capAvResultHost.Children.Add(PcCareRow("⚠", "#D9364A", th.Name,
                     (th.Resource.Length > 0 ? th.Resource + "  ·  " : "") + "Gravité : " + th.Severity,
-                    "quarantaine", "#D9364A", "#FDECEA", null, false));
+                    "quarantaine", "#D9364A", "#FDECEA"));
             if (result.Threats.Count > 0)
             {
                 _careSummary["security"] = result.Threats.Count + " menace(s) détectée(s) lors de la dernière analyse antivirus.";

@@ -45,7 +45,7 @@ namespace DiskCloner
 
             if (items.Count == 0)
             {
-                _capResultHost.Children.Add(PcCareRow("✓", "#1E8E3E", "Aucun programme au démarrage", "Windows démarre sans rien lancer automatiquement.", "", "", "", null, false));
+                _capResultHost.Children.Add(PcCareRow("✓", "#1E8E3E", "Aucun programme au démarrage", "Windows démarre sans rien lancer automatiquement.", "", "", ""));
             }
             else
             {

@@ -129,9 +129,8 @@ namespace DiskCloner
             r.Click += delegate { refresh(); };
             DockPanel.SetDock(r, Dock.Right);
             dp.Children.Add(r);
-            StackPanel t = new StackPanel();
-            t.Children.Add(new TextBlock { Text = "Diagnostiquer", FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = BrH(RcInk) });
-            t.Children.Add(new TextBlock { Text = "Disques invisibles, abîmés ou à trier : choisissez ce que vous voulez faire.", Foreground = BrH(RcMut), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 0) });
+            FrameworkElement t = RcTitle("Diagnostiquer", "Disques invisibles, abîmés ou à trier : choisissez ce que vous voulez faire.");
+            t.Margin = new Thickness(0);
             dp.Children.Add(t);
             return dp;
         }
@@ -228,20 +227,13 @@ namespace DiskCloner
         /// <summary>Icône vectorielle tracée (repère 24 × 24).</summary>
         private static FrameworkElement DgIcon(string path, double size, string hex)
         {
-            return new System.Windows.Shapes.Path
-            {
-                Data = Geometry.Parse(path),
-                Stroke = BrH(hex),
-                StrokeThickness = 1.8,
-                StrokeLineJoin = PenLineJoin.Round,
-                StrokeStartLineCap = PenLineCap.Round,
-                StrokeEndLineCap = PenLineCap.Round,
-                Stretch = Stretch.Uniform,
-                Width = size,
-                Height = size,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Center
-            };
+            System.Windows.Shapes.Path p = Pth(path, hex, null, 1.8);
+            p.Stretch = Stretch.Uniform;
+            p.Width = size;
+            p.Height = size;
+            p.HorizontalAlignment = HorizontalAlignment.Center;
+            p.VerticalAlignment = VerticalAlignment.Center;
+            return p;
         }
 
         /// <summary>Tracé de l'icône d'un disque selon son bus (USB, NVMe, carte) et son support.</summary>

@@ -48,7 +48,7 @@ namespace DiskCloner
                 Task<ShrinkPlan> planTask = null;
                 if (dst.Size < src.Size)
                     planTask = Task.Run<ShrinkPlan>(() => PartitionOps.PlanShrinkForClone(src, dst));
-                healthy = await EnsureDisksHealthy(busyBeforePrep);
+                healthy = await CheckDisksHealthBeforeCloneAsync(busyBeforePrep);
                 if (healthy && planTask != null) shrinkPlan = await planTask;
             }
             finally
