@@ -105,36 +105,16 @@ namespace DiskCloner
         // Démarrage : programmes lancés avec Windows et durée des derniers démarrages.
         private static void BuildPcCareStartupTab(StackPanel host, Brush textPrimary, Brush textSecondary)
         {
-            var tab = PcCareTabs.First(t => t.Key == "startup");
-            _capAnalyzeBtn = PcCareSolidBtn("Analyser", tab.ColorHex);
-            host.Children.Add(PcCareHeader(tab.Icon, tab.ColorHex, tab.Name, tab.Subtitle, _capAnalyzeBtn));
-            var hero = MakeHero("startup", out _setHeroBusy);
-            if (hero != null) host.Children.Add(hero);
-            _capStatRow = new StackPanel();
-            host.Children.Add(_capStatRow);
-            _capStatusText = Tb("Cliquez sur « Analyser » pour lister ce qui se lance à l'ouverture de Windows.",
-                12, FontWeights.Normal, textSecondary, new Thickness(0, 0, 0, 10));
-            host.Children.Add(_capStatusText);
-            _capResultHost = new StackPanel();
-            host.Children.Add(_capResultHost);
+            PcCareTabFrame(host, "startup", "Analyser",
+                "Cliquez sur « Analyser » pour lister ce qui se lance à l'ouverture de Windows.", textSecondary);
             _capAnalyzeBtn.Click += async (s, e) => await Run_RunStartup();
         }
 
         // Sécurité : les trois points (antivirus, pare-feu, activation) et l'analyse Windows Defender.
         private static void BuildPcCareSecurityTab(StackPanel host, Brush textPrimary, Brush textSecondary)
         {
-            var tab = PcCareTabs.First(t => t.Key == "security");
-            _capAnalyzeBtn = PcCareSolidBtn("Vérifier", tab.ColorHex);
-            host.Children.Add(PcCareHeader(tab.Icon, tab.ColorHex, tab.Name, tab.Subtitle, _capAnalyzeBtn));
-            var hero = MakeHero("security", out _setHeroBusy);
-            if (hero != null) host.Children.Add(hero);
-            _capStatRow = new StackPanel();
-            host.Children.Add(_capStatRow);
-            _capStatusText = Tb("Cliquez sur « Vérifier » : antivirus, pare-feu et activation de Windows (lecture seule).",
-                12, FontWeights.Normal, textSecondary, new Thickness(0, 0, 0, 10));
-            host.Children.Add(_capStatusText);
-            _capResultHost = new StackPanel();
-            host.Children.Add(_capResultHost);
+            var tab = PcCareTabFrame(host, "security", "Vérifier",
+                "Cliquez sur « Vérifier » : antivirus, pare-feu et activation de Windows (lecture seule).", textSecondary);
             _capAnalyzeBtn.Click += async (s, e) => await RunChecklist();
 
             host.Children.Add(PcCareGroupLabel("Analyse antivirus (Windows Defender)", -1, tab.ColorHex));
@@ -151,6 +131,23 @@ namespace DiskCloner
             host.Children.Add(_capAvResultHost);
             _capAvQuick.Click += async (s, e) => await Run_RunAv(1);
             _capAvFull.Click += async (s, e) => await Run_RunAv(2);
+        }
+
+        // En-tête, animation, chiffres, état et résultats d'un onglet qui travaille sur le contexte _cap*.
+        private static PcCareTabInfo PcCareTabFrame(StackPanel host, string key, string buttonText, string hint, Brush textSecondary)
+        {
+            var tab = PcCareTabs.First(t => t.Key == key);
+            _capAnalyzeBtn = PcCareSolidBtn(buttonText, tab.ColorHex);
+            host.Children.Add(PcCareHeader(tab.Icon, tab.ColorHex, tab.Name, tab.Subtitle, _capAnalyzeBtn));
+            var hero = MakeHero(key, out _setHeroBusy);
+            if (hero != null) host.Children.Add(hero);
+            _capStatRow = new StackPanel();
+            host.Children.Add(_capStatRow);
+            _capStatusText = Tb(hint, 12, FontWeights.Normal, textSecondary, new Thickness(0, 0, 0, 10));
+            host.Children.Add(_capStatusText);
+            _capResultHost = new StackPanel();
+            host.Children.Add(_capResultHost);
+            return tab;
         }
 
         // Carte d'un point de la liste de contrôle de sécurité, selon son état.
