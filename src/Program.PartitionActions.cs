@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace DiskCloner
@@ -114,60 +113,22 @@ namespace DiskCloner
         // tranche (DialogResult true = continuer quand même).
         static Window BuildCertificationConflictDialog(CertificationResult cert, string action)
         {
-            Brush textPrimary = (Brush)_window.FindResource("TextPrimary");
-            Brush textSecondary = (Brush)_window.FindResource("TextSecondary");
-
-            Window dlg = new Window();
-            dlg.Owner = _window;
-            dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            dlg.WindowStyle = WindowStyle.None;
-            dlg.ResizeMode = ResizeMode.NoResize;
-            dlg.Width = 500; dlg.SizeToContent = SizeToContent.Height;
-            dlg.Background = Brushes.White;
-            dlg.Icon = IconData.GetBitmap();
-
-            Grid outer = new Grid();
-            outer.RowDefinitions.Add(new RowDefinition { Height = new GridLength(52) });
-            outer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Grid header = new Grid { Background = (Brush)_window.FindResource("RibbonGradient") };
-            header.Children.Add(new TextBlock
-            {
-                Text = "Démarrage sécurisé (Secure Boot) non vérifié", Foreground = Brushes.White, FontSize = 14, FontWeight = FontWeights.SemiBold,
-                VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(20, 0, 0, 0)
-            });
-            header.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) { if (e.ClickCount == 1) dlg.DragMove(); };
-            Grid.SetRow(header, 0);
-            outer.Children.Add(header);
-
-            StackPanel body = new StackPanel { Margin = new Thickness(24) };
-            body.Children.Add(new TextBlock
-            {
-                Text = "Impossible de savoir si les chargeurs de démarrage de ce disque pourront être recréés à l'identique. Avant de " + action + ", vérifiez que vous n'aurez pas besoin des chargeurs qu'elle contient.",
-                FontSize = 13, Foreground = textPrimary, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10)
-            });
+            StackPanel body, footer;
+            Window dlg = MakeToolWindow("Démarrage sécurisé (Secure Boot) non vérifié", 500, 320, out body, out footer);
+            body.Children.Add(Tb("Impossible de savoir si les chargeurs de démarrage de ce disque pourront être recréés à l'identique. Avant de " + action + ", vérifiez que vous n'aurez pas besoin des chargeurs qu'elle contient.",
+                13, FontWeights.Normal, (Brush)_window.FindResource("TextPrimary"), new Thickness(0, 0, 0, 10)));
             if (cert.Message.Length > 0)
-                body.Children.Add(new TextBlock { Text = cert.Message, FontSize = 12, Foreground = textSecondary, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 18) });
+                body.Children.Add(Tb(cert.Message, 12, FontWeights.Normal, (Brush)_window.FindResource("TextSecondary"), new Thickness(0, 0, 0, 8)));
 
-            StackPanel btnRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             Button cancelBtn = MakeFlatButton("Annuler",
                 (Color)ColorConverter.ConvertFromString("#EEF0F3"),
                 (Color)ColorConverter.ConvertFromString("#24272D"));
             cancelBtn.Margin = new Thickness(0, 0, 10, 0);
             cancelBtn.Click += delegate { dlg.DialogResult = false; };
-            btnRow.Children.Add(cancelBtn);
+            footer.Children.Add(cancelBtn);
             Button okBtn = MakeFlatButton("Continuer quand même", ((SolidColorBrush)_window.FindResource("DangerRed")).Color, Colors.White);
             okBtn.Click += delegate { dlg.DialogResult = true; };
-            btnRow.Children.Add(okBtn);
-            body.Children.Add(btnRow);
-
-            Grid.SetRow(body, 1);
-            outer.Children.Add(body);
-            dlg.Content = outer;
-            dlg.SourceInitialized += delegate
-            {
-                IntPtr h = new System.Windows.Interop.WindowInteropHelper(dlg).Handle;
-                NativeMethods.TryRoundCorners(h);
-            };
+            footer.Children.Add(okBtn);
             return dlg;
         }
     }

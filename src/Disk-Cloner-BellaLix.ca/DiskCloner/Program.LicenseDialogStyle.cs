@@ -38,23 +38,6 @@ public static partial class Program {
         b.MouseLeave += delegate { b.Opacity = 1.0; };
     }
 
-    // Gabarit sans l'habillage Windows : une bordure (fond, bordure, marge interieure du bouton) et son contenu.
-    private static ControlTemplate FlatTemplate(CornerRadius radius) {
-        ControlTemplate t = new ControlTemplate(typeof(Button));
-        FrameworkElementFactory border = new FrameworkElementFactory(typeof(Border));
-        border.SetValue(Border.CornerRadiusProperty, radius);
-        border.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-        border.SetBinding(Border.BorderBrushProperty, new System.Windows.Data.Binding("BorderBrush") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-        border.SetBinding(Border.BorderThicknessProperty, new System.Windows.Data.Binding("BorderThickness") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-        border.SetBinding(Border.PaddingProperty, new System.Windows.Data.Binding("Padding") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-        FrameworkElementFactory content = new FrameworkElementFactory(typeof(ContentPresenter));
-        content.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        content.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-        border.AppendChild(content);
-        t.VisualTree = border;
-        return t;
-    }
-
     // Champ des coordonnees : focus puis selection du texte, comme SecretKeyBox.FocusAndSelect.
     private static void FocusAndSelect(this TextBox box) {
         box.Focus();

@@ -24,18 +24,7 @@ namespace DiskCloner
         // ---------------------------------------------------------------
         private static Button MakeFlatButton(string text, Color bg, Color fg)
         {
-            var border = new FrameworkElementFactory(typeof(Border));
-            border.Name = "bd";
-            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
-            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
-            border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
-            border.SetValue(UIElement.SnapsToDevicePixelsProperty, true);
-            var content = new FrameworkElementFactory(typeof(ContentPresenter));
-            content.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-            border.AppendChild(content);
-
-            var template = new ControlTemplate(typeof(Button)) { VisualTree = border };
+            ControlTemplate template = FlatTemplate(new CornerRadius(8));
             var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             hover.Setters.Add(new Setter(UIElement.OpacityProperty, 0.88, "bd"));
             template.Triggers.Add(hover);
@@ -52,6 +41,7 @@ namespace DiskCloner
                 Template = template,
                 Background = new SolidColorBrush(bg),
                 Foreground = new SolidColorBrush(fg),
+                BorderThickness = new Thickness(0),
                 FontSize = 13,
                 FontWeight = FontWeights.SemiBold,
                 Padding = new Thickness(20, 9, 20, 9),
@@ -68,12 +58,31 @@ namespace DiskCloner
             b.Template = model.Template;
             b.Background = model.Background;
             b.Foreground = model.Foreground;
+            b.BorderThickness = model.BorderThickness;
             b.FontSize = model.FontSize;
             b.FontWeight = model.FontWeight;
             b.Padding = model.Padding;
             b.MinWidth = model.MinWidth;
             b.Cursor = model.Cursor;
             if (b.Margin == new Thickness(0)) b.Margin = new Thickness(8, 0, 0, 0);
+        }
+
+        // Gabarit sans l'habillage Windows : une bordure « bd » (fond, bordure, marge intérieure du bouton) et son contenu.
+        private static ControlTemplate FlatTemplate(CornerRadius radius)
+        {
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.Name = "bd";
+            border.SetValue(Border.CornerRadiusProperty, radius);
+            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+            border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+            border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
+            border.SetValue(UIElement.SnapsToDevicePixelsProperty, true);
+            var content = new FrameworkElementFactory(typeof(ContentPresenter));
+            content.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            border.AppendChild(content);
+            return new ControlTemplate(typeof(Button)) { VisualTree = border };
         }
 
         // ---------------------------------------------------------------
