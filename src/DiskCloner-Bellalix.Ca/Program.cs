@@ -88,13 +88,7 @@ public static partial class Program
                 double s = Math.Min(aw / 1600.0, ah / 980.0);
                 dlg.Width = aw; dlg.Height = ah;
                 ((FrameworkElement)dlg.Content).LayoutTransform = new ScaleTransform(s, s);
-                dlg.UpdateLayout();
-                var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(dlg.ActualWidth * 2), (int)(dlg.ActualHeight * 2), 192, 192, PixelFormats.Pbgra32);
-                bmp.Render(dlg);
-                var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
-                using var fs = new FileStream(Path.Combine(dir, "preview_multi_2_encours.png"), FileMode.Create);
-                enc.Save(fs);
+                RenderToPng(dlg, Path.Combine(dir, "preview_multi_2_encours.png"));
             }
             c.CloseBtn.IsEnabled = true;
             dlg.Close();

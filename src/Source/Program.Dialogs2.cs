@@ -175,37 +175,7 @@ namespace DiskCloner
                 polling = true;
                 try
                 {
-                    // One authoritative read per unfinished row
-                    var letters = rows.Where(r => !r.Finished).Select(r => r.Vol.Letter).ToArray();
-                    var vols = await Task.Run(() => letters.Select(l => Backend.Query(l)).ToArray());
-                    for (int i = 0; i < letters.Length; i++)
-                    {
-                        var r = rows.First(x => x.Vol.Letter == letters[i]);
-                        var v = vols[i];
-                        if (v == null) { r.Finished = true; r.Gone = true; r.State.Text = "Disque débranché"; r.State.Foreground = new SolidColorBrush(Color.FromRgb(217, 54, 74)); continue; }
-                        double p = v.Conversion == 0 ? (v.HasProtectors ? 0 : 100) : Math.Max(0, Math.Min(100, 100 - v.Percent));
-                        if (r.Pct0 < 0) { r.Pct0 = p; r.T0 = DateTime.UtcNow; }
-                        string eta = "";
-                        double dt = (DateTime.UtcNow - r.T0).TotalSeconds;
-                        if (v.NeedsWork && v.Conversion == 3 && dt >= 20 && p - r.Pct0 >= 0.5 && p < 100)
-                            eta = " · reste environ " + RcDuration(dt * (100 - p) / (p - r.Pct0)) + " (estimation)";
-                        r.Pct.Text = Math.Round(p).ToString(CultureInfo.InvariantCulture) + " %";
-                        r.Done.Width = new GridLength(Math.Max(0.0001, p), GridUnitType.Star);
-                        r.Rest.Width = new GridLength(Math.Max(0.0001, 100 - p), GridUnitType.Star);
-                        if (!v.NeedsWork)
-                        {
-                            r.Finished = true;
-                            r.State.Text = "Terminé : plus de cadenas";
-                            r.State.Foreground = new SolidColorBrush(GreenDark);
-                            r.Pct.Foreground = new SolidColorBrush(GreenDark);
-                            r.Fill.Background = new SolidColorBrush(GreenDark);
-                        }
-                        else
-                        {
-                            r.State.Text = v.Conversion == 3 ? "Déchiffrement en cours…" + eta
-                                : (v.Conversion == 5 ? "En pause — reprise automatique" : "En préparation…");
-                        }
-                    }
+                    await BlPollRows(rows);
                     if (rows.All(x => x.Finished))
                     {
                         bool gone = rows.Any(x => x.Gone);
@@ -228,6 +198,42 @@ namespace DiskCloner
             dlg.Loaded += delegate { timer.Start(); poll(); };
             dlg.Closed += delegate { timer.Stop(); };
             dlg.ShowDialog();
+        }
+
+        // Une relecture de chaque volume encore en cours (hors du fil de l'interface), puis mise à jour de sa ligne.
+        static async Task BlPollRows(List<BlRow> rows)
+        {
+            // One authoritative read per unfinished row
+            var letters = rows.Where(r => !r.Finished).Select(r => r.Vol.Letter).ToArray();
+            var vols = await Task.Run(() => letters.Select(l => Backend.Query(l)).ToArray());
+            for (int i = 0; i < letters.Length; i++)
+            {
+                var r = rows.First(x => x.Vol.Letter == letters[i]);
+                var v = vols[i];
+                if (v == null) { r.Finished = true; r.Gone = true; r.State.Text = "Disque débranché"; r.State.Foreground = new SolidColorBrush(Color.FromRgb(217, 54, 74)); continue; }
+                double p = v.Conversion == 0 ? (v.HasProtectors ? 0 : 100) : Math.Max(0, Math.Min(100, 100 - v.Percent));
+                if (r.Pct0 < 0) { r.Pct0 = p; r.T0 = DateTime.UtcNow; }
+                string eta = "";
+                double dt = (DateTime.UtcNow - r.T0).TotalSeconds;
+                if (v.NeedsWork && v.Conversion == 3 && dt >= 20 && p - r.Pct0 >= 0.5 && p < 100)
+                    eta = " · reste environ " + RcDuration(dt * (100 - p) / (p - r.Pct0)) + " (estimation)";
+                r.Pct.Text = Math.Round(p).ToString(CultureInfo.InvariantCulture) + " %";
+                r.Done.Width = new GridLength(Math.Max(0.0001, p), GridUnitType.Star);
+                r.Rest.Width = new GridLength(Math.Max(0.0001, 100 - p), GridUnitType.Star);
+                if (!v.NeedsWork)
+                {
+                    r.Finished = true;
+                    r.State.Text = "Terminé : plus de cadenas";
+                    r.State.Foreground = new SolidColorBrush(GreenDark);
+                    r.Pct.Foreground = new SolidColorBrush(GreenDark);
+                    r.Fill.Background = new SolidColorBrush(GreenDark);
+                }
+                else
+                {
+                    r.State.Text = v.Conversion == 3 ? "Déchiffrement en cours…" + eta
+                        : (v.Conversion == 5 ? "En pause — reprise automatique" : "En préparation…");
+                }
+            }
         }
     }
 }
