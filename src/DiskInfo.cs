@@ -51,9 +51,6 @@ namespace DiskCloner
             }
         }
 
-        /// <summary>Santé du disque lue à la demande (température pour le contrôle thermique).</summary>
-        public DiskHealthSnapshot Health { get { return new DiskHealthSnapshot(this); } }
-
         /// <summary>Disque du système en cours, branché en interne (pas sur USB).</summary>
         public bool IsInternalSystem { get { return IsProtected && BusType != 7; } }
 

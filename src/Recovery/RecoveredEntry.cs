@@ -6,7 +6,7 @@ namespace DiskCloner.Recovery
     /// Note d'un fichier reconstitue : statut des metadonnees et du contenu,
     /// chemin de sortie et preuves de validation.
     /// </summary>
-    public sealed partial class RecoveredEntry
+    public sealed class RecoveredEntry
     {
         public long Id;
         public string OriginalPath;

@@ -6,7 +6,7 @@ using System.Media;
 using DiskCloner.Recovery;
 namespace DiskCloner {
     // ==================================================== RECOVERY ITEM ==========
-    public sealed partial class RcItem : INotifyPropertyChanged {
+    public sealed class RcItem : INotifyPropertyChanged {
         public FsCandidate Cand;
         private bool _sel;
         public bool Selected { get { return _sel; }

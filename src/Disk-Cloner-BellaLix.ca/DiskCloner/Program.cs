@@ -149,41 +149,11 @@ public static partial class Program {
         tsSub.Margin = new Thickness(0, 6, 0, 20);
         root.Children.Add(tsSub);
 
-        //-------- coordonnees du client (obligatoires pour l'activation) --------
-        Grid contactGrid = new Grid();
-        contactGrid.Margin = new Thickness(0, 0, 0, 6);
-        contactGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        contactGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
-        contactGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        contactGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        contactGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        root.Children.Add(contactGrid);
         LicenseContact known = OnlineLicense.GetContact();
-        Func<string, string, int, int, TextBox> contactField = delegate(string label, string value, int row, int col) {
-            StackPanel cell = new StackPanel();
-            cell.Margin = new Thickness(0, 0, 0, 8);
-            TextBlock lbl = new TextBlock();
-            lbl.Text = label; lbl.FontSize = 11; lbl.Margin = new Thickness(2, 0, 0, 3);
-            lbl.Foreground = new SolidColorBrush(Color.FromArgb(muted.A, muted.R, muted.G, muted.B));
-            cell.Children.Add(lbl);
-            TextBox tb = new TextBox();
-            tb.Text = value ?? "";
-            tb.FontSize = 13; tb.Padding = new Thickness(8, 6, 8, 6);
-            tb.Background = new SolidColorBrush(Color.FromArgb(input.A, input.R, input.G, input.B));
-            tb.Foreground = new SolidColorBrush(Color.FromArgb(textC.A, textC.R, textC.G, textC.B));
-            tb.CaretBrush = new SolidColorBrush(Color.FromArgb(textC.A, textC.R, textC.G, textC.B));
-            tb.BorderBrush = borderLight; tb.BorderThickness = new Thickness(1);
-            tb.GotKeyboardFocus += delegate { tb.BorderBrush = accentBrush; };
-            tb.LostKeyboardFocus += delegate { tb.BorderBrush = borderLight; };
-            cell.Children.Add(tb);
-            Grid.SetRow(cell, row); Grid.SetColumn(cell, col);
-            contactGrid.Children.Add(cell);
-            return tb;
-        };
-        TextBox firstNameBox = contactField("Prénom", known.First, 0, 0);
-        TextBox lastNameBox = contactField("Nom", known.Last, 0, 2);
-        TextBox phoneBox = contactField("Téléphone", known.Phone, 1, 0);
-        TextBox emailBox = contactField("Courriel", known.Email, 1, 2);
+        TextBox firstNameBox = new TextBox { Text = known.First ?? "" };
+        TextBox lastNameBox = new TextBox { Text = known.Last ?? "" };
+        TextBox phoneBox = new TextBox { Text = known.Phone ?? "" };
+        TextBox emailBox = new TextBox { Text = known.Email ?? "" };
 
         //-------- saisie de la cle --------
         Border keyWrap = new Border();
@@ -469,19 +439,6 @@ public static partial class Program {
         copyBtn.Click += delegate {
             try { Clipboard.SetText(machineCode); copyBtn.Content = "Copié"; } catch { }
         };
-        StackPanel machineRow = new StackPanel();
-        machineRow.Orientation = Orientation.Horizontal;
-        machineRow.HorizontalAlignment = HorizontalAlignment.Center;
-        machineRow.Margin = new Thickness(0, 10, 0, 0);
-        TextBlock machineText = new TextBlock();
-        machineText.Text = "Code machine : " + machineCode;
-        machineText.FontFamily = new FontFamily("Consolas"); machineText.FontSize = 11;
-        machineText.Foreground = new SolidColorBrush(Color.FromArgb(muted.A, muted.R, muted.G, muted.B));
-        machineText.VerticalAlignment = VerticalAlignment.Center;
-        machineText.Margin = new Thickness(0, 0, 8, 0);
-        machineRow.Children.Add(machineText);
-        machineRow.Children.Add(copyBtn);
-        root.Children.Insert(root.Children.IndexOf(whereText), machineRow);
         DispatcherTimer autoTimer = new DispatcherTimer();
         autoTimer.Interval = TimeSpan.FromSeconds(2);
         int ticks = 0;

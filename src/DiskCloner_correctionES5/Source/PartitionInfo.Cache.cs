@@ -8,18 +8,6 @@ namespace DiskCloner
         /// <summary>Disque qui porte la partition (renseigné par PartitionService.GetPartitions).</summary>
         public uint DiskNumber { get; set; }
 
-        /// <summary>Copie indépendante pour le cache des partitions.</summary>
-        public static PartitionInfo CacheCopy(PartitionInfo p)
-        {
-            return (PartitionInfo)p.MemberwiseClone();
-        }
-
-        /// <summary>Clé du cache des partitions d'un disque : son identité (numéro de série ou numéro, nom, taille).</summary>
-        public static string KeyOf(DiskInfo disk)
-        {
-            return disk.IdentityKey;
-        }
-
         /// <summary>
         /// Partitions relues du disque de ce numéro, seulement s'il s'agit toujours du même disque
         /// (numéro de série, sinon nom) ; null si le disque a disparu ou a été remplacé.

@@ -18,7 +18,7 @@ namespace DiskCloner.Rescue
     /// Everything the rescue report needs, gathered once. Kept apart from the UI, so the
     /// figures, their formatting and the text copies are testable without WPF or a disk.
     /// </summary>
-    public sealed partial class RescueReportData
+    public sealed class RescueReportData
     {
         public DateTime Started = DateTime.Now;
         public DateTime Ended = DateTime.Now;
