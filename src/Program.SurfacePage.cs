@@ -212,6 +212,14 @@ namespace DiskCloner
             if (_sfDisk == null || _sfPlan == null || _sfPlan.Ranges.Count == 0 || _sfRunning) return;
             if (_isBusy) { ShowToast("warning", "Opération en cours", "Attendez la fin de l'opération en cours."); return; }
             DiskInfo d = _sfDisk;
+            SurfaceRepairJob job = new SurfaceRepairJob { d = d };
+            DiskInfo found = DiskService.GetDisks().Find(job.IsSameDisk);
+            if (found == null)
+            {
+                _sfError = "Le disque " + d.Number + " n'est plus présent : réparation refusée, rien n'a été écrit.";
+                BuildDiagPage();
+                return;
+            }
             _isBusy = true;
             _busyDisks.Clear();
             _busyDisks.Add(d.Number);
@@ -225,11 +233,8 @@ namespace DiskCloner
             _sfCts = new CancellationTokenSource();
             _cts = _sfCts;
             _sfState = 4;
-            SurfaceRepairJob job = new SurfaceRepairJob
-            {
-                d = d, plan = _sfPlan, tok = _sfCts.Token, phys = _sfPhys, wasOnline = !d.IsOffline,
-                sum = new SurfaceSummary { Disk = d, Started = DateTime.Now }
-            };
+            job.plan = _sfPlan; job.tok = _sfCts.Token; job.phys = _sfPhys; job.wasOnline = !found.IsOffline;
+            job.sum = new SurfaceSummary { Disk = d, Started = DateTime.Now };
             BuildDiagPage();
             Task.Factory.StartNew(job.Run, TaskCreationOptions.LongRunning);
         }

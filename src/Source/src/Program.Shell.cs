@@ -177,13 +177,13 @@ namespace DiskCloner
             Grid head = NewRowGrid();
             head.Background = (Brush)_window.FindResource("TableHeaderBg");
             head.Children.Add(Cell("Disque " + disk.Number + " · " + disk.DisplayName, true));
-            AddCell(head, Cell(disk.BusTypeName, false), 1);
-            AddCell(head, Cell(disk.PartitionStyleName, false), 2);
-            AddCell(head, Cell(disk.SizeFormatted, true), 3);
+            head.Children.Add(WithColumn(Cell(disk.BusTypeName, false), 1));
+            head.Children.Add(WithColumn(Cell(disk.PartitionStyleName, false), 2));
+            head.Children.Add(WithColumn(Cell(disk.SizeFormatted, true), 3));
             string state = gone ? "Ne répond plus" : disk.IsOffline ? "Hors ligne" : disk.IsProtected ? "Disque Windows" : "En ligne";
             TextBlock stateCell = Cell(state, false);
             if (gone || disk.IsOffline) stateCell.Foreground = (Brush)_window.FindResource("WarningAmber");
-            AddCell(head, stateCell, 4);
+            head.Children.Add(WithColumn(stateCell, 4));
 
             WrapPanel actions = new WrapPanel { Margin = new Thickness(8, 5, 8, 5), VerticalAlignment = VerticalAlignment.Center };
             if (!gone)
@@ -206,7 +206,7 @@ namespace DiskCloner
                     actions.Children.Add(boot);
                 }
             }
-            AddCell(head, actions, 5);
+            head.Children.Add(WithColumn(actions, 5));
             stack.Children.Add(head);
 
             // Partitions
@@ -233,11 +233,12 @@ namespace DiskCloner
                     TextBlock first = Cell(name, false);
                     first.Margin = new Thickness(30, 7, 6, 7);
                     row.Children.Add(first);
-                    AddCell(row, Cell(p.IsUnallocated ? "" : p.TypeLabel, false), 1);
-                    AddCell(row, Cell(p.IsUnallocated ? "" : p.FileSystemFormatted, false), 2);
-                    AddCell(row, Cell(p.SizeFormatted, false), 3);
-                    AddCell(row, Cell(p.IsUnallocated ? "" : "Utilisé " + p.UsedFormatted + " · libre " + p.FreeFormatted, false), 4);
+                    row.Children.Add(WithColumn(Cell(p.IsUnallocated ? "" : p.TypeLabel, false), 1));
+                    row.Children.Add(WithColumn(Cell(p.IsUnallocated ? "" : p.FileSystemFormatted, false), 2));
+                    row.Children.Add(WithColumn(Cell(p.SizeFormatted, false), 3));
+                    row.Children.Add(WithColumn(Cell(p.IsUnallocated ? "" : "Utilisé " + p.UsedFormatted + " · libre " + p.FreeFormatted, false), 4));
                     if (p.IsUnallocated) foreach (UIElement c in row.Children) ((TextBlock)c).Foreground = secondary;
+                    row.Children.Add(new Border { Background = GetTypeColor(p), Width = 10, Height = 10, CornerRadius = new CornerRadius(2), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(14, 0, 0, 0) });
                     stack.Children.Add(new Border
                     {
                         BorderBrush = (Brush)_window.FindResource("BorderLight"),
@@ -247,12 +248,6 @@ namespace DiskCloner
                 }
             }
             return card;
-        }
-
-        private static void AddCell(Grid row, UIElement cell, int column)
-        {
-            Grid.SetColumn(cell, column);
-            row.Children.Add(cell);
         }
 
         private static Button TableButton(string text)
