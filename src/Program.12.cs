@@ -56,7 +56,7 @@ namespace DiskCloner
                 try
                 {
                     pendingCleanupError = await Task.Run(() =>
-                        SysprepAccounts.Install(oldAccounts, delegate(string m) { }));
+                        PrepareAccountCleanup(oldAccounts));
                 }
                 finally
                 {

@@ -14,14 +14,6 @@ namespace DiskCloner
             }
         }
 
-        private static class DarkMessageBox
-        {
-            internal static MessageBoxResult Show(Window owner, string message, string title, MessageBoxButton buttons, MessageBoxImage image)
-            {
-                return ShowMessageBox(owner, title, message, buttons, image);
-            }
-        }
-
         private static MessageBoxResult ShowMessageBox(Window owner, string title, string message, MessageBoxButton buttons, MessageBoxImage image)
         {
             string kind = image == MessageBoxImage.Error ? "error"

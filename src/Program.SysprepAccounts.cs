@@ -6,7 +6,7 @@ namespace DiskCloner
     public static partial class Program
     {
         // Comptes cochés dans la boîte Sysprep (Tag = nom du compte) : ils seront supprimés sur chaque
-        // PC déployé (RunSysprepFlow les passe à SysprepAccounts.Install). Aucun si l'option est décochée.
+        // PC déployé (RunSysprepFlow les passe à PrepareAccountCleanup). Aucun si l'option est décochée.
         private static List<string> TickedSysprepAccounts(CheckBox removeOld, List<CheckBox> accounts)
         {
             List<string> names = new List<string>();

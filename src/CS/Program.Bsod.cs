@@ -266,12 +266,12 @@ namespace DiskCloner
                 }
 
                 RefreshDisksAsync(null);
-                DiskInfo again = run.again = _allDisks.FirstOrDefault(x => x.SerialNumber == disk.SerialNumber);
+                DiskInfo again = run.again = _allDisks.FirstOrDefault(run.IsDisk);
                 combo.Items.Clear();
                 foreach (DiskInfo c in _allDisks)
                     combo.Items.Add(c);
                 if (again != null)
-                    combo.SelectedItem = combo.Items.Cast<DiskInfo>().FirstOrDefault(x => x.SerialNumber == again.SerialNumber);
+                    combo.SelectedItem = combo.Items.Cast<DiskInfo>().FirstOrDefault(run.IsAgain);
             }
         }
 

@@ -149,69 +149,6 @@ namespace DiskCloner
             StackPanel restoreHost = new StackPanel();
             body.Children.Add(restoreHost);
 
-            Action refreshRestore = null;
-            Action reanalyze = null;
-            refreshRestore = delegate
-            {
-                restoreHost.Children.Clear();
-                List<TableBackup> cands = DiskConvertService.ListBackups();
-                if (cands.Count == 0) return;
-                Border card = new Border
-                {
-                    Background = BrH("#FFF4E5"),
-                    BorderBrush = BrH("#F3D9A8"),
-                    BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(12),
-                    Padding = new Thickness(14, 11, 14, 11),
-                    Margin = new Thickness(0, 0, 0, 10)
-                };
-                StackPanel inner = new StackPanel();
-                inner.Children.Add(Tb("Restauration disponible", 13, FontWeights.SemiBold, BrH("#B26A00"), new Thickness(0, 0, 0, 4)));
-                inner.Children.Add(Tb(cands.Count + " sauvegarde(s) de table de partitions en attente. Si votre disque n'est plus vu correctement (reparti en RAW ou comme neuf), restaurez sa disposition avant toute manipulation supplémentaire.",
-                    12, FontWeights.Normal, textPrimary, new Thickness(0)));
-                Button btn = MakeFlatButton("Restaurer une sauvegarde…", Color.FromRgb(36, 39, 45), Colors.White);
-                btn.HorizontalAlignment = HorizontalAlignment.Left;
-                btn.Margin = new Thickness(0, 8, 0, 0);
-                btn.Click += delegate
-                {
-                    List<string> labels = new List<string>();
-                    List<string> subs = new List<string>();
-                    foreach (TableBackup cand in cands)
-                    {
-                        labels.Add("Disque " + cand.DiskNumber + " · " + cand.SizeText);
-                        subs.Add("Sauvegarde du " + cand.When.ToString("dd/MM/yyyy HH:mm") + " · objectif " + cand.Style);
-                    }
-                    List<int> pick = PickFromList("Restauration", "Choisissez la sauvegarde à restaurer :",
-                        labels, subs, false, "Restaurer");
-                    if (pick == null) return;
-                    TableBackup c = cands[pick[0]];
-                    MessageBoxResult confirm = DarkMessageBox.Show(dlg,
-                        "Restaurer la table de partitions du disque " + c.DiskNumber + " ?\n\n" +
-                        c.SizeText + "\nSauvegarde du " + c.When.ToString("dd/MM/yyyy HH:mm") + ".\n\n" +
-                        "Cette opération réinitialise la disposition des partitions du disque pour correspondre à la sauvegarde. Les données des partitions (fichiers) ne sont pas effacées si les mêmes partitions sont recréées au même endroit.",
-                        "Confirmer la restauration", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
-                    if (confirm != MessageBoxResult.OK) return;
-                    btn.IsEnabled = false;
-                    var rt = Task.Factory.StartNew(delegate { return DiskConvertService.RestoreTable(DriveUtils.GetDiskByNumber(c.DiskNumber), c, null); });
-                    rt.ContinueWith(delegate
-                    {
-                        bool ok = rt.Result.Success;
-                        LogLine("Restauration depuis " + c.Path + " : " + rt.Result.Message);
-                        ShowResultDialog(ok ? "success" : "error", ok ? "Restauration effectuée" : "Restauration impossible", rt.Result.Message);
-                        btn.IsEnabled = true;
-                        if (ok)
-                        {
-                            refreshRestore();
-                            if (reanalyze != null) reanalyze();
-                        }
-                    }, TaskScheduler.FromCurrentSynchronizationContext());
-                    return;
-                };
-                inner.Children.Add(btn);
-                card.Child = inner;
-                restoreHost.Children.Add(card);
-            };
-
             body.Children.Add(Tb("DISQUE À CONVERTIR", 11, FontWeights.Bold, (Brush)_window.FindResource("TextMuted"), new Thickness(0, 0, 0, 6)));
             combo = new ComboBox
             {
@@ -256,217 +193,32 @@ namespace DiskCloner
 
             Button closeBtn = MakeFlatButton("Fermer", Color.FromRgb(238, 240, 243), Color.FromRgb(36, 39, 45));
             closeBtn.Margin = new Thickness(0, 0, 10, 0);
-            closeBtn.Click += delegate { dlg.Close(); };
             Button convertBtn = MakeFlatButton("Convertir", AccentColor, Colors.White);
             convertBtn.IsEnabled = false;
             footer.Children.Add(closeBtn);
             footer.Children.Add(convertBtn);
 
-            DiskInfo selected = null;
-            ConvertPlan plan = null;
-            bool viaMbr2Gpt = false;
-            int counter = 0;
-
-            Action<DiskInfo> analyze = null;
-            analyze = delegate(DiskInfo chosen)
+            ConvertPage page = new ConvertPage
             {
-                if (chosen == null) return;
-                selected = chosen;
-                plan = null;
-                resultHost.Children.Clear();
-                convertBtn.IsEnabled = false;
-                if (_busyDisks.Contains(chosen.Number) || chosen.IsProtected)
-                {
-                    diskLine.Text = "Ce disque ne peut pas être converti.";
-                    diskLine.Foreground = BrH("#C62828");
-                    return;
-                }
-                diskLine.Text = "Analyse du disque en cours…";
-                diskLine.Foreground = textSecondary;
-                counter++;
-                Task<ConvertPlan> read = Task.Factory.StartNew(
-                    delegate { return DiskConvertService.Plan(chosen, null); });
-                read.ContinueWith(delegate
-                {
-                    if (selected != chosen) return;
-                    ConvertPlan p = read.Result;
-                    plan = p;
-                    viaMbr2Gpt = false;
-                    if (!p.Feasible && DiskConvertService.SystemMbr2GptAvailable().Length > 0 &&
-                        BootRepair.DiskHasWindows(chosen.Number, null) &&
-                        p.Error.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0)
-                    {
-                        viaMbr2Gpt = true;
-                        p.Feasible = true;
-                        p.Feasible = true;
-                        p.Error = "Le disque contient Windows : conversion via l'outil officiel de Microsoft (il gère seul le démarrage du système).";
-                    }
-                    if (!p.Feasible)
-                    {
-                        diskLine.Text = p.Error;
-                        diskLine.Foreground = BrH("#C62828");
-                        convertBtn.IsEnabled = false;
-                        AddConvertCard(resultHost, "error", "Conversion indisponible", p.Error);
-                        return;
-                    }
-                    setHero(p.From, p.To);
-                    diskLine.Text = (p.From == "MBR" ? "MBR → GPT" : "GPT → MBR") +
-                        (p.WindowsDisk ? "  ·  Windows détecté (démarrage reconstruit automatiquement)" : "");
-                    diskLine.Foreground = textSecondary;
-                    AddConvertCard(resultHost, "info", "Opération prévue",
-                        p.Summary + "\n" + string.Join("\n", p.Warnings.ToArray()));
-                    convertBtn.IsEnabled = p.Feasible;
-                }, TaskScheduler.FromCurrentSynchronizationContext());
+                textPrimary = textPrimary, textSecondary = textSecondary, dlg = dlg, combo = combo, restoreHost = restoreHost,
+                diskLine = diskLine, setHero = setHero, setHeroBusy = setHeroBusy, resultHost = resultHost,
+                closeBtn = closeBtn, convertBtn = convertBtn, preselect = preselect
             };
+            page.refreshRestore = page.RefreshRestore;
+            page.reanalyze = page.Reanalyze;
+            page.analyze = page.Analyze;
+            combo.SelectionChanged += page.OnDiskSelectionChanged;
+            closeBtn.Click += page.OnCloseClick;
+            convertBtn.Click += page.OnConvertClick;
+            page.refreshRestore();
 
-            combo.SelectionChanged += delegate
-            {
-                analyze(combo.SelectedItem as DiskInfo);
-            };
-
-            reanalyze = delegate
-            {
-                if (combo.SelectedItem != null) analyze((DiskInfo)combo.SelectedItem);
-            };
-            refreshRestore();
-
-            convertBtn.Click += delegate
-            {
-                if (plan == null || !plan.Feasible) return;
-                string targetName = plan.From == "MBR" ? "GPT" : "MBR";
-                bool onlyFree = plan.PartitionsOnly;
-                StackPanel warn = new StackPanel { Margin = new Thickness(22, 18, 22, 14) };
-                warn.Children.Add(Tb("Conversion du disque " + selected.Number + " (" + plan.From + " → " + targetName + ")",
-                    14, FontWeights.Bold, textPrimary, new Thickness(0, 0, 0, 8)));
-                warn.Children.Add(Tb((onlyFree
-                        ? "Aucune partition ne sera modifiée : seul le style des TABLES de partitions est changé."
-                        : "Cette opération réécrit les tables de partitions du disque pour passer de " + plan.From + " à " + targetName + ".") +
-                    "\n\nVos fichiers ne sont pas effacés, mais par sécurité, faites d'abord une sauvegarde de vos données importantes. Ne coupez pas l'alimentation pendant l'opération.",
-                    12.5, FontWeights.Normal, textPrimary, new Thickness(0, 0, 0, 10)));
-                Border chk = new Border
-                {
-                    Background = BrH("#E9F7EF"),
-                    BorderBrush = BrH("#BFE3CB"),
-                    BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(10),
-                    Padding = new Thickness(12, 9, 12, 9),
-                    Margin = new Thickness(0, 0, 0, 12)
-                };
-                CheckBox iUnderstand = new CheckBox
-                {
-                    Content = new TextBlock { Text = "J'ai fait une sauvegarde et je souhaite continuer", TextWrapping = TextWrapping.Wrap, MaxWidth = 360 },
-                    Style = (Style)_window.FindResource("LightCheck")
-                };
-                chk.Child = iUnderstand;
-                warn.Children.Add(chk);
-                Window ask = new Window();
-                ask.Owner = dlg;
-                ask.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                ask.WindowStyle = WindowStyle.None;
-                ask.ResizeMode = ResizeMode.NoResize;
-                ask.SizeToContent = SizeToContent.Height;
-                ask.Width = 560;
-                ask.Background = Brushes.White;
-                ask.Icon = IconData.GetBitmap();
-                ask.Title = "Confirmation — Disk Cloner E-S";
-                Grid askRoot = new Grid();
-                askRoot.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50) });
-                askRoot.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                askRoot.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                Grid askHdr = new Grid();
-                askHdr.Background = (Brush)_window.FindResource("RibbonGradient");
-                askHdr.Children.Add(new TextBlock { Text = "Confirmation nécessaire", Foreground = Brushes.White, FontSize = 15, FontWeight = FontWeights.SemiBold,
-                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(22, 0, 0, 0) });
-                askHdr.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) { if (e.ClickCount == 1) ask.DragMove(); };
-                Grid.SetRow(askHdr, 0);
-                askRoot.Children.Add(askHdr);
-                Grid.SetRow(warn, 1);
-                askRoot.Children.Add(warn);
-                StackPanel askFoot = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-                Button askY = MakeFlatButton("Oui, convertir", AccentColor, Colors.White);
-                askY.IsEnabled = false;
-                iUnderstand.Checked += delegate { askY.IsEnabled = true; };
-                iUnderstand.Unchecked += delegate { askY.IsEnabled = false; };
-                Button askN = MakeFlatButton("Annuler", Color.FromRgb(238, 240, 243), Color.FromRgb(36, 39, 45));
-                askN.Margin = new Thickness(0, 0, 10, 0);
-                askN.Click += delegate { ask.Close(); };
-                bool confirmed = false;
-                askY.Click += delegate { confirmed = true; ask.Close(); };
-                Border askFootBar = new Border
-                {
-                    Padding = new Thickness(22, 12, 22, 16),
-                    Background = Brushes.White,
-                    BorderBrush = BrH("#ECEEF2"),
-                    BorderThickness = new Thickness(0, 1, 0, 0),
-                    Child = askFoot
-                };
-                Grid.SetRow(askFootBar, 2);
-                askRoot.Children.Add(askFootBar);
-                ask.Content = askRoot;
-                askFoot.Children.Add(askN);
-                askFoot.Children.Add(askY);
-                ask.SourceInitialized += delegate { NativeMethods.TryRoundCorners(new WindowInteropHelper(ask).Handle); };
-                ask.ShowDialog();
-                if (!confirmed) return;
-
-                _isBusy = true;
-                convertBtn.IsEnabled = false;
-                closeBtn.IsEnabled = false;
-                combo.IsEnabled = false;
-                resultHost.Children.Clear();
-                setHero(plan.From, targetName);
-                setHeroBusy(true);
-
-                uint diskNum = selected.Number;
-                bool useTool = viaMbr2Gpt;
-                Task<bool> conv = Task.Factory.StartNew(delegate
-                {
-                    try
-                    {
-                        if (useTool) return DiskConvertService.ConvertRunningSystemToGpt(DriveUtils.GetDiskByNumber(diskNum), delegate(string s) { LogLine(s); }).Success;
-                        return DiskConvertService.Convert(DriveUtils.GetDiskByNumber(diskNum), plan, delegate(string s) { LogLine(s); }).Success;
-                    }
-                    catch (Exception ex)
-                    {
-                        LogLine("Échec de conversion : " + ex.Message);
-                        return false;
-                    }
-                });
-                conv.ContinueWith(delegate
-                {
-                    _isBusy = false;
-                    closeBtn.IsEnabled = true;
-                    combo.IsEnabled = true;
-                    bool ok = conv.Result;
-                    if (ok)
-                    {
-                        setHeroBusy(false);
-                        AddConvertCard(resultHost, "success", "Le disque a été converti",
-                            (plan.From == "MBR" ? "Le disque est désormais en GPT (UEFI/Windows 11). " : "Le disque est désormais en MBR (BIOS/legacy). ") +
-                            "Aucune partition n'a été effacée ni recopiée. " +
-                            (plan.WindowsDisk ? "Le démarrage Windows a été reconstruit." : "Tous vos volumes sont toujours accessibles.") +
-                            "\n\nUne copie des anciennes tables est conservée dans Documents\\DiskClonerES.");
-                        ShowResultDialog("success", "Conversion réussie",
-                            "Le disque " + selected.Number + " est maintenant en " + targetName + ". Toutes les partitions et vos données ont été conservées.");
-                        reanalyze();
-                    }
-                    else
-                    {
-                        setHeroBusy(false);
-                        AddConvertCard(resultHost, "error", "La conversion a été annulée",
-                            "Aucune modification n'a été apportée au disque. Les tables d'origine ont été restaurées à l'identique à partir de la sauvegarde.\n\nVos partitions et fichiers n'ont pas été effacés.\n\nSi votre disque n'est plus vu correctement, employez le bouton « Restaurer une sauvegarde… » en haut de cette fenêtre pour réappliquer la disposition de partitions d'origine.");
-                        ShowResultDialog("error", "Conversion échouée", "La conversion n'a pas pu aboutir. Le disque n'a pas été modifié.");
-                        reanalyze();
-                    }
-                }, TaskScheduler.FromCurrentSynchronizationContext());
-            };
-
-            DiskInfo start = preselect != null ? _allDisks.FirstOrDefault(x => x.Number == preselect.Number) : null;
+            DiskInfo start = preselect != null ? _allDisks.FirstOrDefault(page.IsPreselected) : null;
             if (start == null)
             {
                 start = _allDisks.Where(x => !x.IsProtected).OrderByDescending(x => x.Number).FirstOrDefault() ?? _allDisks[0];
             }
-            combo.SelectedItem = combo.Items.Cast<DiskInfo>().FirstOrDefault(i => i.Number == start.Number);
+            page.start = start;
+            combo.SelectedItem = combo.Items.Cast<DiskInfo>().FirstOrDefault(page.IsStart);
 
             dlg.ShowDialog();
         }

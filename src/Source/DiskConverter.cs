@@ -24,7 +24,7 @@ namespace DiskCloner
     }
 
     /// <summary>Plan de conversion.</summary>
-    public sealed partial class ConvertPlan
+    public sealed class ConvertPlan
     {
         public bool Feasible;
         public int Sector;

@@ -121,7 +121,7 @@ namespace DiskCloner
     /// <summary>
     /// Une sauvegarde de table disponible.
     /// </summary>
-    public sealed partial class TableBackup
+    public sealed class TableBackup
     {
         public string Path = "";
         public int Sector;
