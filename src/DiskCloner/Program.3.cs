@@ -38,8 +38,6 @@ namespace DiskCloner
                 var wimTarget = _cmbImageTarget.SelectedItem as DiskInfo;
                 if (wimTarget == null || !await CheckDisksHealthBeforeCloneAsync(new List<KeyValuePair<string, DiskInfo>>
                     { new KeyValuePair<string, DiskInfo>("Destination", wimTarget) })) return;
-                _deployProgressPanel.Visibility = Visibility.Visible;
-                _btnDeployCancel.IsEnabled = true;   // annule _cts, qui est le _cloneCts d'OnDeployRun
                 OnDeployRun();
                 return;
             }

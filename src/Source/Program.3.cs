@@ -200,6 +200,8 @@ namespace DiskCloner
             _btnDeploy.Content = "Fermer"; _btnDeploy.Tag = "cancel";
             _pbDeploy.Value = 0; _lblDeployPercent.Text = ""; _lblDeployStatus.Text = "Préparation...";
             _lblDeployEta.Text = ""; _lblDeploySpeed.Text = "";
+            _deployProgressPanel.Visibility = Visibility.Visible;
+            _btnDeployCancel.IsEnabled = true;   // annule _cts, qui est le _cloneCts d'OnDeployRun
             StepsSet(_deploySteps, 1);
             UnattendSettings unattendForDeploy = null;
             if (_settings.UnattendEnabled && _settings.Unattend.IsComplete && !string.IsNullOrEmpty(_unattendPassword))
@@ -276,6 +278,7 @@ namespace DiskCloner
                     }
                     else from83 = false;
                     result = await Task.Run(() => _lastCloneImageIsWim ? ImageService.Deploy(offNum, _lastCloneImage, selectedIdx, _cloneCts.Token, progress, ddHashOk, editionFileDeploy, labelHintDeploy, unattendForDeploy, dlRecovery, resumeDd, from83) : ImageEngine.DeployAsync(_lastCloneImage, dst, progress, _cloneCts.Token).Result);
+                    ticker.Stop();
                     if (_cloneCts.IsCancellationRequested)
                     {
                         UndoProtection();
@@ -374,6 +377,10 @@ namespace DiskCloner
                 _cloneJobId = null;
                 WorkImages.Cleanup();
                 RefreshDisksAsync(null);
+                _btnDeployCancel.IsEnabled = false;
+                UpdateDeployValidation();
+                _lblDeployStatus.Text += _deployNotes; _deployNotes = "";
+                _window.Title = (string)_window.Tag;
             }
         }
     }

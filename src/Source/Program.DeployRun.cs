@@ -145,10 +145,13 @@ namespace DiskCloner
             }
         }
 
-        // Journal des opérations (journal de l'application).
+        // Journal des opérations (journal de l'application) ; ses avertissements, erreurs et réussites
+        // s'affichent aussi sous l'état de la page Déployer à la fin du déploiement (OnDeployRun).
+        private static string _deployNotes = "";
         private static void LogLine(string text, LogType type = LogType.Info)
         {
             StartupTrace.Log((type == LogType.Info ? "" : type.ToString().ToUpperInvariant() + " ") + text);
+            if (type != LogType.Info) _deployNotes += "\n" + text;
         }
 
         // Champ de saisie d'une boîte de réglages : police, marges et cadre communs.
