@@ -57,21 +57,6 @@ namespace DiskCloner
         /// <summary>Disque du système en cours, branché en interne (pas sur USB).</summary>
         public bool IsInternalSystem { get { return IsProtected && BusType != 7; } }
 
-        /// <summary>Met le disque en ligne ou hors ligne (MSFT_Disk Online/Offline) ; "" si c'est fait, sinon la raison.</summary>
-        public string SetOnlineState(bool online)
-        {
-            try
-            {
-                DiskService.SetOffline(Number, !online);
-                IsOffline = !online;
-                return "";
-            }
-            catch (Exception ex)
-            {
-                return ex.Message;
-            }
-        }
-
         /// <summary>Disque du système en cours : jamais d'écriture dessus.</summary>
         public bool IsProtected { get { return IsSystem || IsBoot; } }
 

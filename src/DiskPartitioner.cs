@@ -46,12 +46,12 @@ namespace DiskCloner
                 }
         }
 
-        /// <summary>Agrandit la partition Windows du disque jusqu'à la fin (DiskMaximizer).</summary>
-        public static MaximizeResult MaximizeWindowsVolume(uint diskNumber)
+        /// <summary>Agrandit la partition Windows du disque jusqu'à la fin (DiskMaximizer), récupération fusionnée si mergeRecovery.</summary>
+        public static MaximizeResult MaximizeWindowsVolume(uint diskNumber, bool mergeRecovery)
         {
             DiskInfo d = DriveUtils.GetDiskByNumber(diskNumber);
             if (d == null) return new MaximizeResult { Message = "Disque " + diskNumber + " introuvable." };
-            return DiskMaximizer.Run(d, null, true, -1, false);
+            return DiskMaximizer.Run(d, null, true, -1, mergeRecovery);
         }
     }
 }

@@ -757,6 +757,7 @@ namespace DiskCloner
             _watchdog = new DispatcherTimer();
             _watchdog.Interval = TimeSpan.FromMilliseconds(1500);
             _watchdog.Tick += delegate { WatchdogTick(); };
+            _watchdog.Tick += delegate { ProbeDisks(); };
             _watchdog.Start();
         }
 

@@ -128,7 +128,7 @@ namespace DiskCloner
                 enc.Save(fs);
         }
 
-        /// <summary>Prépare un disque cible à l'écriture (en ligne, lecture seule levée) ; "" s'il est prêt, sinon la raison.</summary>
+        /// <summary>Prépare un disque cible à l'écriture (lecture seule levée, puis hors ligne) ; "" s'il est prêt, sinon la raison.</summary>
         private static string PrepareTargetDisk(MultiCtx c, uint number)
         {
             DiskInfo now = DriveUtils.GetDiskByNumber(number);
@@ -136,7 +136,17 @@ namespace DiskCloner
                 return "le disque ne peut pas être utilisé (disque disparu ou disque Windows).";
             if (!c.Deploy && c.Source != null && number == c.Source.Number)
                 return "c'est le disque source.";
-            return DiskService.EnsureWritable(number);
+            string err = DiskService.EnsureWritable(number);
+            if (err.Length > 0) return err;
+            try
+            {
+                DiskService.SetOffline(number, true);
+                return "";
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
         }
 
         /// <summary>Rend un disque préparé mais non lancé : remis en ligne ; "" si c'est fait, sinon la raison.</summary>

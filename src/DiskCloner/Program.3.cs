@@ -254,7 +254,7 @@ namespace DiskCloner
                     stepFin();
                     _lblDeployStatus.Text = "Utilisation de toute la capacité du disque...";
                     SetActionButtonVisual(_btnDeploy, true, true, "Déployer l'image", "Optimisation de l'espace...");
-                    resizeRes = await Task.Run(delegate { return DiskPartitioner.MaximizeWindowsVolume(dst.Number); });
+                    resizeRes = await Task.Run(delegate { return DiskPartitioner.MaximizeWindowsVolume(dst.Number, _settings.AutoMergeRecovery); });
                     resizeNote = MaximizeNote(resizeRes);
                 }
             }

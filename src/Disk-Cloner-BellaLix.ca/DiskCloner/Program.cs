@@ -66,7 +66,7 @@ public static partial class Program {
 
                 if (_settings.AutoMaximizeWindows && offErr.Length == 0) {
                     status.Text = "Utilisation de toute la capacité du disque...";
-                    MaximizeResult mx = await Task.Run(delegate { return DiskPartitioner.MaximizeWindowsVolume(dstNum); });
+                    MaximizeResult mx = await Task.Run(delegate { return DiskPartitioner.MaximizeWindowsVolume(dstNum, _settings.AutoMergeRecovery); });
                     say("Capacité : " + mx.Message);
                 }
 

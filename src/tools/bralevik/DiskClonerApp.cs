@@ -41,13 +41,14 @@ namespace DiskCloner
             Mouse.OverrideCursor = Cursors.Wait;
             SetActionButtonVisual(_btnClone, true, true, "Cloner le disque", "Vérification des disques..."); // verification sante
 
+            CloneSession session = new CloneSession { src = src, dst = dst };
             ShrinkPlan shrinkPlan = null;
             bool healthy;
             try
             {
                 Task<ShrinkPlan> planTask = null;
                 if (dst.Size < src.Size)
-                    planTask = Task.Run<ShrinkPlan>(() => PartitionOps.PlanShrinkForClone(src, dst));
+                    planTask = Task.Run<ShrinkPlan>(session.AnalyzeShrink);
                 healthy = await CheckDisksHealthBeforeCloneAsync(busyBeforePrep);
                 if (healthy && planTask != null) shrinkPlan = await planTask;
             }
@@ -115,8 +116,9 @@ namespace DiskCloner
             _lblCloneSpeed.Text = ""; _lblCloneEta.Text = "";
             // bug : echec Write-Protect -> disque reste hors ligne
             uint offNum = dst.Number;
-            string prepError = await AwaitOrTimeout<string>(Task.Run<string>(() =>
-                DiskService.EnsureWritable(offNum)),
+            session.shrinkPlan = shrinkPlan; session.prepN = prepN; session.offNum = offNum;
+            string prepError = await AwaitOrTimeout<string>(Task.Run<string>(delegate {
+                string w = DiskService.EnsureWritable(offNum); return w.Length > 0 ? w : session.TakeOffline(); }),
                 45, "délai dépassé : le disque ne répond pas");
             if (prepError.Length > 0)
             {
@@ -137,24 +139,20 @@ namespace DiskCloner
             long totalBytes = (long)src.Size;
             var state = new CloneProgressState();
             state.ResumeRequested = resumeConfirmed;
+            session.totalBytes = totalBytes; session.state = state;
             ActivityItem act = ActBegin("Clonage", dst, state, totalBytes, false);
             _cts = new CancellationTokenSource();
             ResetLossTracking(); // le timer n`a pas encore sonde, ne pas le compter comme perte
-            PartitionInfo shrinkPart = null;
             string shrinkRestoreError = "";
             if (shrinkPlan != null)
             {
                 _lblCloneStatus.Text = "Réduction temporaire de la partition Windows du disque source...";
                 SetActionButtonVisual(_btnClone, true, true, actionLabel, "Réduction de la partition source...");
-                string redMsg = await Task.Run<string>(() =>
-                    PartitionOps.ReducePartition(shrinkPlan.DiskNumber, shrinkPlan.WinPartNumber,
-                        shrinkPlan.NewWinBytes, out shrinkPart));
+                string redMsg = await Task.Run<string>(session.ApplyShrink);
                 if (redMsg.Length > 0)
                 {
                     // `reduction impossible : source intacte, aucune ecriture encore -> on annule proprement
-                    string rest = await Task.Run<string>(() =>
-                        PartitionOps.GrowPartition(shrinkPlan.DiskNumber, shrinkPlan.WinPartNumber,
-                            (UInt64)shrinkPlan.OldWinBytes, 0, 0));
+                    string rest = await Task.Run<string>(session.RestoreSource);
                     try { DiskService.SetOffline(dst.Number, false); } catch { }
                     NativeMethods.PreventSleep(false);
                     _busyDisks.Clear();
@@ -174,7 +172,7 @@ namespace DiskCloner
             }
             var smartTimer = new DispatcherTimer();
             smartTimer.Interval = TimeSpan.FromMilliseconds(300);
-            smartTimer.Tick += delegate { UpdateSmartProgress(state, totalBytes); };
+            smartTimer.Tick += session.OnProgressTick;
             smartTimer.Start();
             bool smart = _chkSmartClone.IsChecked == true;
             state.Phase = "plan"; // premiere phase : analyse NTFS du disque source
@@ -184,17 +182,15 @@ namespace DiskCloner
             _busyDisks.Clear();
             // etapes de fin : retablissement de la source, reparation du demarrage, remise en ligne, optimisation de l'espace
             int finN = (shrinkPlan != null && shrinkPlan.Applied ? 1 : 0) + 2 + (_settings.AutoMaximizeWindows ? 1 : 0);
-            int fin = 0;
-            Action nextFin = delegate { SubStep(_pbClone, _lblClonePercent, ++fin, finN); };
+            session.result = result; session.finN = finN;
+            Action nextFin = session.AdvanceFinalizeStep;
             string shrinkRestoreNote = "";
             if (shrinkPlan != null && shrinkPlan.Applied)
             {
                 nextFin();
                 _lblCloneStatus.Text = "Rétablissement de la taille d'origine de la partition source...";
                 SetActionButtonVisual(_btnClone, true, true, actionLabel, "Rétablissement de la source...");
-                shrinkRestoreError = await Task.Run<string>(() =>
-                    PartitionOps.GrowPartition(shrinkPlan.DiskNumber, shrinkPlan.WinPartNumber,
-                        (UInt64)shrinkPlan.OldWinBytes, 0, 0));
+                shrinkRestoreError = await Task.Run<string>(session.RestoreSourceAfterClone);
                 shrinkRestoreNote = shrinkRestoreError.Length == 0
                     ? "\n\nLa partition Windows du disque source a été remise à sa taille d'origine (" + PartitionInfo.FormatBytes((ulong)shrinkPlan.OldWinBytes) + ")."
                     : "\n\n⚠ La partition Windows du disque source n'a pas pu être remise à sa taille d'origine (" + shrinkRestoreError + "). Agrandissez-la avec le Gestionnaire de disques de Windows (clic droit sur la partition > Étendre le volume).";
@@ -212,19 +208,19 @@ namespace DiskCloner
                 nextFin();
                 _lblCloneStatus.Text = "Réparation du démarrage...";
                 SetActionButtonVisual(_btnClone, true, true, actionLabel, "Réparation du démarrage...");
-                repair = await Task.Run<BootRepairResult>(() => PartitionOps.ReinstallOnClonedDisk(dst.Number));
+                repair = session.repair = await Task.Run<BootRepairResult>(session.RepairBoot);
                 cacheIsoError = await Task.Run<string>(delegate {
                     string localIso; return CloneEngine.CloneCacheIsoToSysMaestro(state, out localIso);
                 });
                 nextFin();
                 _lblCloneStatus.Text = "Remise en ligne du disque...";
-                onlineError = await Task.Run<string>(() => dst.SetOnlineState(true));
+                onlineError = await Task.Run<string>(session.FinalizeOnline);
                 if (_settings.AutoMaximizeWindows && onlineError.Length == 0)
                 {
                     nextFin();
                     _lblCloneStatus.Text = "Utilisation de toute la capacité du disque...";
                     SetActionButtonVisual(_btnClone, true, true, actionLabel, "Optimisation de l'espace...");
-                    MaximizeResult maxRes = await Task.Run<MaximizeResult>(() => PartitionOps.MaximizeCloned(dst));
+                    MaximizeResult maxRes = await Task.Run<MaximizeResult>(session.Maximize);
                     maxDone = maxRes.Success && !maxRes.Skipped;
                     maxError = MaximizeNote(maxRes);
                 }
@@ -266,17 +262,15 @@ namespace DiskCloner
                     : repair.Success ? "\n\nDémarrage : " + repair.Message + (repair.Checks.Length > 0 ? "\n" + repair.Checks : "")
                     : "\n\n⚠ Réparation automatique du démarrage : " + repair.Message +
                       "\n\nLes données ont bien été copiées ; réessayez la réparation avec le bouton ci-dessous (idéalement après avoir débranché le disque source).";
-                string msg = "Le clonage s'est terminé avec succès.\n" + duration + "\n\n" + verifyLine + ResilienceNote(result) + tailNote + growNote + maxError + onlineLine + repairLine + shrinkRestoreNote;
+                string identityNote = session.BuildIdentityNote();
+                string msg = "Le clonage s'est terminé avec succès.\n" + duration + "\n\n" + verifyLine + ResilienceNote(result) + tailNote + growNote + maxError + onlineLine + repairLine + (identityNote.Length > 0 ? "\n\n" + identityNote : "") + shrinkRestoreNote;
                 {
                     uint dstNumberForRepair = dst.Number;
                     if (src.IsProtected)
                     {
                         string label = repair != null && repair.Success ? "Réparer le démarrage à nouveau" : "Réparer le démarrage";
-                        ShowResultDialog("success", "Copie terminée", msg, label, delegate {
-                            BootRepairResult r = PartitionOps.ReinstallOnClonedDisk(dstNumberForRepair);
-                            if (r.Success) { PlayCompletionSound(); ShowResultDialog("success", "Démarrage réparé", r.Message + (r.Checks.Length > 0 ? "\n" + r.Checks : "") + WindowsPnpHint); }
-                            else ShowResultDialog("error", "Réparation impossible", r.Message + (r.Checks.Length > 0 ? "\n" + r.Checks : "") + "\n\nConseil : essayez avec le disque SOURCE débranché (n'importe où) puis rebranchez-le ensuite à l'arrière de l'ordinateur.");
-                        });
+                        ShowResultDialog("success", "Copie terminée", msg, label,
+                            new RepairBootRequest { session = session, dstNumberForRepair = dstNumberForRepair }.OpenRepairBoot);
                     }
                     else
                     {
