@@ -121,8 +121,10 @@ namespace DiskCloner {
         dlg.Closed += (s, e) => BsodUnmount(ref mount);
 
         Func<DiskInfo> systemDisk = () => _allDisks.FirstOrDefault(x => x.IsSystem) ?? _allDisks.FirstOrDefault(x => x.IsBoot);
-        // Outils interactifs (pilotes, mises à jour, santé du disque) : fenêtre BsodRepairContext
-        BsodRepairContext ctx = new BsodRepairContext { dlg = dlg, statusText = statusText, logLine = logLine, systemDisk = systemDisk };
+        // Outils interactifs (pilotes, mises à jour, santé du disque) et réparation automatique : fenêtre BsodRepairContext
+        BsodRepairContext ctx = new BsodRepairContext { dlg = dlg, statusText = statusText, logLine = logLine, systemDisk = systemDisk,
+            combo = combo, chkAdv = chkAdv, autoBtn = autoBtn, setScan = setScan, analyzeBtn = analyzeBtn, repairBtn = repairBtn,
+            closeBtn = closeBtn, resultHost = resultHost };
         Action<string> openInteractive = null;
         openInteractive = fixId => {
             if (target == null) return;
@@ -250,7 +252,7 @@ namespace DiskCloner {
             });
             return true;
         };
-        autoBtn.Click += (s, e) => repairRun(1, new List<string>());
+        autoBtn.Click += (s, e) => ctx.AutoRepair();
 
         repairBtn.Click += (s, e) => {
             List<string> ids = new List<string>();

@@ -48,11 +48,14 @@ namespace DiskCloner
         }
 
         /// <summary>Applique les remèdes cochés (automatiques et proposés pour ce Windows) dans l'ordre de la
-        /// réparation automatique (AutoRepair.Order) : fichiers et registre d'abord, reconstruction du démarrage en dernier.</summary>
+        /// réparation automatique (AutoRepair.Order) : fichiers et registre d'abord, reconstruction du démarrage en dernier.
+        /// L'analyse garde ses constats d'avant et les résultats (rapport PDF).</summary>
         public static List<BsodFixResult> Apply(BsodAnalysis an, List<string> ids, Action<string> status)
         {
             List<BsodFixResult> res = new List<BsodFixResult>();
             Action<string> log = status ?? NoLog;
+            an.FindingsBefore = an.Findings;
+            an.Applied = res;
             foreach (string id in AutoRepair.Order)
             {
                 FixItem f = an.Fixes.Find(x => x.Id == id);
@@ -88,6 +91,24 @@ namespace DiskCloner
         public static void ReverifyOnline(BsodAnalysis an)
         {
             Reverify(an);
+        }
+
+        /// <summary>Rapport d'une réparation faite depuis la fenêtre (cases cochées ou code recherché) : constats d'avant,
+        /// réparations appliquées, constats de la nouvelle analyse et réparations encore conseillées.</summary>
+        public static AutoRepairReport Report(BsodAnalysis an)
+        {
+            AutoRepairReport rep = new AutoRepairReport { Started = DateTime.Now, Finished = DateTime.Now, Online = an.Online,
+                TargetLabel = an.Target.Label, WindowsVersion = an.WindowsVersion, Error = an.Error, Dumps = an.Dumps };
+            rep.FindingsBefore.AddRange(an.FindingsBefore);
+            rep.FindingsAfter.AddRange(an.Findings);
+            foreach (BsodFixResult r in an.Applied)
+                rep.Actions.Add(new AutoAction { Id = r.FixId, Title = AllFixes().Find(f => f.Id == r.FixId).Title, Result = r.Message,
+                    Ok = r.Success, Warn = r.Message.StartsWith("ATTENTION", StringComparison.Ordinal) });
+            foreach (FixItem f in an.Fixes)
+                if (f.Recommended) rep.Advice.Add(f.Title + (f.Reason.Length > 0 ? " (" + f.Reason + ")" : ""));
+            rep.Verdict = an.Error.Length > 0 ? "Analyse incomplète" : rep.Advice.Count == 0 ? "Aucune réparation restante" : "Réparations encore conseillées";
+            rep.VerdictKind = an.Error.Length > 0 ? "error" : rep.Advice.Count == 0 ? "success" : "warning";
+            return rep;
         }
     }
 }

@@ -103,7 +103,7 @@ namespace DiskCloner {
     }
 
     /// <summary>Contrôle avant réparation : analyse faite et sans erreur, réparations retenues.
-    /// mode 0 = cases cochées, 1 = automatique (toutes les réparations sûres recommandées), 2 = depuis la recherche d'un code.</summary>
+    /// mode 0 = cases cochées, 2 = depuis la recherche d'un code.</summary>
     static bool BsodAnalysisOk(ref BsodAnalysis an, int mode, List<string> ids) {
         if (an == null) {
             ShowResultDialog("warning", "Analyse nécessaire", "Choisissez le Windows à réparer puis cliquez sur « Analyser » : les réparations s'appliquent au Windows analysé.");
@@ -111,16 +111,9 @@ namespace DiskCloner {
         }
         if (an.Error.Length > 0) { ShowResultDialog("error", "Analyse impossible", an.Error); return false; }
         BsodAnalysis a = an;
-        if (mode == 1) {
-            ids.Clear();
-            foreach (FixItem f in a.Fixes) if (f.Automatic && f.Recommended && !f.Risky) ids.Add(f.Id);
-        } else {
-            ids.RemoveAll(id => !a.Fixes.Exists(f => f.Id == id && f.Automatic));
-        }
+        ids.RemoveAll(id => !a.Fixes.Exists(f => f.Id == id && f.Automatic));
         if (ids.Count == 0) {
-            ShowResultDialog("warning", "Aucune réparation à appliquer", mode == 1
-                ? "L'analyse ne recommande aucune réparation automatique sûre pour ce Windows : voir les pistes de la liste."
-                : "Aucune des réparations demandées ne s'applique à ce Windows.");
+            ShowResultDialog("warning", "Aucune réparation à appliquer", "Aucune des réparations demandées ne s'applique à ce Windows.");
             return false;
         }
         return true;
@@ -130,16 +123,10 @@ namespace DiskCloner {
         return "\n\nUn rapport PDF (analyse, codes d'arrêt, état après réparation) vous est proposé à l'enregistrement : remettez-le au client.";
     }
 
-    /// <summary>Propose l'enregistrement du rapport PDF de l'analyse (état après réparation).</summary>
+    /// <summary>Propose l'enregistrement du rapport PDF de la réparation (BsodRepair.Report : avant, réparations, après).</summary>
     static void BsodOfferSavePath(BsodAnalysis an, Action<string> log) {
         try {
-            AutoRepairReport rep = new AutoRepairReport { Started = DateTime.Now, Finished = DateTime.Now, Online = an.Online,
-                TargetLabel = an.Target.Label, WindowsVersion = an.WindowsVersion, Error = an.Error, Dumps = an.Dumps };
-            rep.FindingsBefore.AddRange(an.Findings);
-            foreach (FixItem f in an.Fixes)
-                if (f.Recommended) rep.Advice.Add(f.Title + (f.Reason.Length > 0 ? " (" + f.Reason + ")" : ""));
-            rep.Verdict = an.Error.Length > 0 ? "Analyse incomplète" : rep.Advice.Count == 0 ? "Aucune réparation restante" : "Réparations encore conseillées";
-            rep.VerdictKind = an.Error.Length > 0 ? "error" : rep.Advice.Count == 0 ? "success" : "warning";
+            AutoRepairReport rep = BsodRepair.Report(an);
             Directory.CreateDirectory(AutoRepair.ReportFolder);
             SaveFileDialog sfd = new SaveFileDialog {
                 Title = "Enregistrer le rapport des écrans bleus",

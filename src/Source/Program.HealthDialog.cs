@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
 namespace DiskCloner
@@ -70,7 +72,22 @@ namespace DiskCloner
             StackPanel body, footer;
             Window dlg = MakeToolWindow("Santé du disque " + disk.Number, 720, 860, out body, out footer);
 
-            // Verdict : couleur du niveau, note sur 100 et base de l'analyse.
+            // Le disque : illustration (SSD ou disque dur), modèle, marque, type et capacité.
+            Grid idGrid = new Grid { Margin = new Thickness(0, 0, 0, 14) };
+            idGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            idGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            FrameworkElement art = BuildDiskIllustration(nvme != null || typeText == "SSD", brand);
+            art.Margin = new Thickness(0, 0, 16, 0);
+            idGrid.Children.Add(art);
+            StackPanel idText = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            idText.Children.Add(Tb(model, 17, FontWeights.Bold, Br("#132042"), new Thickness(0)));
+            idText.Children.Add(Tb((brand.Length > 0 ? brand + " · " : "") + (typeText.Length > 0 ? typeText + " · " : "") + capText,
+                12.5, FontWeights.SemiBold, textSecondary, new Thickness(0, 3, 0, 0)));
+            Grid.SetColumn(idText, 1);
+            idGrid.Children.Add(idText);
+            body.Children.Add(idGrid);
+
+            // Verdict : couleur du niveau, note sur 100 (jauge) et base de l'analyse.
             Color accent, light;
             string glyph;
             HealthColors(analysis.HasScore ? analysis.Level : HealthLevel.Unknown, out accent, out light, out glyph);
@@ -78,63 +95,50 @@ namespace DiskCloner
                 : analysis.Level == HealthLevel.Good ? "Bon état"
                 : analysis.Level == HealthLevel.Warning ? "À surveiller"
                 : "Critique";
-            Border head = new Border
-            {
-                Background = new SolidColorBrush(light),
-                BorderBrush = new SolidColorBrush(accent),
-                BorderThickness = new Thickness(1.4),
-                CornerRadius = new CornerRadius(14),
-                Padding = new Thickness(18, 14, 18, 14),
-                Margin = new Thickness(0, 0, 0, 16)
-            };
-            Grid headGrid = new Grid();
-            headGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            headGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            headGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            headGrid.Children.Add(new TextBlock
-            {
-                Text = glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 30,
-                Foreground = new SolidColorBrush(accent), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0)
-            });
-            StackPanel headText = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            headText.Children.Add(Tb(verdict, 17, FontWeights.Bold, new SolidColorBrush(accent), new Thickness(0)));
-            headText.Children.Add(Tb((brand.Length > 0 ? brand + " · " : "") + model + " · " + capText, 12.5, FontWeights.SemiBold, textPrimary, new Thickness(0, 2, 0, 0)));
-            if (!string.IsNullOrEmpty(analysis.SourceLine))
-                headText.Children.Add(Tb(analysis.SourceLine, 11, FontWeights.Normal, textSecondary, new Thickness(0, 3, 0, 0)));
-            Grid.SetColumn(headText, 1);
-            headGrid.Children.Add(headText);
-            TextBlock score = new TextBlock
-            {
-                Text = analysis.HasScore ? analysis.Score + " %" : "—", FontSize = 28, FontWeight = FontWeights.ExtraBold,
-                Foreground = new SolidColorBrush(accent), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0)
-            };
-            Grid.SetColumn(score, 2);
-            headGrid.Children.Add(score);
-            head.Child = headGrid;
-            body.Children.Add(head);
+            Viewbox verdictIcon = !analysis.HasScore ? IcoQuestion(26, accent.ToString())
+                : analysis.Level == HealthLevel.Good ? IcoCheckCircle(26, accent.ToString())
+                : analysis.Level == HealthLevel.Warning ? IcoWarning(26)
+                : IcoClose(26, accent.ToString());
+            Border verdictTile = BuildMetricTile(light.ToString(), accent.ToString(), accent.ToString(), "#132042", "#E6E9EF",
+                IcoHeart(30, accent.ToString(), "#FFFFFF"), "Condition du disque", verdict,
+                string.IsNullOrEmpty(analysis.SourceLine) ? "Aucune donnée réelle lisible." : analysis.SourceLine,
+                analysis.HasScore ? analysis.Score / 100.0 : (double?)null, analysis.HasScore ? analysis.Score + " %" : "", verdictIcon);
+            verdictTile.Margin = new Thickness(0, 0, 0, 14);
+            body.Children.Add(verdictTile);
 
-            // Mesures.
-            Color ink = (Color)ColorConverter.ConvertFromString("#24272D");
-            Grid metrics = new Grid { Margin = new Thickness(0, 0, 0, 8) };
-            for (int i = 0; i < 3; i++)
+            // Mesures : température, heures, n° de série et capacité en cartes, le reste en pastilles.
+            UniformGrid cards = new UniformGrid { Columns = 2, Margin = new Thickness(0, 0, -10, 4) };
+            bool hot = tempC.HasValue && tempC.Value >= 55;
+            Viewbox tempIcon = hot ? IcoThermometer(22, "#C77700") : tempC.HasValue ? IcoSnow(22, "#1668E3") : IcoThermometer(22, "#8A92A0");
+            Border[] idCards =
             {
-                metrics.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                metrics.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                IdMiniCard(hot ? "#FFF4E5" : "#EAF1FD", tempIcon, "Température", tempC.HasValue ? tempC.Value.ToString("0") + " °C" : "Non disponible", !tempC.HasValue),
+                IdMiniCard("#EAF1FD", IcoBars(20, "#1668E3"), "Heures de fonctionnement", hoursText, !hours.HasValue),
+                IdMiniCard("#EAF1FD", IcoTag(20, "#1668E3"), "N° de série", serialText, serialText == "Non disponible"),
+                IdMiniCard("#EAF1FD", IcoDatabase(20, "#1668E3"), "Capacité", capText, false)
+            };
+            foreach (Border card in idCards)
+            {
+                card.Margin = new Thickness(0, 0, 10, 10);
+                cards.Children.Add(card);
             }
-            AddHealthMetric(metrics, 0, 0, "TEMPÉRATURE", tempC.HasValue ? tempC.Value.ToString("0") + " °C" : "Non disponible",
-                tempC.HasValue && tempC.Value >= 55 ? (Color)ColorConverter.ConvertFromString("#C77700") : ink);
-            AddHealthMetric(metrics, 0, 1, "HEURES DE FONCTIONNEMENT", hoursText, ink);
-            AddHealthMetric(metrics, 0, 2, "CYCLES D'ALIMENTATION", cyclesText, ink);
-            AddHealthMetric(metrics, 1, 0, "USURE (SSD)", wearPct.HasValue ? wearPct.Value + " % utilisé" : "Non applicable", ink);
-            AddHealthMetric(metrics, 1, 1, "TYPE", typeText.Length > 0 ? typeText : "Non disponible", ink);
-            AddHealthMetric(metrics, 1, 2, "INTERFACE", linkText, ink);
-            AddHealthMetric(metrics, 2, 0, "N° DE SÉRIE", serialText, ink);
-            AddHealthMetric(metrics, 2, 1, "FIRMWARE", firmwareText, ink);
-            AddHealthMetric(metrics, 2, 2, "SANTÉ SELON WINDOWS", health.Available ? health.LevelLabel : "Non disponible", ink);
-            body.Children.Add(metrics);
+            body.Children.Add(cards);
+            WrapPanel chips = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+            chips.Children.Add(Chip("Cycles d'alimentation", cyclesText, !cycles.HasValue));
+            chips.Children.Add(Chip("Usure (SSD)", wearPct.HasValue ? wearPct.Value + " % utilisé" : "Non applicable", !wearPct.HasValue));
+            chips.Children.Add(Chip("Type", typeText.Length > 0 ? typeText : "Non disponible", typeText.Length == 0));
+            chips.Children.Add(Chip("Interface", linkText, false));
+            chips.Children.Add(Chip("Firmware", firmwareText, firmwareText == "Non disponible"));
+            chips.Children.Add(Chip("Santé selon Windows", health.Available ? health.LevelLabel : "Non disponible", !health.Available));
+            body.Children.Add(chips);
 
             // Constats de l'analyse, avec leur pénalité.
-            body.Children.Add(Tb("ANALYSE", 11, FontWeights.Bold, textMuted, new Thickness(0, 4, 0, 8)));
+            StackPanel analysisHead = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 10) };
+            analysisHead.Children.Add(IconTile(26, "#EAF1FD", IcoStethoscope(16, "#1668E3")));
+            TextBlock analysisLabel = Tb("ANALYSE", 11, FontWeights.Bold, textMuted, new Thickness(10, 0, 0, 0));
+            analysisLabel.VerticalAlignment = VerticalAlignment.Center;
+            analysisHead.Children.Add(analysisLabel);
+            body.Children.Add(analysisHead);
             if (analysis.Findings.Count == 0)
             {
                 HealthFinding none = new HealthFinding
@@ -148,6 +152,8 @@ namespace DiskCloner
                 body.Children.Add(BuildFindingRow(f, false));
             foreach (string w in health.Warnings)
                 body.Children.Add(Tb("⚠ " + w, 11.5, FontWeights.Normal, BrH("#9A5B00"), new Thickness(18, 0, 0, 8)));
+            if (!string.IsNullOrEmpty(health.Note))
+                body.Children.Add(Tb(health.Note, 11.5, FontWeights.Normal, textSecondary, new Thickness(18, 0, 0, 8)));
 
             // Test de lecture.
             if (surface != null && surface.Ran)
@@ -160,17 +166,22 @@ namespace DiskCloner
                     12, FontWeights.Normal, surface.ReadErrors > 0 ? BrH("#C41E3A") : textPrimary, new Thickness(0, 0, 0, 14)));
             }
 
-            // S.M.A.R.T. détaillé (repliable).
-            AddSmartSection(body, raw, textPrimary, textSecondary);
+            // S.M.A.R.T. détaillé (repliable) ; la carte « Détail S.M.A.R.T. » le déplie.
+            Action expandSmart = AddSmartSection(body, raw, textPrimary, textSecondary);
 
-            Button pdfBtn = MakeFlatButton("Rapport PDF…", (Color)ColorConverter.ConvertFromString(AccentLightHex), AccentColor);
-            pdfBtn.Margin = new Thickness(0, 0, 10, 0);
-            pdfBtn.Click += (s, e) => ExportHealthReport(dlg, disk, health, raw, surface, analysis, ident,
-                model, brand, typeText, capText, serialText, firmwareText, linkText, tempC, hoursText, cyclesText, wearPct);
-            Button closeBtn = MakeFlatButton("Fermer", Color.FromRgb(238, 240, 243), Color.FromRgb(36, 39, 45));
-            closeBtn.Click += (s, e) => dlg.Close();
-            footer.Children.Add(pdfBtn);
-            footer.Children.Add(closeBtn);
+            List<Button> actions = new List<Button>();
+            if (expandSmart != null)
+                actions.Add(ActionCard("Détail S.M.A.R.T.", "Afficher le détail", IcoChevron(14, "#1668E3"), false, (s, e) => expandSmart()));
+            actions.Add(ActionCard("Actualiser", "Relancer l'analyse", IcoRefresh(16, "#1668E3"), false, (s, e) => { dlg.Close(); OnDiskHealthClick(disk, false); }));
+            actions.Add(ActionCard("Rapport PDF", "Enregistrer le rapport", IcoDoc(16, "#FFFFFF"), true, (s, e) => ExportHealthReport(dlg, disk, health, raw, surface, analysis, ident,
+                model, brand, typeText, capText, serialText, firmwareText, linkText, tempC, hoursText, cyclesText, wearPct)));
+            actions.Add(ActionCard("Fermer", "Retour", IcoClose(16, "#6B7280"), false, (s, e) => dlg.Close()));
+            foreach (Button action in actions)
+            {
+                action.Width = 152;
+                action.Margin = new Thickness(8, 0, 0, 0);
+                footer.Children.Add(action);
+            }
             return dlg;
         }
     }

@@ -131,5 +131,25 @@ namespace DiskCloner.Tests
             Assert.False(r[1].Success);
             Assert.Equal("aucun dossier RegBack sur ce Windows.", r[1].Message);
         }
+
+        [Fact]
+        public void ReportAfterAManualRepairListsTheRepairsAndTheFindingsBefore()
+        {
+            string win = MadeWindows();
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(win), "hiberfil.sys"), "HIBR");
+            BsodAnalysis a = BsodRepair.Analyze(win);
+
+            BsodRepair.Apply(a, new List<string> { "hibernation" }, null);
+            BsodRepair.Reverify(a);
+            AutoRepairReport rep = BsodRepair.Report(a);
+
+            Assert.Equal("hibernation", rep.Actions[0].Id);
+            Assert.True(rep.Actions[0].Ok);
+            Assert.Contains(rep.FindingsBefore, f => f.Contains("veille prolongée"));
+            Assert.DoesNotContain(rep.FindingsAfter, f => f.Contains("veille prolongée"));
+            string pdf = Encoding.GetEncoding(28591).GetString(AutoRepair.BuildPdf(rep).ToBytes());
+            Assert.Contains("(Supprimer l'\\351tat d'hibernation en attente)", pdf);
+            Assert.DoesNotContain("Aucune r\\351paration automatique", pdf);
+        }
     }
 }

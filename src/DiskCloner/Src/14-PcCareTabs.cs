@@ -11,7 +11,7 @@ namespace DiskCloner
     {
         // ================================================== Entretien du PC : onglets et leur contexte
         // Contexte de l'onglet affiché (Nettoyage, Démarrage ou Sécurité) : lu par Run_RunAv,
-        // RunChecklist, RunCleanCare et Run_RunStartup.
+        // RunCleanCare et Run_RunStartup, passé à RunSecurityScan.
         static Button _capAnalyzeBtn;
         static StackPanel _capResultHost;
         static StackPanel _capStatRow;
@@ -115,7 +115,7 @@ namespace DiskCloner
         {
             var tab = PcCareTabFrame(host, "security", "Vérifier",
                 "Cliquez sur « Vérifier » : antivirus, pare-feu et activation de Windows (lecture seule).", textSecondary);
-            _capAnalyzeBtn.Click += async (s, e) => await RunChecklist();
+            _capAnalyzeBtn.Click += (s, e) => RunSecurityScan(_capAnalyzeBtn, _setHeroBusy, _capStatRow, _capStatusText, _capResultHost);
 
             host.Children.Add(PcCareGroupLabel("Analyse antivirus (Windows Defender)", -1, tab.ColorHex));
             var avRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
