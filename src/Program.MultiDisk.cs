@@ -137,16 +137,7 @@ namespace DiskCloner
             if (!c.Deploy && c.Source != null && number == c.Source.Number)
                 return "c'est le disque source.";
             string err = DiskService.EnsureWritable(number);
-            if (err.Length > 0) return err;
-            try
-            {
-                DiskService.SetOffline(number, true);
-                return "";
-            }
-            catch (Exception ex)
-            {
-                return ex.Message;
-            }
+            return err.Length > 0 ? err : new CloneSession { offNum = number }.TakeOffline();
         }
 
         /// <summary>Rend un disque préparé mais non lancé : remis en ligne ; "" si c'est fait, sinon la raison.</summary>
