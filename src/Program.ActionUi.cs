@@ -73,7 +73,10 @@ namespace DiskCloner
             if (!identity.Applied) return "";
             if (repair == null || repair.NotApplicable || repair.Success)
                 return "Identité du disque " + disk.Number + " renouvelée : la copie et l'original peuvent rester branchés ensemble.";
-            return "⚠ L'identité du disque " + disk.Number + " a été renouvelée mais son démarrage n'a pas pu être reconstruit : utilisez « Réparer le démarrage » avant de démarrer sur cette copie.";
+            IdentityResult back = GptFixer.RestoreIdentityOnDisk(disk, identity);
+            if (back.Applied)
+                return "⚠ Le démarrage du disque " + disk.Number + " n'a pas pu être reconstruit : son identité d'origine lui a été rendue, la copie démarre avec celle de l'original. Ne branchez pas la copie et l'original en même temps au démarrage.";
+            return "⚠ Disque " + disk.Number + " : " + back.Message + " Utilisez « Réparer le démarrage » avant de démarrer sur cette copie.";
         }
     }
 }

@@ -169,5 +169,26 @@ namespace DiskCloner.Tests
             Assert.False(SmartPlanner.ComputeSkips(bm, 4096, 4096, 3583 + 100, 4096, 1024, 0, MiB, 16 * MiB, new List<Extent>()));
             Assert.False(SmartPlanner.ComputeSkips(bm, 4096, 4096, 3583, 4096, 2000, 0, MiB, 16 * MiB, new List<Extent>()));
         }
+
+        [Fact]
+        public void RenewedIdentityOfAGptAndAnMbrCopyIsRestoredByteForByte()
+        {
+            var gpt = new MemoryStream();
+            MadeDisk.Gpt(gpt, 4 << 20, (2048, 4095, MadeDisk.BasicData, "Windows"));
+            var mbr = new MemoryStream(new byte[1 << 20]);
+            MadeDisk.Put(mbr, 440, new byte[] { 1, 2, 3, 4 });
+            MadeDisk.Put(mbr, 510, new byte[] { 0x55, 0xAA });
+            foreach (var disk in new[] { gpt, mbr })
+            {
+                byte[] before = disk.ToArray();
+                IdentityResult renewed = GptFixer.RegenerateIdentity(disk, disk.Length, 512);
+                Assert.True(renewed.Applied, renewed.Message);
+                Assert.NotEqual(before, disk.ToArray());
+                IdentityResult back = GptFixer.RestoreIdentity(disk, disk.Length, 512, renewed);
+                Assert.True(back.Applied && !back.Failed, back.Message);
+                Assert.Equal(before, disk.ToArray());   // MBR, en-têtes principal et de secours
+            }
+            Assert.True(GptFixer.RestoreIdentity(gpt, gpt.Length, 512, new IdentityResult { Skipped = true }).Skipped);
+        }
     }
 }

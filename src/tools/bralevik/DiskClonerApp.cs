@@ -197,7 +197,7 @@ namespace DiskCloner
             }
 
             BootRepairResult repair = null;
-            string onlineError = "", maxError = ""; string cacheIsoError = "";
+            string onlineError = "", maxError = ""; string cacheIsoError = ""; string identityNote = "";
             bool maxDone = false;
             if (result.Success)
             {
@@ -209,6 +209,7 @@ namespace DiskCloner
                 _lblCloneStatus.Text = "Réparation du démarrage...";
                 SetActionButtonVisual(_btnClone, true, true, actionLabel, "Réparation du démarrage...");
                 repair = session.repair = await Task.Run<BootRepairResult>(session.RepairBoot);
+                identityNote = await Task.Run<string>(session.BuildIdentityNote);
                 cacheIsoError = await Task.Run<string>(delegate {
                     string localIso; return CloneEngine.CloneCacheIsoToSysMaestro(state, out localIso);
                 });
@@ -262,7 +263,6 @@ namespace DiskCloner
                     : repair.Success ? "\n\nDémarrage : " + repair.Message + (repair.Checks.Length > 0 ? "\n" + repair.Checks : "")
                     : "\n\n⚠ Réparation automatique du démarrage : " + repair.Message +
                       "\n\nLes données ont bien été copiées ; réessayez la réparation avec le bouton ci-dessous (idéalement après avoir débranché le disque source).";
-                string identityNote = session.BuildIdentityNote();
                 string msg = "Le clonage s'est terminé avec succès.\n" + duration + "\n\n" + verifyLine + ResilienceNote(result) + tailNote + growNote + maxError + onlineLine + repairLine + (identityNote.Length > 0 ? "\n\n" + identityNote : "") + shrinkRestoreNote;
                 {
                     uint dstNumberForRepair = dst.Number;
