@@ -197,7 +197,14 @@ namespace DiskCloner {
                     using (StreamReader sr = new StreamReader(fs, Encoding.UTF8)) {
                         var all = new System.Collections.Generic.List<string>();
                         string l;
-                        while ((l = sr.ReadLine()) != null) all.Add(l);
+                        bool keep = false;
+                        while ((l = sr.ReadLine()) != null) {
+                            DateTime ts;
+                            if (l.Length >= 19 && DateTime.TryParseExact(l.Substring(0, 19), "yyyy-MM-dd HH:mm:ss",
+                                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out ts))
+                                keep = ts >= since;
+                            if (keep) all.Add(l);
+                        }
                         int start = Math.Max(0, all.Count - 2500);
                         for (int i = start; i < all.Count; i++) lines.Add(all[i]);
                     }
@@ -213,7 +220,7 @@ namespace DiskCloner {
                 if (m.Success && !rep.BlockingPackages.Contains(m.Groups[1].Value)) rep.BlockingPackages.Add(m.Groups[1].Value);
                 if (line.IndexOf("BitLocker is on for the OS volume", StringComparison.OrdinalIgnoreCase) >= 0)
                     rep.BitLocker = true;
-                if (System.Text.RegularExpressions.Regex.IsMatch(line, "rearm|0x800F0975|maximum number of times",
+                if (System.Text.RegularExpressions.Regex.IsMatch(line, "0x800F0975|maximum number of times",
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     rep.RearmExhausted = true;
                 if (line.IndexOf("Error", StringComparison.OrdinalIgnoreCase) >= 0

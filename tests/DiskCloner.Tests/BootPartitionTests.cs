@@ -77,19 +77,21 @@ namespace DiskCloner.Tests
                 string panther = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Sysprep", "Panther");
                 Directory.CreateDirectory(panther);
                 File.WriteAllLines(Path.Combine(panther, "setupact.log"), new[] {
+                    "2023-12-31 18:00:00, Error SYSPRP RearmMaximum: the maximum number of times reached",
                     "2024-01-01 10:00:00, Info SYSPRP Sysprep started",
+                    "2024-01-01 10:00:00, Info SYSPRP SkipRearm is set: rearm skipped",
                     "2024-01-01 10:00:01, Error SYSPRP Package Microsoft.Foo_1.2.3.0_x64__8wekyb3d8bbwe was installed for a user, but not provisioned for all users.",
                     "2024-01-01 10:00:02, Error SYSPRP Failed while validating Sysprep session actions; hr = 0x80073cf2" });
                 var rep = new SysprepReport();
-                SysprepHelper.Diagnose(rep, DateTime.Now);
+                SysprepHelper.Diagnose(rep, new DateTime(2024, 1, 1, 10, 0, 0));
                 Assert.Equal(new[] { "Microsoft.Foo_1.2.3.0_x64__8wekyb3d8bbwe" }, rep.BlockingPackages.ToArray());
                 Assert.False(rep.RearmExhausted);
                 Assert.StartsWith("1 application(s) du Microsoft Store", rep.Summary);
                 Assert.Equal(2, rep.KeyErrors.Split('\n').Length);
 
-                File.WriteAllText(Path.Combine(panther, "setupact.log"), "Error SYSPRP RearmMaximum: the maximum number of times reached\n");
+                File.WriteAllText(Path.Combine(panther, "setupact.log"), "2024-01-01 10:05:00, Error SYSPRP RearmMaximum: the maximum number of times reached\n");
                 rep = new SysprepReport();
-                SysprepHelper.Diagnose(rep, DateTime.Now);
+                SysprepHelper.Diagnose(rep, new DateTime(2024, 1, 1, 10, 0, 0));
                 Assert.True(rep.RearmExhausted);
                 Assert.Empty(rep.BlockingPackages);
             }
