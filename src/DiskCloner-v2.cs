@@ -394,7 +394,7 @@ namespace DiskCloner
                 if (left > 424 - 18) left = 424 - 18;
                 Canvas.SetLeft(handle, left);
                 keptRect.Width = left;
-                double gb = curGb * (1.0 - (left / (424 - 18)));
+                double gb = curGb * (left / (424 - 18));
                 applyValue(gb);
             };
 
@@ -403,7 +403,11 @@ namespace DiskCloner
                 if (updatingFromBar) return;
                 double gb;
                 if (double.TryParse(sizeBox.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out gb))
+                {
+                    updatingFromBar = true;
                     applyValue(gb);
+                    updatingFromBar = false;
+                }
             };
 
             applyValue(minGb);
