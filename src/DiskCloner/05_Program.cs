@@ -187,7 +187,7 @@ namespace DiskCloner {
             logLine("--- Réparation ---");
             BsodAnalysis tgt = t2;
             Task.Factory.StartNew(() => {
-                string msg = null;
+                string msg = null, err = null;
                 try {
                     if (!tgt.Online) {
                         List<BsodFixResult> results = BsodRepair.Apply(tgt, ids, m => _window.Dispatcher.Invoke(new Action(() => statusText.Text = m)));
@@ -240,9 +240,12 @@ namespace DiskCloner {
                                 + "Pour finir si besoin : démarrez l'outil depuis un autre support (clé USB ou CD bootable), ouvrez « Outils » ➜ « Pour venir en réparation d'un disque d'autrui » et, une fois la sélection finie, un contrôle du disque sera planifié automatiquement — vérifiez les résultats dans l'observateur d'événements (id 25 = résultat, id 10 = début de lancement)." + BsodRapportSuffixe();
                         }
                     }
+                } catch (Exception ex) {
+                    err = ex.Message;
+                    msg = "Erreur : " + ex.Message;
                 } finally {
                     _window.Dispatcher.Invoke(new Action(() => {
-                        statusText.Text = "Réparations finies.";
+                        statusText.Text = err != null ? "Erreur : " + err : "Réparations finies.";
                         analyzeBtn.IsEnabled = true; repairBtn.IsEnabled = true;
                         // Demander aussitôt l'endroit du rapport PDF (pas d'obligation d'utiliser le bouton vert)
                         BsodOfferSavePath(tgt, logLine);
@@ -280,6 +283,7 @@ namespace DiskCloner {
     static void RenderBsod(StackPanel host, BsodAnalysis an, Dictionary<string, CheckBox> checks, Action<string> openInteractive,
                            Brush textPrimary, Brush muted) {
         host.Children.Clear();
+        checks.Clear();
         Border sum = new Border { Background = BrH("#E8F1FD"), CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 11, 16, 11), Margin = new Thickness(0, 0, 0, 10) };
         StackPanel sp = new StackPanel();
         sp.Children.Add(Tb("Résultat de l'analyse", 13.5, FontWeights.SemiBold, BrH(AccentHex), new Thickness(0)));
