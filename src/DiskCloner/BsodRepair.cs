@@ -40,8 +40,8 @@ namespace DiskCloner
                 }
                 else if (h[4] == 'D' && h[5] == 'U' && h[6] == 'M' && h[7] == 'P')
                 {
-                    d.Code = BitConverter.ToUInt32(h, 32);
-                    for (int i = 0; i < 4; i++) d.Params[i] = BitConverter.ToUInt32(h, 36 + i * 4);
+                    d.Code = BitConverter.ToUInt32(h, 40);
+                    for (int i = 0; i < 4; i++) d.Params[i] = BitConverter.ToUInt32(h, 44 + i * 4);
                 }
                 else return null;
                 d.Drivers = FindDrivers(path);

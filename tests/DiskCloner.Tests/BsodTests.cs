@@ -77,7 +77,7 @@ namespace DiskCloner.Tests
         {
             string win = MadeWindows();
             WriteDump(Path.Combine(win, "Minidump", "121025-01.dmp"), "PAGEDU64", 56, 0x7B, new DateTime(2025, 12, 10, 9, 0, 0), "acmestor.sys");
-            WriteDump(Path.Combine(win, "MEMORY.DMP"), "PAGEDUMP", 32, 0xD1, new DateTime(2025, 12, 9, 9, 0, 0), "acmenet.sys");
+            WriteDump(Path.Combine(win, "MEMORY.DMP"), "PAGEDUMP", 40, 0xD1, new DateTime(2025, 12, 9, 9, 0, 0), "acmenet.sys");
             File.WriteAllText(At(win, "WinSxS\\pending.xml"), "<PendingTransaction/>");
 
             BsodAnalysis a = BsodRepair.Analyze(win);
