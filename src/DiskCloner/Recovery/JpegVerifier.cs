@@ -178,6 +178,7 @@ namespace DiskCloner.Recovery
                 else if (m == 0xC0 || m == 0xC1)   // frame baseline/sequentiel 8 bits
                 {
                     if (comps != null) return Fail("deux descriptions d'image", out detail);
+                    if (len < 8) return Fail("composantes de l'image invalides", out detail);
                     if (d[ps] != 8) return Skip("JPEG de precision " + d[ps] + " bits : verification de bout en bout non prise en charge", out detail);
                     dY = (d[ps + 1] << 8) | d[ps + 2];
                     dX = (d[ps + 3] << 8) | d[ps + 4];
@@ -199,6 +200,7 @@ namespace DiskCloner.Recovery
                 else if (m == 0xDA)   // balayage : debut du flux d'entropie
                 {
                     if (comps == null) return Fail("donnees d'image avant la description de l'image", out detail);
+                    if (len < 3) return Fail("en-tete de balayage invalide", out detail);
                     int ns = d[ps];
                     if (ns < 1 || ns > comps.Length || len != 6 + 2 * ns) return Fail("en-tete de balayage invalide", out detail);
                     var scan = new Comp[ns];
