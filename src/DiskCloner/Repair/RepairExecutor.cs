@@ -88,7 +88,11 @@ namespace DiskCloner.Repair
                     disk.Write(e.Offset, e.Data, e.Data.Length);
                     disk.Flush();
                 }
-                catch (IOException ex) { why = "Écriture refusée au secteur " + e.Offset / disk.SectorSize + " : " + ex.Message; return false; }
+                catch (Exception ex)
+                {
+                    if (!(ex is IOException) && !(ex is UnauthorizedAccessException)) throw;
+                    why = "Écriture refusée au secteur " + e.Offset / disk.SectorSize + " : " + ex.Message; return false;
+                }
                 var back = new byte[e.Data.Length];
                 if (!disk.TryRead(e.Offset, back, back.Length) || !Same(back, e.Data))
                 { why = "La relecture du secteur " + e.Offset / disk.SectorSize + " ne correspond pas au journal."; return false; }
