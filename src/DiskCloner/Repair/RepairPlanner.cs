@@ -361,7 +361,7 @@ namespace DiskCloner.Repair
                 bool priOk = boot != null && BootCheck.Ntfs(boot, p.Length, out reason);
                 var bkpSec = Read(disk, p.End - ss, ss);
                 bool bkpOk = bkpSec != null && BootCheck.Ntfs(bkpSec, p.Length, out reason)
-                    && (AllZero(boot) || Encoding.ASCII.GetString(boot, 3, 8) == "NTFS    ");
+                    && (boot == null || AllZero(boot) || Encoding.ASCII.GetString(boot, 3, 8) == "NTFS    ");
                 if (priOk)
                 {
                     p.FileSystem = "NTFS";
