@@ -263,6 +263,10 @@ namespace DiskCloner.Tests
             Assert.True(c.Explorable);
             Assert.False(c.InCurrentTable);
             Assert.Equal("TEST", c.Label);
+            // coupe par la fin de l'image, le volume ne s'ouvre pas mais reste a son debut
+            c = PartitionDiscovery.Scan(new MemorySource(disk.Take(3 << 19).ToArray()), null).Single();
+            Assert.Equal(1L << 20, c.Offset);
+            Assert.False(c.BootIsBackup);
         }
     }
 }

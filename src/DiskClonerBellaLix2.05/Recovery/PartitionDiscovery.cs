@@ -210,6 +210,7 @@ namespace DiskCloner.Recovery
         {
             var result = new List<PartitionCandidate>();
             var consumed = new HashSet<long>(); // starts claimed as backups
+            var primaries = new HashSet<long>(); // starts whose backup was found
             Func<long, string, long, Hit> hitAt = (off, fs, vb) =>
             {
                 foreach (var h in hits)
@@ -226,6 +227,7 @@ namespace DiskCloner.Recovery
                 if (linked >= 0 && hitAt(linked, h.Fs, h.VolumeBytes) != null)
                 {
                     consumed.Add(h.At);
+                    primaries.Add(linked);
                     pr.Backups++;
                 }
             }
@@ -237,7 +239,7 @@ namespace DiskCloner.Recovery
                 pr.Phase = "Vérification des partitions trouvées (" + (++done) + " sur " + total + ")…";
                 if (progress != null && !progress(pr)) break;
                 var c = Evaluate(src, h, h.At, false);
-                if (!c.Explorable)
+                if (!c.Explorable && !primaries.Contains(h.At))
                 {
                     // The hit may be a backup boot record whose primary was destroyed:
                     // try the volume start it implies, unless another boot record of the
