@@ -67,6 +67,8 @@ namespace DiskCloner.Tests
             Assert.Equal(new long[] { 512, 1024 }, act.Writes.Select(w => w.Offset));
 
             string undo = Path.Combine(_dir, "annulation.bin");
+            new UndoJournal(undo, "DISQUE|copie").Dispose();
+            using (var fs = new FileStream(undo, FileMode.Append)) fs.Write(new byte[] { 0xA5, 1, 2 }, 0, 3);   // fin d'une seance interrompue
             List<RepairItemResult> res;
             using (var disk = new FileDisk(path))
             using (var journal = new UndoJournal(undo, "DISQUE|copie"))

@@ -44,7 +44,9 @@ namespace DiskCloner.Repair
                 {
                     string key = ReadHeaderKey(_fs);
                     if (key != TargetKey) throw new InvalidOperationException("Ce journal appartient a une autre copie.");
-                    _fs.Seek(0, SeekOrigin.End);
+                    long end = ValidEnd(_fs);
+                    _fs.SetLength(end);
+                    _fs.Seek(end, SeekOrigin.Begin);
                 }
             }
             catch (Exception) { _fs.Dispose(); throw; }
@@ -62,6 +64,28 @@ namespace DiskCloner.Repair
             byte[] b = ms.ToArray();
             _fs.Write(b, 0, b.Length);
             _fs.Flush(true);
+        }
+
+        private static long ValidEnd(Stream fs)
+        {
+            var br = new BinaryReader(fs);
+            long end = fs.Position;
+            while (fs.Position < fs.Length)
+            {
+                try
+                {
+                    if (br.ReadByte() != 0xA5) break;
+                    br.ReadInt64();
+                    int len = br.ReadInt32();
+                    uint crc = br.ReadUInt32();
+                    if (len < 0 || len > 64 << 20 || fs.Position + len > fs.Length) break;
+                    byte[] data = br.ReadBytes(len);
+                    if (data.Length != len || GptFixer.Crc32(data, 0, data.Length) != crc) break;
+                    end = fs.Position;
+                }
+                catch (EndOfStreamException) { break; }
+            }
+            return end;
         }
 
         public static string ReadHeaderKey(Stream s)
