@@ -1,3 +1,4 @@
+using System;
 using System.Management;
 
 namespace DiskCloner
@@ -20,7 +21,12 @@ namespace DiskCloner
                 {
                     using (part)
                     using (ManagementBaseObject p = part.GetMethodParameters("DeleteObject"))
-                    using (ManagementBaseObject r = part.InvokeMethod("DeleteObject", p, null)) { }
+                    using (ManagementBaseObject r = part.InvokeMethod("DeleteObject", p, null))
+                    {
+                        uint rc = Convert.ToUInt32(r["ReturnValue"]);
+                        if (rc != 0)
+                            throw new InvalidOperationException("Échec de la suppression de la partition (code " + rc + ").");
+                    }
                 }
             }
         }
@@ -54,7 +60,12 @@ namespace DiskCloner
                                     p["FileSystem"] = fileSystem;
                                     p["Full"] = false;
                                     if (!string.IsNullOrEmpty(label)) p["FileSystemLabel"] = label;
-                                    using (ManagementBaseObject r = vol.InvokeMethod("Format", p, null)) { }
+                                    using (ManagementBaseObject r = vol.InvokeMethod("Format", p, null))
+                                    {
+                                        uint rc = Convert.ToUInt32(r["ReturnValue"]);
+                                        if (rc != 0)
+                                            throw new InvalidOperationException("Échec du formatage du volume (code " + rc + ").");
+                                    }
                                 }
                                 break;
                             }
