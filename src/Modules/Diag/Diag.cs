@@ -33,7 +33,7 @@ namespace DiskCloner
             if (afterFix && _dgRes != null)
             {
                 ulong ns = col.Target.Size; string nm = col.Target.Model;
-                if (ns != _dgRes.Facts.Size || !string.Equals(nm, _dgRes.Facts.Model, StringComparison.Ordinal))
+                if ((_dgRes.Facts.Size > 0UL && ns != _dgRes.Facts.Size) || (!string.IsNullOrEmpty(_dgRes.Facts.Model) && !string.Equals(nm, _dgRes.Facts.Model, StringComparison.Ordinal)))
                 {
                     if (_dgRep != null)
                     {
