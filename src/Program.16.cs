@@ -186,6 +186,7 @@ namespace DiskCloner
                         row.Success = false;
                         row.Error = plan.Error;
                         row.Done = true;
+                        SetRowState(row, "fail", "Échec");
                         return;
                     }
                 }
