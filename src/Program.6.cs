@@ -448,7 +448,7 @@ namespace DiskCloner
             Brush txP = (Brush)_window.FindResource("TextPrimary");
             Brush txS = (Brush)_window.FindResource("TextSecondary");
             double curGb = info.Current / 1024.0 / 1024 / 1024;
-            double maxGb = info.Max / 1024.0 / 1024 / 1024;
+            double maxGb = Math.Floor(info.Max / 1024.0 / 1024 / 1024 * 100) / 100;
             double gainGb = maxGb - curGb;
             StackPanel body; StackPanel foot;
             var dlg = MakeToolWindow("Étendre la partition", 520, 470, out body, out foot);
@@ -585,7 +585,12 @@ namespace DiskCloner
                     SafetyLog("crash", "busy-timeout seconds=" + timeoutSec);
                     return "";
                 }
-                return task.Result ?? "";
+                try { return task.Result ?? ""; }
+                catch (Exception ex)
+                {
+                    SafetyLog("crash", "busy-error " + ex.GetBaseException().Message);
+                    return "";
+                }
             }
             finally
             {
