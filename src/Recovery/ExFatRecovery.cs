@@ -63,7 +63,7 @@ namespace DiskCloner.Recovery
                     byte[] set = new byte[32 * (setCount + 1)];
                     Array.Copy(data, i, set, 0, set.Length);
                     long entryOffset = v.ClusterOffset(d.Clusters[Math.Min(d.Clusters.Count - 1, i / v.ClusterSize)]) + (i % v.ClusterSize);
-                    i += 32 * (setCount + 1);
+                    i += 32 * setCount;
 
                     bool checksumOk = Checksum(set) == BitConverter.ToUInt16(set, 2);
                     int attrs = BitConverter.ToUInt16(set, 4);

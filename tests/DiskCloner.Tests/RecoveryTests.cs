@@ -206,12 +206,17 @@ namespace DiskCloner.Tests
             Encoding.Unicode.GetBytes("photo.png").CopyTo(set, 66);
             Put(set, 0, 2, 2, ExFatSum(set));
             set.CopyTo(img, root + 32);
+            Put(set, 0, 40, 4, 0, 52, 4, 0, 56, 4, 0);                          // juste apres : un fichier vide
+            Put(set, 0, 2, 2, ExFatSum(set));
+            set.CopyTo(img, root + 32 + set.Length);
             data.CopyTo(img, 32 * 512 + 3 * 512);
             var src = new MemorySource(img);
             string why;
             ExFatVolume v = ExFatVolume.Open(src, 0, out why);
             Assert.True(v.BitmapKnown, why);
-            ExFatCandidate f = ExFatRecovery.Analyze(v, true, null).Single();
+            List<ExFatCandidate> found = ExFatRecovery.Analyze(v, true, null);
+            Assert.Equal(2, found.Count);
+            ExFatCandidate f = found[0];
             Assert.Equal("\\photo.png", f.Entry.OriginalPath);
             Assert.Equal(ContentStatus.Complete, f.Entry.Content);
             Assert.Equal(data, Content(src, f));
