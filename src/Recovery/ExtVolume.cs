@@ -77,10 +77,12 @@ namespace DiskCloner.Recovery
                 { why = "taille de descripteur incoherente"; return null; }
             }
             if (v.BlocksCount <= 0) { why = "taille du volume incoherente"; return null; }
+            bool clipped = false;
             if (length > 0 && v.BlocksCount * v.BlockSize > length)
             {
                 // Partition plus petite que le système de fichiers : lecture bornée à la partition.
                 v.BlocksCount = length / v.BlockSize;
+                clipped = true;
                 if (v.BlocksCount <= 0) { why = "taille du volume incoherente"; return null; }
                 v.Notes.Add("Le superbloc annonce un volume plus grand que la partition : lecture limitee a la partition.");
             }
@@ -94,7 +96,8 @@ namespace DiskCloner.Recovery
 
             long ngroups = ((long)v.BlocksCount - v.FirstDataBlock + v.BlocksPerGroup - 1) / v.BlocksPerGroup;
             if (ngroups <= 0 || ngroups > 1 << 21) { why = "nombre de groupes incoherent"; return null; }
-            if ((long)v.InodesPerGroup * ngroups < v.InodesCount - v.InodesPerGroup) { why = "nombre d'inodes incoherent"; return null; }
+            if (!clipped && (long)v.InodesPerGroup * ngroups < v.InodesCount - v.InodesPerGroup) { why = "nombre d'inodes incoherent"; return null; }
+            if (clipped && (long)v.InodesPerGroup * ngroups < v.InodesCount) v.InodesCount = (uint)(v.InodesPerGroup * ngroups);
             v._groups = (int)ngroups;
             v._inodeTable = new long[ngroups];
             for (int g = 0; g < ngroups; g++) v._inodeTable[g] = -1;
@@ -214,8 +217,7 @@ namespace DiskCloner.Recovery
             {
                 // Résultat incomplet : on s'arrête au premier segment de zéros.
                 int last = segs.FindIndex(x => x.Zero);
-                if (last >= 0) segs.RemoveRange(last, segs.Count - last);
-                return segs;
+                if (last >= 0) { segs.RemoveRange(last, segs.Count - last); return segs; }
             }
             // 3. Ajustement à la taille exacte (le dernier segment peut être raccourci).
             long metaTotal = totalBlocks * BlockSize;
