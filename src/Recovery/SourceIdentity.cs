@@ -28,7 +28,7 @@ namespace DiskCloner.Recovery
             { why = "numero de serie different"; return false; }
             if (Fingerprint.Length > 0 && o.Fingerprint.Length > 0 && Fingerprint != o.Fingerprint)
             { why = "empreinte du debut du support differente"; return false; }
-            if (Serial.Length == 0 && Fingerprint.Length == 0)
+            if (!(Serial.Length > 0 && o.Serial.Length > 0) && !(Fingerprint.Length > 0 && o.Fingerprint.Length > 0))
             { why = "identite insuffisante (ni numero de serie ni empreinte)"; return false; }
             return true;
         }
