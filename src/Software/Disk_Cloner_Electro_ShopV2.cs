@@ -575,7 +575,7 @@ namespace DiskCloner
                     if (Num(r, "ReturnValue") == 0)   // 0 = succès ; d'autres codes (accès refusé) → inconnu
                     {
                         v.Conversion = (int)Num(r, "ConversionStatus");
-                        v.Percent = Num(r, "EncryptionPercentage");
+                        v.Percent = Num(r, "EncryptionPercentage") / 10.0;
                     }
                 }
                 catch { }
