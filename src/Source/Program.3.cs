@@ -226,6 +226,7 @@ namespace DiskCloner
                 catch (Exception exOff) { return exOff.Message; }
             });
             if (!string.IsNullOrEmpty(offMsg)) LogLine("[DEPLOY][WARN] mise hors-ligne : " + offMsg, LogType.Warning);
+            System.Windows.Threading.DispatcherTimer ticker = null;
             try
             {
                 long totalBytes = 0;
@@ -233,7 +234,7 @@ namespace DiskCloner
                 OperationUi.Current = _window;
                 var window = _window;
                 window.Dispatcher.BeginInvoke((Action)delegate { window.Title = (string)window.Tag + "  —  Déploiement en cours « " + dst.DisplayName + " »"; });
-                var ticker = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+                ticker = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
                 ticker.Tick += delegate
                 {
                     int done, total;
@@ -371,6 +372,7 @@ namespace DiskCloner
                 if (!_closing || (_activeProtection != null && _activeProtection.Successful))
                     _activeProtection = null;
                 _runInProgress = false;
+                if (ticker != null) ticker.Stop();
                 _progressTimer.Stop();
                 _cloneCts.Dispose(); _cloneCts = null; _cloneStatePath = null;
                 try { DiskService.SetOffline(dst.Number, false); } catch (Exception exOn) { LogLine("[DEPLOY][WARN] remise en ligne : " + exOn.Message, LogType.Warning); }
