@@ -17,7 +17,7 @@ namespace DiskCloner
         private const uint IOCTL_ATA_PASS_THROUGH = 0x0004D02C;
         private const uint IOCTL_STORAGE_QUERY_PROPERTY = 0x002D1400;
         private const uint IOCTL_SMART_RCV_DRIVE_DATA = 0x0007C088;
-        private const uint IOCTL_SCSI_PASS_THROUGH_DIRECT = 0x0004D004;
+        private const uint IOCTL_SCSI_PASS_THROUGH_DIRECT = 0x0004D014;
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool DeviceIoControl(
