@@ -242,7 +242,7 @@ namespace DiskCloner.Recovery
             if (!nameRecovered) e.ValidationEvidence.Add("Premiere lettre du nom perdue a la suppression (remplacee par « _ ») ; aucun nom long disponible.");
             if (size == 0) { e.Content = ContentStatus.Complete; e.ValidationEvidence.Add("Fichier vide."); return c; }
             long need = (size + v.ClusterSize - 1) / v.ClusterSize;
-            if (!v.IsValidCluster(start) || start + need - 1 >= v.ClusterCount + 2)
+            if (!v.IsValidCluster(start) || (deleted && start + need - 1 >= v.ClusterCount + 2))
             { e.Content = ContentStatus.Unknown; e.ValidationEvidence.Add("Premier cluster ou taille hors du volume."); return c; }
             if (!deleted)
             {
