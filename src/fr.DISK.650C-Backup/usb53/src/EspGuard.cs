@@ -274,7 +274,13 @@ namespace DiskCloner
                 try { File.SetAttributes(boot, FileAttributes.Normal); } catch { }
                 try { if (File.Exists(bakPath)) File.Delete(bakPath); } catch { }
                 File.Move(boot, bakPath);
-                File.Copy(bestSrc, boot, true);
+                try { File.Copy(bestSrc, boot, true); }
+                catch
+                {
+                    try { if (File.Exists(boot)) File.Delete(boot); } catch { }
+                    File.Move(bakPath, boot);
+                    throw;
+                }
                 log("ESP : bootmgfw.efi remplacé par un chargeur signé « " + bestIssuer + " » (version " + bestVer + ", source " + bestSrc.Substring(winRoot != null && bestSrc.StartsWith(winRoot, StringComparison.OrdinalIgnoreCase) ? winRoot.Length : 0) + ") ; ancien mis de côté (.2023.bak)");
                 return "chargeur Windows remplacé par une version signée « " + bestIssuer + " », acceptée par tous les micrologiciels Secure Boot";
             }
