@@ -131,7 +131,7 @@ namespace DiskCloner
         /// (timeoutSec) coupe les opérations bloquées.</summary>
         static Task<string> RunBusyStepsAsync(string title, string diskLine, string stepLine, Func<string> work, int timeoutSec, Window dlg)
         {
-            // Fenêtre d'étapes et délai maximal : StepsRunMachine (Cloner.cs).
+            // Fenêtre d'étapes et délai maximal : StepsRunMachine (Program.AsyncMachines.cs).
             StepsRunMachine m = new StepsRunMachine { title = title, subtitle = diskLine, opName = stepLine, work = work, timeoutSec = timeoutSec, owner = dlg };
             m.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<string>.Create();
             m.state = -1;

@@ -1,6 +1,0 @@
-namespace DiskCloner
-{
-    public static partial class Program
-    {
-    }
-}
