@@ -420,16 +420,16 @@ namespace DiskCloner
                     analyze.Invoke(match);
                 }
             }
-            [AsyncStateMachine(typeof(so))]
+            [AsyncStateMachine(typeof(ConvertClickMachine))]
             [DebuggerStepThrough]
             public void OnConvertClick(object sender, RoutedEventArgs e)
             {
-                so machine = default(so);
-                machine.dso = this;
-                machine.dsn = AsyncVoidMethodBuilder.Create();
-                machine.dsm = -1;
-                AsyncVoidMethodBuilder builder = machine.dsn;
-                builder.Start<so>(ref machine);
+                ConvertClickMachine machine = default(ConvertClickMachine);
+                machine.page = this;
+                machine.builder = AsyncVoidMethodBuilder.Create();
+                machine.state = -1;
+                AsyncVoidMethodBuilder builder = machine.builder;
+                builder.Start<ConvertClickMachine>(ref machine);
             }
             public bool IsPreselected(DiskInfo x)
             {
@@ -680,11 +680,11 @@ namespace DiskCloner
                 { builder.SetStateMachine(stateMachine); }
             }
             [StructLayout(LayoutKind.Auto)]
-            internal struct so : IAsyncStateMachine
+            internal struct ConvertClickMachine : IAsyncStateMachine
             {
-                public int dsm;
-                public AsyncVoidMethodBuilder dsn;
-                public ConvertPage dso;
+                public int state;
+                public AsyncVoidMethodBuilder builder;
+                public ConvertPage page;
                 public ConvertRun run;
                 public ConvertCall call;
                 public ConvertResult result;
@@ -694,12 +694,12 @@ namespace DiskCloner
                     try
                     {
                         bool releaseOnExit = true;
-                        if (dsm != 0)
+                        if (state != 0)
                         {
-                            run = dso.BeginConvert();
+                            run = page.BeginConvert();
                             if (run == null)
                             {
-                                dsm = -2; dsn.SetResult(); return;
+                                state = -2; builder.SetResult(); return;
                             }
                             result = null;
                         }
@@ -708,15 +708,15 @@ namespace DiskCloner
                             try
                             {
                                 TaskAwaiter<ConvertResult> pending;
-                                if (dsm != 0)
+                                if (state != 0)
                                 {
-                                    call = dso.PrepareCall(run);
+                                    call = page.PrepareCall(run);
                                     pending = Task.Run<ConvertResult>(new Func<ConvertResult>(call.Execute)).GetAwaiter();
                                     if (!pending.IsCompleted)
                                     {
-                                        dsm = 0;
+                                        state = 0;
                                         awaiter = pending;
-                                        dsn.AwaitUnsafeOnCompleted(ref pending, ref this);
+                                        builder.AwaitUnsafeOnCompleted(ref pending, ref this);
                                         releaseOnExit = false;
                                         return;
                                     }
@@ -725,7 +725,7 @@ namespace DiskCloner
                                 {
                                     pending = awaiter;
                                     awaiter = default(TaskAwaiter<ConvertResult>);
-                                    dsm = -1;
+                                    state = -1;
                                 }
                                 result = pending.GetResult();
                                 run.cvw.Finish();
@@ -735,17 +735,17 @@ namespace DiskCloner
                         }
                         finally
                         {
-                            if (releaseOnExit) dso.EndConvert(run);
+                            if (releaseOnExit) page.EndConvert(run);
                         }
-                        dso.ShowConvertResult(run, result);
+                        page.ShowConvertResult(run, result);
                     }
-                    catch (Exception ex) { dsm = -2; dsn.SetException(ex); return; }
-                    dsm = -2;
-                    dsn.SetResult();
+                    catch (Exception ex) { state = -2; builder.SetException(ex); return; }
+                    state = -2;
+                    builder.SetResult();
                 }
                 [DebuggerHidden]
                 void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
-                { dsn.SetStateMachine(stateMachine); }
+                { builder.SetStateMachine(stateMachine); }
             }
         }
     }
