@@ -7,19 +7,19 @@ using System.Windows.Controls;
 
 namespace DiskCloner {
 public static partial class Program {
-    private sealed partial class me {
+    private sealed partial class DashboardScope {
         public async void AnalyzeAll(object sender, RoutedEventArgs args) {
             if (!Program.EnsureLicensed()) {
                 return;
             }
             this.allBtn.IsEnabled = false;
             this.allBtn.Content = "Analyse en cours…";
-            string by = "Analyse complète du PC";
-            string ca = "Six contrôles en lecture seule : rien n\'est modifié ni supprimé.";
-            StepsWindow steps = Program.StepsOpen(by, ca, new string[]{ "Nettoyage (fichiers inutiles)", "Programmes au démarrage", "Sécurité", "Programmes installés", "Batterie et fiabilité" }, null);
+            string title = "Analyse complète du PC";
+            string subtitle = "Six contrôles en lecture seule : rien n\'est modifié ni supprimé.";
+            StepsWindow steps = Program.StepsOpen(title, subtitle, new string[]{ "Nettoyage (fichiers inutiles)", "Programmes au démarrage", "Sécurité", "Programmes installés", "Batterie et fiabilité" }, null);
             try {
-                mg scope = new mg();
-                scope.czm = this;
+                AnalyzeAllScope scope = new AnalyzeAllScope();
+                scope.dashboard = this;
 
                 steps.Step(0, "Recherche des fichiers temporaires, caches et journaux…", -1.0);
                 CareScanResult cleanup = await Task.Run(() => PcCareCleanup.Scan(delegate(string m) {
@@ -44,7 +44,7 @@ public static partial class Program {
 
                 steps.Step(3, "Liste des programmes installés et recherche des résidus…", -1.0);
                 scope.progs = await Task.Run(() => PcCarePrograms.Scan());
-                List<OrphanFolder> orphans = await Task.Run(new Func<List<OrphanFolder>>(scope.czn));
+                List<OrphanFolder> orphans = await Task.Run(new Func<List<OrphanFolder>>(scope.FindOrphans));
                 Program._careSummary["programs"] = scope.progs.Count.ToString() + " programme(s) installé(s), " + orphans.Count.ToString() + " dossier(s) possible(s) résidu(s).";
                 Program._careSummaryKind["programs"] = (orphans.Count > 0 ? "warn" : "ok");
                 Program.UpdateCareBadgePrograms(orphans.Count);
@@ -54,7 +54,7 @@ public static partial class Program {
                 List<ReliabilityEvent> events = await Task.Run(() => PcCareHardware.ReadReliabilityHistory(20));
                 int recentErrors = events.Count((ReliabilityEvent ev) => ev.IsError && ev.When >= DateTime.Now.AddDays(-30.0));
                 string batteryText = battery.HasBattery ? ("batterie à " + battery.WearPercent.ToString() + " % d\'usure") : "pas de batterie";
-                Program._careSummary["hardware"] = batteryText + ", " + recentErrors.ToString() + " erreur(s) système récente(s).";
+                Program._careSummary["hardware"] = batteryText + ", " + recentErrors.ToString() + " erreur(s) systèDashboardScope récente(s).";
                 Program._careSummaryKind["hardware"] = ((battery.HasBattery && battery.WearPercent >= 30) || recentErrors >= 5 ? "warn" : "ok");
                 Program.UpdateCareBadgeHardware(recentErrors);
 
@@ -68,7 +68,7 @@ public static partial class Program {
         }
     }
 
-    private sealed partial class mj {
+    private sealed partial class CleanupTabScope {
         public Button analyzeBtn;
         public Action<bool> setHeroBusy;
         public StackPanel statRow;
@@ -79,7 +79,7 @@ public static partial class Program {
         public Dictionary<string,CheckBox> checks;
         public CareScanResult lastScan;
         public Action refreshTotal;
-        public mj() {
+        public CleanupTabScope() {
         }
         public void UpdateSelectionTotal() {
             long total = 0L;
@@ -168,7 +168,7 @@ public static partial class Program {
         }
 
         internal sealed class CleanScope {
-            public mj owner;
+            public CleanupTabScope owner;
             public List<CareItem> selected;
             public long cleanTotal;
             public int cleanIdx;

@@ -27,7 +27,7 @@ namespace DiskCloner
         private static void BuildPcCareDashboard(StackPanel host, Brush textPrimary, Brush textSecondary)
         {
             var tab = PcCareTabs.First(t => t.Key == "dashboard");
-            var scope = new me();
+            var scope = new DashboardScope();
             scope.allBtn = PcCareSolidBtn("Tout analyser", tab.ColorHex);
             host.Children.Add(PcCareHeader(tab.Icon, tab.ColorHex, tab.Name, tab.Subtitle, scope.allBtn));
             Action<bool> heroBusy;
@@ -58,7 +58,7 @@ namespace DiskCloner
         private static void BuildPcCareCleanupTab(StackPanel host, Brush textPrimary, Brush textSecondary)
         {
             var tab = PcCareTabs.First(t => t.Key == "cleanup");
-            var ctx = new mj();
+            var ctx = new CleanupTabScope();
             ctx.checks = new Dictionary<string, CheckBox>();
             ctx.analyzeBtn = PcCareSolidBtn("Analyser", tab.ColorHex);
             host.Children.Add(PcCareHeader(tab.Icon, tab.ColorHex, tab.Name, tab.Subtitle, ctx.analyzeBtn));
@@ -166,18 +166,18 @@ namespace DiskCloner
             return PcCareRow(glyph, color, c.Title, detail, pill, color, "#F7F9FC", null, c.State == SecState.Ok || c.State == SecState.Info);
         }
 
-        private sealed partial class me
+        private sealed partial class DashboardScope
         {
             public Button allBtn;
             public Action render;
         }
 
         // Portée de « Tout analyser » : la liste des programmes lue sert à chercher les résidus.
-        private sealed class mg
+        private sealed class AnalyzeAllScope
         {
-            public me czm;
+            public DashboardScope dashboard;
             public List<InstalledProgram> progs;
-            public List<OrphanFolder> czn()
+            public List<OrphanFolder> FindOrphans()
             {
                 return PcCarePrograms.FindOrphanFolders(this.progs);
             }
