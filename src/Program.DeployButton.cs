@@ -193,13 +193,12 @@ namespace DiskCloner
             };
             timer.Start();
 
-            ImageResult ios;
+            ImageResult result;
             if (!partitionMode)
-                ios = await GuardImage(ImageEngine.DeployAsync(_deployImagePath, dst, state, _cts.Token), state);
+                result = await GuardImage(ImageEngine.DeployAsync(_deployImagePath, dst, state, _cts.Token), state);
             else
-                ios = await GuardImage(ImageEngine.DeployAsync(_deployImagePath, dst, (long)dstPart.Offset, state, _cts.Token), state);
+                result = await GuardImage(ImageEngine.DeployAsync(_deployImagePath, dst, (long)dstPart.Offset, state, _cts.Token), state);
             timer.Stop();
-            ImageResult result = ios;
 
             // REMISE EN LIGNE
             var unattend = unattendForDeploy;
