@@ -11,7 +11,7 @@ using System.Windows.Shapes;
 namespace DiskCloner {
     public static partial class Program {
     static bool AnimOk { get {
-        if (_animOk == null) _animOk = ComputeAnimOk2();
+        if (_animOk == null) _animOk = ComputeAnimOkOutsideWinPE();
         return (bool)_animOk;
     } }
     // Animations are skipped entirely on software rendering / classic DWM / WinPE.
@@ -19,7 +19,7 @@ namespace DiskCloner {
         try { return (RenderCapability.Tier >> 16) >= 1 && SystemParameters.ClientAreaAnimation && !SystemParameters.IsRemoteSession; }
         catch { return false; }
     }
-    static bool ComputeAnimOk2() { return ComputeAnimOk() && !StartupTrace.IsWinPE; }
+    static bool ComputeAnimOkOutsideWinPE() { return ComputeAnimOk() && !StartupTrace.IsWinPE; }
 
     static void Run(IAnimatable target, DependencyProperty prop, AnimationTimeline anim) {
         if (!AnimOk) return;                         // static composition, zero animation cost

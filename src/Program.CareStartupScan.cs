@@ -11,7 +11,7 @@ namespace DiskCloner
 {
     public static partial class Program
     {
-        static async Task Run_RunStartup()
+        static async Task RunStartupScan()
         {
             if (!EnsureLicensed()) return;
             _capAnalyzeBtn.IsEnabled = false;

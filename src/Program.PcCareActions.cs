@@ -11,7 +11,7 @@ namespace DiskCloner
 {
     public static partial class Program
     {
-        static async Task Run_RunAv(byte scanType)
+        static async Task RunAntivirusScan(byte scanType)
         {
             if (!EnsureLicensed()) return;
             if (scanType == 2 &&

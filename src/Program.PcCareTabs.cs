@@ -10,8 +10,8 @@ namespace DiskCloner
     public static partial class Program
     {
         // ================================================== Entretien du PC : onglets et leur contexte
-        // Contexte de l'onglet affiché (Nettoyage, Démarrage ou Sécurité) : lu par Run_RunAv,
-        // RunCleanCare et Run_RunStartup, passé à RunSecurityScan.
+        // Contexte de l'onglet affiché (Nettoyage, Démarrage ou Sécurité) : lu par RunAntivirusScan,
+        // RunCleanCare et RunStartupScan, passé à RunSecurityScan.
         static Button _capAnalyzeBtn;
         static StackPanel _capResultHost;
         static StackPanel _capStatRow;
@@ -107,7 +107,7 @@ namespace DiskCloner
         {
             PcCareTabFrame(host, "startup", "Analyser",
                 "Cliquez sur « Analyser » pour lister ce qui se lance à l'ouverture de Windows.", textSecondary);
-            _capAnalyzeBtn.Click += async (s, e) => await Run_RunStartup();
+            _capAnalyzeBtn.Click += async (s, e) => await RunStartupScan();
         }
 
         // Sécurité : les trois points (antivirus, pare-feu, activation) et l'analyse Windows Defender.
@@ -129,8 +129,8 @@ namespace DiskCloner
             host.Children.Add(_capAvStatus);
             _capAvResultHost = new StackPanel();
             host.Children.Add(_capAvResultHost);
-            _capAvQuick.Click += async (s, e) => await Run_RunAv(1);
-            _capAvFull.Click += async (s, e) => await Run_RunAv(2);
+            _capAvQuick.Click += async (s, e) => await RunAntivirusScan(1);
+            _capAvFull.Click += async (s, e) => await RunAntivirusScan(2);
         }
 
         // En-tête, animation, chiffres, état et résultats d'un onglet qui travaille sur le contexte _cap*.

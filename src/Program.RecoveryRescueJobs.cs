@@ -140,9 +140,9 @@ namespace DiskCloner
             {
                 RcItem it = listView.SelectedItem as RcItem;
                 if (it == null) return;
-                tabA.Content = RcPreview(it);
-                tabP.Content = RcProperties(it);
-                tabO.Content = RcProvenance(it);
+                previewTab.Content = RcPreview(it);
+                propertiesTab.Content = RcProperties(it);
+                provenanceTab.Content = RcProvenance(it);
             }
 
             public void OnExport(object sender, RoutedEventArgs e)

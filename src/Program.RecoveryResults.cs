@@ -166,12 +166,12 @@ namespace DiskCloner
             main.Children.Add(listCard);
 
             var tabs = new TabControl { BorderThickness = new Thickness(0) };
-            v.tabA = new TabItem { Header = "Aperçu", Content = RcPreviewHint("Cliquez sur un fichier de la liste pour le voir avant de le récupérer.") };
-            v.tabP = new TabItem { Header = "Propriétés", Content = RcPreviewHint("Nom, dossier, taille et dates du fichier choisi.") };
-            v.tabO = new TabItem { Header = "Provenance", Content = RcPreviewHint("D’où vient le fichier choisi et ce qui a été vérifié.") };
-            tabs.Items.Add(v.tabA);
-            tabs.Items.Add(v.tabP);
-            tabs.Items.Add(v.tabO);
+            v.previewTab = new TabItem { Header = "Aperçu", Content = RcPreviewHint("Cliquez sur un fichier de la liste pour le voir avant de le récupérer.") };
+            v.propertiesTab = new TabItem { Header = "Propriétés", Content = RcPreviewHint("Nom, dossier, taille et dates du fichier choisi.") };
+            v.provenanceTab = new TabItem { Header = "Provenance", Content = RcPreviewHint("D’où vient le fichier choisi et ce qui a été vérifié.") };
+            tabs.Items.Add(v.previewTab);
+            tabs.Items.Add(v.propertiesTab);
+            tabs.Items.Add(v.provenanceTab);
             Border tabCard = RcCard(tabs, new Thickness(6));
             Grid.SetColumn(tabCard, 4);
             main.Children.Add(tabCard);

@@ -506,9 +506,9 @@ namespace DiskCloner
             public System.Windows.Controls.TextBox search;
             public System.Windows.Controls.TextBlock searchHint;
             public System.Windows.Controls.ListView listView;
-            public System.Windows.Controls.TabItem tabA;
-            public System.Windows.Controls.TabItem tabP;
-            public System.Windows.Controls.TabItem tabO;
+            public System.Windows.Controls.TabItem previewTab;
+            public System.Windows.Controls.TabItem propertiesTab;
+            public System.Windows.Controls.TabItem provenanceTab;
             public System.Windows.Controls.TextBlock selText;
             public System.Windows.Controls.Button exportBtn;
             public bool toParts;
