@@ -275,7 +275,7 @@ namespace DiskCloner
             }
         }
 
-        private sealed class sq
+        private sealed class DetailGrid
         {
             public Brush muted;
             public Grid g;
