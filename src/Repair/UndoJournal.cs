@@ -44,7 +44,7 @@ namespace DiskCloner.Repair
                 {
                     string key = ReadHeaderKey(_fs);
                     if (key != TargetKey) throw new InvalidOperationException("Ce journal appartient a une autre copie.");
-                    long end = ValidEnd(_fs);
+                    long end = ReadRecords(_fs, null);
                     _fs.SetLength(end);
                     _fs.Seek(end, SeekOrigin.Begin);
                 }
@@ -64,28 +64,6 @@ namespace DiskCloner.Repair
             byte[] b = ms.ToArray();
             _fs.Write(b, 0, b.Length);
             _fs.Flush(true);
-        }
-
-        private static long ValidEnd(Stream fs)
-        {
-            var br = new BinaryReader(fs);
-            long end = fs.Position;
-            while (fs.Position < fs.Length)
-            {
-                try
-                {
-                    if (br.ReadByte() != 0xA5) break;
-                    br.ReadInt64();
-                    int len = br.ReadInt32();
-                    uint crc = br.ReadUInt32();
-                    if (len < 0 || len > 64 << 20 || fs.Position + len > fs.Length) break;
-                    byte[] data = br.ReadBytes(len);
-                    if (data.Length != len || GptFixer.Crc32(data, 0, data.Length) != crc) break;
-                    end = fs.Position;
-                }
-                catch (EndOfStreamException) { break; }
-            }
-            return end;
         }
 
         public static string ReadHeaderKey(Stream s)
@@ -127,25 +105,35 @@ namespace DiskCloner.Repair
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 key = ReadHeaderKey(fs);
-                var br = new BinaryReader(fs);
-                while (fs.Position < fs.Length)
-                {
-                    try
-                    {
-                        byte marker = br.ReadByte();
-                        if (marker != 0xA5) break;
-                        long offset = br.ReadInt64();
-                        int len = br.ReadInt32();
-                        uint crc = br.ReadUInt32();
-                        if (len < 0 || len > 64 << 20 || fs.Position + len > fs.Length) break;
-                        byte[] data = br.ReadBytes(len);
-                        if (data.Length != len || GptFixer.Crc32(data, 0, data.Length) != crc) break;
-                        list.Add(new Entry { Offset = offset, Data = data });
-                    }
-                    catch (EndOfStreamException) { break; }
-                }
+                ReadRecords(fs, list);
             }
             return list;
+        }
+
+        // Reads the complete records from the current position into list (when given) and
+        // returns where the last one ends: a torn or corrupt tail record stops the reading.
+        private static long ReadRecords(Stream fs, List<Entry> list)
+        {
+            var br = new BinaryReader(fs);
+            long end = fs.Position;
+            while (fs.Position < fs.Length)
+            {
+                try
+                {
+                    byte marker = br.ReadByte();
+                    if (marker != 0xA5) break;
+                    long offset = br.ReadInt64();
+                    int len = br.ReadInt32();
+                    uint crc = br.ReadUInt32();
+                    if (len < 0 || len > 64 << 20 || fs.Position + len > fs.Length) break;
+                    byte[] data = br.ReadBytes(len);
+                    if (data.Length != len || GptFixer.Crc32(data, 0, data.Length) != crc) break;
+                    if (list != null) list.Add(new Entry { Offset = offset, Data = data });
+                    end = fs.Position;
+                }
+                catch (EndOfStreamException) { break; }
+            }
+            return end;
         }
 
         public sealed class Entry
